@@ -6,7 +6,6 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using HarmonyLib;
-using AtlasUtilsCore;
 using UnityEngine;
 using UnityEngine.Networking;
 

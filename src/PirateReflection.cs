@@ -1567,10 +1567,10 @@ namespace AtlasPirateShips
             {
                 if (FloatingType != null)
                 {
-                    Behaviour floating = itemObject.GetComponent(FloatingType) as Behaviour;
-                    if (floating != null)
+                    Behaviour floatingBehaviour = itemObject.GetComponent(FloatingType) as Behaviour;
+                    if (floatingBehaviour != null)
                     {
-                        floating.enabled = false;
+                        floatingBehaviour.enabled = false;
                     }
                 }
 

@@ -410,7 +410,7 @@ namespace AtlasPirateShips
 
             Vector3 basePosition = new Vector3(transform.position.x, waterLevel + BoardingStableSeconds, transform.position.z) + crewside * crateOffset + bowDirection * BoardingApproachDesiredHullGap;
             Quaternion platformRotation = Quaternion.Euler(0f, transform.eulerAngles.y, 0f);
-            GameObject crewcratePrefab = PirateDefinitions.FindPrefab("CargoCrate");
+            GameObject crewcratePrefab = AtlasPirateShipsPlugin.FindPrefab("CargoCrate");
             int createdChests = 0;
             int preparedStacks = 0;
             List<PirateRewardStack> fallbackRewards = new List<PirateRewardStack>();

@@ -5,7 +5,6 @@ using UnityEngine;
 
 namespace AtlasPirateShips
 {
-    [DefaultExecutionOrder(1000)]
     internal sealed partial class PirateShipController : MonoBehaviour
     {
         /// <summary>
@@ -55,7 +54,7 @@ namespace AtlasPirateShips
         /// </summary>
         private float _lastSailModeChangeAt = -100f;
         private string _parallelInterceptPhase = "Acquire";
-        private enum PirateMovementMode { Search, Ram, Parallel, Retreat, Boarding }
+
         private readonly Dictionary<Collider, float> _shipContacts = new Dictionary<Collider, float>();
         private readonly List<Collider> _invalidShipContacts = new List<Collider>();
         private readonly Collider[] _leviathanProbeBuffer = new Collider[96];

@@ -264,7 +264,7 @@ internal sealed partial class PirateShipController : MonoBehaviour {
                     continue;
                 }
 
-                Ship playerShipForOccupancy = this.GetPlayerShipForOccupancy(item);
+                Ship playerShipForOccupancy = GetPlayerShipForOccupancy(item);
                 if ((Object)playerShipForOccupancy == (Object)null || AtlasPirateShipsPlugin.IsPirateShip(playerShipForOccupancy)) {
                     continue;
                 }
@@ -306,7 +306,7 @@ internal sealed partial class PirateShipController : MonoBehaviour {
         }
 
         if ((Object)this._target != (Object)null && !((Character)this._target).IsDead()) {
-            Ship playerShipForOccupancy2 = this.GetPlayerShipForOccupancy(this._target);
+            Ship playerShipForOccupancy2 = GetPlayerShipForOccupancy(this._target);
             if ((Object)playerShipForOccupancy2 != (Object)null && !AtlasPirateShipsPlugin.IsPirateShip(playerShipForOccupancy2)) {
                 float num7 = this._plugin.GetPlayerAggroVisionRadius(this._target);
                 // An existing player target is kept out to 2.5 times its sight radius with an 800
@@ -463,7 +463,7 @@ internal sealed partial class PirateShipController : MonoBehaviour {
             return;
         }
 
-        float num3 = this.GetHullBaseSpeed(Mathf.Max(1, PirateDefinitions.GetHullRank(this._hullPrefabName))) * Mathf.Clamp(this._plugin.ShipSpeedMultiplier.Value, 0.1f, 3f) * 0.42f;
+        float num3 = GetHullBaseSpeed(Mathf.Max(1, PirateDefinitions.GetHullRank(this._hullPrefabName))) * Mathf.Clamp(this._plugin.ShipSpeedMultiplier.Value, 0.1f, 3f) * 0.42f;
         // The heading is also kept when it already lies within 30 degrees of the player's
         // projected course.
         if (AtlasPirateShipsPlugin.TryGetPlayerCourse(val, num3 + 1f, out var course) && Vector3.Angle(course, this._patrolDirection) <= 30f) {
@@ -559,7 +559,7 @@ internal sealed partial class PirateShipController : MonoBehaviour {
 
         int num2 = Mathf.Max(1, PirateDefinitions.GetHullRank(this._hullPrefabName));
         float num3 = ((!((Object)this._plugin == (Object)null)) ? Mathf.Clamp(this._plugin.ShipSpeedMultiplier.Value, 0.1f, 3f) : 1f);
-        float num4 = Mathf.Max(1f, this.GetHullBaseSpeed(num2) * num3 * SuspiciousSpeedFraction);
+        float num4 = Mathf.Max(1f, GetHullBaseSpeed(num2) * num3 * SuspiciousSpeedFraction);
         // Extrapolation is capped at 40 s since the last fix, and the intercept is refined twice
         // with travel time capped at 20 s.
         float num5 = Mathf.Min(time - this._heardAt, 40f);

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
-using AssemblyUtils;
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
