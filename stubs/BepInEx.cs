@@ -14,6 +14,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using BepInEx.Configuration;
 using BepInEx.Logging;
@@ -52,7 +53,7 @@ namespace BepInEx
         private static string _configDirectory;
         private static string _location;
 
-        public static void Prepare(string configDirectory, string location)
+        internal static void Prepare(string configDirectory, string location)
         {
             _configDirectory = configDirectory;
             _location = location;
@@ -495,9 +496,21 @@ namespace BepInEx.Logging
 
 namespace BepInEx.Bootstrap
 {
-    // The plug-in imports this namespace but uses nothing from it.
+    /// <summary>Loads plug-ins as the mod loader does: each [BepInPlugin] class on a GameObject of its own.</summary>
     public static class Chainloader
     {
+        public static List<BaseUnityPlugin> LoadPlugins(Assembly assembly, string configDirectory)
+        {
+            List<BaseUnityPlugin> plugins = new List<BaseUnityPlugin>();
+            foreach (Type type in assembly.GetTypes().Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPluginAttribute>() != null))
+            {
+                BaseUnityPlugin.Prepare(configDirectory, assembly.Location);
+                UnityEngine.GameObject manager = new UnityEngine.GameObject("BepInEx_Manager");
+                UnityEngine.Object.DontDestroyOnLoad(manager);
+                plugins.Add((BaseUnityPlugin)manager.AddComponent(type));
+            }
+            return plugins;
+        }
     }
 }
 

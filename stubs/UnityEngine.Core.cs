@@ -91,7 +91,14 @@ namespace UnityEngine
 
         public static void DestroyImmediate(Object obj) => EngineLoop.DestroyNow(obj);
 
-        public static void DontDestroyOnLoad(Object target) { }
+        public static void DontDestroyOnLoad(Object target)
+        {
+            GameObject go = target as GameObject ?? (target as Component)?.gameObject;
+            if (go != null)
+            {
+                go.transform.root.gameObject.m_keepOnLoad = true;
+            }
+        }
 
         public static T Instantiate<T>(T original) where T : Object => (T)EngineLoop.Clone(original, null, null, null);
 
@@ -123,6 +130,7 @@ namespace UnityEngine
     {
         [NonSerialized] internal readonly List<Component> m_components = new List<Component>();
         [NonSerialized] internal bool m_asset;
+        [NonSerialized] internal bool m_keepOnLoad;
         [NonSerialized] private bool m_activeSelf = true;
 
         public GameObject() : this("New Game Object") { }
@@ -470,18 +478,18 @@ namespace UnityEngine
             FlushDestroys();
         }
 
-        /// <summary>Destroys every object in the scene and clears the clock, for a new world.</summary>
+        /// <summary>Destroys every scene object but those kept across loads, for a new world.</summary>
         public static void Reset()
         {
             foreach (GameObject go in s_objects.ToList())
             {
-                if (!go.m_asset)
+                if (!go.m_asset && !go.transform.root.gameObject.m_keepOnLoad)
                 {
                     DestroyNow(go);
                 }
             }
-            s_coroutines.Clear();
-            s_destroyQueue.Clear();
+            s_coroutines.RemoveAll(c => c.m_owner == null);
+            s_destroyQueue.RemoveAll(d => d.obj == null);
             FixedStep = null;
         }
 

@@ -1,0 +1,361 @@
+// Stand-in for the game's world start (global namespace): the prefabs the plug-in looks up by name, each a plain
+// GameObject with the components the code reads, and a world of ocean with this peer as server and host and
+// its local player aboard a karve under half sail. The host and the tests start the same world here.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+public static class GameWorld
+{
+    private static readonly Dictionary<string, GameObject> s_prefabs = new Dictionary<string, GameObject>();
+    private static Terminal s_console;
+
+    public const long LocalSessionID = 1001L;
+
+    /// <summary>The game's console: it exists before any world, as in the main menu.</summary>
+    public static Terminal Console
+    {
+        get
+        {
+            if (s_console == null)
+            {
+                GameObject go = new GameObject("Console");
+                Object.DontDestroyOnLoad(go);
+                s_console = go.AddComponent<Terminal>();
+            }
+            return s_console;
+        }
+    }
+
+    public static GameObject Prefab(string name) => s_prefabs.TryGetValue(name, out GameObject prefab) ? prefab : null;
+
+    /// <summary>Starts a new world with the given global keys (world progress) and returns the local player.</summary>
+    public static Player Start(IEnumerable<string> globalKeys)
+    {
+        Stop();
+        BuildPrefabs();
+        new ZDOMan(LocalSessionID);
+        new ZRoutedRpc();
+        WorldGenerator.instance = new WorldGenerator();
+        GameObject main = new GameObject("_GameMain");
+        ZNet net = main.AddComponent<ZNet>();
+        ZNetScene scene = main.AddComponent<ZNetScene>();
+        foreach (GameObject prefab in s_prefabs.Values)
+        {
+            scene.AddPrefab(prefab);
+        }
+        ZoneSystem zone = main.AddComponent<ZoneSystem>();
+        foreach (string key in globalKeys ?? Enumerable.Empty<string>())
+        {
+            zone.SetGlobalKey(key);
+        }
+        main.AddComponent<EnvMan>();
+        ObjectDB db = main.AddComponent<ObjectDB>();
+        db.m_items.AddRange(s_prefabs.Values.Where(p => p.GetComponent<ItemDrop>() != null));
+        StatusEffect corpseRun = new StatusEffect { name = "CorpseRun", m_name = "$se_corpserun_name" };
+        db.m_StatusEffects.Add(corpseRun);
+        main.AddComponent<RandEventSystem>();
+        main.AddComponent<MusicMan>();
+        BuildHud(main);
+        EngineLoop.FixedStep += dt =>
+        {
+            foreach (Ship ship in Ship.GetAllShips())
+            {
+                ship.CustomFixedUpdate(dt);
+            }
+        };
+
+        Ship karve = Object.Instantiate(Prefab("Karve"), new Vector3(0f, ZoneSystem.m_waterLevel, 0f), Quaternion.identity).GetComponent<Ship>();
+        karve.SetSpeed(Ship.Speed.Half);
+        Player player = Object.Instantiate(Prefab("Player"), new Vector3(0f, karve.GetDeckHeight(), 0f), Quaternion.identity).GetComponent<Player>();
+        Player.m_localPlayer = player;
+        player.transform.SetParent(karve.transform, true);
+        net.m_peers.Add(new ZNetPeer { m_uid = LocalSessionID, m_characterID = player.GetZDOID(), m_refPos = player.transform.position, m_playerName = player.GetPlayerName() });
+        GameObject cameraObject = new GameObject("Main Camera");
+        cameraObject.AddComponent<Camera>();
+        cameraObject.AddComponent<GameCamera>();
+        return player;
+    }
+
+    /// <summary>Ends the world: every scene object goes, the console and the loaded plug-ins stay.</summary>
+    public static void Stop()
+    {
+        EngineLoop.Reset();
+        Player.m_localPlayer = null;
+        WorldGenerator.instance = null;
+    }
+
+    private static void BuildHud(GameObject main)
+    {
+        EnemyHud hud = main.AddComponent<EnemyHud>();
+        hud.m_hudRoot = new GameObject("HudRoot");
+        GameObject baseHud = new GameObject("BaseHud");
+        baseHud.transform.SetParent(hud.m_hudRoot.transform, false);
+        foreach (string part in new[] { "Aware", "Alerted" })
+        {
+            GameObject icon = new GameObject(part, typeof(RectTransform));
+            icon.transform.SetParent(baseHud.transform, false);
+        }
+        baseHud.SetActive(false);
+        hud.m_baseHud = baseHud;
+    }
+
+    private static GameObject NewPrefab(string name, params Type[] components)
+    {
+        GameObject prefab = new GameObject(name, components);
+        s_prefabs[name] = prefab;
+        return prefab;
+    }
+
+    private static GameObject Child(GameObject parent, string name, Vector3 localPosition, params Type[] components)
+    {
+        GameObject child = new GameObject(name, components);
+        child.transform.SetParent(parent.transform, false);
+        child.transform.localPosition = localPosition;
+        return child;
+    }
+
+    private static Material NewMaterial(string name, Color color, int textureWidth, int textureHeight)
+    {
+        Material material = new Material(new Shader("Custom/Standard", "_MainTex", "_Color")) { name = name };
+        Texture2D texture = new Texture2D(textureWidth, textureHeight, TextureFormat.RGBA32, false) { name = name + "_tex" };
+        Color32[] pixels = new Color32[textureWidth * textureHeight];
+        for (int i = 0; i < pixels.Length; i++)
+        {
+            pixels[i] = new Color32(230, 220, 200, 255);
+        }
+        texture.SetPixels32(pixels);
+        texture.Apply();
+        material.SetTexture("_MainTex", texture);
+        material.SetColor("_Color", color);
+        return material;
+    }
+
+    private static void BuildPrefabs()
+    {
+        if (s_prefabs.Count > 0)
+        {
+            return;
+        }
+        bool assets = EngineLoop.CreatingAssets;
+        EngineLoop.CreatingAssets = true;
+        try
+        {
+            BuildItems();
+            BuildHulls();
+            BuildCreatures();
+            BuildOthers();
+        }
+        finally
+        {
+            EngineLoop.CreatingAssets = assets;
+        }
+    }
+
+    private static ItemDrop.ItemData Item(string name, ItemDrop.ItemData.ItemType type, int maxStack)
+    {
+        GameObject prefab = NewPrefab(name, typeof(ZNetView), typeof(Rigidbody), typeof(BoxCollider), typeof(ItemDrop), typeof(Floating));
+        prefab.GetComponent<ZNetView>().m_persistent = true;
+        prefab.GetComponent<BoxCollider>().size = new Vector3(0.4f, 0.3f, 0.4f);
+        ItemDrop drop = prefab.GetComponent<ItemDrop>();
+        drop.m_itemData.m_shared = new ItemDrop.ItemData.SharedData { m_name = "$item_" + name.ToLowerInvariant(), m_itemType = type, m_maxStackSize = maxStack };
+        return drop.m_itemData;
+    }
+
+    private static void Weapon(string name, Skills.SkillType skill, float range, float damage, string projectile = null, float velocity = 0f)
+    {
+        ItemDrop.ItemData item = Item(name, skill == Skills.SkillType.Bows || skill == Skills.SkillType.Crossbows ? ItemDrop.ItemData.ItemType.Bow : ItemDrop.ItemData.ItemType.OneHandedWeapon, 1);
+        item.m_shared.m_skillType = skill;
+        item.m_shared.m_aiAttackRange = range;
+        item.m_shared.m_attack = new Attack
+        {
+            m_attackType = projectile == null ? Attack.AttackType.Horizontal : Attack.AttackType.Projectile,
+            m_attackRange = projectile == null ? range : 1.5f,
+            m_damage = damage,
+            m_attackProjectile = projectile == null ? null : Prefab(projectile),
+            m_projectileVel = velocity,
+        };
+    }
+
+    private static void BuildItems()
+    {
+        string[] materials =
+        {
+            "Wood", "Coins", "Amber", "AmberPearl", "Ruby", "Resin", "LeatherScraps", "Flint", "FineWood", "Feathers", "BronzeNails", "RoundLog",
+            "CoreWood", "SurtlingCore", "IronNails", "IronScrap", "ScrapIron", "Chain", "ElderBark", "AncientBark", "Obsidian", "BlackMetalScrap",
+            "Tar", "LinenThread", "Needle", "Barley", "Cloudberry", "LoxMeat", "Onion", "MushroomJotunPuffs", "MushroomMagecap", "YggdrasilWood",
+            "BlackMarble", "Softtissue", "SoftTissue", "Sap", "Carapace", "Eitr", "Mandible", "MorgenSinew", "AskHide", "Blackwood", "CeramicPlate",
+            "CharredBone", "FlametalOreNew", "ProustitePowder", "SulfurStone", "TrophySkeleton", "BoneFragments",
+        };
+        foreach (string name in materials)
+        {
+            Item(name, ItemDrop.ItemData.ItemType.Material, 50);
+        }
+        foreach (string name in new[] { "ArrowWood", "ArrowFlint", "ArrowBronze", "ArrowFire", "ArrowFrost", "ArrowNeedle", "ArrowCarapace", "ArrowCharred", "BoltBlackmetal", "BoltCarapace", "BoltCharred" })
+        {
+            Item(name, ItemDrop.ItemData.ItemType.Ammo, 100);
+        }
+        foreach ((string name, float gravity) in new[] { ("bow_projectile", 2f), ("bolt_projectile", 1f), ("spear_projectile", 5f), ("surtling_fireball", 0f), ("frysling_iceball", 0f), ("charred_fireball", 2f), ("staff_fireball", 0f) })
+        {
+            GameObject projectile = NewPrefab(name, typeof(ZNetView), typeof(Projectile));
+            projectile.GetComponent<ZNetView>().m_persistent = false;
+            projectile.GetComponent<Projectile>().m_gravity = gravity;
+        }
+        Weapon("AxeBronze", Skills.SkillType.Axes, 2.5f, 35f);
+        Weapon("Bow", Skills.SkillType.Bows, 40f, 25f, "bow_projectile", 50f);
+        Weapon("skeleton_bow", Skills.SkillType.Bows, 30f, 12f, "bow_projectile", 40f);
+        Weapon("skeleton_sword", Skills.SkillType.Swords, 2f, 15f);
+        Weapon("draugr_bow", Skills.SkillType.Bows, 30f, 20f, "bow_projectile", 40f);
+        Weapon("draugr_axe", Skills.SkillType.Axes, 2f, 30f);
+        Weapon("surtling_fireballattack", Skills.SkillType.ElementalMagic, 25f, 25f, "surtling_fireball", 15f);
+        Weapon("GoblinSpear", Skills.SkillType.Spears, 25f, 30f, "spear_projectile", 25f);
+        Weapon("GoblinSpearDeepNorth", Skills.SkillType.Spears, 25f, 40f, "spear_projectile", 25f);
+        Weapon("GoblinSword", Skills.SkillType.Swords, 2f, 40f);
+        Weapon("goblin_fireball", Skills.SkillType.ElementalMagic, 25f, 30f, "staff_fireball", 20f);
+        Weapon("DvergerArbalest_shoot", Skills.SkillType.Crossbows, 35f, 45f, "bolt_projectile", 60f);
+        Weapon("DvergerArbalest_shootAshlands", Skills.SkillType.Crossbows, 35f, 60f, "bolt_projectile", 60f);
+        Weapon("DvergerArbalest_shootDeepNorth", Skills.SkillType.Crossbows, 35f, 70f, "bolt_projectile", 60f);
+        Weapon("DvergerStaffFire", Skills.SkillType.ElementalMagic, 25f, 50f, "staff_fireball", 20f);
+        Weapon("DvergerStaffIce", Skills.SkillType.ElementalMagic, 25f, 50f, "frysling_iceball", 20f);
+        Weapon("charred_bow", Skills.SkillType.Bows, 35f, 60f, "bow_projectile", 45f);
+        Weapon("charred_magestaff_fire", Skills.SkillType.ElementalMagic, 30f, 70f, "charred_fireball", 20f);
+        Weapon("charred_sword", Skills.SkillType.Swords, 2.5f, 70f);
+        Weapon("Fenring_attack_flames", Skills.SkillType.ElementalMagic, 6f, 60f);
+        Weapon("fenring_claw", Skills.SkillType.Unarmed, 2.5f, 60f);
+        Weapon("frysling_attack", Skills.SkillType.ElementalMagic, 25f, 60f, "frysling_iceball", 15f);
+        Weapon("jotunwitch_attack", Skills.SkillType.ElementalMagic, 25f, 80f, "frysling_iceball", 20f);
+    }
+
+    private static void BuildHulls()
+    {
+        foreach ((string name, Vector3 size, float health, int slots) in new[]
+        {
+            ("Raft", new Vector3(2.5f, 0.6f, 4f), 300f, 4),
+            ("Karve", new Vector3(3f, 1f, 9f), 1000f, 6),
+            ("VikingShip", new Vector3(4.5f, 1.2f, 18f), 1500f, 8),
+            ("VikingShip_Ashlands", new Vector3(6f, 1.4f, 24f), 2500f, 10),
+        })
+        {
+            GameObject hull = NewPrefab(name, typeof(ZNetView), typeof(Rigidbody), typeof(Ship), typeof(WearNTear), typeof(Piece));
+            hull.GetComponent<Rigidbody>().mass = 500f * size.z;
+            hull.GetComponent<WearNTear>().m_health = health;
+            hull.GetComponent<Piece>().m_name = "$ship_" + name.ToLowerInvariant();
+            Ship ship = hull.GetComponent<Ship>();
+            GameObject floatObject = Child(hull, "FloatCollider", Vector3.zero, typeof(BoxCollider));
+            ship.m_floatCollider = floatObject.GetComponent<BoxCollider>();
+            ship.m_floatCollider.size = size;
+            ship.m_floatCollider.center = new Vector3(0f, size.y * 0.5f, 0f);
+            BoxCollider onboard = Child(hull, "OnboardTrigger", Vector3.zero, typeof(BoxCollider)).GetComponent<BoxCollider>();
+            onboard.isTrigger = true;
+            onboard.size = size + new Vector3(0f, 3f, 0f);
+            onboard.center = new Vector3(0f, size.y + 1.5f, 0f);
+            Child(hull, "hull", Vector3.zero, typeof(MeshRenderer)).GetComponent<MeshRenderer>().sharedMaterial = NewMaterial(name + "_hull", Color.white, 8, 8);
+            ShipControlls controls = Child(hull, "rudder", new Vector3(0f, size.y, -size.z * 0.4f), typeof(ShipControlls)).GetComponent<ShipControlls>();
+            controls.m_ship = ship;
+            Child(hull, "piece_chest", new Vector3(0f, size.y, size.z * 0.3f), typeof(Container)).GetComponent<Container>().m_name = "$ship_storage";
+            if (name != "Raft")
+            {
+                ship.m_sailObject = Child(hull, "Sail", new Vector3(0f, size.y + 3f, 0f));
+                Child(ship.m_sailObject, "sail_cloth", Vector3.zero, typeof(MeshRenderer)).GetComponent<MeshRenderer>().sharedMaterial = NewMaterial(name + "_sail", Color.white, 64, 32);
+            }
+            ship.m_sailForceFactor = 1.5f + size.z * 0.12f;
+        }
+        GameObject crate = NewPrefab("CargoCrate", typeof(ZNetView), typeof(Rigidbody), typeof(BoxCollider), typeof(Container), typeof(WearNTear), typeof(Piece), typeof(Floating));
+        crate.GetComponent<Container>().m_name = "$piece_cargocrate";
+        crate.GetComponent<Container>().m_width = 6;
+        crate.GetComponent<Container>().m_height = 3;
+        crate.GetComponent<WearNTear>().m_health = 100f;
+    }
+
+    private static void BuildCreatures()
+    {
+        foreach ((string name, Character.Faction faction, float health, string weapon, bool flying) in new[]
+        {
+            ("Skeleton", Character.Faction.Undead, 40f, "skeleton_sword", false),
+            ("Skeleton_Poison", Character.Faction.Undead, 100f, "skeleton_sword", false),
+            ("Draugr", Character.Faction.Undead, 100f, "draugr_axe", false),
+            ("Draugr_Ranged", Character.Faction.Undead, 100f, "draugr_bow", false),
+            ("Draugr_Elite", Character.Faction.Undead, 200f, "draugr_axe", false),
+            ("Surtling", Character.Faction.Demon, 20f, "surtling_fireballattack", true),
+            ("Goblin", Character.Faction.PlainsMonsters, 175f, "GoblinSword", false),
+            ("GoblinArcher", Character.Faction.PlainsMonsters, 175f, "GoblinSpear", false),
+            ("GoblinShaman", Character.Faction.PlainsMonsters, 100f, "goblin_fireball", false),
+            ("GoblinDeepNorth", Character.Faction.PlainsMonsters, 300f, "GoblinSpearDeepNorth", false),
+            ("Fenring", Character.Faction.MountainMonsters, 250f, "fenring_claw", false),
+            ("Fenring_Cultist", Character.Faction.MountainMonsters, 400f, "Fenring_attack_flames", false),
+            ("Dverger", Character.Faction.Dverger, 400f, "DvergerArbalest_shoot", false),
+            ("DvergerMageFire", Character.Faction.Dverger, 400f, "DvergerStaffFire", false),
+            ("DvergerMageIce", Character.Faction.Dverger, 400f, "DvergerStaffIce", false),
+            ("DvergerAshlands", Character.Faction.Dverger, 600f, "DvergerArbalest_shootAshlands", false),
+            ("DvergerDeepNorth", Character.Faction.Dverger, 700f, "DvergerArbalest_shootDeepNorth", false),
+            ("Charred_Melee", Character.Faction.Demon, 600f, "charred_sword", false),
+            ("Charred_Archer", Character.Faction.Demon, 500f, "charred_bow", false),
+            ("Charred_Mage", Character.Faction.Demon, 500f, "charred_magestaff_fire", false),
+            ("Charred_Twitcher", Character.Faction.Demon, 250f, "charred_sword", false),
+            ("Frysling", Character.Faction.MountainMonsters, 200f, "frysling_attack", true),
+            ("JotunWitch", Character.Faction.MountainMonsters, 800f, "jotunwitch_attack", false),
+        })
+        {
+            GameObject creature = NewPrefab(name, typeof(ZNetView), typeof(Rigidbody), typeof(CapsuleCollider), typeof(Humanoid), typeof(MonsterAI), typeof(CharacterDrop), typeof(ZSyncAnimation));
+            creature.GetComponent<ZNetView>().m_persistent = false;
+            creature.GetComponent<CapsuleCollider>().center = new Vector3(0f, 0.9f, 0f);
+            creature.GetComponent<CapsuleCollider>().radius = 0.4f;
+            creature.GetComponent<CapsuleCollider>().height = 1.8f;
+            Humanoid humanoid = creature.GetComponent<Humanoid>();
+            humanoid.m_name = "$enemy_" + name.ToLowerInvariant();
+            humanoid.m_faction = faction;
+            humanoid.m_health = health;
+            humanoid.m_flying = flying;
+            humanoid.m_randomWeapon = new[] { Prefab(weapon) };
+            CharacterDrop drop = creature.GetComponent<CharacterDrop>();
+            drop.m_drops.Add(new CharacterDrop.Drop { m_prefab = Prefab("Coins"), m_amountMin = 5, m_amountMax = 15 });
+            drop.m_drops.Add(new CharacterDrop.Drop { m_prefab = Prefab("BoneFragments"), m_amountMin = 1, m_amountMax = 3 });
+            Child(creature, "Visual", Vector3.zero, typeof(SkinnedMeshRenderer)).GetComponent<SkinnedMeshRenderer>().sharedMaterial = NewMaterial(name + "_mat", Color.white, 4, 4);
+        }
+        GameObject serpent = NewPrefab("Serpent", typeof(ZNetView), typeof(Rigidbody), typeof(CapsuleCollider), typeof(Character), typeof(MonsterAI));
+        serpent.GetComponent<Character>().m_name = "$enemy_serpent";
+        serpent.GetComponent<Character>().m_faction = Character.Faction.SeaMonsters;
+        serpent.GetComponent<Character>().m_health = 800f;
+        GameObject player = NewPrefab("Player", typeof(ZNetView), typeof(Rigidbody), typeof(CapsuleCollider), typeof(Player), typeof(ZSyncAnimation));
+        player.GetComponent<Rigidbody>().isKinematic = true;
+        player.GetComponent<CapsuleCollider>().center = new Vector3(0f, 0.9f, 0f);
+        player.GetComponent<CapsuleCollider>().height = 1.8f;
+        Player playerCharacter = player.GetComponent<Player>();
+        playerCharacter.m_name = "Sailor";
+        playerCharacter.m_faction = Character.Faction.Players;
+        playerCharacter.m_health = 100f;
+        playerCharacter.m_defaultItems = new[] { Prefab("AxeBronze"), Prefab("Bow"), Prefab("ArrowWood") };
+    }
+
+    private static void BuildOthers()
+    {
+        GameObject lantern = NewPrefab("piece_hoodedlantern", typeof(ZNetView), typeof(Piece));
+        Child(lantern, "lantern", Vector3.zero, typeof(MeshFilter), typeof(MeshRenderer)).GetComponent<MeshRenderer>().sharedMaterial = NewMaterial("lantern", Color.white, 4, 4);
+        Light light = Child(lantern, "Point light", new Vector3(0f, 0.3f, 0f), typeof(Light)).GetComponent<Light>();
+        light.type = LightType.Point;
+        light.color = new Color(1f, 0.75f, 0.4f, 1f);
+        light.range = 8f;
+        Child(lantern, "flare", new Vector3(0f, 0.3f, 0f), typeof(ParticleSystem));
+        foreach (string vfx in new[] { "vfx_Smoked", "vfx_ground_fog", "vfx_spawn", "vfx_spawn_large", "vfx_swamp_mist" })
+        {
+            GameObject effect = NewPrefab(vfx, typeof(ParticleSystem));
+            effect.GetComponent<ParticleSystemRenderer>().sharedMaterial = NewMaterial(vfx + "_mat", Color.white, 4, 4);
+        }
+    }
+}
+
+/// <summary>The player's view: it follows the local player, looking where the player looks.</summary>
+public class GameCamera : MonoBehaviour
+{
+    private void LateUpdate()
+    {
+        Player player = Player.m_localPlayer;
+        if (player != null)
+        {
+            transform.rotation = player.transform.rotation;
+            transform.position = player.transform.position + Vector3.up * 2f - player.transform.forward * 4f;
+        }
+    }
+}

@@ -1,0 +1,77 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using AtlasPirateShips;
+using BepInEx;
+using BepInEx.Bootstrap;
+using BepInEx.Logging;
+using UnityEngine;
+using Xunit;
+
+namespace AtlasPirateShips.Tests
+{
+    /// <summary>
+    /// The plug-in loaded once, the host's way: its patches and statics are process-wide, so every test shares it
+    /// and starts a world of its own.
+    /// </summary>
+    public sealed class GameFixture
+    {
+        public GameFixture()
+        {
+            ConfigFolder = Path.Combine(Path.GetTempPath(), "atlas-pirates-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(ConfigFolder);
+            // A hand-edited value beyond its range, read back by the first load.
+            File.WriteAllText(Path.Combine(ConfigFolder, "com.atlas.pirateships.cfg"), "[7 - Visuals and Music]\nPirateBattleMusicVolume = 9\n");
+            ManualLogSource.Output = TextWriter.Null;
+            ManualLogSource.LogEvent += (level, source, message) => Log.Add(message);
+            Terminal.Printed += line => Console.Add(line);
+            Assembly assembly = typeof(AtlasPirateShipsPlugin).Assembly;
+            Plugin = (AtlasPirateShipsPlugin)Chainloader.LoadPlugins(assembly, ConfigFolder).Single();
+            Terminal.InitTerminal();
+        }
+
+        public string ConfigFolder { get; }
+
+        public AtlasPirateShipsPlugin Plugin { get; }
+
+        public List<string> Log { get; } = new List<string>();
+
+        public List<string> Console { get; } = new List<string>();
+
+        /// <summary>Starts a new world with the given global keys, after the plug-in has seen the old one go.</summary>
+        public Player StartWorld(params string[] globalKeys)
+        {
+            GameWorld.Stop();
+            Step(0.1f);
+            Player player = GameWorld.Start(globalKeys);
+            Log.Clear();
+            Console.Clear();
+            Step(0.1f);
+            return player;
+        }
+
+        /// <summary>Types a console command and returns what the console printed for it over the next game seconds.</summary>
+        public List<string> Run(string command, float seconds = 0f)
+        {
+            int start = Console.Count;
+            GameWorld.Console.TryRunCommand(command);
+            Step(seconds);
+            return Console.Skip(start).ToList();
+        }
+
+        public void Step(float seconds, float frame = 0.05f)
+        {
+            for (float t = 0f; t < seconds - 1e-4f; t += frame)
+            {
+                EngineLoop.Frame(frame);
+            }
+        }
+    }
+
+    [CollectionDefinition("game")]
+    public sealed class GameCollection : ICollectionFixture<GameFixture>
+    {
+    }
+}
