@@ -18,12 +18,13 @@ public class WorldGenerator
 {
     public static WorldGenerator instance { get; internal set; }
 
-    /// <summary>How deep the sea floor lies below the water everywhere in this world.</summary>
+    /// <summary>The one biome of this world, and how deep its floor lies below the water (negative: land above it).</summary>
+    internal Heightmap.Biome m_biome = Heightmap.Biome.Ocean;
     internal float m_seaDepth = 200f;
 
-    public Heightmap.Biome GetBiome(Vector3 point) => Heightmap.Biome.Ocean;
+    public Heightmap.Biome GetBiome(Vector3 point) => m_biome;
 
-    public Heightmap.Biome GetBiomeSector(Vector3 point) => Heightmap.Biome.Ocean;
+    public Heightmap.Biome GetBiomeSector(Vector3 point) => m_biome;
 
     public float GetHeight(float wx, float wy) => ZoneSystem.m_waterLevel - m_seaDepth;
 

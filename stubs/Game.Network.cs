@@ -180,11 +180,23 @@ public class ZNet : MonoBehaviour
 
     internal readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
 
+    internal bool m_isServer = true;
     internal bool m_isAdmin = true;
 
     private void Awake() => instance = this;
 
-    public bool IsServer() => true;
+    private void Update()
+    {
+        ZRoutedRpc.instance?.Update();
+        Player local = Player.m_localPlayer;
+        ZNetPeer self = m_peers.FirstOrDefault(p => p.m_uid == ZDOMan.GetSessionID());
+        if (self != null && local != null)
+        {
+            self.m_refPos = local.transform.position;
+        }
+    }
+
+    public bool IsServer() => m_isServer;
 
     public bool IsDedicated() => false;
 
@@ -263,11 +275,13 @@ public class RpcTable
     }
 }
 
+/// <summary>Calls routed to a peer by id: those for this peer or for everybody arrive on the next network update.</summary>
 public class ZRoutedRpc
 {
     public const long Everybody = 0L;
 
     private readonly RpcTable m_table = new RpcTable();
+    private readonly List<(long sender, string method, object[] parameters)> m_pending = new List<(long, string, object[])>();
 
     public static ZRoutedRpc instance { get; private set; }
 
@@ -283,7 +297,17 @@ public class ZRoutedRpc
     {
         if (targetPeerID == Everybody || targetPeerID == ZDOMan.GetSessionID())
         {
-            m_table.Deliver(ZDOMan.GetSessionID(), methodName, parameters);
+            m_pending.Add((ZDOMan.GetSessionID(), methodName, parameters));
+        }
+    }
+
+    internal void Update()
+    {
+        List<(long sender, string method, object[] parameters)> pending = m_pending.ToList();
+        m_pending.Clear();
+        foreach ((long sender, string method, object[] parameters) in pending)
+        {
+            m_table.Deliver(sender, method, parameters);
         }
     }
 }
@@ -351,6 +375,19 @@ public class ZNetScene : MonoBehaviour
     private readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
 
     private void Awake() => instance = this;
+
+    /// <summary>Writes where each object that this peer owns stands into its ZDO, as the game syncs transforms.</summary>
+    private void LateUpdate()
+    {
+        foreach (KeyValuePair<ZDO, ZNetView> pair in m_instances.ToList())
+        {
+            if (pair.Value != null && pair.Key.IsOwner())
+            {
+                pair.Key.SetPosition(pair.Value.transform.position);
+                pair.Key.SetRotation(pair.Value.transform.rotation);
+            }
+        }
+    }
 
     internal void AddPrefab(GameObject prefab)
     {

@@ -449,6 +449,7 @@ namespace UnityEngine
 
         public static void Frame(float deltaTime)
         {
+            FlushDestroys();
             Time.frameDeltaTime = deltaTime;
             Time.frameTime += deltaTime;
             Time.frameCount++;
