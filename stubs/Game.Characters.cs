@@ -312,11 +312,11 @@ public class Player : Humanoid
 
     public SEMan GetSEMan() => m_seman;
 
+    /// <summary>The player falls where it stands; its gear stays behind until it is recovered.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected override void OnDeath()
     {
         m_dead = true;
-        m_seman.AddStatusEffect("CorpseRun".GetStableHashCode());
     }
 }
 
@@ -377,6 +377,9 @@ public class MonsterAI : BaseAI
     public StaticTarget m_targetStatic;
     public bool m_attackPlayerObjects = true;
     public bool m_attackPlayerObjectsWhenAlerted = true;
+    public float m_minAttackInterval = 2f;
+
+    private float m_lastAttackTime = -100f;
 
     public void SetTarget(Character target) => m_targetCreature = target;
 
@@ -401,7 +404,10 @@ public class MonsterAI : BaseAI
         if (delta.magnitude <= range)
         {
             m_character.SetMoveDir(Vector3.zero);
-            humanoid.StartAttack(m_targetCreature, false);
+            if (Time.time - m_lastAttackTime >= m_minAttackInterval && humanoid.StartAttack(m_targetCreature, false))
+            {
+                m_lastAttackTime = Time.time;
+            }
         }
         else
         {
@@ -665,9 +671,7 @@ public class SEMan
 
     public bool HaveStatusEffect(int nameHash) => m_effects.Contains(nameHash);
 
-    internal void AddStatusEffect(int nameHash) => m_effects.Add(nameHash);
 
-    internal void RemoveStatusEffect(int nameHash) => m_effects.Remove(nameHash);
 }
 
 public class ZSyncAnimation : MonoBehaviour

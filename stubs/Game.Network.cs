@@ -183,7 +183,16 @@ public class ZNet : MonoBehaviour
     internal bool m_isServer = true;
     internal bool m_isAdmin = true;
 
-    private void Awake() => instance = this;
+    /// <summary>A new world starts in the morning: a third of the way through its first day.</summary>
+    private const double WorldStartSeconds = 400.0;
+
+    private float m_startedAt;
+
+    private void Awake()
+    {
+        instance = this;
+        m_startedAt = Time.time;
+    }
 
     private void Update()
     {
@@ -202,7 +211,7 @@ public class ZNet : MonoBehaviour
 
     public bool LocalPlayerIsAdminOrHost() => m_isAdmin;
 
-    public DateTime GetTime() => WorldStart.AddSeconds(Time.time);
+    public DateTime GetTime() => WorldStart.AddSeconds(WorldStartSeconds + Time.time - m_startedAt);
 
     public double GetTimeSeconds() => GetTime().Ticks / 10000000.0;
 

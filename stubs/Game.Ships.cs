@@ -21,6 +21,7 @@ public class Ship : MonoBehaviour
     public float m_rudderSpeed = 0.5f;
     public float m_angularDamping = 0.3f;
     public float m_waterLevelOffset = 0.6f;
+    public float m_waterDrag = 0.4f;
 
     private Speed m_speed = Speed.Stop;
     private float m_rudder;
@@ -104,7 +105,7 @@ public class Ship : MonoBehaviour
         Vector3 along = forward * Vector3.Dot(flat, forward);
         flat = Vector3.MoveTowards(flat, along, flat.magnitude * 2f * fixedDeltaTime);
         flat += forward * push * fixedDeltaTime;
-        flat *= Mathf.Clamp01(1f - 0.08f * fixedDeltaTime);
+        flat *= Mathf.Clamp01(1f - m_waterDrag * fixedDeltaTime);
         m_body.linearVelocity = new Vector3(flat.x, v.y, flat.z);
         float turn = m_rudder * m_rudderSpeed * Mathf.Clamp01(flat.magnitude / 2f + 0.2f);
         Vector3 angular = m_body.angularVelocity;

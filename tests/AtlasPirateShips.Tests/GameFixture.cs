@@ -40,15 +40,16 @@ namespace AtlasPirateShips.Tests
 
         public List<string> Console { get; } = new List<string>();
 
-        /// <summary>Starts a new world with the given global keys, after the plug-in has seen the old one go.</summary>
+        /// <summary>Starts a new world with the given global keys, after the plug-in has seen the old one go; no frame has run in it yet.</summary>
         public Player StartWorld(params string[] globalKeys)
         {
             GameWorld.Stop();
             Step(0.1f);
             Player player = GameWorld.Start(globalKeys);
+            // One seed for every world, so each test meets the same rolls (an encounter ahead, not astern).
+            UnityEngine.Random.InitState(20261215);
             Log.Clear();
             Console.Clear();
-            Step(0.1f);
             return player;
         }
 
