@@ -69,7 +69,9 @@ public static class GameWorld
 
         Ship karve = Object.Instantiate(Prefab("Karve"), new Vector3(0f, ZoneSystem.m_waterLevel, 0f), Quaternion.identity).GetComponent<Ship>();
         karve.SetSpeed(Ship.Speed.Half);
-        Player player = Object.Instantiate(Prefab("Player"), new Vector3(0f, karve.GetDeckHeight(), 0f), Quaternion.identity).GetComponent<Player>();
+        // The player stands at the helm, at the stern, as one who has just set sail.
+        Vector3 helm = karve.GetComponentInChildren<ShipControlls>().transform.position;
+        Player player = Object.Instantiate(Prefab("Player"), new Vector3(helm.x, karve.GetDeckHeight(), helm.z), Quaternion.identity).GetComponent<Player>();
         Player.m_localPlayer = player;
         player.transform.SetParent(karve.transform, true);
         net.m_peers.Add(new ZNetPeer { m_uid = LocalSessionID, m_characterID = player.GetZDOID(), m_refPos = player.transform.position, m_playerName = player.GetPlayerName() });
@@ -255,11 +257,8 @@ public static class GameWorld
             ShipControlls controls = Child(hull, "rudder", new Vector3(0f, size.y, -size.z * 0.4f), typeof(ShipControlls)).GetComponent<ShipControlls>();
             controls.m_ship = ship;
             Child(hull, "piece_chest", new Vector3(0f, size.y, size.z * 0.3f), typeof(Container)).GetComponent<Container>().m_name = "$ship_storage";
-            if (name != "Raft")
-            {
-                ship.m_sailObject = Child(hull, "Sail", new Vector3(0f, size.y + 3f, 0f));
-                Child(ship.m_sailObject, "sail_cloth", Vector3.zero, typeof(MeshRenderer)).GetComponent<MeshRenderer>().sharedMaterial = NewMaterial(name + "_sail", Color.white, 64, 32);
-            }
+            ship.m_sailObject = Child(hull, "Sail", new Vector3(0f, size.y + 3f, 0f));
+            Child(ship.m_sailObject, "sail_cloth", Vector3.zero, typeof(MeshRenderer)).GetComponent<MeshRenderer>().sharedMaterial = NewMaterial(name + "_sail", Color.white, 64, 32);
             ship.m_sailForceFactor = 1.5f + size.z * 0.12f;
         }
         GameObject crate = NewPrefab("CargoCrate", typeof(ZNetView), typeof(Rigidbody), typeof(BoxCollider), typeof(Container), typeof(WearNTear), typeof(Piece), typeof(Floating));
@@ -325,7 +324,7 @@ public static class GameWorld
         Player playerCharacter = player.GetComponent<Player>();
         playerCharacter.m_name = "Sailor";
         playerCharacter.m_faction = Character.Faction.Players;
-        playerCharacter.m_health = 100f;
+        playerCharacter.m_health = 300f;
         playerCharacter.m_defaultItems = new[] { Prefab("AxeBronze"), Prefab("Bow"), Prefab("ArrowWood") };
     }
 

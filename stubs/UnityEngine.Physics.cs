@@ -322,17 +322,16 @@ namespace UnityEngine
                     continue;
                 }
                 float t1 = (lo - o) / d, t2 = (hi - o) / d;
-                float sign = -1f;
                 if (t1 > t2)
                 {
                     (t1, t2) = (t2, t1);
-                    sign = 1f;
                 }
                 if (t1 > tMin)
                 {
+                    // The ray enters through the face that it travels against.
                     tMin = t1;
                     normal = Vector3.zero;
-                    normal[axis] = sign * Mathf.Sign(d);
+                    normal[axis] = -Mathf.Sign(d);
                 }
                 tMax = Mathf.Min(tMax, t2);
                 if (tMin > tMax)
