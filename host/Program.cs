@@ -60,9 +60,16 @@ internal static class Program
         {
             if (lines.TryTake(out string line, 20))
             {
-                if (line.Trim() == "quit")
+                string typed = line.Trim();
+                if (typed == "quit")
                 {
                     break;
+                }
+                // The player's attack, as the game takes a mouse click.
+                if (typed == "attack")
+                {
+                    Console.WriteLine(GameWorld.PlayerAttack() ? "You attack." : "Nothing to attack within 40 m.");
+                    continue;
                 }
                 GameWorld.Console.TryRunCommand(line);
             }

@@ -24,6 +24,7 @@ public class Character : MonoBehaviour
     public float m_health = 100f;
     public int m_level = 1;
     public Vector3 m_moveDir;
+    internal Vector3 m_lookDir;
 
     protected ZNetView m_nview;
     protected ZSyncAnimation m_zanim;
@@ -258,6 +259,7 @@ public class Humanoid : Character
         {
             return false;
         }
+        m_lookDir = target != null ? (target.transform.position + Vector3.up - (transform.position + Vector3.up * 1.5f)).normalized : m_lookDir;
         if (target != null)
         {
             Vector3 toTarget = target.transform.position - transform.position;
@@ -539,27 +541,47 @@ public class Attack
         return hit;
     }
 
-    /// <summary>Hits the characters and hull pieces whose enabled colliders lie within reach in front of the attacker.</summary>
+    /// <summary>
+    /// Hits the characters and hull pieces whose enabled colliders lie within reach in the swing's direction,
+    /// unless another collider stands between.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void DoMeleeAttack()
     {
         Transform t = m_character.transform;
         Vector3 center = t.position + Vector3.up * m_attackHeight;
+        Vector3 dir = m_character.m_lookDir.sqrMagnitude > 0f ? m_character.m_lookDir : t.forward;
         HashSet<Component> done = new HashSet<Component>();
         foreach (Collider collider in Physics.OverlapSphere(center, m_attackRange + 0.5f, Physics.AllLayers, QueryTriggerInteraction.Ignore))
         {
-            Character character = collider.GetComponentInParent<Character>();
-            if (character != null && character != m_character && done.Add(character))
+            Vector3 point = collider.ClosestPoint(center);
+            if (collider.transform.IsChildOf(t) || Vector3.Dot((point - center).normalized, dir) < 0.5f || Blocked(center, point, collider))
             {
-                character.Damage(MakeHit(collider.ClosestPoint(center), t.forward));
                 continue;
             }
-            WearNTear wear = collider.GetComponentInParent<WearNTear>();
-            if (character == null && wear != null && done.Add(wear))
+            Character character = collider.GetComponentInParent<Character>();
+            WearNTear wear = character == null ? collider.GetComponentInParent<WearNTear>() : null;
+            Component target = (Component)character ?? wear;
+            if (target != null && done.Add(target))
             {
-                wear.Damage(MakeHit(collider.ClosestPoint(center), t.forward));
+                HitData hit = MakeHit(point, dir);
+                if (character != null)
+                {
+                    character.Damage(hit);
+                }
+                else
+                {
+                    wear.Damage(hit);
+                }
             }
         }
+    }
+
+    private bool Blocked(Vector3 from, Vector3 to, Collider target)
+    {
+        Vector3 delta = to - from;
+        return Physics.RaycastAll(from, delta, delta.magnitude - 0.05f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore)
+            .Any(hit => hit.collider != target && !hit.collider.transform.IsChildOf(m_character.transform) && hit.distance > 0.01f);
     }
 
     private void FireProjectile()
@@ -569,7 +591,7 @@ public class Attack
             return;
         }
         Vector3 origin = m_character.transform.position + Vector3.up * 1.5f + m_character.transform.forward * 0.5f;
-        Vector3 aim = m_target != null ? m_target.transform.position + Vector3.up - origin : m_character.transform.forward;
+        Vector3 aim = m_target != null ? m_target.transform.position + Vector3.up - origin : m_character.m_lookDir.sqrMagnitude > 0f ? m_character.m_lookDir : m_character.transform.forward;
         GameObject go = Object.Instantiate(m_attackProjectile, origin, Quaternion.LookRotation(aim));
         go.GetComponent<Projectile>()?.Setup(m_character, aim.normalized * Mathf.Max(m_projectileVelMin, m_projectileVel), -1f, MakeHit(origin, aim.normalized), m_weapon);
     }

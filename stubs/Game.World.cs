@@ -89,6 +89,46 @@ public static class GameWorld
         WorldGenerator.instance = null;
     }
 
+    /// <summary>
+    /// The player's attack, as a click: at the nearest enemy creature or other ship's hull within 40 m, with the
+    /// axe when it is within reach and otherwise a shot of the bow. False when there is nothing to attack.
+    /// </summary>
+    public static bool PlayerAttack()
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null || player.IsDead())
+        {
+            return false;
+        }
+        Vector3 eye = player.transform.position + Vector3.up * 1.5f;
+        Ship own = player.GetStandingOnShip();
+        Character creature = Character.GetAllCharacters()
+            .Where(c => c != player && !c.IsDead() && BaseAI.IsEnemy(player, c) && Vector3.Distance(c.transform.position, eye) <= 40f)
+            .OrderBy(c => Vector3.Distance(c.transform.position, eye)).FirstOrDefault();
+        WearNTear hull = Object.FindObjectsByType<WearNTear>(FindObjectsSortMode.None)
+            .Where(w => w.GetComponent<Ship>() != null && w.GetComponent<Ship>() != own && Vector3.Distance(w.transform.position, eye) <= 40f)
+            .OrderBy(w => Vector3.Distance(w.transform.position, eye)).FirstOrDefault();
+        Vector3 aim;
+        if (creature != null && (hull == null || Vector3.Distance(creature.transform.position, eye) <= Vector3.Distance(hull.transform.position, eye)))
+        {
+            aim = creature.transform.position + Vector3.up;
+        }
+        else if (hull != null)
+        {
+            Ship ship = hull.GetComponent<Ship>();
+            aim = new Vector3(hull.transform.position.x, ship.GetDeckHeight() - 0.3f, hull.transform.position.z);
+            creature = null;
+        }
+        else
+        {
+            return false;
+        }
+        string weapon = Vector3.Distance(aim, eye) <= 3f ? "AxeBronze" : "Bow";
+        player.EquipItem(player.GetInventory().GetAllItems().FirstOrDefault(item => item.m_dropPrefab != null && item.m_dropPrefab.name == weapon));
+        player.m_lookDir = (aim - eye).normalized;
+        return player.StartAttack(creature, false);
+    }
+
     private static void BuildHud(GameObject main)
     {
         EnemyHud hud = main.AddComponent<EnemyHud>();
