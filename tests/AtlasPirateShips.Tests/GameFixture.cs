@@ -30,7 +30,13 @@ namespace AtlasPirateShips.Tests
             Assembly assembly = typeof(AtlasPirateShipsPlugin).Assembly;
             Plugin = (AtlasPirateShipsPlugin)Chainloader.LoadPlugins(assembly, ConfigFolder).Single();
             Terminal.InitTerminal();
+            // The music loads in a coroutine that runs with the first frames.
+            Step(0.1f);
+            StartupLog = Log.ToList();
         }
+
+        /// <summary>What the plug-in logged while it loaded.</summary>
+        public List<string> StartupLog { get; }
 
         public string ConfigFolder { get; }
 
