@@ -62,7 +62,7 @@ namespace AtlasPirateShips.Tests
         }
 
         [Fact]
-        public void SpawnedCrewBecomesCombatReadyWhenItsRevealEnds()
+        public void SpawnedCrewBecomesCombatReadyAndTheBowLanternLightsWhenTheRevealEnds()
         {
             _game.StartWorld("defeated_eikthyr");
             PirateShipController ship = SpawnOne("pirates_spawn1");
@@ -70,6 +70,9 @@ namespace AtlasPirateShips.Tests
             Assert.False(crew.GetBool("AtlasPirateCombatReady"));
             Assert.True(StepUntil(() => crew.GetBool("AtlasPirateCombatReady"), 15f), "the crew never became combat-ready");
             Assert.True(StepUntil(() => !crew.GetBool("AtlasPirateSpawnFade") && !Zdo(ship).GetBool("AtlasPirateSpawnFade"), 15f), "the fade flags stayed");
+            Transform lantern = ship.transform.Find("AtlasPirateBowHoodedLantern");
+            Assert.True(lantern != null && lantern.gameObject.activeSelf, "no lantern on the bow");
+            Assert.NotEmpty(lantern.GetComponentsInChildren<Light>());
         }
 
         [Fact]
