@@ -71,6 +71,18 @@ internal static class Program
                     Console.WriteLine(GameWorld.PlayerAttack() ? "You attack." : "Nothing to attack within 40 m.");
                     continue;
                 }
+                // The helm, as the game's keys: sail stop|back|slow|half|full, and turn <degrees>.
+                string[] words = typed.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                if (words.Length == 2 && words[0] == "sail")
+                {
+                    Console.WriteLine(GameWorld.SetSail(words[1]) ? "Sail set to " + words[1] + "." : "No ship under you, or no such sail setting.");
+                    continue;
+                }
+                if (words.Length == 2 && words[0] == "turn" && float.TryParse(words[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float degrees))
+                {
+                    Console.WriteLine(GameWorld.Turn(degrees) ? "Turned " + words[1] + " degrees." : "No ship under you.");
+                    continue;
+                }
                 GameWorld.Console.TryRunCommand(line);
             }
             else if (lines.IsCompleted)

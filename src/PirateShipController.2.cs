@@ -569,7 +569,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
     {
         if (character == null ||
             character.IsDead() ||
-            crewGeneration != _crewGeneration)
+            crewGeneration != GetCrewGeneration())
         {
             return false;
         }

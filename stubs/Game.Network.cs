@@ -194,9 +194,17 @@ public class ZNet : MonoBehaviour
         m_startedAt = Time.time;
     }
 
+    private float m_nextOrphanCleanup;
+
     private void Update()
     {
         ZRoutedRpc.instance?.Update();
+        if (Time.time >= m_nextOrphanCleanup)
+        {
+            // The server removes the temporary objects of peers that have left.
+            m_nextOrphanCleanup = Time.time + 5f;
+            ZDOMan.instance?.RemoveOrphanNonPersistentZDOS();
+        }
         Player local = Player.m_localPlayer;
         ZNetPeer self = m_peers.FirstOrDefault(p => p.m_uid == ZDOMan.GetSessionID());
         if (self != null && local != null)
@@ -347,6 +355,8 @@ public class ZNetView : MonoBehaviour
 
     public ZDO GetZDO() => m_zdo;
 
+    internal void ResetZDO() => m_zdo = null;
+
     public bool IsValid() => m_zdo != null && ZDOMan.instance?.GetZDO(m_zdo.m_uid) != null;
 
     public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
@@ -384,6 +394,39 @@ public class ZNetScene : MonoBehaviour
     private readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
 
     private void Awake() => instance = this;
+
+    /// <summary>How far around the local player objects stay loaded.</summary>
+    internal float m_activeArea = 200f;
+
+    /// <summary>
+    /// Streams the world around the local player: objects for the ZDOs within the active area are created, and
+    /// the objects of the others are unloaded through RemoveObjects; their ZDOs stay.
+    /// </summary>
+    private void Update()
+    {
+        Player local = Player.m_localPlayer;
+        if (local == null || ZDOMan.instance == null)
+        {
+            return;
+        }
+        Vector3 center = local.transform.position;
+        List<ZDO> near = new List<ZDO>();
+        List<ZDO> distant = new List<ZDO>();
+        foreach (ZDO zdo in ZDOMan.instance.All())
+        {
+            Vector3 offset = zdo.GetPosition() - center;
+            offset.y = 0f;
+            if (offset.magnitude <= m_activeArea)
+            {
+                near.Add(zdo);
+                if (!m_instances.ContainsKey(zdo))
+                {
+                    CreateObject(zdo);
+                }
+            }
+        }
+        RemoveObjects(near, distant);
+    }
 
     /// <summary>Writes where each object that this peer owns stands into its ZDO, as the game syncs transforms.</summary>
     private void LateUpdate()
@@ -468,23 +511,24 @@ public class ZNetScene : MonoBehaviour
         return go;
     }
 
-    /// <summary>Unloads the objects of the distant ZDOs; the near ones stay.</summary>
+    /// <summary>Unloads every object whose ZDO is in neither list.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RemoveObjects(List<ZDO> currentNearObjects, List<ZDO> currentDistantObjects)
     {
-        HashSet<ZDO> keep = new HashSet<ZDO>(currentNearObjects);
-        foreach (ZDO zdo in currentDistantObjects)
+        HashSet<ZDO> keep = new HashSet<ZDO>(currentNearObjects.Concat(currentDistantObjects));
+        foreach (KeyValuePair<ZDO, ZNetView> pair in m_instances.ToList())
         {
-            if (!keep.Contains(zdo) && m_instances.TryGetValue(zdo, out ZNetView view))
+            if (!keep.Contains(pair.Key) && !(pair.Value != null && pair.Value.transform.root.gameObject == Player.m_localPlayer?.transform.root.gameObject))
             {
-                m_instances.Remove(zdo);
-                if (view != null)
+                m_instances.Remove(pair.Key);
+                if (pair.Value != null)
                 {
-                    Object.Destroy(view.gameObject);
+                    // The view lets go of its ZDO first, so nothing the object does on its way out is saved.
+                    pair.Value.ResetZDO();
+                    Object.Destroy(pair.Value.gameObject);
                 }
             }
         }
     }
 
-    internal IEnumerable<KeyValuePair<ZDO, ZNetView>> Instances() => m_instances.ToList();
 }

@@ -89,6 +89,63 @@ public static class GameWorld
         WorldGenerator.instance = null;
     }
 
+    /// <summary>Another player joins from a peer of its own, standing at the position; modded peers run this plug-in too.</summary>
+    public static Player AddPeer(long uid, Vector3 position, bool modded)
+    {
+        Player player = Object.Instantiate(Prefab("Player"), position, Quaternion.identity).GetComponent<Player>();
+        ZDO zdo = player.GetComponent<ZNetView>().GetZDO();
+        zdo.SetOwner(uid);
+        zdo.Set("AtlasPirateShipsInstalled", modded);
+        ZNet.instance.m_peers.Add(new ZNetPeer { m_uid = uid, m_characterID = zdo.m_uid, m_refPos = position, m_playerName = "Peer" + uid });
+        return player;
+    }
+
+    /// <summary>A peer leaves: its player goes with it, its other objects stay until the server removes the orphans.</summary>
+    public static void RemovePeer(long uid)
+    {
+        ZNetPeer peer = ZNet.instance.m_peers.FirstOrDefault(p => p.m_uid == uid);
+        if (peer == null)
+        {
+            return;
+        }
+        ZNet.instance.m_peers.Remove(peer);
+        GameObject player = ZNetScene.instance.FindInstance(peer.m_characterID);
+        if (player != null)
+        {
+            ZNetScene.instance.Destroy(player);
+        }
+    }
+
+    /// <summary>The player takes the helm and sets the sail, as with the game's keys: stop, back, slow, half or full.</summary>
+    public static bool SetSail(string setting)
+    {
+        Player player = Player.m_localPlayer;
+        Ship ship = player == null ? null : player.GetStandingOnShip();
+        if (ship == null || !Enum.TryParse(setting, true, out Ship.Speed speed))
+        {
+            return false;
+        }
+        player.m_controlledShip = ship;
+        ship.SetSpeed(speed);
+        return true;
+    }
+
+    /// <summary>The player at the helm turns the ship by the given degrees.</summary>
+    public static bool Turn(float degrees)
+    {
+        Player player = Player.m_localPlayer;
+        Ship ship = player == null ? null : player.GetStandingOnShip();
+        if (ship == null)
+        {
+            return false;
+        }
+        player.m_controlledShip = ship;
+        ship.transform.rotation = Quaternion.AngleAxis(degrees, Vector3.up) * ship.transform.rotation;
+        Rigidbody body = ship.GetComponent<Rigidbody>();
+        body.linearVelocity = Quaternion.AngleAxis(degrees, Vector3.up) * body.linearVelocity;
+        return true;
+    }
+
     /// <summary>
     /// The player's attack, as a click: at the nearest enemy creature or other ship's hull within 40 m, with the
     /// axe when it is within reach and otherwise a shot of the bow. False when there is nothing to attack.
@@ -272,12 +329,12 @@ public static class GameWorld
 
     private static void BuildHulls()
     {
-        foreach ((string name, Vector3 size, float health, int slots) in new[]
+        foreach ((string name, Vector3 size, float health) in new[]
         {
-            ("Raft", new Vector3(2.5f, 0.6f, 4f), 300f, 4),
-            ("Karve", new Vector3(3f, 1f, 9f), 1000f, 6),
-            ("VikingShip", new Vector3(4.5f, 1.2f, 18f), 1500f, 8),
-            ("VikingShip_Ashlands", new Vector3(6f, 1.4f, 24f), 2500f, 10),
+            ("Raft", new Vector3(2.5f, 1.15f, 4f), 300f),
+            ("Karve", new Vector3(3f, 1.35f, 9f), 1000f),
+            ("VikingShip", new Vector3(4.5f, 1.7f, 18f), 1500f),
+            ("VikingShip_Ashlands", new Vector3(6f, 2f, 24f), 2500f),
         })
         {
             GameObject hull = NewPrefab(name, typeof(ZNetView), typeof(Rigidbody), typeof(Ship), typeof(WearNTear), typeof(Piece));
