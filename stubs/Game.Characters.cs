@@ -24,6 +24,7 @@ public class Character : MonoBehaviour
     public float m_health = 100f;
     public int m_level = 1;
     public Vector3 m_moveDir;
+    public EffectList m_hitEffects = new EffectList();
     internal Vector3 m_lookDir;
 
     protected ZNetView m_nview;
@@ -150,6 +151,7 @@ public class Character : MonoBehaviour
             return;
         }
         m_lastHit = hit;
+        m_hitEffects.Create(hit.m_point, Quaternion.identity);
         float health = GetHealth() - hit.GetTotalDamage();
         m_nview.GetZDO().Set("health", health);
         if (health <= 0f)
@@ -510,6 +512,7 @@ public class Attack
     public GameObject m_attackProjectile;
     public float m_projectileVel = 30f;
     public float m_projectileVelMin = 2f;
+    public EffectList m_startEffect = new EffectList();
 
     private Humanoid m_character;
     private ItemDrop.ItemData m_weapon;
@@ -522,6 +525,7 @@ public class Attack
         m_character = character;
         m_weapon = weapon;
         m_target = target;
+        m_startEffect.Create(character.transform.position, character.transform.rotation, character.transform);
         if (m_attackType == AttackType.Projectile)
         {
             FireProjectile();
@@ -601,6 +605,7 @@ public class Projectile : MonoBehaviour
 {
     public float m_gravity;
     public float m_ttl = 4f;
+    public EffectList m_hitEffects = new EffectList();
 
     private Character m_owner;
     private Vector3 m_vel;
@@ -657,6 +662,7 @@ public class Projectile : MonoBehaviour
     private void OnHit(Collider collider, Vector3 hitPoint, bool water, Vector3 normal)
     {
         m_didHit = true;
+        m_hitEffects.Create(hitPoint, Quaternion.identity);
         if (collider != null)
         {
             m_originalHitData.m_point = hitPoint;

@@ -221,6 +221,9 @@ public class EffectList
         public bool m_enabled = true;
     }
 
+    /// <summary>How long an effect object lives before it removes itself.</summary>
+    private const float EffectLifetime = 3f;
+
     public EffectData[] m_effectPrefabs = new EffectData[0];
 
     /// <summary>Spawns each enabled effect prefab at the position; their sound objects play.</summary>
@@ -231,6 +234,7 @@ public class EffectList
         {
             GameObject go = Object.Instantiate(effect.m_prefab, basePos, baseRot, baseParent);
             go.GetComponent<ZSFX>()?.Play();
+            Object.Destroy(go, EffectLifetime);
             created.Add(go);
         }
         return created.ToArray();

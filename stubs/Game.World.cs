@@ -242,6 +242,7 @@ public static class GameWorld
         EngineLoop.CreatingAssets = true;
         try
         {
+            BuildSounds();
             BuildItems();
             BuildHulls();
             BuildCreatures();
@@ -275,7 +276,23 @@ public static class GameWorld
             m_damage = damage,
             m_attackProjectile = projectile == null ? null : Prefab(projectile),
             m_projectileVel = velocity,
+            m_startEffect = Effect("sfx_swing"),
         };
+    }
+
+    private static EffectList Effect(string sfx)
+    {
+        return new EffectList { m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = Prefab(sfx) } } };
+    }
+
+    private static void BuildSounds()
+    {
+        foreach (string name in new[] { "sfx_arrow_hit", "sfx_blade_hit", "sfx_fire_hit", "sfx_ice_hit", "sfx_wood_hit", "sfx_swing" })
+        {
+            GameObject sfx = NewPrefab(name, typeof(ZSFX), typeof(AudioSource));
+            sfx.GetComponent<AudioSource>().clip = AudioClip.Create(name, 22050, 1, 22050, false);
+            sfx.GetComponent<AudioSource>().playOnAwake = false;
+        }
     }
 
     private static void BuildItems()
@@ -301,6 +318,7 @@ public static class GameWorld
             GameObject projectile = NewPrefab(name, typeof(ZNetView), typeof(Projectile));
             projectile.GetComponent<ZNetView>().m_persistent = false;
             projectile.GetComponent<Projectile>().m_gravity = gravity;
+            projectile.GetComponent<Projectile>().m_hitEffects = Effect(name.Contains("ice") ? "sfx_ice_hit" : name.Contains("fire") ? "sfx_fire_hit" : "sfx_arrow_hit");
         }
         Weapon("AxeBronze", Skills.SkillType.Axes, 2.5f, 35f);
         Weapon("Bow", Skills.SkillType.Bows, 40f, 25f, "bow_projectile", 50f);
@@ -308,7 +326,7 @@ public static class GameWorld
         Weapon("skeleton_sword", Skills.SkillType.Swords, 2f, 15f);
         Weapon("draugr_bow", Skills.SkillType.Bows, 30f, 20f, "bow_projectile", 40f);
         Weapon("draugr_axe", Skills.SkillType.Axes, 2f, 30f);
-        Weapon("surtling_fireballattack", Skills.SkillType.ElementalMagic, 25f, 25f, "surtling_fireball", 15f);
+        Weapon("imp_fireball_attack", Skills.SkillType.ElementalMagic, 25f, 25f, "surtling_fireball", 15f);
         Weapon("GoblinSpear", Skills.SkillType.Spears, 25f, 30f, "spear_projectile", 25f);
         Weapon("GoblinSpearDeepNorth", Skills.SkillType.Spears, 25f, 40f, "spear_projectile", 25f);
         Weapon("GoblinSword", Skills.SkillType.Swords, 2f, 40f);
@@ -323,7 +341,7 @@ public static class GameWorld
         Weapon("charred_sword", Skills.SkillType.Swords, 2.5f, 70f);
         Weapon("Fenring_attack_flames", Skills.SkillType.ElementalMagic, 6f, 60f);
         Weapon("fenring_claw", Skills.SkillType.Unarmed, 2.5f, 60f);
-        Weapon("frysling_attack", Skills.SkillType.ElementalMagic, 25f, 60f, "frysling_iceball", 15f);
+        Weapon("frysling_fireball_attack", Skills.SkillType.ElementalMagic, 25f, 60f, "frysling_iceball", 15f);
         Weapon("jotunwitch_attack", Skills.SkillType.ElementalMagic, 25f, 80f, "frysling_iceball", 20f);
     }
 
@@ -374,7 +392,7 @@ public static class GameWorld
             ("Draugr", Character.Faction.Undead, 100f, "draugr_axe", false),
             ("Draugr_Ranged", Character.Faction.Undead, 100f, "draugr_bow", false),
             ("Draugr_Elite", Character.Faction.Undead, 200f, "draugr_axe", false),
-            ("Surtling", Character.Faction.Demon, 20f, "surtling_fireballattack", true),
+            ("Surtling", Character.Faction.Demon, 20f, "imp_fireball_attack", true),
             ("Goblin", Character.Faction.PlainsMonsters, 175f, "GoblinSword", false),
             ("GoblinArcher", Character.Faction.PlainsMonsters, 175f, "GoblinSpear", false),
             ("GoblinShaman", Character.Faction.PlainsMonsters, 100f, "goblin_fireball", false),
@@ -390,7 +408,7 @@ public static class GameWorld
             ("Charred_Archer", Character.Faction.Demon, 500f, "charred_bow", false),
             ("Charred_Mage", Character.Faction.Demon, 500f, "charred_magestaff_fire", false),
             ("Charred_Twitcher", Character.Faction.Demon, 250f, "charred_sword", false),
-            ("Frysling", Character.Faction.MountainMonsters, 200f, "frysling_attack", true),
+            ("Frysling", Character.Faction.MountainMonsters, 200f, "frysling_fireball_attack", true),
             ("JotunWitch", Character.Faction.MountainMonsters, 800f, "jotunwitch_attack", false),
         })
         {
@@ -405,6 +423,7 @@ public static class GameWorld
             humanoid.m_health = health;
             humanoid.m_flying = flying;
             humanoid.m_randomWeapon = new[] { Prefab(weapon) };
+            humanoid.m_hitEffects = Effect("sfx_blade_hit");
             CharacterDrop drop = creature.GetComponent<CharacterDrop>();
             drop.m_drops.Add(new CharacterDrop.Drop { m_prefab = Prefab("Coins"), m_amountMin = 5, m_amountMax = 15 });
             drop.m_drops.Add(new CharacterDrop.Drop { m_prefab = Prefab("BoneFragments"), m_amountMin = 1, m_amountMax = 3 });
