@@ -83,8 +83,6 @@ public class Character : MonoBehaviour
 
     public ZDOID GetZDOID() => m_nview != null && m_nview.GetZDO() != null ? m_nview.GetZDO().m_uid : ZDOID.None;
 
-    public bool IsPlayer() => this is Player;
-
     public bool IsDead() => m_dead;
 
     public bool InWater() => ZoneSystem.instance != null && transform.position.y < ZoneSystem.m_waterLevel - 0.2f;
@@ -109,8 +107,6 @@ public class Character : MonoBehaviour
     public void SetMoveDir(Vector3 dir) => m_moveDir = dir;
 
     public void SetLevel(int level) => m_level = level;
-
-    public int GetLevel() => m_level;
 
     public float GetMaxHealth() => m_health * (1f + (m_level - 1));
 

@@ -55,8 +55,6 @@ public class ZoneSystem : MonoBehaviour
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name);
 
     public void SetGlobalKey(string name) => m_globalKeys.Add(name);
-
-    public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name);
 }
 
 public class EnvSetup
@@ -83,8 +81,6 @@ public class EnvMan : MonoBehaviour
     public long m_environmentDuration = 666L;
     public float m_dayLengthSec = 1200f;
     public List<EnvEntry> m_oceanEnvironments = new List<EnvEntry>();
-
-    private string m_forcedEnvironment = "";
 
     private void Awake()
     {
@@ -113,13 +109,9 @@ public class EnvMan : MonoBehaviour
         return environments.LastOrDefault()?.m_env;
     }
 
-    /// <summary>The environment of the current period: a forced one, or the weighted pick seeded by the period number.</summary>
+    /// <summary>The environment of the current period: the weighted pick seeded by the period number.</summary>
     public EnvSetup GetCurrentEnvironment()
     {
-        if (!string.IsNullOrEmpty(m_forcedEnvironment))
-        {
-            return m_oceanEnvironments.Select(e => e.m_env).FirstOrDefault(e => e.m_name == m_forcedEnvironment) ?? new EnvSetup { m_name = m_forcedEnvironment };
-        }
         int period = (int)(ZNet.instance.GetTimeSeconds() / Math.Max(1L, m_environmentDuration));
         Random.State state = Random.state;
         Random.InitState(period);
@@ -127,8 +119,6 @@ public class EnvMan : MonoBehaviour
         Random.state = state;
         return env;
     }
-
-    public void SetForceEnvironment(string env) => m_forcedEnvironment = env ?? "";
 
     /// <summary>The fraction of the day: night is from 0.75 to 0.25 of each day.</summary>
     public float GetDayFraction() => (float)(ZNet.instance.GetTimeSeconds() % m_dayLengthSec / m_dayLengthSec);

@@ -66,19 +66,6 @@ public class ItemDrop : MonoBehaviour
         m_itemData.m_stack = Mathf.Clamp(stack, 1, Mathf.Max(1, m_itemData.m_shared.m_maxStackSize));
         m_nview?.GetZDO()?.Set("stack", m_itemData.m_stack);
     }
-
-    /// <summary>Puts an item into the world at a position, as a loose item of its stack.</summary>
-    public static ItemDrop DropItem(ItemData item, int amount, Vector3 position, Quaternion rotation)
-    {
-        GameObject prefab = item.m_dropPrefab;
-        if (prefab == null)
-        {
-            return null;
-        }
-        ItemDrop drop = Object.Instantiate(prefab, position, rotation).GetComponent<ItemDrop>();
-        drop?.SetStack(amount > 0 ? amount : item.m_stack);
-        return drop;
-    }
 }
 
 public class Inventory
@@ -125,8 +112,6 @@ public class Inventory
     public void RemoveAll() => m_inventory.Clear();
 
     public int NrOfItems() => m_inventory.Count;
-
-    public string GetName() => m_name;
 }
 
 public class Container : MonoBehaviour

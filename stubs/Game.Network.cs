@@ -22,8 +22,6 @@ public struct ZDOID : IEquatable<ZDOID>
 
     public uint ID { get; }
 
-    public bool IsNone() => UserID == 0L && ID == 0u;
-
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
 
     public override bool Equals(object obj) => obj is ZDOID other && Equals(other);
@@ -94,8 +92,6 @@ public class ZDO
     public long GetLong(string name, long defaultValue = 0L) => Get(name, defaultValue);
 
     public string GetString(string name, string defaultValue = "") => Get(name, defaultValue);
-
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => Get(name, defaultValue);
 
     public ZDOID GetZDOID(string name) => Get(name, ZDOID.None);
 }
@@ -259,19 +255,9 @@ public class ZPackage
 
     public void Write(Vector3 value) => m_items.Add(value);
 
-    public int ReadInt() => (int)m_items[m_read++];
-
-    public long ReadLong() => (long)m_items[m_read++];
-
-    public float ReadSingle() => (float)m_items[m_read++];
-
     public bool ReadBool() => (bool)m_items[m_read++];
 
-    public string ReadString() => (string)m_items[m_read++];
-
     public ZDOID ReadZDOID() => (ZDOID)m_items[m_read++];
-
-    public Vector3 ReadVector3() => (Vector3)m_items[m_read++];
 
     internal ZPackage Copy() => new ZPackage(m_items);
 }

@@ -49,10 +49,6 @@ public class Ship : MonoBehaviour
 
     internal void SetSpeed(Speed speed) => m_speed = speed;
 
-    internal void SetRudder(float rudder) => m_rudder = Mathf.Clamp(rudder, -1f, 1f);
-
-    public float GetSailSize() => m_sailSize;
-
     /// <summary>The top of the hull's float collider, where the deck is.</summary>
     internal float GetDeckHeight() => m_floatCollider != null ? m_floatCollider.bounds.max.y : transform.position.y;
 

@@ -390,13 +390,7 @@ namespace UnityEngine
 
         public void StopCoroutine(Coroutine routine) => EngineLoop.StopCoroutine(routine);
 
-        public void StopAllCoroutines() => EngineLoop.StopCoroutines(this);
-
-        public void Invoke(string methodName, float time) => StartCoroutine(EngineLoop.InvokeLater(this, methodName, time, -1f));
-
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => StartCoroutine(EngineLoop.InvokeLater(this, methodName, time, repeatRate));
-
-        public void CancelInvoke() => EngineLoop.StopCoroutines(this, invokesOnly: true);
+        public void Invoke(string methodName, float time) => StartCoroutine(EngineLoop.InvokeLater(this, methodName, time));
 
         public static void print(object message) => Console.WriteLine(message);
     }
@@ -415,15 +409,9 @@ namespace UnityEngine
 
         public static float unscaledTime => frameTime;
 
-        public static float unscaledDeltaTime => frameDeltaTime;
-
         public static float timeScale { get; set; } = 1f;
 
         public static int frameCount { get; internal set; }
-
-        public static double timeAsDouble => time;
-
-        public static bool inFixedTimeStep => s_inFixedStep;
 
         internal static float frameTime;
 
@@ -712,11 +700,11 @@ namespace UnityEngine
             }
         }
 
-        internal static void StopCoroutines(MonoBehaviour owner, bool invokesOnly = false)
+        internal static void StopCoroutines(MonoBehaviour owner)
         {
             foreach (Coroutine c in s_coroutines)
             {
-                if (c.m_owner == (object)owner && (!invokesOnly || c.m_stack.LastOrDefault() is InvokeRoutine))
+                if (c.m_owner == (object)owner)
                 {
                     c.m_done = true;
                 }
@@ -792,37 +780,10 @@ namespace UnityEngine
             c.m_done = true;
         }
 
-        private sealed class InvokeRoutine : IEnumerator
-        {
-            private readonly IEnumerator m_inner;
-
-            public InvokeRoutine(IEnumerator inner) { m_inner = inner; }
-
-            public object Current => m_inner.Current;
-
-            public bool MoveNext() => m_inner.MoveNext();
-
-            public void Reset() { }
-        }
-
-        internal static IEnumerator InvokeLater(MonoBehaviour owner, string methodName, float delay, float repeat)
-        {
-            return new InvokeRoutine(InvokeLoop(owner, methodName, delay, repeat));
-        }
-
-        private static IEnumerator InvokeLoop(MonoBehaviour owner, string methodName, float delay, float repeat)
+        internal static IEnumerator InvokeLater(MonoBehaviour owner, string methodName, float delay)
         {
             yield return new WaitForSeconds(delay);
-            do
-            {
-                Send(owner, methodName);
-                if (repeat < 0f)
-                {
-                    yield break;
-                }
-                yield return new WaitForSeconds(repeat);
-            }
-            while (true);
+            Send(owner, methodName);
         }
 
         internal static void QueueDestroy(Object obj, float when) => s_destroyQueue.Add((obj, when));

@@ -26,20 +26,7 @@ namespace UnityEngine
 
         protected virtual Bounds LocalBounds => new Bounds(Vector3.zero, Vector3.one);
 
-        public Bounds bounds
-        {
-            get
-            {
-                Bounds local = LocalBounds;
-                Bounds world = new Bounds(transform.TransformPoint(local.center), Vector3.zero);
-                for (int i = 0; i < 8; i++)
-                {
-                    Vector3 corner = local.center + Vector3.Scale(local.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
-                    world.Encapsulate(transform.TransformPoint(corner));
-                }
-                return world;
-            }
-        }
+        public Bounds bounds => transform.TransformBounds(LocalBounds);
 
         public Vector3 ClosestPoint(Vector3 position) => bounds.ClosestPoint(position);
 
@@ -142,10 +129,6 @@ namespace UnityEngine
             set => transform.rotation = value;
         }
 
-        public void MovePosition(Vector3 position) => transform.position = position;
-
-        public void MoveRotation(Quaternion rotation) => transform.rotation = rotation;
-
         public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
 
         public void AddForce(Vector3 force, ForceMode mode)
@@ -168,12 +151,6 @@ namespace UnityEngine
             }
         }
 
-        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force)
-        {
-            AddForce(force, mode);
-            AddTorque(Vector3.Cross(position - worldCenterOfMass, force), mode);
-        }
-
         public void AddTorque(Vector3 torque) => AddTorque(torque, ForceMode.Force);
 
         public void AddTorque(Vector3 torque, ForceMode mode)
@@ -192,8 +169,6 @@ namespace UnityEngine
         public Vector3 GetPointVelocity(Vector3 worldPoint) => linearVelocity + Vector3.Cross(angularVelocity, worldPoint - worldCenterOfMass);
 
         public void WakeUp() => m_sleeping = false;
-
-        public void Sleep() => m_sleeping = true;
 
         public bool IsSleeping() => m_sleeping;
 
@@ -269,7 +244,6 @@ namespace UnityEngine
     {
         public const int DefaultRaycastLayers = -5;
         public const int AllLayers = -1;
-        public const int IgnoreRaycastLayer = 4;
 
         private static readonly HashSet<(Collider, Collider)> s_ignored = new HashSet<(Collider, Collider)>();
         private static readonly HashSet<(Collider, Collider)> s_touching = new HashSet<(Collider, Collider)>();
@@ -289,8 +263,6 @@ namespace UnityEngine
                 s_ignored.Remove((collider2, collider1));
             }
         }
-
-        public static bool GetIgnoreCollision(Collider collider1, Collider collider2) => s_ignored.Contains((collider1, collider2));
 
         internal static void Forget(Collider collider)
         {
@@ -360,13 +332,6 @@ namespace UnityEngine
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             return Fill(RaycastAll(origin, direction, maxDistance, layerMask, queryTriggerInteraction), results);
-        }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            RaycastHit[] hits = RaycastAll(origin, direction, maxDistance, layerMask, queryTriggerInteraction);
-            hitInfo = hits.OrderBy(h => h.distance).FirstOrDefault();
-            return hits.Length > 0;
         }
 
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)

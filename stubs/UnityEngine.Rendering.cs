@@ -83,20 +83,7 @@ namespace UnityEngine
         internal virtual Bounds LocalBounds => new Bounds(Vector3.zero, Vector3.zero);
 
         /// <summary>The world-space box around the local bounds' eight corners as the transform places them.</summary>
-        public Bounds bounds
-        {
-            get
-            {
-                Bounds local = LocalBounds;
-                Bounds world = new Bounds(transform.TransformPoint(local.center), Vector3.zero);
-                for (int i = 0; i < 8; i++)
-                {
-                    Vector3 corner = local.center + Vector3.Scale(local.extents, new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1));
-                    world.Encapsulate(transform.TransformPoint(corner));
-                }
-                return world;
-            }
-        }
+        public Bounds bounds => transform.TransformBounds(LocalBounds);
     }
 
     public class MeshRenderer : Renderer
@@ -199,8 +186,6 @@ namespace UnityEngine
         public int renderQueue { get; set; } = 2000;
 
         public bool HasProperty(string name) => shader != null && shader.m_properties.Contains(name);
-
-        public Color GetColor(string name) => m_colors.TryGetValue(name, out Color color) ? color : default;
 
         public void SetColor(string name, Color value) => m_colors[name] = value;
 

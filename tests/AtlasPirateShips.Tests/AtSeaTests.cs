@@ -13,30 +13,12 @@ namespace AtlasPirateShips.Tests
 
         public AtSeaTests(GameFixture game) { _game = game; }
 
-        private static ZDO Zdo(Component component) => component.GetComponent<ZNetView>().GetZDO();
-
-        private PirateShipController SpawnOne(string command)
-        {
-            _game.Run(command, 1f);
-            return Object.FindObjectsByType<PirateShipController>(FindObjectsSortMode.None).Single();
-        }
-
-        /// <summary>Steps until the condition holds, at most the given game seconds.</summary>
-        private bool StepUntil(Func<bool> condition, float seconds)
-        {
-            for (float t = 0f; t < seconds && !condition(); t += 0.5f)
-            {
-                _game.Step(0.5f, 0.1f);
-            }
-            return condition();
-        }
-
         [Fact]
         public void ShipNoticesTheSailingPlayerAndRaisesItsAlert()
         {
             Player player = _game.StartWorld("defeated_eikthyr");
-            ZDO ship = Zdo(SpawnOne("pirates_spawn1"));
-            Assert.True(StepUntil(() => ship.GetInt("AtlasPirateAlertState") >= 2, 90f), "the alert never rose to Threat");
+            ZDO ship = GameFixture.Zdo(_game.SpawnOne("pirates_spawn1"));
+            Assert.True(_game.StepUntil(() => ship.GetInt("AtlasPirateAlertState") >= 2, 90f), "the alert never rose to Threat");
             Assert.Equal(player.GetZDOID(), ship.GetZDOID("AtlasPirateTargetPlayerZdo"));
             Assert.InRange(ship.GetInt("AtlasPirateMovementMode"), 1, 4);
         }
@@ -45,24 +27,24 @@ namespace AtlasPirateShips.Tests
         public void RamThatTouchesThePlayersHullRecordsTheAttack()
         {
             Player player = _game.StartWorld("defeated_eikthyr");
-            ZDO ship = Zdo(SpawnOne("pirates_spawn2"));
+            ZDO ship = GameFixture.Zdo(_game.SpawnOne("pirates_spawn2"));
             ship.Set("AtlasPiratePlannedMovementMode", 1);
             ship.Set("AtlasPirateBoardingRole", false);
             Ship karve = player.GetStandingOnShip();
-            Assert.True(StepUntil(() => ship.GetZDOID("AtlasPirateAttackVictimZdo") != ZDOID.None, 120f), "no attack was recorded");
+            Assert.True(_game.StepUntil(() => ship.GetZDOID("AtlasPirateAttackVictimZdo") != ZDOID.None, 120f), "no attack was recorded");
             Assert.Equal(1, ship.GetInt("AtlasPirateMovementMode"));
             Assert.Equal(3, ship.GetInt("AtlasPirateAlertState"));
-            Assert.Equal(Zdo(karve).m_uid, ship.GetZDOID("AtlasPirateAttackVictimZdo"));
+            Assert.Equal(GameFixture.Zdo(karve).m_uid, ship.GetZDOID("AtlasPirateAttackVictimZdo"));
         }
 
         [Fact]
         public void BoardingShipLandsCrewOnThePlayersDeck()
         {
             Player player = _game.StartWorld("defeated_eikthyr");
-            SpawnOne("pirates_spawn_boarding");
+            _game.SpawnOne("pirates_spawn_boarding");
             Ship karve = player.GetStandingOnShip();
-            Func<PirateCrewAnchor> boarder = () => Object.FindObjectsByType<PirateCrewAnchor>(FindObjectsSortMode.None).FirstOrDefault(crew => Zdo(crew).GetBool("AtlasPirateCrewBoarded"));
-            Assert.True(StepUntil(() => boarder() != null, 120f), "no crew boarded");
+            Func<PirateCrewAnchor> boarder = () => Object.FindObjectsByType<PirateCrewAnchor>(FindObjectsSortMode.None).FirstOrDefault(crew => GameFixture.Zdo(crew).GetBool("AtlasPirateCrewBoarded"));
+            Assert.True(_game.StepUntil(() => boarder() != null, 120f), "no crew boarded");
             _game.Step(2f, 0.1f);
             Assert.Same(karve, boarder().GetComponent<Character>().GetStandingOnShip());
         }
@@ -71,7 +53,7 @@ namespace AtlasPirateShips.Tests
         public void PirateShipControlsAndStorageRefuseThePlayer()
         {
             Player player = _game.StartWorld("defeated_eikthyr");
-            PirateShipController ship = SpawnOne("pirates_spawn2");
+            PirateShipController ship = _game.SpawnOne("pirates_spawn2");
             Assert.False(ship.GetComponentInChildren<ShipControlls>().Interact(player, false, false));
             Assert.False(ship.GetComponentInChildren<Container>().Interact(player, false, false));
             ship.GetComponent<ZNetView>().InvokeRPC("RequestControl", player.GetZDOID().UserID);
@@ -86,13 +68,13 @@ namespace AtlasPirateShips.Tests
             _game.Plugin.GiveUpWithoutHitSeconds.Value = 15f;
             try
             {
-                ZDO ship = Zdo(SpawnOne("pirates_spawn1"));
-                Assert.True(StepUntil(() => ship.GetInt("AtlasPirateAlertState") >= 2, 90f), "the ship never gave chase");
+                ZDO ship = GameFixture.Zdo(_game.SpawnOne("pirates_spawn1"));
+                Assert.True(_game.StepUntil(() => ship.GetInt("AtlasPirateAlertState") >= 2, 90f), "the ship never gave chase");
                 // The player turns away and runs before the wind.
                 Ship karve = player.GetStandingOnShip();
-                karve.transform.rotation = Quaternion.LookRotation(karve.transform.position - Object.FindObjectsByType<PirateShipController>(FindObjectsSortMode.None)[0].transform.position);
+                karve.transform.rotation = Quaternion.LookRotation(karve.transform.position - GameFixture.Ships()[0].transform.position);
                 karve.SetSpeed(Ship.Speed.Full);
-                Assert.True(StepUntil(() => ship.GetInt("AtlasPirateMovementMode") == 3, 45f), "the ship did not retreat in time");
+                Assert.True(_game.StepUntil(() => ship.GetInt("AtlasPirateMovementMode") == 3, 45f), "the ship did not retreat in time");
             }
             finally
             {

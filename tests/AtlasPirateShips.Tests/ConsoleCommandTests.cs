@@ -14,10 +14,6 @@ namespace AtlasPirateShips.Tests
 
         public ConsoleCommandTests(GameFixture game) { _game = game; }
 
-        private static List<PirateShipController> Ships() => Object.FindObjectsByType<PirateShipController>(FindObjectsSortMode.None).ToList();
-
-        private static ZDO Zdo(Component component) => component.GetComponent<ZNetView>().GetZDO();
-
         [Fact]
         public void SpawnExactTierPutsOneCrewedShipAheadAndPrintsTheSummary()
         {
@@ -25,8 +21,8 @@ namespace AtlasPirateShips.Tests
             List<string> output = _game.Run("pirates_spawn3", 2f);
             Assert.Contains("Atlas Pirate Ships: forced tier 3 pirate on Longship.", output);
             Assert.Contains(output, line => line.StartsWith("Atlas Pirate Ships: spawned debug ship | Tier 3 | Ships: 1 |") && line.Contains("Hulls: Longship x1") && line.Contains("| Captains: "));
-            PirateShipController ship = Assert.Single(Ships());
-            ZDO zdo = Zdo(ship);
+            PirateShipController ship = Assert.Single(GameFixture.Ships());
+            ZDO zdo = GameFixture.Zdo(ship);
             Assert.True(zdo.GetBool("AtlasPirateShip"));
             Assert.Equal(3, zdo.GetInt("AtlasPirateTier"));
             Assert.Equal("VikingShip", zdo.GetString("AtlasPirateHull"));
@@ -34,8 +30,8 @@ namespace AtlasPirateShips.Tests
             Assert.InRange(distance, 150f, 230f);
             List<PirateCrewAnchor> crew = Object.FindObjectsByType<PirateCrewAnchor>(FindObjectsSortMode.None).ToList();
             Assert.InRange(crew.Count, 2, 5);
-            Assert.All(crew, member => Assert.True(Zdo(member).GetBool("AtlasPirateCrew")));
-            Assert.Contains(crew, member => Zdo(member).GetBool("AtlasPirateCaptain"));
+            Assert.All(crew, member => Assert.True(GameFixture.Zdo(member).GetBool("AtlasPirateCrew")));
+            Assert.Contains(crew, member => GameFixture.Zdo(member).GetBool("AtlasPirateCaptain"));
             Ship hull = ship.GetComponent<Ship>();
             Assert.All(crew, member => Assert.Same(hull, member.GetComponent<Character>().GetStandingOnShip()));
         }
@@ -46,9 +42,9 @@ namespace AtlasPirateShips.Tests
             _game.StartWorld("defeated_eikthyr", "defeated_gdking");
             List<string> output = _game.Run("pirates_spawn_fleet", 2f);
             Assert.Contains(output, line => line.StartsWith("Atlas Pirate Ships: spawned debug fleet |"));
-            List<PirateShipController> ships = Ships();
-            Assert.InRange(ships.Count, 2, 4);
-            Assert.Single(ships.Select(ship => Zdo(ship).GetInt("AtlasPirateFleetId")).Distinct());
+            PirateShipController[] ships = GameFixture.Ships();
+            Assert.InRange(ships.Length, 2, 4);
+            Assert.Single(ships.Select(ship => GameFixture.Zdo(ship).GetInt("AtlasPirateFleetId")).Distinct());
         }
 
         [Fact]
@@ -57,12 +53,12 @@ namespace AtlasPirateShips.Tests
             _game.StartWorld(AllBosses);
             List<string> output = _game.Run("pirates_spawn_battle", 2f);
             Assert.Contains(output, line => line.StartsWith("Atlas Pirate Ships: spawned debug pirate battle ("));
-            List<PirateShipController> ships = Ships();
-            int fleets = ships.Select(ship => Zdo(ship).GetInt("AtlasPirateFleetId")).Distinct().Count();
-            int factions = ships.Select(ship => Zdo(ship).GetString("AtlasPirateFaction")).Distinct().Count();
+            PirateShipController[] ships = GameFixture.Ships();
+            int fleets = ships.Select(ship => GameFixture.Zdo(ship).GetInt("AtlasPirateFleetId")).Distinct().Count();
+            int factions = ships.Select(ship => GameFixture.Zdo(ship).GetString("AtlasPirateFaction")).Distinct().Count();
             Assert.InRange(fleets, 2, 3);
             Assert.Equal(fleets, factions);
-            Assert.All(ships, ship => Assert.True(Zdo(ship).GetInt("AtlasPirateTier") >= 2));
+            Assert.All(ships, ship => Assert.True(GameFixture.Zdo(ship).GetInt("AtlasPirateTier") >= 2));
         }
 
         [Fact]
@@ -70,8 +66,8 @@ namespace AtlasPirateShips.Tests
         {
             _game.StartWorld("defeated_eikthyr");
             _game.Run("pirates_spawn_boarding", 2f);
-            PirateShipController ship = Assert.Single(Ships());
-            Assert.True(Zdo(ship).GetBool("AtlasPirateBoardingRole"));
+            PirateShipController ship = Assert.Single(GameFixture.Ships());
+            Assert.True(GameFixture.Zdo(ship).GetBool("AtlasPirateBoardingRole"));
         }
 
         [Fact]
@@ -79,10 +75,10 @@ namespace AtlasPirateShips.Tests
         {
             _game.StartWorld("defeated_eikthyr");
             _game.Run("pirates_spawn_fleet", 2f);
-            int ships = Ships().Count;
+            int ships = GameFixture.Ships().Length;
             List<string> output = _game.Run("pirates_cleanup", 0.5f);
             Assert.Contains(output, line => line.StartsWith("Atlas Pirate Ships: cleanup removed " + ships + " pirate ship(s)"));
-            Assert.Empty(Ships());
+            Assert.Empty(GameFixture.Ships());
             Assert.Empty(Object.FindObjectsByType<PirateCrewAnchor>(FindObjectsSortMode.None));
             Assert.Contains(_game.Run("pirates_spawntimer"), line => line.Contains("Automatic spawning: SUSPENDED by pirates_cleanup"));
         }
@@ -94,7 +90,7 @@ namespace AtlasPirateShips.Tests
             ZNet.instance.m_isServer = false;
             ZNet.instance.m_isAdmin = false;
             Assert.Contains("Atlas Pirate Ships: this debug command requires the host or a server admin.", _game.Run("pirates_spawn1"));
-            Assert.Empty(Ships());
+            Assert.Empty(GameFixture.Ships());
         }
 
         [Fact]
@@ -104,7 +100,7 @@ namespace AtlasPirateShips.Tests
             WorldGenerator.instance.m_biome = Heightmap.Biome.Meadows;
             WorldGenerator.instance.m_seaDepth = -5f;
             Assert.Contains("Atlas Pirate Ships: pirates_spawn2 failed. Move into/near open Ocean water and try again.", _game.Run("pirates_spawn2"));
-            Assert.Empty(Ships());
+            Assert.Empty(GameFixture.Ships());
         }
     }
 }

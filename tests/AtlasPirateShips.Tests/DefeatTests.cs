@@ -16,14 +16,6 @@ namespace AtlasPirateShips.Tests
 
         public DefeatTests(GameFixture game) { _game = game; }
 
-        private static ZDO Zdo(Component component) => component.GetComponent<ZNetView>().GetZDO();
-
-        private PirateShipController SpawnRaft()
-        {
-            _game.Run("pirates_spawn1", 2f);
-            return Object.FindObjectsByType<PirateShipController>(FindObjectsSortMode.None).Single();
-        }
-
         private static HitData Hit(Character attacker, float damage)
         {
             HitData hit = new HitData();
@@ -39,8 +31,9 @@ namespace AtlasPirateShips.Tests
         public void HullDestroyedByThePlayerBreaksSinksAndLeavesTheSpoils()
         {
             Player player = _game.StartWorld("defeated_eikthyr");
-            PirateShipController ship = SpawnRaft();
-            ZDO zdo = Zdo(ship);
+            PirateShipController ship = _game.SpawnOne("pirates_spawn1");
+            _game.Step(1f);
+            ZDO zdo = GameFixture.Zdo(ship);
             ship.GetComponent<WearNTear>().Damage(Hit(player, 10000f));
             _game.Step(0.5f);
             Assert.True(zdo.GetBool("AtlasPirateHullDefeated"));
@@ -52,7 +45,7 @@ namespace AtlasPirateShips.Tests
             Assert.True(zdo.GetBool("AtlasPirateSinking"));
             Assert.True(zdo.GetBool("AtlasPirateRewardChestSpawned"));
             Container chest = Assert.Single(Spoils());
-            Assert.True(Zdo(chest).GetBool("AtlasPirateRewardChest"));
+            Assert.True(GameFixture.Zdo(chest).GetBool("AtlasPirateRewardChest"));
             List<ItemDrop.ItemData> items = chest.GetInventory().GetAllItems();
             Assert.NotEmpty(items);
             Assert.All(items, item => Assert.Contains(item.m_dropPrefab.name, TierOneRewards));
@@ -65,8 +58,9 @@ namespace AtlasPirateShips.Tests
         public void HullDestroyedWithoutPlayerCreditLeavesNoChest()
         {
             _game.StartWorld("defeated_eikthyr");
-            PirateShipController ship = SpawnRaft();
-            ZDO zdo = Zdo(ship);
+            PirateShipController ship = _game.SpawnOne("pirates_spawn1");
+            _game.Step(1f);
+            ZDO zdo = GameFixture.Zdo(ship);
             ship.GetComponent<WearNTear>().Damage(Hit(null, 10000f));
             _game.Step(10f);
             Assert.True(zdo.GetBool("AtlasPirateSinking"));
@@ -78,7 +72,8 @@ namespace AtlasPirateShips.Tests
         public void CrewKilledByThePlayerDropsLootAndByPiratesDropsNone()
         {
             Player player = _game.StartWorld("defeated_eikthyr");
-            PirateShipController ship = SpawnRaft();
+            PirateShipController ship = _game.SpawnOne("pirates_spawn1");
+            _game.Step(1f);
             Character[] crew = ship.GetComponentsInChildren<PirateCrewAnchor>().Select(anchor => anchor.GetComponent<Character>()).ToArray();
             if (crew.Length == 0)
             {
@@ -92,7 +87,7 @@ namespace AtlasPirateShips.Tests
             _game.Step(1f);
             ItemDrop[] loot = Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None);
             Assert.NotEmpty(loot);
-            Assert.All(loot, drop => Assert.True(Zdo(drop).GetBool("AtlasPirateLoot")));
+            Assert.All(loot, drop => Assert.True(GameFixture.Zdo(drop).GetBool("AtlasPirateLoot")));
         }
 
         [Fact]
@@ -101,12 +96,12 @@ namespace AtlasPirateShips.Tests
             Player player = _game.StartWorld("defeated_eikthyr");
             _game.Run("pirates_spawn3", 2f);
             List<PirateCrewAnchor> crew = Object.FindObjectsByType<PirateCrewAnchor>(FindObjectsSortMode.None).ToList();
-            PirateCrewAnchor captain = crew.Single(anchor => Zdo(anchor).GetBool("AtlasPirateCaptain"));
+            PirateCrewAnchor captain = crew.Single(anchor => GameFixture.Zdo(anchor).GetBool("AtlasPirateCaptain"));
             captain.GetComponent<Character>().Damage(Hit(player, 10000f));
             _game.Step(3f);
-            Assert.DoesNotContain(Object.FindObjectsByType<PirateCrewAnchor>(FindObjectsSortMode.None), anchor => Zdo(anchor).GetBool("AtlasPirateCaptain"));
+            Assert.DoesNotContain(Object.FindObjectsByType<PirateCrewAnchor>(FindObjectsSortMode.None), anchor => GameFixture.Zdo(anchor).GetBool("AtlasPirateCaptain"));
             _game.Step(4f);
-            Assert.Single(Object.FindObjectsByType<PirateCrewAnchor>(FindObjectsSortMode.None), anchor => Zdo(anchor).GetBool("AtlasPirateCaptain"));
+            Assert.Single(Object.FindObjectsByType<PirateCrewAnchor>(FindObjectsSortMode.None), anchor => GameFixture.Zdo(anchor).GetBool("AtlasPirateCaptain"));
         }
     }
 }

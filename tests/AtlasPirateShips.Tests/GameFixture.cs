@@ -68,6 +68,27 @@ namespace AtlasPirateShips.Tests
             return Console.Skip(start).ToList();
         }
 
+        /// <summary>Steps the game until the condition holds, at most the given game seconds.</summary>
+        public bool StepUntil(Func<bool> condition, float seconds)
+        {
+            for (float t = 0f; t < seconds && !condition(); t += 0.5f)
+            {
+                Step(0.5f, 0.1f);
+            }
+            return condition();
+        }
+
+        /// <summary>Types a spawn command and returns the one pirate ship it brought.</summary>
+        internal PirateShipController SpawnOne(string command)
+        {
+            Run(command, 1f);
+            return Ships().Single();
+        }
+
+        internal static PirateShipController[] Ships() => UnityEngine.Object.FindObjectsByType<PirateShipController>(FindObjectsSortMode.None);
+
+        public static ZDO Zdo(Component component) => component.GetComponent<ZNetView>().GetZDO();
+
         public void Step(float seconds, float frame = 0.05f)
         {
             for (float t = 0f; t < seconds - 1e-4f; t += frame)

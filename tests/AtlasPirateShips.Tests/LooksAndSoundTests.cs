@@ -14,28 +14,11 @@ namespace AtlasPirateShips.Tests
 
         public LooksAndSoundTests(GameFixture game) { _game = game; }
 
-        private static ZDO Zdo(Component component) => component.GetComponent<ZNetView>().GetZDO();
-
-        private PirateShipController SpawnOne(string command)
-        {
-            _game.Run(command, 1f);
-            return Object.FindObjectsByType<PirateShipController>(FindObjectsSortMode.None).Single();
-        }
-
-        private bool StepUntil(Func<bool> condition, float seconds)
-        {
-            for (float t = 0f; t < seconds && !condition(); t += 0.5f)
-            {
-                _game.Step(0.5f, 0.1f);
-            }
-            return condition();
-        }
-
         [Fact]
         public void PirateSailTakesItsFactionColourAndPaintAndIsRestoredOnDestroy()
         {
             _game.StartWorld("defeated_eikthyr");
-            PirateShipController ship = SpawnOne("pirates_spawn2");
+            PirateShipController ship = _game.SpawnOne("pirates_spawn2");
             _game.Step(2f);
             MeshRenderer sail = ship.GetComponentsInChildren<MeshRenderer>().Single(renderer => renderer.name == "sail_cloth");
             Material original = GameWorld.Prefab("Karve").GetComponentsInChildren<MeshRenderer>().Single(renderer => renderer.name == "sail_cloth").sharedMaterial;
@@ -52,8 +35,8 @@ namespace AtlasPirateShips.Tests
         public void AlertedShipNearThePlayerShowsItsIcon()
         {
             Player player = _game.StartWorld("defeated_eikthyr");
-            PirateShipController ship = SpawnOne("pirates_spawn1");
-            Assert.True(StepUntil(() => Zdo(ship).GetInt("AtlasPirateAlertState") >= 1 && Vector3.Distance(ship.transform.position, player.transform.position) < 140f, 90f));
+            PirateShipController ship = _game.SpawnOne("pirates_spawn1");
+            Assert.True(_game.StepUntil(() => GameFixture.Zdo(ship).GetInt("AtlasPirateAlertState") >= 1 && Vector3.Distance(ship.transform.position, player.transform.position) < 140f, 90f));
             player.transform.rotation = Quaternion.LookRotation(ship.transform.position - player.transform.position);
             _game.Step(1f);
             GameObject icon = EnemyHud.instance.m_hudRoot.GetComponentsInChildren<Transform>().Select(t => t.gameObject).Single(go => go.name == "AtlasPirateAlertIcon");
@@ -65,11 +48,11 @@ namespace AtlasPirateShips.Tests
         public void SpawnedCrewBecomesCombatReadyAndTheBowLanternLightsWhenTheRevealEnds()
         {
             _game.StartWorld("defeated_eikthyr");
-            PirateShipController ship = SpawnOne("pirates_spawn1");
-            ZDO crew = Zdo(Object.FindObjectsByType<PirateCrewAnchor>(FindObjectsSortMode.None).First());
+            PirateShipController ship = _game.SpawnOne("pirates_spawn1");
+            ZDO crew = GameFixture.Zdo(Object.FindObjectsByType<PirateCrewAnchor>(FindObjectsSortMode.None).First());
             Assert.False(crew.GetBool("AtlasPirateCombatReady"));
-            Assert.True(StepUntil(() => crew.GetBool("AtlasPirateCombatReady"), 15f), "the crew never became combat-ready");
-            Assert.True(StepUntil(() => !crew.GetBool("AtlasPirateSpawnFade") && !Zdo(ship).GetBool("AtlasPirateSpawnFade"), 15f), "the fade flags stayed");
+            Assert.True(_game.StepUntil(() => crew.GetBool("AtlasPirateCombatReady"), 15f), "the crew never became combat-ready");
+            Assert.True(_game.StepUntil(() => !crew.GetBool("AtlasPirateSpawnFade") && !GameFixture.Zdo(ship).GetBool("AtlasPirateSpawnFade"), 15f), "the fade flags stayed");
             Transform lantern = ship.transform.Find("AtlasPirateBowHoodedLantern");
             Assert.True(lantern != null && lantern.gameObject.activeSelf, "no lantern on the bow");
             Assert.NotEmpty(lantern.GetComponentsInChildren<Light>());
@@ -80,8 +63,8 @@ namespace AtlasPirateShips.Tests
         {
             Assert.Contains(_game.Log.Concat(_game.StartupLog), line => line.StartsWith("Loaded pirate battle music 'treasure_hunter'"));
             _game.StartWorld("defeated_eikthyr");
-            PirateShipController ship = SpawnOne("pirates_spawn1");
-            Assert.True(StepUntil(() => MusicMan.instance.CurrentMusic?.m_name == "atlas_pirate_battle", 120f), "the battle music never started");
+            PirateShipController ship = _game.SpawnOne("pirates_spawn1");
+            Assert.True(_game.StepUntil(() => MusicMan.instance.CurrentMusic?.m_name == "atlas_pirate_battle", 120f), "the battle music never started");
             Assert.Equal("treasure_hunter", MusicMan.instance.CurrentMusic.m_clips[0].name);
         }
 
@@ -99,8 +82,8 @@ namespace AtlasPirateShips.Tests
                 PirateBattleMusic.BeginLoad(_game.Plugin);
                 Assert.Contains(_game.Log, line => line.StartsWith("Pirate battle music file not found: ") && line.Contains("missing_shanty.ogg"));
                 _game.StartWorld("defeated_eikthyr");
-                PirateShipController ship = SpawnOne("pirates_spawn1");
-                Assert.True(StepUntil(() => Zdo(ship).GetInt("AtlasPirateAlertState") >= 2, 90f));
+                PirateShipController ship = _game.SpawnOne("pirates_spawn1");
+                Assert.True(_game.StepUntil(() => GameFixture.Zdo(ship).GetInt("AtlasPirateAlertState") >= 2, 90f));
                 _game.Step(10f);
                 Assert.Null(MusicMan.instance.CurrentMusic);
             }

@@ -11,7 +11,7 @@ namespace AtlasPirateShips.Tests
 
         public NaturalEncounterTests(GameFixture game) { _game = game; }
 
-        private static int ShipCount() => Object.FindObjectsByType<PirateShipController>(FindObjectsSortMode.None).Length;
+        private static int ShipCount() => GameFixture.Ships().Length;
 
         private static float PersistedRemaining(Player player) => player.GetComponent<ZNetView>().GetZDO().GetFloat("AtlasPirateGroupTimerRemaining");
 
@@ -38,7 +38,7 @@ namespace AtlasPirateShips.Tests
             Assert.True(ShipCount() > 0, "no natural encounter within 300 s");
             Assert.InRange(waited, rolled - 10f, rolled + 30f);
             Assert.Contains(_game.Log, line => line.StartsWith("Spawned tier 1 pirate"));
-            PirateShipController ship = Object.FindObjectsByType<PirateShipController>(FindObjectsSortMode.None).First();
+            PirateShipController ship = GameFixture.Ships().First();
             Vector3 toShip = ship.transform.position - player.transform.position;
             Assert.InRange(toShip.magnitude, 150f, 230f);
             Assert.True(Vector3.Dot(toShip.normalized, player.GetStandingOnShip().transform.forward) > 0.5f, "the encounter is not ahead");

@@ -13,16 +13,6 @@ namespace AtlasPirateShips.Tests
 
         public StreamingAndPeerTests(GameFixture game) { _game = game; }
 
-        private static ZDO Zdo(Component component) => component.GetComponent<ZNetView>().GetZDO();
-
-        private static PirateShipController[] Ships() => Object.FindObjectsByType<PirateShipController>(FindObjectsSortMode.None);
-
-        private ZDO SpawnOne()
-        {
-            _game.Run("pirates_spawn1", 1f);
-            return Zdo(Ships().Single());
-        }
-
         /// <summary>Moves the player's ship so that it lies the given distance from a point, on the far side from it.</summary>
         private static void MoveAwayFrom(Player player, Vector3 point, float distance)
         {
@@ -32,57 +22,48 @@ namespace AtlasPirateShips.Tests
             karve.transform.position = new Vector3(point.x, karve.transform.position.y, point.z) + away.normalized * distance;
         }
 
-        private bool StepUntil(Func<bool> condition, float seconds)
-        {
-            for (float t = 0f; t < seconds && !condition(); t += 0.5f)
-            {
-                _game.Step(0.5f, 0.1f);
-            }
-            return condition();
-        }
-
         [Fact]
         public void ShipBeyondTheKeptRadiusUnloadsAndComesBackWithItsCrew()
         {
             Player player = _game.StartWorld("defeated_eikthyr");
-            ZDO ship = SpawnOne();
+            ZDO ship = GameFixture.Zdo(_game.SpawnOne("pirates_spawn1"));
             int crew = Object.FindObjectsByType<PirateCrewAnchor>(FindObjectsSortMode.None).Length;
             MoveAwayFrom(player, ship.GetPosition(), 500f);
             _game.Step(1f);
-            Assert.Empty(Ships());
+            Assert.Empty(GameFixture.Ships());
             Assert.Empty(Object.FindObjectsByType<PirateCrewAnchor>(FindObjectsSortMode.None));
             Assert.NotNull(ZDOMan.instance.GetZDO(ship.m_uid));
             MoveAwayFrom(player, ship.GetPosition(), 120f);
             _game.Step(2f);
-            PirateShipController reloaded = Assert.Single(Ships());
-            Assert.Same(ship, Zdo(reloaded));
+            PirateShipController reloaded = Assert.Single(GameFixture.Ships());
+            Assert.Same(ship, GameFixture.Zdo(reloaded));
             Assert.Equal(crew, Object.FindObjectsByType<PirateCrewAnchor>(FindObjectsSortMode.None).Length);
-            Assert.True(StepUntil(() => ship.GetInt("AtlasPirateAlertState") >= 2, 60f), "the reloaded ship did not hunt again");
+            Assert.True(_game.StepUntil(() => ship.GetInt("AtlasPirateAlertState") >= 2, 60f), "the reloaded ship did not hunt again");
         }
 
         [Fact]
         public void ShipWithinThreeHundredMetresStaysLoaded()
         {
             Player player = _game.StartWorld("defeated_eikthyr");
-            ZDO ship = SpawnOne();
+            ZDO ship = GameFixture.Zdo(_game.SpawnOne("pirates_spawn1"));
             MoveAwayFrom(player, ship.GetPosition(), 260f);
             _game.Step(2f);
-            Assert.Same(ship, Zdo(Assert.Single(Ships())));
+            Assert.Same(ship, GameFixture.Zdo(Assert.Single(GameFixture.Ships())));
         }
 
         [Fact]
         public void ShipPassesToAModdedPlayerMuchCloserAndOnWhenThatPlayerLeaves()
         {
             Player player = _game.StartWorld("defeated_eikthyr");
-            ZDO ship = SpawnOne();
+            ZDO ship = GameFixture.Zdo(_game.SpawnOne("pirates_spawn1"));
             Vector3 at = ship.GetPosition();
             GameWorld.AddPeer(2002L, at + new Vector3(5f, 0f, 0f), true);
             MoveAwayFrom(player, at, 150f);
-            Assert.True(StepUntil(() => ship.GetOwner() == 2002L, 5f), "the ship stayed with its far owner");
-            Assert.All(Object.FindObjectsByType<PirateCrewAnchor>(FindObjectsSortMode.None), crew => Assert.Equal(2002L, Zdo(crew).GetOwner()));
+            Assert.True(_game.StepUntil(() => ship.GetOwner() == 2002L, 5f), "the ship stayed with its far owner");
+            Assert.All(Object.FindObjectsByType<PirateCrewAnchor>(FindObjectsSortMode.None), crew => Assert.Equal(2002L, GameFixture.Zdo(crew).GetOwner()));
             GameWorld.AddPeer(3003L, at + new Vector3(-20f, 0f, 0f), true);
             GameWorld.RemovePeer(2002L);
-            Assert.True(StepUntil(() => ship.GetOwner() == 3003L, 8f), "the orphaned ship was not handed on");
+            Assert.True(_game.StepUntil(() => ship.GetOwner() == 3003L, 8f), "the orphaned ship was not handed on");
             Assert.Contains(_game.Log, line => line.StartsWith("A player disconnected; handed "));
             Assert.NotNull(ZDOMan.instance.GetZDO(ship.m_uid));
         }
