@@ -117,13 +117,7 @@ namespace UnityEngine
             return EngineLoop.LiveObjects<T>(findObjectsInactive == FindObjectsInactive.Include).ToArray();
         }
 
-        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None);
-
         public static T FindObjectOfType<T>() where T : Object => EngineLoop.LiveObjects<T>(false).FirstOrDefault();
-
-        public static T FindFirstObjectByType<T>() where T : Object => FindObjectOfType<T>();
-
-        public static T FindAnyObjectByType<T>() where T : Object => FindObjectOfType<T>();
     }
 
     public class GameObject : Object
@@ -199,12 +193,6 @@ namespace UnityEngine
 
         public Component GetComponent(string type) => m_components.FirstOrDefault(c => !c.m_destroyed && EngineLoop.TypeNamed(c.GetType(), type));
 
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null && !(component is Object o && o == null);
-        }
-
         public T[] GetComponents<T>() => m_components.Where(c => !c.m_destroyed && c is T).Cast<T>().ToArray();
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
@@ -273,18 +261,6 @@ namespace UnityEngine
             }
             return null;
         }
-
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            List<T> result = new List<T>();
-            for (Transform t = transform; t != null; t = t.parent)
-            {
-                result.AddRange(t.gameObject.GetComponents<T>());
-            }
-            return result.ToArray();
-        }
-
-        public static GameObject Find(string name) => EngineLoop.LiveObjects<GameObject>(false).FirstOrDefault(g => g.name == name);
     }
 
     public class Component : Object
@@ -304,8 +280,6 @@ namespace UnityEngine
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
 
         public Component GetComponent(string type) => gameObject.GetComponent(type);
-
-        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
 
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
 
@@ -330,8 +304,6 @@ namespace UnityEngine
         public T GetComponentInParent<T>(bool includeInactive) => gameObject.GetComponentInParent<T>(includeInactive);
 
         public Component GetComponentInParent(Type type) => gameObject.GetComponentInParent(type);
-
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => gameObject.GetComponentsInParent<T>(includeInactive);
     }
 
     public class Behaviour : Component
@@ -391,8 +363,6 @@ namespace UnityEngine
         public void StopCoroutine(Coroutine routine) => EngineLoop.StopCoroutine(routine);
 
         public void Invoke(string methodName, float time) => StartCoroutine(EngineLoop.InvokeLater(this, methodName, time));
-
-        public static void print(object message) => Console.WriteLine(message);
     }
 
     public static class Time
@@ -408,8 +378,6 @@ namespace UnityEngine
         public static float fixedDeltaTime { get; set; } = 0.02f;
 
         public static float unscaledTime => frameTime;
-
-        public static float timeScale { get; set; } = 1f;
 
         public static int frameCount { get; internal set; }
 
@@ -1039,12 +1007,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-
-        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
-
-        public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
-
         public static void LogException(Exception exception) => Console.Error.WriteLine(exception);
     }
 }

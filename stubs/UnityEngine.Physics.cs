@@ -101,8 +101,6 @@ namespace UnityEngine
 
         public float mass { get; set; } = 1f;
 
-        public float linearDamping { get; set; }
-
         public float angularDamping { get; set; } = 0.05f;
 
         public bool isKinematic { get; set; }
@@ -183,7 +181,7 @@ namespace UnityEngine
             {
                 m_force += Physics.gravity;
             }
-            linearVelocity = (linearVelocity + m_force * dt) * Mathf.Clamp01(1f - linearDamping * dt);
+            linearVelocity += m_force * dt;
             angularVelocity = (angularVelocity + m_torque * dt) * Mathf.Clamp01(1f - angularDamping * dt);
             m_force = m_torque = Vector3.zero;
             transform.position += linearVelocity * dt;
