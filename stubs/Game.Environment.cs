@@ -60,8 +60,6 @@ public class ZoneSystem : MonoBehaviour
 public class EnvSetup
 {
     public string m_name = "";
-    public bool m_isWet;
-    public float m_fogDensity;
 }
 
 public class EnvEntry
@@ -87,8 +85,7 @@ public class EnvMan : MonoBehaviour
         instance = this;
         foreach ((string name, float weight) in new[] { ("Clear", 4f), ("Misty", 1f), ("Rain", 1f), ("ThunderStorm", 0.5f) })
         {
-            EnvSetup env = new EnvSetup { m_name = name, m_isWet = name == "Rain" || name == "ThunderStorm", m_fogDensity = name == "Misty" ? 0.05f : 0.001f };
-            m_oceanEnvironments.Add(new EnvEntry { m_environment = name, m_env = env, m_weight = weight });
+            m_oceanEnvironments.Add(new EnvEntry { m_environment = name, m_env = new EnvSetup { m_name = name }, m_weight = weight });
         }
     }
 

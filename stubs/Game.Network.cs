@@ -154,7 +154,6 @@ public class ZNetPeer
     public long m_uid;
     public Vector3 m_refPos;
     public ZDOID m_characterID;
-    public string m_playerName = "";
     public bool m_ready = true;
 
     public bool IsReady() => m_ready;
@@ -170,8 +169,6 @@ public class ZNet : MonoBehaviour
     {
         public string m_name;
         public ZDOID m_characterID;
-        public Vector3 m_position;
-        public bool m_publicPosition;
     }
 
     internal readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
@@ -226,7 +223,7 @@ public class ZNet : MonoBehaviour
         List<PlayerInfo> list = new List<PlayerInfo>();
         foreach (Player player in Player.GetAllPlayers())
         {
-            list.Add(new PlayerInfo { m_name = player.GetPlayerName(), m_characterID = player.GetZDOID(), m_position = player.transform.position, m_publicPosition = true });
+            list.Add(new PlayerInfo { m_name = player.GetPlayerName(), m_characterID = player.GetZDOID() });
         }
         return list;
     }
@@ -374,8 +371,6 @@ public class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance { get; private set; }
 
-    public List<GameObject> m_prefabs = new List<GameObject>();
-
     private readonly Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
     private readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
 
@@ -429,7 +424,6 @@ public class ZNetScene : MonoBehaviour
 
     internal void AddPrefab(GameObject prefab)
     {
-        m_prefabs.Add(prefab);
         m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
     }
 

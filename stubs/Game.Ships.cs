@@ -18,13 +18,11 @@ public class Ship : MonoBehaviour
     public GameObject m_sailObject;
     public float m_sailForceFactor = 2f;
     public float m_backwardForce = 1f;
-    public float m_rudderSpeed = 0.5f;
     public float m_angularDamping = 0.3f;
     public float m_waterLevelOffset = 0.6f;
     public float m_waterDrag = 0.4f;
 
     private Speed m_speed = Speed.Stop;
-    private float m_rudder;
     private float m_sailSize;
     private Rigidbody m_body;
     private ZNetView m_nview;
@@ -69,7 +67,7 @@ public class Ship : MonoBehaviour
 
     public bool HaveControllingPlayer() => Player.GetAllPlayers().Any(p => p.GetControlledShip() == this);
 
-    /// <summary>One physics step of the hull: it floats at the water level, the sail pushes it along its heading and the rudder turns it.</summary>
+    /// <summary>One physics step of the hull: it floats at the water level, the sail pushes it along its heading.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CustomFixedUpdate(float fixedDeltaTime)
     {
@@ -103,10 +101,8 @@ public class Ship : MonoBehaviour
         flat += forward * push * fixedDeltaTime;
         flat *= Mathf.Clamp01(1f - m_waterDrag * fixedDeltaTime);
         m_body.linearVelocity = new Vector3(flat.x, v.y, flat.z);
-        float turn = m_rudder * m_rudderSpeed * Mathf.Clamp01(flat.magnitude / 2f + 0.2f);
-        Vector3 angular = m_body.angularVelocity;
-        angular = new Vector3(0f, Mathf.Lerp(angular.y, turn, Mathf.Clamp01(m_angularDamping * 10f * fixedDeltaTime)), 0f);
-        m_body.angularVelocity = angular;
+        // The hull stays upright, and any turn dies away with the angular damping.
+        m_body.angularVelocity = new Vector3(0f, Mathf.Lerp(m_body.angularVelocity.y, 0f, Mathf.Clamp01(m_angularDamping * 10f * fixedDeltaTime)), 0f);
     }
 
     /// <summary>The owner of a ship is the player who steers it, or else a player aboard.</summary>

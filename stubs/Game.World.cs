@@ -74,7 +74,7 @@ public static class GameWorld
         Player player = Object.Instantiate(Prefab("Player"), new Vector3(helm.x, karve.GetDeckHeight(), helm.z), Quaternion.identity).GetComponent<Player>();
         Player.m_localPlayer = player;
         player.transform.SetParent(karve.transform, true);
-        net.m_peers.Add(new ZNetPeer { m_uid = LocalSessionID, m_characterID = player.GetZDOID(), m_refPos = player.transform.position, m_playerName = player.GetPlayerName() });
+        net.m_peers.Add(new ZNetPeer { m_uid = LocalSessionID, m_characterID = player.GetZDOID(), m_refPos = player.transform.position });
         GameObject cameraObject = new GameObject("Main Camera");
         cameraObject.AddComponent<Camera>();
         cameraObject.AddComponent<GameCamera>();
@@ -96,7 +96,7 @@ public static class GameWorld
         ZDO zdo = player.GetComponent<ZNetView>().GetZDO();
         zdo.SetOwner(uid);
         zdo.Set("AtlasPirateShipsInstalled", modded);
-        ZNet.instance.m_peers.Add(new ZNetPeer { m_uid = uid, m_characterID = zdo.m_uid, m_refPos = position, m_playerName = "Peer" + uid });
+        ZNet.instance.m_peers.Add(new ZNetPeer { m_uid = uid, m_characterID = zdo.m_uid, m_refPos = position });
         return player;
     }
 
