@@ -260,7 +260,7 @@ public class ZPackage
 }
 
 /// <summary>Named calls with a sender id: every call made on this peer is delivered to its own handlers.</summary>
-public class RpcTable
+internal class RpcTable
 {
     private readonly Dictionary<string, Action<long, object[]>> m_handlers = new Dictionary<string, Action<long, object[]>>();
 

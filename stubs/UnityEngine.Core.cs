@@ -396,6 +396,7 @@ namespace UnityEngine
         private static readonly List<Coroutine> s_coroutines = new List<Coroutine>();
         private static readonly List<(Object obj, float when)> s_destroyQueue = new List<(Object, float)>();
         private static readonly Dictionary<(Type, string), MethodInfo> s_messages = new Dictionary<(Type, string), MethodInfo>();
+        private static readonly Dictionary<Type, int> s_orders = new Dictionary<Type, int>();
         private static float s_fixedAccumulator;
 
         internal static bool CreatingAssets;
@@ -549,16 +550,14 @@ namespace UnityEngine
             Collect(go, true, typeof(MonoBehaviour), behaviours);
             foreach (MonoBehaviour mb in behaviours)
             {
-                if (!mb.gameObject.activeInHierarchy && !wasActive)
+                // Only what sits on an active branch below the changed object changes with it.
+                if (!ActiveBelow(mb.gameObject, go))
                 {
                     continue;
                 }
                 if (go.activeInHierarchy)
                 {
-                    if (mb.gameObject.activeInHierarchy)
-                    {
-                        Awake(mb);
-                    }
+                    Awake(mb);
                 }
                 else if (mb.enabled && s_awoken.Contains(mb))
                 {
@@ -566,6 +565,18 @@ namespace UnityEngine
                     StopCoroutines(mb);
                 }
             }
+        }
+
+        private static bool ActiveBelow(GameObject child, GameObject top)
+        {
+            for (Transform t = child.transform; t != top.transform; t = t.parent)
+            {
+                if (!t.gameObject.activeSelf)
+                {
+                    return false;
+                }
+            }
+            return true;
         }
 
         internal static MethodInfo Message(Type type, string name)
@@ -622,7 +633,16 @@ namespace UnityEngine
             }
         }
 
-        private static int Order(MonoBehaviour mb) => mb.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
+        private static int Order(MonoBehaviour mb)
+        {
+            Type type = mb.GetType();
+            if (!s_orders.TryGetValue(type, out int order))
+            {
+                order = type.GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
+                s_orders[type] = order;
+            }
+            return order;
+        }
 
         private static List<MonoBehaviour> Active()
         {
@@ -907,7 +927,6 @@ namespace UnityEngine
 
         private static void Wake(GameObject copy, bool asAsset)
         {
-            List<GameObject> all = new List<GameObject>();
             List<Transform> transforms = new List<Transform>();
             Collect(copy, true, typeof(Transform), transforms);
             foreach (Transform t in transforms)
