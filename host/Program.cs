@@ -66,9 +66,9 @@ internal static class Program
                     break;
                 }
                 // The player's attack, as the game takes a mouse click.
-                if (typed == "attack")
+                if (typed == "attack" || typed == "attack hull")
                 {
-                    Console.WriteLine(GameWorld.PlayerAttack() ? "You attack." : "Nothing to attack within 40 m.");
+                    Console.WriteLine(GameWorld.PlayerAttack(typed == "attack hull") ? "You attack." : "Nothing to attack within 40 m.");
                     continue;
                 }
                 // The helm, as the game's keys: sail stop|back|slow|half|full, and turn <degrees>.

@@ -150,7 +150,7 @@ public static class GameWorld
     /// The player's attack, as a click: at the nearest enemy creature or other ship's hull within 40 m, with the
     /// axe when it is within reach and otherwise a shot of the bow. False when there is nothing to attack.
     /// </summary>
-    public static bool PlayerAttack()
+    public static bool PlayerAttack(bool hullOnly = false)
     {
         Player player = Player.m_localPlayer;
         if (player == null || player.IsDead())
@@ -160,10 +160,11 @@ public static class GameWorld
         Vector3 eye = player.transform.position + Vector3.up * 1.5f;
         Ship own = player.GetStandingOnShip();
         Character creature = Character.GetAllCharacters()
-            .Where(c => c != player && !c.IsDead() && BaseAI.IsEnemy(player, c) && Vector3.Distance(c.transform.position, eye) <= 40f)
+            .Where(c => !hullOnly && c != player && !c.IsDead() && BaseAI.IsEnemy(player, c) && Vector3.Distance(c.transform.position, eye) <= 40f)
             .OrderBy(c => Vector3.Distance(c.transform.position, eye)).FirstOrDefault();
-        WearNTear hull = Object.FindObjectsByType<WearNTear>(FindObjectsSortMode.None)
-            .Where(w => w.GetComponent<Ship>() != null && w.GetComponent<Ship>() != own && Vector3.Distance(w.transform.position, eye) <= 40f)
+        // A disabled WearNTear still takes the hits that reach its hull, so hulls are found through their ships.
+        WearNTear hull = Ship.GetAllShips().Where(s => s != own).Select(s => s.GetComponent<WearNTear>())
+            .Where(w => w != null && Vector3.Distance(w.transform.position, eye) <= 40f)
             .OrderBy(w => Vector3.Distance(w.transform.position, eye)).FirstOrDefault();
         Vector3 aim;
         if (creature != null && (hull == null || Vector3.Distance(creature.transform.position, eye) <= Vector3.Distance(hull.transform.position, eye)))
