@@ -195,7 +195,8 @@ namespace AtlasPirateShips
                     continue;
                 }
 
-                Vector3 delta = anchor.transform.position - center;
+                // A crewman with a home ship is measured at its hull, so both load and unload together.
+                Vector3 delta = (anchor._ship != null ? anchor._ship.transform.position : anchor.transform.position) - center;
                 delta.y = 0f;
                 if (delta.sqrMagnitude > radiusSqr) {
                     continue;

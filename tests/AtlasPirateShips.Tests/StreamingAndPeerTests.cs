@@ -42,6 +42,27 @@ namespace AtlasPirateShips.Tests
         }
 
         [Fact]
+        public void CrewNearerThanTheirHullUnloadWithItAndComeBackAboard()
+        {
+            Player player = _game.StartWorld("defeated_eikthyr");
+            PirateShipController pirate = _game.SpawnOne("pirates_spawn1");
+            ZDO ship = GameFixture.Zdo(pirate);
+            ZDO[] crew = Object.FindObjectsByType<PirateCrewAnchor>(FindObjectsSortMode.None).Select(GameFixture.Zdo).ToArray();
+            // The player just beyond 300 m of the hull, on the side of the crewman farthest from its centre, who is still within it.
+            Vector3 hull = pirate.transform.position;
+            Vector3 side = crew.Select(zdo => zdo.GetPosition() - hull).Select(offset => new Vector3(offset.x, 0f, offset.z)).OrderByDescending(offset => offset.magnitude).First();
+            Vector3 shift = hull + side.normalized * (300f + side.magnitude / 2f) - player.transform.position;
+            player.GetStandingOnShip().transform.position += new Vector3(shift.x, 0f, shift.z);
+            _game.Step(0.05f);
+            Assert.Empty(GameFixture.Ships());
+            MoveAwayFrom(player, ship.GetPosition(), 120f);
+            _game.Step(2f);
+            Assert.Single(GameFixture.Ships());
+            Assert.Equal(crew.Length, Object.FindObjectsByType<PirateCrewAnchor>(FindObjectsSortMode.None).Length);
+            Assert.All(crew, zdo => Assert.False(zdo.GetBool("AtlasPirateCrewReleased")));
+        }
+
+        [Fact]
         public void ShipWithinThreeHundredMetresStaysLoaded()
         {
             Player player = _game.StartWorld("defeated_eikthyr");
