@@ -115,10 +115,17 @@ public class Character : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual string GetHoverName() => m_name;
 
-    /// <summary>The ship whose deck this character stands on: its hull bounds hold the character's feet.</summary>
+    /// <summary>
+    /// The ship whose deck this character stands on: its hull bounds hold the character's feet. Only the peer that
+    /// owns a character simulates its ground contact, so for others' characters there is none.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public Ship GetStandingOnShip()
     {
+        if (m_nview != null && !m_nview.IsOwner())
+        {
+            return null;
+        }
         foreach (Ship ship in Ship.GetAllShips())
         {
             if (ship.IsOnDeck(transform.position))
@@ -305,8 +312,8 @@ public class Player : Humanoid
 
     public string GetPlayerName() => m_playerName;
 
-    /// <summary>How many ship volumes the player is inside: one while over the deck of a ship.</summary>
-    public int InNumShipVolumes => GetStandingOnShip() != null ? 1 : 0;
+    /// <summary>How many ships' trigger volumes the player is inside, kept by the ships as the player enters and leaves.</summary>
+    public int InNumShipVolumes { get; internal set; }
 
     public Ship GetControlledShip() => m_controlledShip;
 

@@ -112,11 +112,14 @@ public class ZDOMan
 
     public static long GetSessionID() => s_sessionID;
 
-    public ZDO CreateNewZDO(Vector3 position, int prefabHash)
+    public ZDO CreateNewZDO(Vector3 position, int prefabHash) => CreateNewZDO(s_sessionID, position, prefabHash);
+
+    /// <summary>A new object created by the given peer: its id carries that peer's id, and that peer owns it.</summary>
+    internal ZDO CreateNewZDO(long userID, Vector3 position, int prefabHash)
     {
-        ZDO zdo = new ZDO { m_uid = new ZDOID(s_sessionID, m_nextUid++), m_prefab = prefabHash };
+        ZDO zdo = new ZDO { m_uid = new ZDOID(userID, m_nextUid++), m_prefab = prefabHash };
         zdo.SetPosition(position);
-        zdo.SetOwner(s_sessionID);
+        zdo.SetOwner(userID);
         m_objectsByID[zdo.m_uid] = zdo;
         return zdo;
     }

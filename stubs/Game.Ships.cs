@@ -150,12 +150,17 @@ public class Ship : MonoBehaviour
         if (player != null && !m_players.Contains(player))
         {
             m_players.Add(player);
+            player.InNumShipVolumes++;
         }
     }
 
     private void OnTriggerExit(Collider collider)
     {
-        m_players.Remove(collider.GetComponent<Player>());
+        Player player = collider.GetComponent<Player>();
+        if (player != null && m_players.Remove(player))
+        {
+            player.InNumShipVolumes--;
+        }
     }
 }
 

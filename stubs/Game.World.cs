@@ -92,9 +92,10 @@ public static class GameWorld
     /// <summary>Another player joins from a peer of its own, standing at the position; modded peers run this plug-in too.</summary>
     public static Player AddPeer(long uid, Vector3 position, bool modded)
     {
+        // The remote player's object is that peer's own: created there, it carries its id.
+        ZDO zdo = ZDOMan.instance.CreateNewZDO(uid, position, "Player".GetStableHashCode());
+        ZNetView.s_initZDO = zdo;
         Player player = Object.Instantiate(Prefab("Player"), position, Quaternion.identity).GetComponent<Player>();
-        ZDO zdo = player.GetComponent<ZNetView>().GetZDO();
-        zdo.SetOwner(uid);
         zdo.Set("AtlasPirateShipsInstalled", modded);
         ZNet.instance.m_peers.Add(new ZNetPeer { m_uid = uid, m_characterID = zdo.m_uid, m_refPos = position });
         return player;

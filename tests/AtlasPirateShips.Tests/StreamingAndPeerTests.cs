@@ -88,5 +88,31 @@ namespace AtlasPirateShips.Tests
             Assert.Contains(_game.Log, line => line.StartsWith("A player disconnected; handed "));
             Assert.NotNull(ZDOMan.instance.GetZDO(ship.m_uid));
         }
+
+        [Fact]
+        public void RemotePlayerWithoutThePlugInAboardAPirateShipDoesNotTakeItOver()
+        {
+            Player player = _game.StartWorld("defeated_eikthyr");
+            PirateShipController pirate = _game.SpawnOne("pirates_spawn1");
+            Vector3 at = pirate.transform.position;
+            MoveAwayFrom(player, at, 60f);
+            Player remote = GameWorld.AddPeer(2002L, new Vector3(at.x, pirate.GetComponent<Ship>().GetDeckHeight(), at.z), false);
+            remote.transform.SetParent(pirate.transform, true);
+            _game.Step(2f);
+            Assert.Equal(ZDOMan.GetSessionID(), GameFixture.Zdo(pirate).GetOwner());
+        }
+
+        [Fact]
+        public void RemoteModdedPlayerCountsAboardThroughTheShipVolumeUntilLeavingIt()
+        {
+            _game.StartWorld("defeated_eikthyr");
+            Ship other = Object.Instantiate(GameWorld.Prefab("Karve"), new Vector3(40f, ZoneSystem.m_waterLevel, 0f), Quaternion.identity).GetComponent<Ship>();
+            Player remote = GameWorld.AddPeer(2002L, new Vector3(40f, other.GetDeckHeight(), 0f), true);
+            _game.Step(1f);
+            Assert.Contains(_game.Run("pirates_spawntimer"), line => line.Contains("Sailing state seen by this game: 2 eligible occupied ship(s)"));
+            remote.transform.position = new Vector3(40f, ZoneSystem.m_waterLevel - 1f, 20f);
+            _game.Step(1f);
+            Assert.Contains(_game.Run("pirates_spawntimer"), line => line.Contains("Sailing state seen by this game: 1 eligible occupied ship(s)"));
+        }
     }
 }
