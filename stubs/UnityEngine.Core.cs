@@ -1011,7 +1011,7 @@ namespace UnityEngine
                     return listCopy;
             }
             Type type = value.GetType();
-            if (depth < 4 && type.IsClass && type.IsSerializable && !type.Namespace?.StartsWith("System") == true)
+            if (depth < 4 && type.IsClass && type.IsSerializable && type.Namespace?.StartsWith("System") != true)
             {
                 object copy = Activator.CreateInstance(type, true);
                 foreach (FieldInfo field in Fields(type))
