@@ -701,8 +701,6 @@ public class SEMan
     private readonly HashSet<int> m_effects = new HashSet<int>();
 
     public bool HaveStatusEffect(int nameHash) => m_effects.Contains(nameHash);
-
-
 }
 
 public class ZSyncAnimation : MonoBehaviour

@@ -88,21 +88,19 @@ public class Inventory
         int left = item.m_stack;
         foreach (ItemDrop.ItemData existing in m_inventory.Where(i => i.m_shared.m_name == item.m_shared.m_name))
         {
-            int room = existing.m_shared.m_maxStackSize - existing.m_stack;
-            int moved = Mathf.Min(room, left);
-            existing.m_stack += Mathf.Max(0, moved);
-            left -= Mathf.Max(0, moved);
+            int moved = Mathf.Max(0, Mathf.Min(existing.m_shared.m_maxStackSize - existing.m_stack, left));
+            existing.m_stack += moved;
+            left -= moved;
         }
         if (left <= 0)
         {
             return true;
         }
+        item.m_stack = left;
         if (m_inventory.Count >= m_width * m_height)
         {
-            item.m_stack = left;
             return false;
         }
-        item.m_stack = left;
         m_inventory.Add(item);
         return true;
     }

@@ -94,8 +94,7 @@ public static class GameWorld
     {
         // The remote player's object is that peer's own: created there, it carries its id.
         ZDO zdo = ZDOMan.instance.CreateNewZDO(uid, position, "Player".GetStableHashCode());
-        ZNetView.s_initZDO = zdo;
-        Player player = Object.Instantiate(Prefab("Player"), position, Quaternion.identity).GetComponent<Player>();
+        Player player = ZNetScene.instance.CreateObject(zdo).GetComponent<Player>();
         zdo.Set("AtlasPirateShipsInstalled", modded);
         ZNet.instance.m_peers.Add(new ZNetPeer { m_uid = uid, m_characterID = zdo.m_uid, m_refPos = position });
         return player;
@@ -120,31 +119,39 @@ public static class GameWorld
     /// <summary>The player takes the helm and sets the sail, as with the game's keys: stop, back, slow, half or full.</summary>
     public static bool SetSail(string setting)
     {
-        Player player = Player.m_localPlayer;
-        Ship ship = player == null ? null : player.GetStandingOnShip();
-        if (ship == null || !Enum.TryParse(setting, true, out Ship.Speed speed))
+        if (!Enum.TryParse(setting, true, out Ship.Speed speed))
         {
             return false;
         }
-        player.m_controlledShip = ship;
-        ship.SetSpeed(speed);
-        return true;
+        Ship ship = TakeHelm();
+        ship?.SetSpeed(speed);
+        return ship != null;
     }
 
     /// <summary>The player at the helm turns the ship by the given degrees.</summary>
     public static bool Turn(float degrees)
     {
-        Player player = Player.m_localPlayer;
-        Ship ship = player == null ? null : player.GetStandingOnShip();
+        Ship ship = TakeHelm();
         if (ship == null)
         {
             return false;
         }
-        player.m_controlledShip = ship;
         ship.transform.rotation = Quaternion.AngleAxis(degrees, Vector3.up) * ship.transform.rotation;
         Rigidbody body = ship.GetComponent<Rigidbody>();
         body.linearVelocity = Quaternion.AngleAxis(degrees, Vector3.up) * body.linearVelocity;
         return true;
+    }
+
+    /// <summary>The local player takes the helm of the ship under him; null when there is none.</summary>
+    private static Ship TakeHelm()
+    {
+        Player player = Player.m_localPlayer;
+        Ship ship = player == null ? null : player.GetStandingOnShip();
+        if (ship != null)
+        {
+            player.m_controlledShip = ship;
+        }
+        return ship;
     }
 
     /// <summary>
@@ -164,9 +171,9 @@ public static class GameWorld
             .Where(c => !hullOnly && c != player && !c.IsDead() && BaseAI.IsEnemy(player, c) && Vector3.Distance(c.transform.position, eye) <= 40f)
             .OrderBy(c => Vector3.Distance(c.transform.position, eye)).FirstOrDefault();
         // A disabled WearNTear still takes the hits that reach its hull, so hulls are found through their ships.
-        WearNTear hull = Ship.GetAllShips().Where(s => s != own).Select(s => s.GetComponent<WearNTear>())
-            .Where(w => w != null && Vector3.Distance(w.transform.position, eye) <= 40f)
-            .OrderBy(w => Vector3.Distance(w.transform.position, eye)).FirstOrDefault();
+        Ship hull = Ship.GetAllShips()
+            .Where(s => s != own && s.GetComponent<WearNTear>() != null && Vector3.Distance(s.transform.position, eye) <= 40f)
+            .OrderBy(s => Vector3.Distance(s.transform.position, eye)).FirstOrDefault();
         Vector3 aim;
         if (creature != null && (hull == null || Vector3.Distance(creature.transform.position, eye) <= Vector3.Distance(hull.transform.position, eye)))
         {
@@ -174,8 +181,7 @@ public static class GameWorld
         }
         else if (hull != null)
         {
-            Ship ship = hull.GetComponent<Ship>();
-            aim = new Vector3(hull.transform.position.x, ship.GetDeckHeight() - 0.3f, hull.transform.position.z);
+            aim = new Vector3(hull.transform.position.x, hull.GetDeckHeight() - 0.3f, hull.transform.position.z);
             creature = null;
         }
         else

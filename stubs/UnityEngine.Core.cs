@@ -216,12 +216,7 @@ namespace UnityEngine
             EngineLoop.Collect(this, includeInactive, typeof(T), results);
         }
 
-        public Component GetComponentInChildren(Type type, bool includeInactive = false)
-        {
-            List<Component> result = new List<Component>();
-            EngineLoop.Collect(this, includeInactive, type, result);
-            return result.FirstOrDefault();
-        }
+        public Component GetComponentInChildren(Type type, bool includeInactive = false) => GetComponentsInChildren(type, includeInactive).FirstOrDefault();
 
         public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)
         {
