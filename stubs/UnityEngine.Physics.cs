@@ -374,13 +374,14 @@ namespace UnityEngine
             }
             List<Collider> colliders = All().ToList();
             List<Bounds> bounds = colliders.Select(c => c.bounds).ToList();
+            List<Rigidbody> bodies = colliders.Select(c => c.attachedRigidbody).ToList();
             HashSet<(Collider, Collider)> touching = new HashSet<(Collider, Collider)>();
             for (int i = 0; i < colliders.Count; i++)
             {
                 for (int j = i + 1; j < colliders.Count; j++)
                 {
                     Collider a = colliders[i], b = colliders[j];
-                    Rigidbody ra = a.attachedRigidbody, rb = b.attachedRigidbody;
+                    Rigidbody ra = bodies[i], rb = bodies[j];
                     if ((ra == null && rb == null) || ra == rb || s_ignored.Contains((a, b)) || !bounds[i].Intersects(bounds[j]))
                     {
                         continue;
