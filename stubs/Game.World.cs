@@ -155,8 +155,9 @@ public static class GameWorld
     }
 
     /// <summary>
-    /// The player's attack, as a click: at the nearest enemy creature or other ship's hull within 40 m, with the
-    /// axe when it is within reach and otherwise a shot of the bow. False when there is nothing to attack.
+    /// The player's attack, as a click: at the nearest enemy creature within 40 m, or at the nearest other ship's
+    /// hull within 40 m when there is no such enemy or <paramref name="hullOnly"/> is set; with the axe when it is
+    /// within reach and otherwise a shot of the bow. False when there is nothing to attack.
     /// </summary>
     public static bool PlayerAttack(bool hullOnly = false)
     {
@@ -175,14 +176,13 @@ public static class GameWorld
             .Where(s => s != own && s.GetComponent<WearNTear>() != null && Vector3.Distance(s.transform.position, eye) <= 40f)
             .OrderBy(s => Vector3.Distance(s.transform.position, eye)).FirstOrDefault();
         Vector3 aim;
-        if (creature != null && (hull == null || Vector3.Distance(creature.transform.position, eye) <= Vector3.Distance(hull.transform.position, eye)))
+        if (creature != null)
         {
             aim = creature.transform.position + Vector3.up;
         }
         else if (hull != null)
         {
             aim = new Vector3(hull.transform.position.x, hull.GetDeckHeight() - 0.3f, hull.transform.position.z);
-            creature = null;
         }
         else
         {
