@@ -778,10 +778,21 @@ namespace AtlasPirateShips
 
         private void RPC_Cleanup(long sender)
         {
+            // Another peer's order is taken from the server, and on the server from an admin,
+            // whose order the server then passes on to every peer.
+            bool fromServer = sender == ZDOMan.GetSessionID() || sender == ZRoutedRpc.instance.GetServerPeerID();
+            if (!fromServer && !(IsServer() && IsAdminPeer(sender))) return;
             int removedShips;
             int removedCrew;
             int removedUnloadedZdos;
-            CleanupActivePirates(out removedShips, out removedCrew, out removedUnloadedZdos);
+            if (fromServer) CleanupActivePirates(out removedShips, out removedCrew, out removedUnloadedZdos);
+            else CleanupActivePiratesEverywhere(out removedShips, out removedCrew, out removedUnloadedZdos);
+        }
+
+        private static bool IsAdminPeer(long uid)
+        {
+            ZNetPeer peer = ZNet.instance == null ? null : ZNet.instance.GetPeer(uid);
+            return peer != null && peer.m_socket != null && ZNet.instance.IsAdmin(peer.m_socket.GetHostName());
         }
     }
 }

@@ -152,9 +152,25 @@ public class ZDOMan
     }
 }
 
+public interface ISocket
+{
+    string GetHostName();
+}
+
+/// <summary>A peer's connection, named by the peer's id.</summary>
+internal class PeerSocket : ISocket
+{
+    private readonly long m_uid;
+
+    internal PeerSocket(long uid) { m_uid = uid; }
+
+    public string GetHostName() => m_uid.ToString();
+}
+
 public class ZNetPeer
 {
     public long m_uid;
+    public ISocket m_socket;
     public Vector3 m_refPos;
     public ZDOID m_characterID;
     public bool m_ready = true;
@@ -179,6 +195,9 @@ public class ZNet : MonoBehaviour
     internal bool m_isServer = true;
     internal bool m_isAdmin = true;
 
+    /// <summary>The host names of the players the server counts as admins.</summary>
+    internal readonly HashSet<string> m_adminList = new HashSet<string>();
+
     /// <summary>A new world starts in the morning: a third of the way through its first day.</summary>
     private const double WorldStartSeconds = 400.0;
 
@@ -202,7 +221,7 @@ public class ZNet : MonoBehaviour
             ZDOMan.instance?.RemoveOrphanNonPersistentZDOS();
         }
         Player local = Player.m_localPlayer;
-        ZNetPeer self = m_peers.FirstOrDefault(p => p.m_uid == ZDOMan.GetSessionID());
+        ZNetPeer self = GetPeer(ZDOMan.GetSessionID());
         if (self != null && local != null)
         {
             self.m_refPos = local.transform.position;
@@ -220,6 +239,10 @@ public class ZNet : MonoBehaviour
     public double GetTimeSeconds() => GetTime().Ticks / 10000000.0;
 
     public List<ZNetPeer> GetPeers() => m_peers.ToList();
+
+    public ZNetPeer GetPeer(long uid) => m_peers.FirstOrDefault(p => p.m_uid == uid);
+
+    public bool IsAdmin(string hostName) => m_adminList.Contains(hostName);
 
     public List<PlayerInfo> GetPlayerList()
     {
@@ -293,6 +316,12 @@ public class ZRoutedRpc
     public void Register(string name, Action<long> f) => m_table.Add(name, (sender, args) => f(sender));
 
     public void Register<T>(string name, Action<long, T> f) => m_table.Add(name, (sender, args) => f(sender, (T)args[0]));
+
+    /// <summary>This stand-in's own peer is the server.</summary>
+    public long GetServerPeerID() => ZDOMan.GetSessionID();
+
+    /// <summary>A call that another peer routed to this one: it arrives on the next network update.</summary>
+    internal void Receive(long sender, string methodName, params object[] parameters) => m_pending.Add((sender, methodName, parameters));
 
     public void InvokeRoutedRPC(string methodName, params object[] parameters) => InvokeRoutedRPC(ZDOMan.GetSessionID(), methodName, parameters);
 

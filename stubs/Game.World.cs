@@ -96,14 +96,14 @@ public static class GameWorld
         ZDO zdo = ZDOMan.instance.CreateNewZDO(uid, position, "Player".GetStableHashCode());
         Player player = ZNetScene.instance.CreateObject(zdo).GetComponent<Player>();
         zdo.Set("AtlasPirateShipsInstalled", modded);
-        ZNet.instance.m_peers.Add(new ZNetPeer { m_uid = uid, m_characterID = zdo.m_uid, m_refPos = position });
+        ZNet.instance.m_peers.Add(new ZNetPeer { m_uid = uid, m_socket = new PeerSocket(uid), m_characterID = zdo.m_uid, m_refPos = position });
         return player;
     }
 
     /// <summary>A peer leaves: its player goes with it, its other objects stay until the server removes the orphans.</summary>
     public static void RemovePeer(long uid)
     {
-        ZNetPeer peer = ZNet.instance.m_peers.FirstOrDefault(p => p.m_uid == uid);
+        ZNetPeer peer = ZNet.instance.GetPeer(uid);
         if (peer == null)
         {
             return;

@@ -94,6 +94,22 @@ namespace AtlasPirateShips.Tests
         }
 
         [Fact]
+        public void CleanupOrderedByAnotherPeerRunsOnlyForAnAdmin()
+        {
+            _game.StartWorld("defeated_eikthyr");
+            _game.Run("pirates_spawn1", 2f);
+            GameWorld.AddPeer(2002L, new Vector3(5f, 0f, 0f), true);
+            ZNetPeer peer = ZNet.instance.GetPeer(2002L);
+            ZRoutedRpc.instance.Receive(peer.m_uid, "AtlasPirates_Cleanup");
+            _game.Step(0.5f);
+            Assert.Single(GameFixture.Ships());
+            ZNet.instance.m_adminList.Add(peer.m_socket.GetHostName());
+            ZRoutedRpc.instance.Receive(peer.m_uid, "AtlasPirates_Cleanup");
+            _game.Step(0.5f);
+            Assert.Empty(GameFixture.Ships());
+        }
+
+        [Fact]
         public void SpawnFailsWithItsOwnMessageWithNoOceanNear()
         {
             _game.StartWorld("defeated_eikthyr");
