@@ -309,7 +309,10 @@ namespace AtlasPirateShips
                 bool pirateAround = _wasActive && !ashoreExpired
                     && Time.time >= _cutoffQuietUntil
                     && PirateShipController.AnyShipNear(position, PiratesAroundRange);
-                shouldBeActive = aiPressure || pirateBoarded || pirateAround;
+                // An engaged ship still in range, or an attack or a living pirate near within
+                // HoldSeconds, holds the music as well.
+                bool engaged = EngagedShips.Count > 0 || (Time.time - _lastLocalAttack) < HoldSeconds;
+                shouldBeActive = aiPressure || engaged || pirateBoarded || pirateAround;
                 if (shouldBeActive)
                 {
                     _lastHeldAt = Time.time;

@@ -69,6 +69,21 @@ namespace AtlasPirateShips.Tests
         }
 
         [Fact]
+        public void BattleMusicStartsWhenACrewmanStrikesThePlayerBeforeAnyShipTargetsHim()
+        {
+            Player player = _game.StartWorld("defeated_eikthyr");
+            _game.SpawnOne("pirates_spawn1");
+            _game.Step(1f);
+            Assert.Null(MusicMan.instance.CurrentMusic);
+            HitData hit = new HitData { m_point = player.transform.position };
+            hit.m_damage.m_slash = 1f;
+            hit.SetAttacker(Object.FindObjectsByType<PirateCrewAnchor>(FindObjectsSortMode.None).First().GetComponent<Character>());
+            player.Damage(hit);
+            _game.Step(1f);
+            Assert.Equal("atlas_pirate_battle", MusicMan.instance.CurrentMusic?.m_name);
+        }
+
+        [Fact]
         public void MissingMusicFileIsReportedAndLeavesTheMusicOff()
         {
             FieldInfo loadStarted = typeof(PirateBattleMusic).GetField("_loadStarted", BindingFlags.Static | BindingFlags.NonPublic);
