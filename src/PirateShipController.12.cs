@@ -179,9 +179,8 @@ internal sealed partial class PirateShipController : MonoBehaviour
                 // Test/debug configs can deliberately set a pursuit-boost multiplier above 3x;
                 // keep that responsiveness from being clamped back to the default cap.
                 capSpeed = Mathf.Min(capSpeed, Mathf.Max(desiredSpeed, targetShipSpeed + 3f * pursuitBoost));
-                // The cap is applied with Max, so it can raise the corner-reduced speed as well as
-                // hold it.
-                effectiveDesiredSpeed = Mathf.Max(effectiveDesiredSpeed, capSpeed);
+                // The cap only holds the speed down; it never raises the corner-reduced speed.
+                effectiveDesiredSpeed = Mathf.Min(effectiveDesiredSpeed, capSpeed);
             }
             else
             {

@@ -38,6 +38,20 @@ namespace AtlasPirateShips.Tests
         }
 
         [Fact]
+        public void RamBehindASlowPlayerShipKeepsNearItsPace()
+        {
+            Player player = _game.StartWorld("defeated_eikthyr");
+            PirateShipController pirate = _game.SpawnOne("pirates_spawn2");
+            GameFixture.Zdo(pirate).Set("AtlasPiratePlannedMovementMode", 1);
+            GameFixture.Zdo(pirate).Set("AtlasPirateBoardingRole", false);
+            GameWorld.SetSail("slow");
+            Transform karve = player.GetStandingOnShip().transform;
+            Assert.True(_game.StepUntil(() => Vector3.Dot(pirate.transform.forward, karve.forward) > 0.95f && Vector3.Dot(karve.position - pirate.transform.position, karve.forward) > 0f, 120f), "the ship never came up astern");
+            _game.Step(4f);
+            Assert.InRange(pirate.GetComponent<Rigidbody>().linearVelocity.magnitude, 0f, karve.GetComponent<Rigidbody>().linearVelocity.magnitude + 1.5f);
+        }
+
+        [Fact]
         public void BoardingShipLandsCrewOnThePlayersDeck()
         {
             Player player = _game.StartWorld("defeated_eikthyr");
