@@ -372,7 +372,7 @@ namespace AtlasPirateShips
             try
             {
                 object instance = method.IsStatic ? null : WorldGenerator.instance;
-                object[] args = deepNorth ? new object[] { position.x, position.y } : new object[] { position.x, position.z };
+                object[] args = new object[] { position.x, position.z };
                 return method.Invoke(instance, args) is bool value && value;
             }
             catch { return false; }

@@ -489,6 +489,10 @@ namespace AtlasPirateShips
                 _character = character;
                 ActivePirateCharacters.Add(character);
                 ActivePiratesByObject[gameObject] = character;
+                AnchorsByCharacter[character] = this;
+                if (_zanim != null)
+                    AnchorsByZAnim[_zanim] = this;
+                RegisterCaptainTitle();
             }
         }
 
@@ -1415,12 +1419,14 @@ namespace AtlasPirateShips
                 _homeIdleUntil = -1f;
             }
 
-            // Publish only a meaningfully new goal.
-            if ((goal - _homeWalkGoal).sqrMagnitude < 0.09f) {
+            // Publish only a goal meaningfully new here or to the replicated one.
+            ZDO zdo = _view == null ? null : _view.GetZDO();
+            Vector3 published = zdo == null ? goal : new Vector3(zdo.GetFloat("AtlasPirateCrewHomeGoalX"),
+                zdo.GetFloat("AtlasPirateCrewHomeGoalY"), zdo.GetFloat("AtlasPirateCrewHomeGoalZ"));
+            if ((goal - _homeWalkGoal).sqrMagnitude < 0.09f && (goal - published).sqrMagnitude < 0.09f) {
                 return;
             }
             _homeWalkGoal = goal;
-            ZDO zdo = _view == null ? null : _view.GetZDO();
             if (zdo != null) {
                 zdo.Set("AtlasPirateCrewHomeGoalX", goal.x);
                 zdo.Set("AtlasPirateCrewHomeGoalY", goal.y);

@@ -1892,7 +1892,7 @@ namespace AtlasPirateShips
 
             // Same pattern as the helm: the owner replies "not granted", so pirate ship storage
             // cannot be opened remotely.
-            view.InvokeRPC(__0, "RPC_OpenResponse", false);
+            view.InvokeRPC(__0, "OpenRespons", false);
             return false;
         }
 
