@@ -172,7 +172,7 @@ public static class GameWorld
             .Where(c => !hullOnly && c != player && !c.IsDead() && BaseAI.IsEnemy(player, c) && Vector3.Distance(c.transform.position, eye) <= 40f)
             .OrderBy(c => Vector3.Distance(c.transform.position, eye)).FirstOrDefault();
         // A disabled WearNTear still takes the hits that reach its hull, so hulls are found through their ships.
-        Ship hull = Ship.GetAllShips()
+        Ship hull = creature != null ? null : Ship.GetAllShips()
             .Where(s => s != own && s.GetComponent<WearNTear>() != null && Vector3.Distance(s.transform.position, eye) <= 40f)
             .OrderBy(s => Vector3.Distance(s.transform.position, eye)).FirstOrDefault();
         Vector3 aim;
