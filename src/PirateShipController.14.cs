@@ -54,6 +54,7 @@ namespace AtlasPirateShips
         /// </summary>
         private float _lastSailModeChangeAt = -100f;
         private string _parallelInterceptPhase = "Acquire";
+
         private readonly Dictionary<Collider, float> _shipContacts = new Dictionary<Collider, float>();
         private readonly List<Collider> _invalidShipContacts = new List<Collider>();
         private readonly Collider[] _leviathanProbeBuffer = new Collider[96];
