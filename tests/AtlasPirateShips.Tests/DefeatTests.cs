@@ -16,14 +16,6 @@ namespace AtlasPirateShips.Tests
 
         public DefeatTests(GameFixture game) { _game = game; }
 
-        private static HitData Hit(Character attacker, float damage)
-        {
-            HitData hit = new HitData();
-            hit.m_damage.m_blunt = damage;
-            hit.SetAttacker(attacker);
-            return hit;
-        }
-
         private static List<Container> Spoils() =>
             Object.FindObjectsByType<Container>(FindObjectsSortMode.None).Where(chest => chest.m_name == "Pirate Spoils").ToList();
 
@@ -34,7 +26,7 @@ namespace AtlasPirateShips.Tests
             PirateShipController ship = _game.SpawnOne("pirates_spawn1");
             _game.Step(1f);
             ZDO zdo = GameFixture.Zdo(ship);
-            ship.GetComponent<WearNTear>().Damage(Hit(player, 10000f));
+            ship.GetComponent<WearNTear>().Damage(GameFixture.Hit(player, 10000f));
             _game.Step(0.5f);
             Assert.True(zdo.GetBool("AtlasPirateHullDefeated"));
             Assert.True(zdo.GetBool("AtlasPirateHullKilledByPlayer"));
@@ -61,7 +53,7 @@ namespace AtlasPirateShips.Tests
             PirateShipController ship = _game.SpawnOne("pirates_spawn1");
             _game.Step(1f);
             ZDO zdo = GameFixture.Zdo(ship);
-            ship.GetComponent<WearNTear>().Damage(Hit(null, 10000f));
+            ship.GetComponent<WearNTear>().Damage(GameFixture.Hit(null, 10000f));
             _game.Step(10f);
             Assert.True(zdo.GetBool("AtlasPirateSinking"));
             Assert.False(zdo.GetBool("AtlasPirateHullKilledByPlayer"));
@@ -80,10 +72,10 @@ namespace AtlasPirateShips.Tests
                 crew = Object.FindObjectsByType<PirateCrewAnchor>(FindObjectsSortMode.None).Select(anchor => anchor.GetComponent<Character>()).ToArray();
             }
             Assert.True(crew.Length >= 2);
-            crew[0].Damage(Hit(crew[1], 10000f));
+            crew[0].Damage(GameFixture.Hit(crew[1], 10000f));
             _game.Step(1f);
             Assert.Empty(Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None));
-            crew[1].Damage(Hit(player, 10000f));
+            crew[1].Damage(GameFixture.Hit(player, 10000f));
             _game.Step(1f);
             ItemDrop[] loot = Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None);
             Assert.NotEmpty(loot);
@@ -97,7 +89,7 @@ namespace AtlasPirateShips.Tests
             _game.Run("pirates_spawn3", 2f);
             List<PirateCrewAnchor> crew = Object.FindObjectsByType<PirateCrewAnchor>(FindObjectsSortMode.None).ToList();
             PirateCrewAnchor captain = crew.Single(anchor => GameFixture.Zdo(anchor).GetBool("AtlasPirateCaptain"));
-            captain.GetComponent<Character>().Damage(Hit(player, 10000f));
+            captain.GetComponent<Character>().Damage(GameFixture.Hit(player, 10000f));
             _game.Step(3f);
             Assert.DoesNotContain(Object.FindObjectsByType<PirateCrewAnchor>(FindObjectsSortMode.None), anchor => GameFixture.Zdo(anchor).GetBool("AtlasPirateCaptain"));
             _game.Step(4f);

@@ -89,6 +89,15 @@ namespace AtlasPirateShips.Tests
 
         public static ZDO Zdo(Component component) => component.GetComponent<ZNetView>().GetZDO();
 
+        /// <summary>A blow of the given damage, dealt by the attacker (null: by nobody).</summary>
+        public static HitData Hit(Character attacker, float damage)
+        {
+            HitData hit = new HitData();
+            hit.m_damage.m_blunt = damage;
+            hit.SetAttacker(attacker);
+            return hit;
+        }
+
         public void Step(float seconds, float frame = 0.05f)
         {
             for (float t = 0f; t < seconds - 1e-4f; t += frame)

@@ -75,10 +75,7 @@ namespace AtlasPirateShips.Tests
             _game.SpawnOne("pirates_spawn1");
             _game.Step(1f);
             Assert.Null(MusicMan.instance.CurrentMusic);
-            HitData hit = new HitData { m_point = player.transform.position };
-            hit.m_damage.m_slash = 1f;
-            hit.SetAttacker(Object.FindObjectsByType<PirateCrewAnchor>(FindObjectsSortMode.None).First().GetComponent<Character>());
-            player.Damage(hit);
+            player.Damage(GameFixture.Hit(Object.FindObjectsByType<PirateCrewAnchor>(FindObjectsSortMode.None).First().GetComponent<Character>(), 1f));
             _game.Step(1f);
             Assert.Equal("atlas_pirate_battle", MusicMan.instance.CurrentMusic?.m_name);
         }
