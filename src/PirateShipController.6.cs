@@ -6,89 +6,88 @@ using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
-using Object = UnityEngine.Object;
 namespace AtlasPirateShips;
 internal sealed partial class PirateShipController : MonoBehaviour {
     internal void RecordPlayerRamCollision(Collision collision) {
-        if (!this._authority || (object)collision == null || (Object)this._body == (Object)null || this._sinking || this._hullDefeated) {
+        if (!_authority || collision == null || _body == null || _sinking || _hullDefeated) {
             return;
         }
         Ship ship = null;
-        if ((Object)collision.collider != (Object)null) {
-            ship = ((Component)collision.collider).GetComponentInParent<Ship>();
+        if (collision.collider != null) {
+            ship = collision.collider.GetComponentInParent<Ship>();
         }
 
-        if ((Object)ship == (Object)null && (Object)collision.rigidbody != (Object)null) {
-            ship = ((Component)collision.rigidbody).GetComponentInParent<Ship>();
+        if (ship == null && collision.rigidbody != null) {
+            ship = collision.rigidbody.GetComponentInParent<Ship>();
         }
 
         // Collisions with this ship itself or with another pirate ship never count as player rams.
-        if ((Object)ship == (Object)null || (Object)ship == (Object)this._ship || AtlasPirateShipsPlugin.IsPirateShip(ship)) {
+        if (ship == null || ship == _ship || AtlasPirateShipsPlugin.IsPirateShip(ship)) {
             return;
         }
 
         // A player ship with nobody aboard is ignored, because aggression has to name a player.
-        Player val = FindPlayerAboardShip(ship);
-        if ((Object)val == (Object)null) {
+        Player player = FindPlayerAboardShip(ship);
+        if (player == null) {
             return;
         }
 
         // When the collision carries no rigidbody, the ship's own body supplies the velocity
         // instead.
-        Rigidbody val2 = (((Object)collision.rigidbody != (Object)null) ? collision.rigidbody : PirateReflection.GetShipBody(ship));
-        if ((Object)val2 == (Object)null) {
+        Rigidbody shipBody = collision.rigidbody != null ? collision.rigidbody : PirateReflection.GetShipBody(ship);
+        if (shipBody == null) {
             return;
         }
 
         // The direction is flattened and skipped when the two ship origins sit within 0.1 m
         // horizontally, so Normalize never runs on a near-zero vector.
-        Vector3 val3 = ((Component)this).transform.position - ((Component)ship).transform.position;
-        val3.y = 0f;
+        Vector3 toPirate = transform.position - ship.transform.position;
+        toPirate.y = 0f;
         // A ram counts only when the player hull moves toward this ship faster than
         // RetreatSpeedFactor along the horizontal line between them, and the relative impact speed
         // is at least BoardingTransferExtraDistance; these constants are reused here as
         // thresholds.
-        if (!(val3.sqrMagnitude < 0.01f)) {
-            val3.Normalize();
-            Vector3 val4 = val2.linearVelocity;
-            val4.y = 0f;
+        if (!(toPirate.sqrMagnitude < 0.01f)) {
+            toPirate.Normalize();
+            Vector3 shipVelocity = shipBody.linearVelocity;
+            shipVelocity.y = 0f;
             Vector3 relativeVelocity = collision.relativeVelocity;
             relativeVelocity.y = 0f;
-            if (!(Vector3.Dot(val4, val3) < RetreatSpeedFactor) && !(relativeVelocity.magnitude < BoardingTransferExtraDistance)) {
-                this._recentPlayerRamPlayer = val;
-                this._recentPlayerRamShip = ship;
+            if (!(Vector3.Dot(shipVelocity, toPirate) < RetreatSpeedFactor) && !(relativeVelocity.magnitude < BoardingTransferExtraDistance)) {
+                _recentPlayerRamPlayer = player;
+                _recentPlayerRamShip = ship;
                 // The ram stays creditable for one second, so hull damage that lands just after
                 // the collision can still be attributed through RecordHullDamageSource.
-                this._recentPlayerRamUntil = Time.time + 1f;
-                if ((this.IsPirateBattleShip() || this.IsSpawnRoaming()) && !this._retreating) {
-                    this.NotifyPlayerAggression(val, ship, "player ram");
+                _recentPlayerRamUntil = Time.time + 1f;
+                if ((IsPirateBattleShip() || IsSpawnRoaming()) && !_retreating) {
+                    NotifyPlayerAggression(player, ship, "player ram");
                 }
             }
         }
     }
 
     private void TryHandlePlayerRam(Collision collision) {
-        this.RecordPlayerRamCollision(collision);
+        RecordPlayerRamCollision(collision);
     }
 
     internal void RecordHullDamageSource(Player? directPlayer, bool allowRecentRam = true) {
-        if (!this._authority || this._hullDefeated || this._sinking) {
+        if (!_authority || _hullDefeated || _sinking) {
             return;
         }
-        Player val = directPlayer;
-        Ship val2 = (((Object)directPlayer != (Object)null) ? PirateReflection.GetPlayerShip(directPlayer) : null);
+        Player player = directPlayer;
+        Ship playerShip = directPlayer != null ? PirateReflection.GetPlayerShip(directPlayer) : null;
         // With no direct attacker, a still-live ram window gives the credit to the ramming player,
         // unless that player has died since.
-        if ((Object)val == (Object)null && allowRecentRam && Time.time <= this._recentPlayerRamUntil && (Object)this._recentPlayerRamPlayer != (Object)null && !((Character)this._recentPlayerRamPlayer).IsDead()) {
-            val = this._recentPlayerRamPlayer;
-            val2 = this._recentPlayerRamShip;
+        if (player == null && allowRecentRam && Time.time <= _recentPlayerRamUntil && _recentPlayerRamPlayer != null && !_recentPlayerRamPlayer.IsDead()) {
+            player = _recentPlayerRamPlayer;
+            playerShip = _recentPlayerRamShip;
         }
         // This flag is overwritten on every call, so the hull-defeat credit always reflects the
         // last recorded source.
-        this._lastHullDamageCreditedToPlayer = (Object)val != (Object)null;
-        this._lastHullDamageSourceAt = Time.time;
-        if ((Object)val != (Object)null) {
-            this.NotifyPlayerAggression(val, val2, ((Object)directPlayer != (Object)null) ? "player attack on hull" : "player ram damage");
+        _lastHullDamageCreditedToPlayer = player != null;
+        _lastHullDamageSourceAt = Time.time;
+        if (player != null) {
+            NotifyPlayerAggression(player, playerShip, directPlayer != null ? "player attack on hull" : "player ram damage");
         }
     }
 
@@ -97,50 +96,50 @@ internal sealed partial class PirateShipController : MonoBehaviour {
     /// defeated; those cases leave the state untouched.
     /// </summary>
     internal bool NotifyHullDestroyed(HitData? killingHit) {
-        if (this._sinking) {
+        if (_sinking) {
             return true;
         }
-        if (!this._authority) {
+        if (!_authority) {
             return true;
         }
-        if (this._hullDefeated) {
+        if (_hullDefeated) {
             return true;
         }
-        if (this.AllHomeDefendersDefeated()) {
+        if (AllHomeDefendersDefeated()) {
             return true;
         }
         // A player killer is credited directly. A non-player killer clears player credit with no
         // ram fallback. A hit with no attacker may still fall back to a recent ram.
         if (killingHit != null) {
             try {
-                Character? val = killingHit.GetAttacker();
-                if (val is Player attacker) {
-                    this.RecordHullDamageSource(attacker, allowRecentRam: false);
-                } else if ((Object)val != (Object)null) {
-                    this.RecordHullDamageSource(null, allowRecentRam: false);
+                Character? killer = killingHit.GetAttacker();
+                if (killer is Player attacker) {
+                    RecordHullDamageSource(attacker, allowRecentRam: false);
+                } else if (killer != null) {
+                    RecordHullDamageSource(null, allowRecentRam: false);
                 } else {
-                    this.RecordHullDamageSource(null);
+                    RecordHullDamageSource(null);
                 }
             } catch {
             }
-        } else if (this._lastHullDamageSourceAt < 0f || Time.time - this._lastHullDamageSourceAt > 0.25f) {
-            this.RecordHullDamageSource(null, allowRecentRam: false);
+        } else if (_lastHullDamageSourceAt < 0f || Time.time - _lastHullDamageSourceAt > HullDestroySourceGraceSeconds) {
+            RecordHullDamageSource(null, allowRecentRam: false);
         }
 
-        this._hullDefeated = true;
-        this._hullDefeatKilledByPlayer = this._lastHullDamageCreditedToPlayer;
-        this._hullDefeatedSince = Time.time;
-        this._retreating = false;
-        this._battleRetreatReturning = false;
-        ZDO? cachedZdo = this.GetCachedZdo();
+        _hullDefeated = true;
+        _hullDefeatKilledByPlayer = _lastHullDamageCreditedToPlayer;
+        _hullDefeatedSince = Time.time;
+        _retreating = false;
+        _battleRetreatReturning = false;
+        ZDO? cachedZdo = GetCachedZdo();
         if (cachedZdo != null) {
             // The defeat and its player credit are written to the ZDO so other peers and reloads
             // see the same outcome.
             cachedZdo.Set("AtlasPirateHullDefeated", value: true);
-            cachedZdo.Set("AtlasPirateHullKilledByPlayer", this._hullDefeatKilledByPlayer);
+            cachedZdo.Set("AtlasPirateHullKilledByPlayer", _hullDefeatKilledByPlayer);
         }
-        if ((Object)this._plugin != (Object)null && this._plugin.IsVerboseLoggingEnabled) {
-            this._plugin.LogVerbose("Pirate hull destroyed; playerCredit=" + this._hullDefeatKilledByPlayer);
+        if (_plugin != null && _plugin.IsVerboseLoggingEnabled) {
+            _plugin.LogVerbose("Pirate hull destroyed; playerCredit=" + _hullDefeatKilledByPlayer);
         }
         return true;
     }
@@ -148,593 +147,593 @@ internal sealed partial class PirateShipController : MonoBehaviour {
     private void TryResumeBoardingRoleAgainstCurrentTarget() {
         // Boarding resumes only for an active boarding-role ship with a combat target, outside the
         // give-up cooldown, and not already boarding.
-        if (!this._authority || this._pilotLost || this._retreating || this._hullDefeated || this._sinking || this._movementMode == PirateMovementMode.Boarding || !this.HasBoardingRole() || (Object)this._targetShip == (Object)null || !this.HasCombatTarget() || Time.time < this._boardingGiveUpUntil) {
+        if (!_authority || _pilotLost || _retreating || _hullDefeated || _sinking || _movementMode == PirateMovementMode.Boarding || !HasBoardingRole() || _targetShip == null || !HasCombatTarget() || Time.time < _boardingGiveUpUntil) {
             return;
         }
-        int availableBoardingPartySize = this.GetAvailableBoardingPartySize(this._targetShip);
+        int availableBoardingPartySize = GetAvailableBoardingPartySize(_targetShip);
         // The reservation is attempted only after capacity is known to be positive, so an empty
         // party never holds the target.
-        if (availableBoardingPartySize <= 0 || !this.TryReserveBoardingTarget(this._targetShip)) {
+        if (availableBoardingPartySize <= 0 || !TryReserveBoardingTarget(_targetShip)) {
             return;
         }
-        this.SetMovementMode(PirateMovementMode.Boarding, true);
-        this.SelectClosestParallelSide(this._targetShip);
-        this._plugin?.LogVerbose("Boarding-role pirate reacquired its current target for boarding with capacity for " + availableBoardingPartySize + " boarder" + ((availableBoardingPartySize == 1) ? string.Empty : "s") + ".");
+        SetMovementMode(PirateMovementMode.Boarding, true);
+        SelectClosestParallelSide(_targetShip);
+        _plugin?.LogVerbose("Boarding-role pirate reacquired its current target for boarding with capacity for " + availableBoardingPartySize + " boarder" + ((availableBoardingPartySize == 1) ? string.Empty : "s") + ".");
     }
 
     private void BeginNewCombatTarget() {
-        this._boardingStationFailures = 0;
-        this._boardingFallbackCursor = 0;
-        this._ramAttackCommitted = false;
-        this._ramInterceptSide = 0f;
-        this._ramInterceptPhase = "Acquire";
-        this._parallelLaneEstablished = false;
-        this._parallelInterceptPhase = "Acquire";
-        this._pursuitStartedAt = Time.time;
-        this._lastEscapeDistance = -1f;
-        this._escapeIncreasingSince = -1f;
+        _boardingStationFailures = 0;
+        _boardingFallbackCursor = 0;
+        _ramAttackCommitted = false;
+        _ramInterceptSide = 0f;
+        _ramInterceptPhase = "Acquire";
+        _parallelLaneEstablished = false;
+        _parallelInterceptPhase = "Acquire";
+        _pursuitStartedAt = Time.time;
+        _lastEscapeDistance = -1f;
+        _escapeIncreasingSince = -1f;
         // Any reservation from the previous target is dropped before choosing a new mode, so this
         // ship can reserve the new target itself.
-        this.ReleaseBoardingTargetReservation();
-        int num = ((((Object)this._view != (Object)null && (object)this._view.GetZDO() != null) ? this._view.GetZDO().GetInt("AtlasPiratePlannedMovementMode", 0) : 0));
+        ReleaseBoardingTargetReservation();
+        int plannedMode = _view != null && _view.GetZDO() != null ? _view.GetZDO().GetInt("AtlasPiratePlannedMovementMode", 0) : 0;
         PirateMovementMode pirateMovementMode;
-        bool flag = this.HasBoardingRole();
-        int num2 = (flag ? this.GetAvailableBoardingPartySize(this._targetShip) : 0);
-        if (flag && num2 > 0 && Time.time >= this._boardingGiveUpUntil && this.TryReserveBoardingTarget(this._targetShip)) {
+        bool boardingRole = HasBoardingRole();
+        int availableBoardingPartySize = boardingRole ? GetAvailableBoardingPartySize(_targetShip) : 0;
+        if (boardingRole && availableBoardingPartySize > 0 && Time.time >= _boardingGiveUpUntil && TryReserveBoardingTarget(_targetShip)) {
             pirateMovementMode = PirateMovementMode.Boarding;
-            this._plugin?.LogVerbose("Boarding-role pirate reserved target with capacity for " + num2 + " boarder" + ((num2 == 1) ? string.Empty : "s") + "; captain remains aboard.");
+            _plugin?.LogVerbose("Boarding-role pirate reserved target with capacity for " + availableBoardingPartySize + " boarder" + ((availableBoardingPartySize == 1) ? string.Empty : "s") + "; captain remains aboard.");
         } else {
-            if (flag) {
-                if (num2 <= 0) {
-                    this._plugin?.LogVerbose("Boarding-role pirate has no eligible non-captain crew/target capacity; using normal combat behavior.");
+            if (boardingRole) {
+                if (availableBoardingPartySize <= 0) {
+                    _plugin?.LogVerbose("Boarding-role pirate has no eligible non-captain crew/target capacity; using normal combat behavior.");
                 } else {
-                    this._plugin?.LogVerbose("Boarding-role pirate could not reserve this target because another boarding party owns it or the target is in its post-party safety cooldown; using normal combat behavior.");
+                    _plugin?.LogVerbose("Boarding-role pirate could not reserve this target because another boarding party owns it or the target is in its post-party safety cooldown; using normal combat behavior.");
                 }
             }
             // A planned mode of 1 or 2 is used once and then reset to 0 in the ZDO, so later
             // targets roll randomly again.
-            if (num == 1 || num == 2) {
-                pirateMovementMode = (PirateMovementMode)num;
-                this._view.GetZDO().Set("AtlasPiratePlannedMovementMode", 0);
+            if (plannedMode == 1 || plannedMode == 2) {
+                pirateMovementMode = (PirateMovementMode)plannedMode;
+                _view.GetZDO().Set("AtlasPiratePlannedMovementMode", 0);
             } else {
                 // This is true only when fighting another pirate with no player target; in that
                 // case the pirate-battle ram chance applies instead of the normal one.
-                bool num3 = (Object)this._pirateTarget != (Object)null && (Object)this._target == (Object)null;
-                float num4 = (num3 ? Mathf.Clamp01(this._plugin.PirateBattleRamBehaviorChance.Value) : Mathf.Clamp01(this._plugin.RamBehaviorChance.Value));
-                if (!num3 && this.HasCultistSpecialist()) {
+                bool pirateOnlyTarget = _pirateTarget != null && _target == null;
+                float ramChance = pirateOnlyTarget ? Mathf.Clamp01(_plugin.PirateBattleRamBehaviorChance.Value) : Mathf.Clamp01(_plugin.RamBehaviorChance.Value);
+                if (!pirateOnlyTarget && HasCultistSpecialist()) {
                     // A cultist specialist raises the ram chance to at least RetreatSpeedFactor
                     // against player targets.
-                    num4 = Mathf.Max(num4, RetreatSpeedFactor);
+                    ramChance = Mathf.Max(ramChance, RetreatSpeedFactor);
                 }
-                pirateMovementMode = ((!(UnityEngine.Random.value < num4)) ? PirateMovementMode.Parallel : PirateMovementMode.Ram);
+                pirateMovementMode = !(UnityEngine.Random.value < ramChance) ? PirateMovementMode.Parallel : PirateMovementMode.Ram;
             }
         }
-        this.SetMovementMode(pirateMovementMode, true);
-        if ((pirateMovementMode == PirateMovementMode.Parallel || pirateMovementMode == PirateMovementMode.Boarding) && (Object)this._targetShip != (Object)null) {
-            this.SelectClosestParallelSide(this._targetShip);
+        SetMovementMode(pirateMovementMode, true);
+        if ((pirateMovementMode == PirateMovementMode.Parallel || pirateMovementMode == PirateMovementMode.Boarding) && _targetShip != null) {
+            SelectClosestParallelSide(_targetShip);
         }
     }
 
     private void RefreshTarget() {
-        if (this._retreating) {
+        if (_retreating) {
             return;
         }
         List<Player> allPlayers = Player.GetAllPlayers();
         // The sight radius has a floor of 120 m in pirate battles and 50 m otherwise. Pirate
         // targets can be kept out to three times that radius, with a 450 m floor; for example, 200
         // m gives 600 m.
-        float num = (this._pirateBattle ? Mathf.Max(120f, this._plugin.PirateBattleAggroRadius.Value) : Mathf.Max(50f, this._plugin.AggroVisionRadius.Value));
-        float num2 = Mathf.Max(450f, num * 3f);
-        if (this._pirateBattle && !this._provokedByPlayer && this._hasBattleHomePosition) {
-            Vector3 val = base.transform.position - this._battleHomePosition;
-            val.y = 0f;
-            float battleLeashRadius = this.GetBattleLeashRadius();
+        float sightRadius = _pirateBattle ? Mathf.Max(120f, _plugin.PirateBattleAggroRadius.Value) : Mathf.Max(50f, _plugin.AggroVisionRadius.Value);
+        float pirateKeepRadius = Mathf.Max(450f, sightRadius * 3f);
+        if (_pirateBattle && !_provokedByPlayer && _hasBattleHomePosition) {
+            Vector3 fromHome = transform.position - _battleHomePosition;
+            fromHome.y = 0f;
+            float battleLeashRadius = GetBattleLeashRadius();
             // An unprovoked battle ship beyond its leash drops the target and heads home.
-            if (val.sqrMagnitude > battleLeashRadius * battleLeashRadius) {
-                this._returningToBattleHome = true;
-                this.LoseTarget();
+            if (fromHome.sqrMagnitude > battleLeashRadius * battleLeashRadius) {
+                _returningToBattleHome = true;
+                LoseTarget();
                 return;
             }
 
-            if (this._returningToBattleHome) {
+            if (_returningToBattleHome) {
                 // Hysteresis: once returning, the ship resumes targeting only inside 82 % of the
                 // leash, for example 82 m for a 100 m leash, which stops flapping at the edge.
-                float num3 = battleLeashRadius * 0.82f;
-                if (val.sqrMagnitude > num3 * num3) {
+                float resumeRadius = battleLeashRadius * 0.82f;
+                if (fromHome.sqrMagnitude > resumeRadius * resumeRadius) {
                     return;
                 }
 
-                this._returningToBattleHome = false;
+                _returningToBattleHome = false;
             }
         }
-        Player val2 = null;
-        Ship val3 = null;
-        float num4 = float.MaxValue;
-        bool flag = this.IsSpawnRoaming();
-        ZDO cachedZdo = this.GetCachedZdo();
-        bool flag2 = cachedZdo != null && cachedZdo.GetBool("AtlasPirateSpawnHunter", false);
+        Player nearestPlayer = null;
+        Ship nearestPlayerShip = null;
+        float nearestPlayerDistanceSqr = float.MaxValue;
+        bool spawnRoaming = IsSpawnRoaming();
+        ZDO cachedZdo = GetCachedZdo();
+        bool spawnHunter = cachedZdo != null && cachedZdo.GetBool("AtlasPirateSpawnHunter", false);
         // Hearing is used only by ordinary ships (not battle, hunter or roaming ones), and only
         // while already suspicious or once the suspicion cooldown has expired.
-        bool flag3 = !this._pirateBattle && !flag2 && !flag && (this._suspicious || Time.time >= this._suspicionCooldownUntil);
-        Ship val4 = null;
-        float num5 = float.MaxValue;
+        bool canHear = !_pirateBattle && !spawnHunter && !spawnRoaming && (_suspicious || Time.time >= _suspicionCooldownUntil);
+        Ship heardShip = null;
+        float heardDistanceSqr = float.MaxValue;
         if (allPlayers != null) {
-            foreach (Player item in allPlayers) {
-                if ((Object)item == (Object)null || ((Character)item).IsDead()) {
+            foreach (Player player in allPlayers) {
+                if (player == null || player.IsDead()) {
                     continue;
                 }
 
-                Ship playerShipForOccupancy = GetPlayerShipForOccupancy(item);
-                if ((Object)playerShipForOccupancy == (Object)null || AtlasPirateShipsPlugin.IsPirateShip(playerShipForOccupancy)) {
+                Ship playerShipForOccupancy = GetPlayerShipForOccupancy(player);
+                if (playerShipForOccupancy == null || AtlasPirateShipsPlugin.IsPirateShip(playerShipForOccupancy)) {
                     continue;
                 }
 
-                float num6 = this._plugin.GetPlayerAggroVisionRadius(item);
-                if (flag2) {
-                    num6 = Mathf.Max(num6, SpawnHunterAcquireRadius);
+                float visionRadius = _plugin.GetPlayerAggroVisionRadius(player);
+                if (spawnHunter) {
+                    visionRadius = Mathf.Max(visionRadius, SpawnHunterAcquireRadius);
                 }
 
-                Vector3 val5 = ((Component)item).transform.position - base.transform.position;
-                float sqrMagnitude = val5.sqrMagnitude;
-                if (flag3 && sqrMagnitude < num5) {
-                    float hearingRadius = this.GetHearingRadius(playerShipForOccupancy);
-                    if (sqrMagnitude <= hearingRadius * hearingRadius) {
-                        val4 = playerShipForOccupancy;
-                        num5 = sqrMagnitude;
+                Vector3 toPlayer = player.transform.position - transform.position;
+                float distanceSqr = toPlayer.sqrMagnitude;
+                if (canHear && distanceSqr < heardDistanceSqr) {
+                    float hearingRadius = GetHearingRadius(playerShipForOccupancy);
+                    if (distanceSqr <= hearingRadius * hearingRadius) {
+                        heardShip = playerShipForOccupancy;
+                        heardDistanceSqr = distanceSqr;
                     }
                 }
 
-                if (flag) {
+                if (spawnRoaming) {
                     float spawnRoamWakeDistance = GetSpawnRoamWakeDistance(playerShipForOccupancy);
-                    if (sqrMagnitude > spawnRoamWakeDistance * spawnRoamWakeDistance) {
+                    if (distanceSqr > spawnRoamWakeDistance * spawnRoamWakeDistance) {
                         continue;
                     }
 
                     // The first player inside the wake distance ends roaming. Players checked
                     // earlier in this loop were skipped by the continue above, so only later
                     // players can be selected this pass.
-                    this.EndSpawnRoaming("a player came within " + spawnRoamWakeDistance.ToString("0") + " m");
-                    flag = false;
+                    EndSpawnRoaming("a player came within " + spawnRoamWakeDistance.ToString("0") + " m");
+                    spawnRoaming = false;
                 }
 
-                if (sqrMagnitude <= num6 * num6 && sqrMagnitude < num4 && this.IsInsideBattleLeash(((Component)playerShipForOccupancy).transform.position, 0f)) {
-                    val2 = item;
-                    val3 = playerShipForOccupancy;
-                    num4 = sqrMagnitude;
+                if (distanceSqr <= visionRadius * visionRadius && distanceSqr < nearestPlayerDistanceSqr && IsInsideBattleLeash(playerShipForOccupancy.transform.position, 0f)) {
+                    nearestPlayer = player;
+                    nearestPlayerShip = playerShipForOccupancy;
+                    nearestPlayerDistanceSqr = distanceSqr;
                 }
             }
         }
 
-        if ((Object)this._target != (Object)null && !((Character)this._target).IsDead()) {
-            Ship playerShipForOccupancy2 = GetPlayerShipForOccupancy(this._target);
-            if ((Object)playerShipForOccupancy2 != (Object)null && !AtlasPirateShipsPlugin.IsPirateShip(playerShipForOccupancy2)) {
-                float num7 = this._plugin.GetPlayerAggroVisionRadius(this._target);
+        if (_target != null && !_target.IsDead()) {
+            Ship targetPlayerShip = GetPlayerShipForOccupancy(_target);
+            if (targetPlayerShip != null && !AtlasPirateShipsPlugin.IsPirateShip(targetPlayerShip)) {
+                float targetVisionRadius = _plugin.GetPlayerAggroVisionRadius(_target);
                 // An existing player target is kept out to 2.5 times its sight radius with an 800
                 // m floor; for example, 400 m gives 1000 m.
-                float num8 = Mathf.Max(800f, num7 * 2.5f);
-                if ((((Component)this._target).transform.position - base.transform.position).sqrMagnitude <= num8 * num8 && this.IsInsideBattleLeash(((Component)playerShipForOccupancy2).transform.position, 0f)) {
-                    this.EndAbandonedShipHunt(null);
-                    this._targetShip = playerShipForOccupancy2;
-                    this._targetShipBody = PirateReflection.GetShipBody(playerShipForOccupancy2);
-                    this.RefreshPlayerShipEncounterGrace();
+                float keepRadius = Mathf.Max(800f, targetVisionRadius * 2.5f);
+                if ((_target.transform.position - transform.position).sqrMagnitude <= keepRadius * keepRadius && IsInsideBattleLeash(targetPlayerShip.transform.position, 0f)) {
+                    EndAbandonedShipHunt(null);
+                    _targetShip = targetPlayerShip;
+                    _targetShipBody = PirateReflection.GetShipBody(targetPlayerShip);
+                    RefreshPlayerShipEncounterGrace();
                     return;
                 }
-            } else if ((Object)playerShipForOccupancy2 == (Object)null) {
-                if (this.UpdateAbandonedShipHunt(val2)) {
+            } else if (targetPlayerShip == null) {
+                if (UpdateAbandonedShipHunt(nearestPlayer)) {
                     return;
                 }
-            } else if ((Object)this._targetShip != (Object)null && !AtlasPirateShipsPlugin.IsPirateShip(this._targetShip) && this.IsCommittedPlayerShipInEncounterGrace(this._targetShip)) {
-                float num9 = this._plugin.GetPlayerAggroVisionRadius(this._target);
-                float num10 = Mathf.Max(800f, num9 * 2.5f);
-                if ((((Component)this._targetShip).transform.position - base.transform.position).sqrMagnitude <= num10 * num10 && this.IsInsideBattleLeash(((Component)this._targetShip).transform.position, 0f)) {
-                    this._targetShipBody = PirateReflection.GetShipBody(this._targetShip);
+            } else if (_targetShip != null && !AtlasPirateShipsPlugin.IsPirateShip(_targetShip) && IsCommittedPlayerShipInEncounterGrace(_targetShip)) {
+                float targetVisionRadius = _plugin.GetPlayerAggroVisionRadius(_target);
+                float keepRadius = Mathf.Max(800f, targetVisionRadius * 2.5f);
+                if ((_targetShip.transform.position - transform.position).sqrMagnitude <= keepRadius * keepRadius && IsInsideBattleLeash(_targetShip.transform.position, 0f)) {
+                    _targetShipBody = PirateReflection.GetShipBody(_targetShip);
                     return;
                 }
             }
         }
 
-        if (this.IsValidPirateTarget(this._pirateTarget)) {
-            float sqrMagnitude2 = (this._pirateTarget.transform.position - base.transform.position).sqrMagnitude;
-            if (sqrMagnitude2 <= num2 * num2 && this.IsInsideBattleLeash(this._pirateTarget.transform.position, 0f)) {
+        if (IsValidPirateTarget(_pirateTarget)) {
+            float pirateDistanceSqr = (_pirateTarget.transform.position - transform.position).sqrMagnitude;
+            if (pirateDistanceSqr <= pirateKeepRadius * pirateKeepRadius && IsInsideBattleLeash(_pirateTarget.transform.position, 0f)) {
                 // A player closer than the current pirate target takes priority over it.
-                if ((Object)val2 != (Object)null && num4 < sqrMagnitude2) {
-                    this.CommitPlayerTarget(val2, val3, num4);
+                if (nearestPlayer != null && nearestPlayerDistanceSqr < pirateDistanceSqr) {
+                    CommitPlayerTarget(nearestPlayer, nearestPlayerShip, nearestPlayerDistanceSqr);
                 } else {
-                    this._targetShip = this._pirateTarget._ship;
-                    this._targetShipBody = this._pirateTarget._body;
+                    _targetShip = _pirateTarget._ship;
+                    _targetShipBody = _pirateTarget._body;
                 }
                 return;
             }
         }
 
-        PirateShipController val6 = null;
-        float num11 = num * num;
+        PirateShipController nearestPirate = null;
+        float nearestPirateDistanceSqr = sightRadius * sightRadius;
         foreach (PirateShipController activePirateShip in ActivePirateShips) {
-            if (this.IsValidPirateTarget(activePirateShip) && this.IsInsideBattleLeash(activePirateShip.transform.position, 0f)) {
-                float sqrMagnitude3 = (activePirateShip.transform.position - base.transform.position).sqrMagnitude;
-                if (sqrMagnitude3 < num11) {
-                    val6 = activePirateShip;
-                    num11 = sqrMagnitude3;
+            if (IsValidPirateTarget(activePirateShip) && IsInsideBattleLeash(activePirateShip.transform.position, 0f)) {
+                float distanceSqr = (activePirateShip.transform.position - transform.position).sqrMagnitude;
+                if (distanceSqr < nearestPirateDistanceSqr) {
+                    nearestPirate = activePirateShip;
+                    nearestPirateDistanceSqr = distanceSqr;
                 }
             }
         }
 
         // When a player and a pirate are at equal distance, the player wins.
-        if ((Object)val2 != (Object)null && ((Object)val6 == (Object)null || num4 <= num11)) {
-            this.CommitPlayerTarget(val2, val3, num4);
+        if (nearestPlayer != null && (nearestPirate == null || nearestPlayerDistanceSqr <= nearestPirateDistanceSqr)) {
+            CommitPlayerTarget(nearestPlayer, nearestPlayerShip, nearestPlayerDistanceSqr);
             return;
         }
 
-        if ((Object)val6 != (Object)null) {
-            this.CommitPirateTarget(val6, num11);
+        if (nearestPirate != null) {
+            CommitPirateTarget(nearestPirate, nearestPirateDistanceSqr);
             return;
         }
 
         // Patrol fallbacks run in priority order: suspicion, then the lane, then a random turn.
-        this.LoseTarget();
-        if (this.UpdateSuspicion(val4, num5)) {
+        LoseTarget();
+        if (UpdateSuspicion(heardShip, heardDistanceSqr)) {
             return;
         }
 
-        if (this.UpdateLanePatrol()) {
+        if (UpdateLanePatrol()) {
             return;
         }
 
-        if (Time.time >= this._nextPatrolTurn) {
+        if (Time.time >= _nextPatrolTurn) {
             // The random turn is taken off the current heading, and a nearby player can then
             // override it.
-            float num12 = UnityEngine.Random.Range(-70f, BattleLeadEngageDistance);
-            this._patrolDirection = Quaternion.AngleAxis(num12, Vector3.up) * base.transform.forward;
-            this._patrolDirection.y = 0f;
-            this._patrolDirection.Normalize();
-            this.KeepPatrolTowardNearbyPlayer(allPlayers);
-            this._nextPatrolTurn = Time.time + UnityEngine.Random.Range(10f, 22f);
+            float turnAngle = UnityEngine.Random.Range(-70f, BattleLeadEngageDistance);
+            _patrolDirection = Quaternion.AngleAxis(turnAngle, Vector3.up) * transform.forward;
+            _patrolDirection.y = 0f;
+            _patrolDirection.Normalize();
+            KeepPatrolTowardNearbyPlayer(allPlayers);
+            _nextPatrolTurn = Time.time + UnityEngine.Random.Range(10f, 22f);
         }
     }
 
     private bool IsLaneActive() {
-        if (this._laneUntilTicks > 0L && (Object)ZNet.instance != (Object)null && ZNet.instance.GetTime().Ticks < this._laneUntilTicks) {
+        if (_laneUntilTicks > 0L && ZNet.instance != null && ZNet.instance.GetTime().Ticks < _laneUntilTicks) {
             // The lane stays active only until its server-time deadline, and only while it has a
             // usable back direction.
-            return this._laneBack.sqrMagnitude > 0.01f;
+            return _laneBack.sqrMagnitude > 0.01f;
         }
         return false;
     }
 
     private bool UpdateLanePatrol() {
-        if (!this.IsLaneActive()) {
+        if (!IsLaneActive()) {
             return false;
         }
-        Vector3 val = this._laneMeet - base.transform.position;
-        val.y = 0f;
+        Vector3 toMeet = _laneMeet - transform.position;
+        toMeet.y = 0f;
         // The ship heads to the meet point until it is within 25 m (625 = 25²), then follows the
         // back direction for the rest of the lane.
-        if (!this._laneReached && val.sqrMagnitude > 625f)
-            this._patrolDirection = val.normalized;
+        if (!_laneReached && toMeet.sqrMagnitude > 625f)
+            _patrolDirection = toMeet.normalized;
         else {
-            this._laneReached = true;
-            this._patrolDirection = this._laneBack.normalized;
+            _laneReached = true;
+            _patrolDirection = _laneBack.normalized;
         }
-        this._nextPatrolTurn = Time.time + 2f;
+        _nextPatrolTurn = Time.time + 2f;
         return true;
     }
 
     private void EndLanePatrol() {
         // This returns early when no lane is set, so the ZDO is only written when a lane actually
         // ends.
-        if (this._laneUntilTicks <= 0L) {
+        if (_laneUntilTicks <= 0L) {
             return;
         }
-        this._laneUntilTicks = 0L;
-        ZDO cachedZdo = this.GetCachedZdo();
-        if (this._authority && cachedZdo != null) {
+        _laneUntilTicks = 0L;
+        ZDO cachedZdo = GetCachedZdo();
+        if (_authority && cachedZdo != null) {
             cachedZdo.Set("AtlasPirateLaneUntilTicks", 0L);
         }
     }
 
     private void KeepPatrolTowardNearbyPlayer(List<Player>? players) {
-        if (this._pirateBattle || players == null) {
+        if (_pirateBattle || players == null) {
             return;
         }
-        Vector3 zero = Vector3.zero;
-        Player val = null;
+        Vector3 toNearest = Vector3.zero;
+        Player nearestPlayer = null;
         // Only players within 300 m horizontally (90000 = 300²) are considered.
-        float num = 90000f;
+        float nearestDistanceSqr = 90000f;
         foreach (Player player in players) {
-            if (!((Object)player == (Object)null) && !((Character)player).IsDead()) {
-                Vector3 val2 = ((Component)player).transform.position - base.transform.position;
-                val2.y = 0f;
-                if (val2.sqrMagnitude < num) {
-                    num = val2.sqrMagnitude;
-                    zero = val2;
-                    val = player;
+            if (player != null && !player.IsDead()) {
+                Vector3 toPlayer = player.transform.position - transform.position;
+                toPlayer.y = 0f;
+                if (toPlayer.sqrMagnitude < nearestDistanceSqr) {
+                    nearestDistanceSqr = toPlayer.sqrMagnitude;
+                    toNearest = toPlayer;
+                    nearestPlayer = player;
                 }
             }
         }
 
-        if (zero.sqrMagnitude < 1f) {
+        if (toNearest.sqrMagnitude < 1f) {
             return;
         }
 
-        zero.Normalize();
-        float num2 = Vector3.SignedAngle(zero, this._patrolDirection, Vector3.up);
+        toNearest.Normalize();
+        float headingAngle = Vector3.SignedAngle(toNearest, _patrolDirection, Vector3.up);
         // A heading within 90 degrees of the nearest player is kept as is.
-        if (Mathf.Abs(num2) <= 90f) {
+        if (Mathf.Abs(headingAngle) <= 90f) {
             return;
         }
 
-        float num3 = GetHullBaseSpeed(Mathf.Max(1, PirateDefinitions.GetHullRank(this._hullPrefabName))) * Mathf.Clamp(this._plugin.ShipSpeedMultiplier.Value, 0.1f, 3f) * 0.42f;
+        float patrolSpeed = GetHullBaseSpeed(Mathf.Max(1, PirateDefinitions.GetHullRank(_hullPrefabName))) * Mathf.Clamp(_plugin.ShipSpeedMultiplier.Value, 0.1f, 3f) * 0.42f;
         // The heading is also kept when it already lies within 30 degrees of the player's
         // projected course.
-        if (AtlasPirateShipsPlugin.TryGetPlayerCourse(val, num3 + 1f, out var course) && Vector3.Angle(course, this._patrolDirection) <= 30f) {
+        if (AtlasPirateShipsPlugin.TryGetPlayerCourse(nearestPlayer, patrolSpeed + 1f, out var course) && Vector3.Angle(course, _patrolDirection) <= 30f) {
             return;
         }
 
-        float num4 = ((num2 >= 0f) ? 1f : (-1f));
+        float side = headingAngle >= 0f ? 1f : -1f;
         // The heading is turned 45 to 90 degrees off the player direction, on the side the patrol
         // already leaned toward, so the ship stays near the player without heading straight at
         // them.
-        this._patrolDirection = Quaternion.AngleAxis(num4 * UnityEngine.Random.Range(45f, 90f), Vector3.up) * zero;
-        this._patrolDirection.y = 0f;
-        this._patrolDirection.Normalize();
+        _patrolDirection = Quaternion.AngleAxis(side * UnityEngine.Random.Range(45f, 90f), Vector3.up) * toNearest;
+        _patrolDirection.y = 0f;
+        _patrolDirection.Normalize();
     }
 
     private float GetHearingRadius(Ship playerShip) {
         // The base radius defaults to 120 m when no config is available and is clamped to 0–500 m;
         // 0 turns hearing off.
-        float hearingRadius = (((Object)this._plugin == (Object)null || this._plugin.PirateHearingRadius == null) ? 120f : Mathf.Clamp(this._plugin.PirateHearingRadius.Value, 0f, 500f));
-        if (hearingRadius <= 0f || (Object)playerShip == (Object)null) {
+        float hearingRadius = _plugin == null || _plugin.PirateHearingRadius == null ? 120f : Mathf.Clamp(_plugin.PirateHearingRadius.Value, 0f, 500f);
+        if (hearingRadius <= 0f || playerShip == null) {
             return 0f;
         }
         Ship.Speed speedSetting = playerShip.GetSpeedSetting();
-        float num;
+        float speedFactor;
         switch (speedSetting) {
         case Ship.Speed.Full:
-            num = 1f;
+            speedFactor = 1f;
             break;
         case Ship.Speed.Half:
-            num = BattleLeadSpeedFactor;
+            speedFactor = BattleLeadSpeedFactor;
             break;
         case Ship.Speed.Back:
         case Ship.Speed.Slow:
-            num = BoardingApproachDesiredHullGap;
+            speedFactor = BoardingApproachDesiredHullGap;
             break;
         // Any other speed setting, such as stopped, cannot be heard.
         default:
             return 0f;
         }
         int hullRank = PirateDefinitions.GetHullRank(Utils.GetPrefabName(playerShip.gameObject));
-        int num2 = Mathf.Max(1, hullRank);
-        float num3 = this._plugin.GetHullHearingReduction(hullRank);
+        int rank = Mathf.Max(1, hullRank);
+        float rankReduction = _plugin.GetHullHearingReduction(hullRank);
         // Each hull rank above 1 adds 10 m before the rank reduction is subtracted. For example,
         // 120 m at rank 3 with a 15 m reduction at Full speed gives 125 m before the difficulty
         // multiplier.
-        return Mathf.Max(0f, hearingRadius + (num2 - 1) * 10f - num3) * num * this._plugin.DifficultyDetectionMultiplier;
+        return Mathf.Max(0f, hearingRadius + (rank - 1) * 10f - rankReduction) * speedFactor * _plugin.DifficultyDetectionMultiplier;
     }
 
     private bool UpdateSuspicion(Ship? heardShip, float heardDistanceSqr) {
         float time = Time.time;
         // A new fix is taken at most every 4 seconds.
-        if ((Object)heardShip != (Object)null && time >= this._nextHearingFix) {
+        if (heardShip != null && time >= _nextHearingFix) {
             Vector3 position = heardShip.transform.position;
-            Vector3 val;
+            Vector3 velocity;
             // Velocity is estimated from two fixes at least one second apart when possible,
             // otherwise from the rigidbody.
-            if (this._suspicious && (Object)heardShip == (Object)this._heardShip && this._heardAt >= 0f && time - this._heardAt >= 1f) {
-                val = (position - this._heardPosition) / (time - this._heardAt);
+            if (_suspicious && heardShip == _heardShip && _heardAt >= 0f && time - _heardAt >= 1f) {
+                velocity = (position - _heardPosition) / (time - _heardAt);
             } else {
                 Rigidbody shipBody = PirateReflection.GetShipBody(heardShip);
-                val = ((!((Object)shipBody != (Object)null)) ? Vector3.zero : shipBody.linearVelocity);
+                velocity = shipBody == null ? Vector3.zero : shipBody.linearVelocity;
             }
 
-            val.y = 0f;
+            velocity.y = 0f;
             // The estimated speed is capped at 20 m/s (400 = 20²).
-            if (val.sqrMagnitude > 400f) {
-                val = val.normalized * 20f;
+            if (velocity.sqrMagnitude > 400f) {
+                velocity = velocity.normalized * 20f;
             }
 
-            if (!this._suspicious) {
-                this._plugin?.LogVerbose("Pirate ship heard a player ship " + Mathf.Sqrt(heardDistanceSqr).ToString("0") + " m away (" + heardShip.GetSpeedSetting() + ") and is investigating.");
+            if (!_suspicious) {
+                _plugin?.LogVerbose("Pirate ship heard a player ship " + Mathf.Sqrt(heardDistanceSqr).ToString("0") + " m away (" + heardShip.GetSpeedSetting() + ") and is investigating.");
             }
 
-            this._suspicious = true;
-            this._heardShip = heardShip;
-            this._heardPosition = position;
-            this._heardVelocity = val;
-            this._heardAt = time;
-            this._nextHearingFix = time + 4f;
+            _suspicious = true;
+            _heardShip = heardShip;
+            _heardPosition = position;
+            _heardVelocity = velocity;
+            _heardAt = time;
+            _nextHearingFix = time + HearingFixInterval;
         }
 
-        if (!this._suspicious) {
+        if (!_suspicious) {
             return false;
         }
 
-        float num = (Object)this._plugin == (Object)null || this._plugin.SuspicionGiveUpSeconds == null ? 50f : Mathf.Clamp(this._plugin.SuspicionGiveUpSeconds.Value, 10f, 300f);
-        if (time - this._heardAt > num) {
-            this.EndSuspicion("lost the trail after " + num.ToString("0") + " s");
+        float giveUpSeconds = _plugin == null || _plugin.SuspicionGiveUpSeconds == null ? 50f : Mathf.Clamp(_plugin.SuspicionGiveUpSeconds.Value, 10f, 300f);
+        if (time - _heardAt > giveUpSeconds) {
+            EndSuspicion("lost the trail after " + giveUpSeconds.ToString("0") + " s");
             // After giving up, hearing stays off for 30 s.
-            this._suspicionCooldownUntil = time + 30f;
+            _suspicionCooldownUntil = time + SuspicionCooldownSeconds;
             return false;
         }
 
-        int num2 = Mathf.Max(1, PirateDefinitions.GetHullRank(this._hullPrefabName));
-        float num3 = ((!((Object)this._plugin == (Object)null)) ? Mathf.Clamp(this._plugin.ShipSpeedMultiplier.Value, 0.1f, 3f) : 1f);
-        float num4 = Mathf.Max(1f, GetHullBaseSpeed(num2) * num3 * SuspiciousSpeedFraction);
+        int hullRank = Mathf.Max(1, PirateDefinitions.GetHullRank(_hullPrefabName));
+        float speedMultiplier = _plugin != null ? Mathf.Clamp(_plugin.ShipSpeedMultiplier.Value, 0.1f, 3f) : 1f;
+        float approachSpeed = Mathf.Max(1f, GetHullBaseSpeed(hullRank) * speedMultiplier * SuspiciousSpeedFraction);
         // Extrapolation is capped at 40 s since the last fix, and the intercept is refined twice
         // with travel time capped at 20 s.
-        float num5 = Mathf.Min(time - this._heardAt, 40f);
-        Vector3 val2 = this._heardPosition + this._heardVelocity * num5;
+        float elapsed = Mathf.Min(time - _heardAt, MaxDeadReckonSeconds);
+        Vector3 predicted = _heardPosition + _heardVelocity * elapsed;
         for (int i = 0; i < 2; i++) {
-            Vector3 val3 = val2 - base.transform.position;
-            val3.y = 0f;
-            float num6 = Mathf.Min(val3.magnitude / num4, 20f);
-            val2 = this._heardPosition + this._heardVelocity * (num5 + num6);
+            Vector3 toPredicted = predicted - transform.position;
+            toPredicted.y = 0f;
+            float travelTime = Mathf.Min(toPredicted.magnitude / approachSpeed, MaxInterceptLeadSeconds);
+            predicted = _heardPosition + _heardVelocity * (elapsed + travelTime);
         }
 
-        Vector3 val4 = val2 - base.transform.position;
-        val4.y = 0f;
-        if (val4.sqrMagnitude > 1f) {
-            this._patrolDirection = val4.normalized;
+        Vector3 toIntercept = predicted - transform.position;
+        toIntercept.y = 0f;
+        if (toIntercept.sqrMagnitude > 1f) {
+            _patrolDirection = toIntercept.normalized;
         }
 
-        this._nextPatrolTurn = time + UnityEngine.Random.Range(4f, 8f);
+        _nextPatrolTurn = time + UnityEngine.Random.Range(4f, 8f);
         return true;
     }
 
     private void EndSuspicion(string reason) {
-        if (this._suspicious) {
-            this._suspicious = false;
-            this._heardShip = null;
-            this._heardAt = -1f;
-            this._nextHearingFix = 0f;
-            this._plugin?.LogVerbose("Pirate ship stopped investigating: " + reason + ".");
+        if (_suspicious) {
+            _suspicious = false;
+            _heardShip = null;
+            _heardAt = -1f;
+            _nextHearingFix = 0f;
+            _plugin?.LogVerbose("Pirate ship stopped investigating: " + reason + ".");
         }
     }
 
     private void LoseTarget() {
-        if (this._retreating) {
+        if (_retreating) {
             return;
         }
-        if (this.HasCombatTarget() || this._movementMode != PirateMovementMode.Search) {
-            this._plugin?.LogVerbose("Pirate ship lost its combat target and returned to Search mode.");
+        if (HasCombatTarget() || _movementMode != PirateMovementMode.Search) {
+            _plugin?.LogVerbose("Pirate ship lost its combat target and returned to Search mode.");
         }
-        this.ReleaseBoardingTargetReservation();
-        this.EndAbandonedShipHunt(null);
+        ReleaseBoardingTargetReservation();
+        EndAbandonedShipHunt(null);
         // A ship that lost a player (not a pirate) lingers in search for 5 s.
-        if ((Object)this._target != (Object)null && (Object)this._pirateTarget == (Object)null) {
-            this._searchLingerUntil = Time.time + 5f;
+        if (_target != null && _pirateTarget == null) {
+            _searchLingerUntil = Time.time + SearchLingerSeconds;
         }
-        this._attackStartedAt = -1f;
-        this._lastLandedHitAt = -1f;
-        this._giveUpClosestDistance = -1f;
-        this._target = null;
-        this._playerShipEncounterGraceUntil = -1f;
-        this._pirateTarget = null;
-        this._provokedByPlayer = false;
-        this._targetShip = null;
-        this._targetShipBody = null;
-        this._pursuitStartedAt = -1f;
-        this._lastEscapeDistance = -1f;
-        this._escapeIncreasingSince = -1f;
-        this.SetMovementMode(PirateMovementMode.Search, false);
+        _attackStartedAt = -1f;
+        _lastLandedHitAt = -1f;
+        _giveUpClosestDistance = -1f;
+        _target = null;
+        _playerShipEncounterGraceUntil = -1f;
+        _pirateTarget = null;
+        _provokedByPlayer = false;
+        _targetShip = null;
+        _targetShipBody = null;
+        _pursuitStartedAt = -1f;
+        _lastEscapeDistance = -1f;
+        _escapeIncreasingSince = -1f;
+        SetMovementMode(PirateMovementMode.Search, false);
     }
 
     private void CacheHullWearNTear() {
-        if ((Object)this._hullWearNTear != (Object)null) {
+        if (_hullWearNTear != null) {
             return;
         }
-        Component[] componentsInChildren = ((Component)this).GetComponentsInChildren<Component>(true);
-        foreach (Component val in componentsInChildren) {
+        Component[] componentsInChildren = GetComponentsInChildren<Component>(true);
+        foreach (Component component in componentsInChildren) {
             // WearNTear is matched by type name and read through reflection; the method and fields
             // may be null when absent.
-            if (!((Object)val == (Object)null) && !(val.GetType().Name != "WearNTear")) {
-                this._hullWearNTear = val;
-                Type type = val.GetType();
-                this._wearHealthPercentageMethod = type.GetMethod("GetHealthPercentage", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
-                this._wearCurrentHealthField = type.GetField("m_health", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                this._wearMaxHealthField = type.GetField("m_healthMax", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+            if (component != null && component.GetType().Name == "WearNTear") {
+                _hullWearNTear = component;
+                Type type = component.GetType();
+                _wearHealthPercentageMethod = type.GetMethod("GetHealthPercentage", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+                _wearCurrentHealthField = type.GetField("m_health", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                _wearMaxHealthField = type.GetField("m_healthMax", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                 break;
             }
         }
     }
 
     private void UpdateHullHealthSample() {
-        if (!(Time.time < this._nextHullHealthSample)) {
-            this._nextHullHealthSample = Time.time + this.GetLoadScaledShipCadence(0.25f);
-            this.CacheHullWearNTear();
-            if ((Object)this._hullWearNTear == (Object)null) {
-                this._cachedHullHealthFraction = 1f;
+        if (!(Time.time < _nextHullHealthSample)) {
+            _nextHullHealthSample = Time.time + GetLoadScaledShipCadence(0.25f);
+            CacheHullWearNTear();
+            if (_hullWearNTear == null) {
+                _cachedHullHealthFraction = 1f;
                 return;
             }
 
             try {
-                if (this._wearHealthPercentageMethod != null) {
-                    object obj = this._wearHealthPercentageMethod.Invoke(this._hullWearNTear, null);
-                    if (obj is float) {
-                        float num = (float)obj;
-                        this._cachedHullHealthFraction = Mathf.Clamp01(num);
+                if (_wearHealthPercentageMethod != null) {
+                    object result = _wearHealthPercentageMethod.Invoke(_hullWearNTear, null);
+                    if (result is float) {
+                        float fraction = (float)result;
+                        _cachedHullHealthFraction = Mathf.Clamp01(fraction);
                         return;
                     }
 
-                    if (obj != null) {
-                        this._cachedHullHealthFraction = Mathf.Clamp01(Convert.ToSingle(obj));
+                    if (result != null) {
+                        _cachedHullHealthFraction = Mathf.Clamp01(Convert.ToSingle(result));
                         return;
                     }
                 }
 
                 // This fallback is used when the method is absent or returned null. A max health
                 // of 0.001 or less leaves the previous fraction unchanged.
-                if (this._wearCurrentHealthField != null && this._wearMaxHealthField != null) {
-                    float num2 = Convert.ToSingle(this._wearCurrentHealthField.GetValue(this._hullWearNTear));
-                    float num3 = Convert.ToSingle(this._wearMaxHealthField.GetValue(this._hullWearNTear));
-                    if (num3 > 0.001f) {
-                        this._cachedHullHealthFraction = Mathf.Clamp01(num2 / num3);
+                if (_wearCurrentHealthField != null && _wearMaxHealthField != null) {
+                    float health = Convert.ToSingle(_wearCurrentHealthField.GetValue(_hullWearNTear));
+                    float maxHealth = Convert.ToSingle(_wearMaxHealthField.GetValue(_hullWearNTear));
+                    if (maxHealth > 0.001f) {
+                        _cachedHullHealthFraction = Mathf.Clamp01(health / maxHealth);
                     }
                 }
             } catch (Exception ex) {
                 // On any failure the hull is treated as full health.
-                this._cachedHullHealthFraction = 1f;
-                this._plugin?.LogVerbose("Pirate hull health lookup failed: " + ex.Message);
+                _cachedHullHealthFraction = 1f;
+                _plugin?.LogVerbose("Pirate hull health lookup failed: " + ex.Message);
             }
         }
     }
 
     private void RefreshFleetPeakState() {
-        if (this._fleetId <= 0) {
+        if (_fleetId <= 0) {
             return;
         }
-        HashSet<PirateShipController> fleetMembers = PirateShipController.GetFleetMembers(this._fleetId);
+        HashSet<PirateShipController> fleetMembers = GetFleetMembers(_fleetId);
         if (fleetMembers == null || fleetMembers.Count == 0) {
             return;
         }
-        int num = 0;
-        int num2 = 0;
-        foreach (PirateShipController item in fleetMembers) {
-            if (!((Object)item == (Object)null) && !item._sinking) {
-                num++;
-                num2 = Mathf.Max(num2, Mathf.Max(1, PirateDefinitions.GetHullRank(item._hullPrefabName)));
+        int members = 0;
+        int peakRank = 0;
+        foreach (PirateShipController member in fleetMembers) {
+            if (member != null && !member._sinking) {
+                members++;
+                peakRank = Mathf.Max(peakRank, Mathf.Max(1, PirateDefinitions.GetHullRank(member._hullPrefabName)));
             }
         }
 
         // Peak membership and peak hull rank only ever increase for a fleet.
-        if (!PirateShipController.FleetPeakMembers.TryGetValue(this._fleetId, out var value) || num > value) {
-            PirateShipController.FleetPeakMembers[this._fleetId] = num;
+        if (!FleetPeakMembers.TryGetValue(_fleetId, out var peakMembers) || members > peakMembers) {
+            FleetPeakMembers[_fleetId] = members;
         }
 
-        if (!PirateShipController.FleetPeakHullRank.TryGetValue(this._fleetId, out var value2) || num2 > value2) {
-            PirateShipController.FleetPeakHullRank[this._fleetId] = num2;
+        if (!FleetPeakHullRank.TryGetValue(_fleetId, out var peakHullRank) || peakRank > peakHullRank) {
+            FleetPeakHullRank[_fleetId] = peakRank;
         }
     }
 
     private void ReportFleetShipLost() {
-        if (this._fleetLossReported || this._fleetId <= 0) {
+        if (_fleetLossReported || _fleetId <= 0) {
             return;
         }
         // Each ship reports its loss at most once.
-        this._fleetLossReported = true;
-        this.RefreshFleetPeakState();
-        PirateShipController.FleetLostMembers.TryGetValue(this._fleetId, out var value);
-        PirateShipController.FleetLostMembers[this._fleetId] = value + 1;
-        int num = Mathf.Max(1, PirateDefinitions.GetHullRank(this._hullPrefabName));
-        PirateShipController.FleetPeakHullRank.TryGetValue(this._fleetId, out var value2);
+        _fleetLossReported = true;
+        RefreshFleetPeakState();
+        FleetLostMembers.TryGetValue(_fleetId, out var lostMembers);
+        FleetLostMembers[_fleetId] = lostMembers + 1;
+        int hullRank = Mathf.Max(1, PirateDefinitions.GetHullRank(_hullPrefabName));
+        FleetPeakHullRank.TryGetValue(_fleetId, out var peakHullRank);
         // Only losing a ship of peak rank, with no other active ship of that rank left, marks the
         // strongest ship as lost.
-        if (num < value2) {
+        if (hullRank < peakHullRank) {
             return;
         }
-        bool flag = false;
-        HashSet<PirateShipController> fleetMembers = PirateShipController.GetFleetMembers(this._fleetId);
+        bool peakRankRemains = false;
+        HashSet<PirateShipController> fleetMembers = GetFleetMembers(_fleetId);
         if (fleetMembers != null) {
-            foreach (PirateShipController item in fleetMembers) {
-                if (!((Object)item == (Object)null) && !((Object)item == (Object)this) && !item._sinking && !item._retreating && Mathf.Max(1, PirateDefinitions.GetHullRank(item._hullPrefabName)) >= value2) {
-                    flag = true;
+            foreach (PirateShipController member in fleetMembers) {
+                if (member != null && member != this && !member._sinking && !member._retreating && Mathf.Max(1, PirateDefinitions.GetHullRank(member._hullPrefabName)) >= peakHullRank) {
+                    peakRankRemains = true;
                     break;
                 }
             }
         }
 
-        if (!flag) {
-            PirateShipController.FleetStrongestShipLost.Add(this._fleetId);
+        if (!peakRankRemains) {
+            FleetStrongestShipLost.Add(_fleetId);
         }
     }
 
@@ -744,39 +743,39 @@ internal sealed partial class PirateShipController : MonoBehaviour {
     /// start value.
     /// </summary>
     private float CalculateMorale() {
-        float num = BattleRetreatRejoinRadius;
-        float num2 = Mathf.Clamp01(this._cachedHullHealthFraction);
-        if (num2 <= RetreatSpeedFactor) {
-            num -= 10f;
+        float morale = BattleRetreatRejoinRadius;
+        float hullFraction = Mathf.Clamp01(_cachedHullHealthFraction);
+        if (hullFraction <= RetreatSpeedFactor) {
+            morale -= 10f;
         }
-        if (num2 <= 0.5f) {
-            num -= 15f;
+        if (hullFraction <= 0.5f) {
+            morale -= 15f;
         }
-        if (this._captainKilled || (Object)this._captain == (Object)null || ((Character)this._captain).IsDead()) {
-            num -= 20f;
+        if (_captainKilled || _captain == null || _captain.IsDead()) {
+            morale -= 20f;
         }
-        int num3 = ((this._expectedCrewCount > 0) ? this._expectedCrewCount : this._crew.Count);
-        int num4 = Mathf.Clamp(this._historicalCrewDeaths, 0, Mathf.Max(0, num3));
-        if (num3 > 0) {
+        int crewCount = _expectedCrewCount > 0 ? _expectedCrewCount : _crew.Count;
+        int crewDeaths = Mathf.Clamp(_historicalCrewDeaths, 0, Mathf.Max(0, crewCount));
+        if (crewCount > 0) {
             // Crew deaths cost up to 60 points in proportion; for example, 2 of 8 dead costs 15.
-            num -= 60f * (float)num4 / (float)num3;
+            morale -= 60f * crewDeaths / crewCount;
         }
-        if (this._fleetId > 0) {
-            this.RefreshFleetPeakState();
-            PirateShipController.FleetLostMembers.TryGetValue(this._fleetId, out var value);
-            num -= (float)value * 20f;
-            if (PirateShipController.FleetStrongestShipLost.Contains(this._fleetId)) {
-                num -= 30f;
+        if (_fleetId > 0) {
+            RefreshFleetPeakState();
+            FleetLostMembers.TryGetValue(_fleetId, out var lostMembers);
+            morale -= lostMembers * 20f;
+            if (FleetStrongestShipLost.Contains(_fleetId)) {
+                morale -= 30f;
             }
 
-            PirateShipController.FleetPeakMembers.TryGetValue(this._fleetId, out var value2);
+            FleetPeakMembers.TryGetValue(_fleetId, out var peakMembers);
             // Outside pirate battles, losing at least half of the peak fleet costs 25 more points;
             // for example, 2 lost of a peak of 4.
-            if (!this._pirateBattle && value2 >= 2 && value * 2 >= value2) {
-                num -= 25f;
+            if (!_pirateBattle && peakMembers >= 2 && lostMembers * 2 >= peakMembers) {
+                morale -= FleetHalfLostMoralePenalty;
             }
         }
 
-        return Mathf.Clamp(num, 0f, BattleRetreatRejoinRadius);
+        return Mathf.Clamp(morale, 0f, BattleRetreatRejoinRadius);
     }
 }
