@@ -190,12 +190,12 @@ internal sealed partial class PirateShipController : MonoBehaviour
                     }
                     if (!_ramAttackCommitted)
                     {
-                        float aheadDistance = Mathf.Max(0f, -_ramAlongTarget);
+                        float behindDistance = Mathf.Max(0f, -_ramAlongTarget);
                         // The lead time grows with how far behind we are. For example, 28 m behind
                         // gives 2.5 + 2 = 4.5 s, clamped to 2.5 to 7 s.
-                        _ramLeadSeconds = Mathf.Clamp(2.5f + aheadDistance / 14f, 2.5f, 7f);
+                        _ramLeadSeconds = Mathf.Clamp(2.5f + behindDistance / 14f, 2.5f, 7f);
                         float requiredLead = Vector3.Dot(effectiveVelocity * _ramLeadSeconds, attackDirection);
-                        float minimumAhead = Mathf.Clamp(BreakOffMaxSeconds + aheadDistance * BoardingApproachDesiredHullGap,
+                        float minimumAhead = Mathf.Clamp(BreakOffMaxSeconds + behindDistance * BoardingApproachDesiredHullGap,
                             BreakOffMaxSeconds, 34f);
                         _ramAheadDistance = Mathf.Max(minimumAhead, requiredLead);
                         // The intercept side is chosen once and then kept. It follows our current
@@ -207,7 +207,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
                         }
                         // The sideways offset of the acquire point grows with distance behind. For
                         // example, 50 m behind gives 4.5 + 3 = 7.5 m, clamped to 4.5 to 8.5 m.
-                        float acquireLateral = Mathf.Clamp(4.5f + aheadDistance * 0.06f, 4.5f, 8.5f);
+                        float acquireLateral = Mathf.Clamp(4.5f + behindDistance * 0.06f, 4.5f, 8.5f);
                         _ramInterceptPoint = effectiveTarget.transform.position + attackDirection * _ramAheadDistance +
                             attackLateral * _ramInterceptSide * acquireLateral;
                         destination = _ramInterceptPoint;
@@ -255,13 +255,13 @@ internal sealed partial class PirateShipController : MonoBehaviour
                 if (!_parallelSideInitialized) SelectClosestParallelSide(effectiveTarget);
                 int targetRank = Mathf.Max(1, PirateDefinitions.GetHullRank(Utils.GetPrefabName(effectiveTarget.gameObject)));
                 bool cultistCrew = HasCultistSpecialist();
-                PirateShipController shipLeader = effectiveTarget.GetComponent<PirateShipController>();
-                bool pirateTarget = shipLeader != null;
+                PirateShipController targetController = effectiveTarget.GetComponent<PirateShipController>();
+                bool pirateTarget = targetController != null;
                 // Against another pirate, one ship may lead the engagement. The leader drives its
                 // own course instead of holding the lane.
-                if (!boardingPass && pirateTarget && IsBattleLeaderAgainst(shipLeader, ownerTargetDistance))
+                if (!boardingPass && pirateTarget && IsBattleLeaderAgainst(targetController, ownerTargetDistance))
                 {
-                    DriveBattleLead(cruiseSpeed, speedScale, shipLeader);
+                    DriveBattleLead(cruiseSpeed, speedScale, targetController);
                     return;
                 }
                 _battleLeading = false;
@@ -304,9 +304,9 @@ internal sealed partial class PirateShipController : MonoBehaviour
                         BoardingTransferExtraDistance, GetParallelPreferredDistance(ownHullRank, targetRank, false));
                     minimumDistance = Mathf.Max(RetreatSpeedFactor, closestSeparation - ShipContactReleaseGraceSeconds);
                 }
-                else if (!boardingPass && parallelSurfaceGap >= 0f && observedLaneOffset > 0.5f && parallelSurfaceGap < 0.85f)
+                else if (!boardingPass && parallelSurfaceGap >= 0f && observedLaneOffset > 0.5f && parallelSurfaceGap < ParallelDesiredHullGap)
                 {
-                    float separationDeficit = 0.85f - parallelSurfaceGap;
+                    float separationDeficit = ParallelDesiredHullGap - parallelSurfaceGap;
                     float hardSeparationPad = parallelContactCooldown ? BoardingStableSeconds : 0f;
                     closestSeparation = Mathf.Max(closestSeparation, observedLaneOffset + separationDeficit + hardSeparationPad);
                     minimumDistance = Mathf.Max(minimumDistance, closestSeparation - SuspiciousSpeedFraction);
@@ -327,11 +327,11 @@ internal sealed partial class PirateShipController : MonoBehaviour
                         // is capped 1.5 m inside the maximum fire distance so the guns stay in
                         // range, and it lasts 20 s after the last touch.
                         float contactFloor = GetParallelMaximumFireDistance(ownHullRank, targetRank, cultistCrew) - 1.5f;
-                        float requiredSeparation = Mathf.Min(observedLaneOffset + 1f, contactFloor);
+                        float requiredSeparation = Mathf.Min(observedLaneOffset + ParallelContactFloorMargin, contactFloor);
                         if (requiredSeparation > _parallelContactFloor + 0.05f && requiredSeparation > closestSeparation)
                             _plugin?.LogVerbose("Pirate broadside lane widened to " + requiredSeparation.ToString("0.0") + " m after the hulls touched at " + observedLaneOffset.ToString("0.0") + " m.");
                         _parallelContactFloor = Mathf.Max(_parallelContactFloor, requiredSeparation);
-                        _parallelContactFloorUntil = Time.time + 20f;
+                        _parallelContactFloorUntil = Time.time + ParallelContactFloorSeconds;
                     }
                     if (Time.time < _parallelContactFloorUntil && _parallelContactFloor > closestSeparation)
                     {
@@ -557,15 +557,15 @@ internal sealed partial class PirateShipController : MonoBehaviour
                         toFollowSlot.Normalize();
                         float followError = Mathf.Max(slotDistance, passedDistance);
                         float followBonus = GetPursuitCatchupBonus(Mathf.Max(0f, followError - 1f), 14f, pursuitBoostFactor);
-                        float pilotlessBonus = (boardingPass ? 0.85f : PilotlessDeceleration) * windCatchupFactor;
+                        float minimumFollowBonus = (boardingPass ? 0.85f : PilotlessDeceleration) * windCatchupFactor;
                         // A non-pirate target that has pulled ahead past the grace distance gets
                         // at least a minimum catch-up bonus, and the cap is lifted up to the
                         // pursuit ceiling.
                         if (!pirateTarget && passedDistance > lanePassGrace)
-                            followBonus = Mathf.Max(followBonus, pilotlessBonus);
+                            followBonus = Mathf.Max(followBonus, minimumFollowBonus);
                         float followSpeedCap = GetPursuitSpeedCap(cruiseSpeed, targetSpeed, pursuitBoostFactor);
                         if (!pirateTarget && passedDistance > lanePassGrace)
-                            followSpeedCap = Mathf.Min(_pursuitSpeedCeiling, Mathf.Max(followSpeedCap, targetSpeed + pilotlessBonus));
+                            followSpeedCap = Mathf.Min(_pursuitSpeedCeiling, Mathf.Max(followSpeedCap, targetSpeed + minimumFollowBonus));
                         float followSpeed = Mathf.Clamp(Mathf.Max(targetSpeed + followBonus, cruiseSpeed * BattleLeadSpeedFactor),
                             cruiseSpeed * SuspiciousSpeedFraction, followSpeedCap);
                         int ownSail = 4;
@@ -579,14 +579,14 @@ internal sealed partial class PirateShipController : MonoBehaviour
                         // Escort matches the target's velocity and adds clamped corrections. The
                         // sideways correction is 42% of the error, capped at 3.25 m/s, and the
                         // along-track correction is 20%, capped at 2.25 m/s.
-                        Vector3 targetBowToTransform = ownHullCenter - targetHullCenter;
-                        targetBowToTransform.y = 0f;
-                        float ownStoodOffsetFromTarget = Vector3.Dot(targetBowToTransform, lateralDirection);
+                        Vector3 hullCenterOffset = ownHullCenter - targetHullCenter;
+                        hullCenterOffset.y = 0f;
+                        float ownLateralOffset = Vector3.Dot(hullCenterOffset, lateralDirection);
                         Vector3 ownBowToTarget = ownBow - targetBow;
                         ownBowToTarget.y = 0f;
-                        float ownSternwardOffset = Vector3.Dot(ownBowToTarget, combatTargetForward);
-                        float ownCorrectionDistance = closestSeparation - ownStoodOffsetFromTarget;
-                        float ownSternward = -ownSternwardOffset;
+                        float ownBowAhead = Vector3.Dot(ownBowToTarget, combatTargetForward);
+                        float ownCorrectionDistance = closestSeparation - ownLateralOffset;
+                        float ownSternward = -ownBowAhead;
                         _parallelLeadSeconds = 0f;
                         _parallelAheadDistance = 0f;
                         _parallelInterceptPoint = desiredGunSlot;
@@ -594,9 +594,9 @@ internal sealed partial class PirateShipController : MonoBehaviour
                         float lateralOffset = Mathf.Clamp(ownCorrectionDistance * 0.42f, -3.25f, 3.25f);
                         // Outside the retreat distance the ship always steers inward. Inside the
                         // minimum distance plus a margin it always steers outward.
-                        if (ownStoodOffsetFromTarget > retreatDistance)
+                        if (ownLateralOffset > retreatDistance)
                             lateralOffset = Mathf.Min(lateralOffset, -1.15f);
-                        else if (ownStoodOffsetFromTarget < minimumDistance + WindNoGoSpeedFactor)
+                        else if (ownLateralOffset < minimumDistance + WindNoGoSpeedFactor)
                             lateralOffset = Mathf.Max(lateralOffset, ParallelContactReleaseHullGap);
                         float alongOffset = Mathf.Clamp(ownSternward * 0.2f, -2.25f, 2.25f);
                         Vector3 desiredOffset = effectiveVelocity + lateralDirection * lateralOffset + combatTargetForward * alongOffset;
@@ -613,11 +613,11 @@ internal sealed partial class PirateShipController : MonoBehaviour
                         // A near-zero desired offset falls back to the minimum speed along the
                         // target's course, so the heading is never undefined.
                         if (desiredOffset.sqrMagnitude < 0.04f) desiredOffset = combatTargetForward * minimumSpeed;
-                        Vector3 destination2 = desiredOffset.normalized;
+                        Vector3 escortDirection = desiredOffset.normalized;
                         float pursuitSpeedCap = GetPursuitSpeedCap(cruiseSpeed, targetSpeed, pursuitBoostFactor);
                         float speed = Mathf.Clamp(desiredOffset.magnitude, minimumSpeed, pursuitSpeedCap);
-                        bool hasPassedTarget = ownSternwardOffset < -lanePassGrace;
-                        bool tooFar = slotDistance > RetreatAcceleration || hasPassedTarget || ownStoodOffsetFromTarget > retreatDistance;
+                        bool hasPassedTarget = ownBowAhead < -lanePassGrace;
+                        bool tooFar = slotDistance > RetreatAcceleration || hasPassedTarget || ownLateralOffset > retreatDistance;
                         int escortSail;
                         // Against pirates, speed is floored at 48% of cruise so the ship stays
                         // with the other hull.
@@ -629,11 +629,11 @@ internal sealed partial class PirateShipController : MonoBehaviour
                         else if (tooFar)
                         {
                             float followBonus = GetPursuitCatchupBonus(Mathf.Max(0f, slotDistance - 1f), 14f, pursuitBoostFactor);
-                            float pilotlessBonus = (boardingPass ? 0.85f : PilotlessDeceleration) * windCatchupFactor;
+                            float minimumFollowBonus = (boardingPass ? 0.85f : PilotlessDeceleration) * windCatchupFactor;
                             if (!pirateTarget && hasPassedTarget)
                             {
-                                followBonus = Mathf.Max(followBonus, pilotlessBonus);
-                                pursuitSpeedCap = Mathf.Min(_pursuitSpeedCeiling, Mathf.Max(pursuitSpeedCap, targetSpeed + pilotlessBonus));
+                                followBonus = Mathf.Max(followBonus, minimumFollowBonus);
+                                pursuitSpeedCap = Mathf.Min(_pursuitSpeedCeiling, Mathf.Max(pursuitSpeedCap, targetSpeed + minimumFollowBonus));
                             }
                             speed = Mathf.Clamp(Mathf.Max(speed, targetSpeed + followBonus), cruiseSpeed * 0.5f, pursuitSpeedCap);
                             escortSail = 4;
@@ -643,7 +643,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
                             escortSail = 3;
                         }
                         SetSailMode(escortSail);
-                        ApplyMovement(destination2, speed, 7.5f * speedScale, 0.68f, 0.52f, escortSail, ownerTargetDistance, targetSpeed, combatTargetMotionDirection, boardingPass ? "Boarding-Close" : "Parallel-Close");
+                        ApplyMovement(escortDirection, speed, 7.5f * speedScale, 0.68f, 0.52f, escortSail, ownerTargetDistance, targetSpeed, combatTargetMotionDirection, boardingPass ? "Boarding-Close" : "Parallel-Close");
                     }
                 }
                 return;
@@ -684,7 +684,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
         }
         float terminalAttackSpeedFactor = sail == 3 ? 0.88f :
             sail == 2 ? BattleLeadSpeedFactor : 1f;
-        float boardingSpeed = _ramContactMode ? desiredSpeed * ramSlow : desiredSpeed * terminalAttackSpeedFactor;
+        float ramSpeed = _ramContactMode ? desiredSpeed * ramSlow : desiredSpeed * terminalAttackSpeedFactor;
         if (!_boardingContactMode && effectiveTarget != null)
         {
             float attackSpeedBonus;
@@ -699,7 +699,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
             float attackSpeed = targetSpeed + attackSpeedBonus;
             // Attack speed is at least the target's speed plus the bonus, but never above the
             // pursuit cap.
-            boardingSpeed = Mathf.Min(Mathf.Max(boardingSpeed, attackSpeed), GetPursuitSpeedCap(cruiseSpeed, targetSpeed, pursuitBoostFactor));
+            ramSpeed = Mathf.Min(Mathf.Max(ramSpeed, attackSpeed), GetPursuitSpeedCap(cruiseSpeed, targetSpeed, pursuitBoostFactor));
         }
         float turnSpeed = _ramContactMode ? 16f * speedScale :
             ownerTargetDistance >= 45f ? 13.5f * speedScale : 11f * speedScale;
@@ -708,7 +708,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
         float pathBlend = _boardingContactMode ? 0f : Mathf.Clamp01((ownerTargetDistance - 8f) / 32f);
         Vector3 currentDirection = new Vector3(transform.forward.x, 0f, transform.forward.z).normalized;
         Vector3 steeringDirection = _boardingContactMode ? currentDirection : Vector3.Slerp(currentDirection, toDestination, pathBlend).normalized;
-        ApplyMovement(steeringDirection, boardingSpeed, turnSpeed, _ramContactMode ? SuspiciousSpeedFraction : 1f,
+        ApplyMovement(steeringDirection, ramSpeed, turnSpeed, _ramContactMode ? SuspiciousSpeedFraction : 1f,
             _ramContactMode ? WindNoGoSpeedFactor : RetreatSpeedFactor, sail, ownerTargetDistance, targetSpeed, combatTargetMotionDirection, "Ram");
     }
 }

@@ -35,21 +35,21 @@ namespace AtlasPirateShips
                 // In a Pirate Battle, all morale, hull and loss retreats are held back until the
                 // cooldown set by CompleteBattleRetreatCycle runs out. Without this hold, a ship
                 // could start a new retreat the moment it rejoins.
-                bool battleRetreatCanAcceptRobustness = !_pirateBattle || Time.time >= _battleRetreatCooldownUntil;
+                bool canRetreat = !_pirateBattle || Time.time >= _battleRetreatCooldownUntil;
                 // Retreat reasons are checked in a fixed order: critical hull first, then fleet
                 // losses, then broken morale. Only the first match is logged as the reason, and
                 // each match returns so no later check runs this frame.
-                if (battleRetreatCanAcceptRobustness && _cachedHullHealthFraction <= 0.25f)
+                if (canRetreat && _cachedHullHealthFraction <= 0.25f)
                 {
                     BeginRetreat("critical hull damage");
                     return;
                 }
-                else if (battleRetreatCanAcceptRobustness && heavyFleetLoss && _pirateBattle)
+                else if (canRetreat && heavyFleetLoss && _pirateBattle)
                 {
                     BeginRetreat("fleet losses");
                     return;
                 }
-                else if (battleRetreatCanAcceptRobustness && _currentMorale < 15f)
+                else if (canRetreat && _currentMorale < 15f)
                 {
                     BeginRetreat("morale broken");
                     return;
@@ -79,7 +79,7 @@ namespace AtlasPirateShips
                 {
                     _giveUpClosestDistance = currentDistance;
                 }
-                else if (currentDistance < _giveUpClosestDistance - 20f)
+                else if (currentDistance < _giveUpClosestDistance - GiveUpProgressMeters)
                 {
                     _giveUpClosestDistance = currentDistance;
                     _lastLandedHitAt = Time.time;
@@ -175,17 +175,17 @@ namespace AtlasPirateShips
             }
 
             float seconds = Time.time - _pursuitStartedAt;
-            if (seconds <= 25f)
+            if (seconds <= PursuitFullBoostSeconds)
             {
                 return 1f;
             }
 
-            if (seconds >= 55f)
+            if (seconds >= PursuitFullBoostSeconds + PursuitBoostFadeSeconds)
             {
                 return 0f;
             }
 
-            float normalized = Mathf.Clamp01((seconds - 25f) / 30f);
+            float normalized = Mathf.Clamp01((seconds - PursuitFullBoostSeconds) / PursuitBoostFadeSeconds);
             return 1f - Mathf.SmoothStep(0f, 1f, normalized);
         }
 
@@ -438,13 +438,13 @@ namespace AtlasPirateShips
             _battleRetreatReturning = false;
             _retreatReason = string.Empty;
             _retreatCleanupStarted = false;
-            _battleRetreatCooldownUntil = Time.time + 30f;
+            _battleRetreatCooldownUntil = Time.time + BattleRetreatCooldownSeconds;
             _returningToBattleHome = false;
             LoseTarget();
             _nextTargetScan = Time.time + 0.5f;
             _nextAggroUpdate = Time.time + 0.25f;
             UpdateCrewTargets();
-            _plugin?.LogVerbose("Pirate Battle ship completed its breakaway and rejoined the battle area; morale retreat cooldown " + 30f.ToString("0") + "s.");
+            _plugin?.LogVerbose("Pirate Battle ship completed its breakaway and rejoined the battle area; morale retreat cooldown " + BattleRetreatCooldownSeconds.ToString("0") + "s.");
         }
 
         /// <summary>
@@ -1078,8 +1078,7 @@ namespace AtlasPirateShips
             // During a ram or boarding approach, contact with a non-pirate ship marks it as attacked.
             if (_movementMode == PirateMovementMode.Ram || _movementMode == PirateMovementMode.Boarding)
             {
-                bool pirateBattleAlly = AtlasPirateShipsPlugin.IsPirateShip(otherShip);
-                if (!pirateBattleAlly)
+                if (!AtlasPirateShipsPlugin.IsPirateShip(otherShip))
                 {
                     MarkAttackingShip(otherShip);
                 }

@@ -660,7 +660,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
         float centerDepth = effectiveWaterLevel - transform.position.y;
         // A rescue needs more than 10 m of depth sustained for 1.5 s, sampled every 0.25 s. After
         // a rescue, another is blocked for 10 s.
-        if (centerDepth <= 10f
+        if (centerDepth <= SubmergedRescueDepth
             || Time.time < _nextSubmergedRescueAllowed)
         {
             _submergedSince = -1f;
@@ -673,7 +673,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
             return;
         }
 
-        if (Time.time - _submergedSince < 1.5f)
+        if (Time.time - _submergedSince < SubmergedRescueSeconds)
         {
             return;
         }
@@ -692,7 +692,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
                 ? _worldObstacleContactName
                 : "none")
             + "; lifting it back to the surface.");
-        _nextSubmergedRescueAllowed = Time.time + 10f;
+        _nextSubmergedRescueAllowed = Time.time + SubmergedRescueCooldownSeconds;
 
         // Keep only the horizontal heading; pitch and roll are dropped.
         Vector3 rescuedForward = transform.forward;
@@ -744,19 +744,19 @@ internal sealed partial class PirateShipController : MonoBehaviour
         Vector3 position = transform.position;
         // Samples lie half a hull length fore and aft and half a beam to each side. Any one
         // unloaded sample counts as missing water.
-        Vector3 sternGrid = transform.forward * (hull.z * 0.5f);
-        Vector3 sideGrid = transform.right * (hull.x * 0.5f);
+        Vector3 lengthOffset = transform.forward * (hull.z * 0.5f);
+        Vector3 beamOffset = transform.right * (hull.x * 0.5f);
         return Floating.GetWaterLevel(
-                   position - sideGrid,
+                   position - beamOffset,
                    ref _waterSampleLeft) < -1000f
                || Floating.GetWaterLevel(
-                   position + sideGrid,
+                   position + beamOffset,
                    ref _waterSampleRight) < -1000f
                || Floating.GetWaterLevel(
-                   position + sternGrid,
+                   position + lengthOffset,
                    ref _waterSampleForward) < -1000f
                || Floating.GetWaterLevel(
-                   position - sternGrid,
+                   position - lengthOffset,
                    ref _waterSampleBack) < -1000f;
     }
 
@@ -831,11 +831,10 @@ internal sealed partial class PirateShipController : MonoBehaviour
         float yawVelocity = angular.y;
         Vector3 tiltAngular = new Vector3(angular.x, 0f, angular.z);
         bool tiltCapped = false;
-        const float maximumTiltRate = 1.5f;
         // A roll and pitch rate above 1.5 rad/s is scaled down to 1.5 and keeps its direction.
-        if (tiltAngular.sqrMagnitude > maximumTiltRate * maximumTiltRate)
+        if (tiltAngular.sqrMagnitude > MaxPitchRollRate * MaxPitchRollRate)
         {
-            tiltAngular = tiltAngular.normalized * maximumTiltRate;
+            tiltAngular = tiltAngular.normalized * MaxPitchRollRate;
             tiltCapped = true;
         }
 
@@ -899,16 +898,16 @@ internal sealed partial class PirateShipController : MonoBehaviour
         }
 
         // An attack on a ship's crew counts as an attack on the ship.
-        Ship attackerShip = PirateReflection.GetPlayerShip(victim);
+        Ship victimShip = PirateReflection.GetPlayerShip(victim);
         // Pirate ships are excluded, so a player standing on a pirate hull is recorded as the
         // player, not that hull.
-        if (attackerShip != null && !AtlasPirateShipsPlugin.IsPirateShip(attackerShip))
+        if (victimShip != null && !AtlasPirateShipsPlugin.IsPirateShip(victimShip))
         {
-            MarkAttackingShip(attackerShip);
+            MarkAttackingShip(victimShip);
             return;
         }
 
-        WriteAttackSignal(((Character)victim).GetZDOID());
+        WriteAttackSignal(victim.GetZDOID());
     }
 
     internal void MarkAttackingShip(Ship victimShip)
@@ -947,10 +946,10 @@ internal sealed partial class PirateShipController : MonoBehaviour
             return;
         }
 
-        ZDO nview = GetCachedZdo();
+        ZDO zdo = GetCachedZdo();
         // Only the ZDO owner writes the signal, so clients that do not own it never publish
         // conflicting victims.
-        if (nview == null || !nview.IsOwner())
+        if (zdo == null || !zdo.IsOwner())
         {
             return;
         }
@@ -968,7 +967,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
 
         _attackSignalVictim = victim;
         _attackSignalUntil = now + signalWindow;
-        nview.Set("AtlasPirateAttackVictimZdo", victim);
-        nview.Set("AtlasPirateAttackUntilTicks", _attackSignalUntil);
+        zdo.Set("AtlasPirateAttackVictimZdo", victim);
+        zdo.Set("AtlasPirateAttackUntilTicks", _attackSignalUntil);
     }
 }

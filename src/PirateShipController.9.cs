@@ -262,7 +262,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
         // The chaser's top speed is estimated from its hull rank, treating 0 or below as rank 1.
         // The leader is capped at 85% of that speed so the chaser can close, but never drops below
         // 1.5.
-        float chaserMax = GetHullBaseSpeed(Mathf.Max(1, PirateDefinitions.GetHullRank(chaser._hullPrefabName))) * speedMultiplier * 0.85f;
+        float chaserMax = GetHullBaseSpeed(Mathf.Max(1, PirateDefinitions.GetHullRank(chaser._hullPrefabName))) * speedMultiplier * BattleLeadChaserSpeedFactor;
         float leadSpeed = Mathf.Max(1.5f, Mathf.Min(hullMaxSpeed * BattleLeadSpeedFactor, chaserMax));
         SetSailMode(3);
         ApplyMovement(
@@ -321,7 +321,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
                 SetSailMode(4);
                 ApplyMovement(
                     bearing,
-                    hullMaxSpeed * 0.85f,
+                    hullMaxSpeed * BreakOffSpeedFactor,
                     6.0f * speedMultiplier,
                     0.80f,
                     0.55f,
