@@ -291,12 +291,12 @@ namespace AtlasPirateShips
             }
 
             Vector3 homeWorldStation = source.transform.TransformPoint(_localStation);
-            Vector3 body = _body == null ? transform.position : _body.position;
-            Vector3 offset = body - homeWorldStation;
-            bool inLiveDeckPackage =
+            Vector3 bodyPosition = _body == null ? transform.position : _body.position;
+            Vector3 offset = bodyPosition - homeWorldStation;
+            bool nearStation =
                 offset.x * offset.x + offset.z * offset.z <= 10.5625f &&
                 Mathf.Abs(offset.y) <= 3.25f;
-            if (inLiveDeckPackage) {
+            if (nearStation) {
                 _homeDeckDepartureSince = -1f;
                 return true;
             }
@@ -700,11 +700,10 @@ namespace AtlasPirateShips
             // Followers converge on the owner's chosen home-deck goal.
             if (_stationResolved && !IsCrewOwner() &&
                 zdo.GetFloat("AtlasPirateCrewHomeGoalY", -9999f) > -9000f) {
-                Vector3 replicatedGoal = new Vector3(
+                _homeWalkGoal = new Vector3(
                     zdo.GetFloat("AtlasPirateCrewHomeGoalX", _homeStation.x),
                     zdo.GetFloat("AtlasPirateCrewHomeGoalY", _homeStation.y),
                     zdo.GetFloat("AtlasPirateCrewHomeGoalZ", _homeStation.z));
-                _homeWalkGoal = replicatedGoal;
                 _homeWalkGoalValid = true;
             }
 
@@ -759,7 +758,7 @@ namespace AtlasPirateShips
                     "AtlasPirateCrewBoardingLaunchLocalZ",
                     _localStation.z));
             // Same target hull (by ZDO id and prefab) as the one already tracked locally.
-            bool sameBoardingEmbarkation = _boardedTargetActive &&
+            bool sameBoardingTarget = _boardedTargetActive &&
                 _boardedTargetZdoId == replicatedTargetZdoId &&
                 string.Equals(
                     _boardedTargetPrefab,
@@ -768,12 +767,12 @@ namespace AtlasPirateShips
 
             // After landing on the same hull, the locally walked station is kept, and only the
             // walk goal follows the network; otherwise each refresh would snap the crewman back.
-            bool retainCurrentStandingStation = sameBoardingEmbarkation &&
+            bool retainCurrentStandingStation = sameBoardingTarget &&
                 !replicatedTransferActive && !_boardingTransferActive;
 
             // A different target, or a moved station during a transfer, forces the ship reference
             // to be resolved again.
-            if (!sameBoardingEmbarkation || (!retainCurrentStandingStation &&
+            if (!sameBoardingTarget || (!retainCurrentStandingStation &&
                 (_boardedLocalStation - replicatedBoardedStation).sqrMagnitude > 0.0001f)) {
                 _boardedTargetShip = null;
                 _nextBoardingTargetSearch = 0f;
@@ -998,13 +997,13 @@ namespace AtlasPirateShips
             }
 
             if (Time.time >= _nextBoardingStateRefresh) {
-                int hullCount = ActiveAnchors.Count;
+                int count = ActiveAnchors.Count;
                 // The network refresh slows as the crew count rises, from 0.2 s up to 0.5 s.
-                float interval = hullCount >= 48
+                float interval = count >= 48
                     ? 0.5f
-                    : hullCount >= 28
+                    : count >= 28
                         ? 0.35f
-                        : hullCount >= 16
+                        : count >= 16
                             ? 0.28f
                             : 0.2f;
                 _nextBoardingStateRefresh = Time.time + interval;
@@ -1278,9 +1277,9 @@ namespace AtlasPirateShips
                 return true;
             }
 
-            Vector3 directionFn = offsetOnDeck / distanceOnDeck;
+            Vector3 direction = offsetOnDeck / distanceOnDeck;
             // Perpendicular on the deck plane: (x, z) rotated to (z, -x).
-            Vector3 directionPn = new Vector3(directionFn.z, 0f, -directionFn.x);
+            Vector3 perpendicular = new Vector3(direction.z, 0f, -direction.x);
             // Crewmen spread across three lanes around the line to the target.
             int ownLane = _slotIndex % 3;
             float lateral = ownLane == 1
@@ -1288,7 +1287,7 @@ namespace AtlasPirateShips
                 : ownLane == 0
                     ? 0f
                     : -BoarderReservationRadius;
-            Vector3 candidateLocal = targetLocal - directionFn * standoff + directionPn * lateral;
+            Vector3 candidateLocal = targetLocal - direction * standoff + perpendicular * lateral;
             candidateLocal.y = _localStation.y;
 
             Vector3 pathed = WalkHomeDeckPath(ship, _localStation, candidateLocal);
@@ -1300,8 +1299,8 @@ namespace AtlasPirateShips
             if (pathedDistance > DeckWalkMinimumSurfaceSpan) {
                 float reach = Mathf.Min(2f, distanceOnDeck);
                 for (int i = 0; i < DeckWalkDetourOffsets.Length; i++) {
-                    Vector3 detour = _localStation + directionFn * reach
-                        + directionPn * DeckWalkDetourOffsets[i];
+                    Vector3 detour = _localStation + direction * reach
+                        + perpendicular * DeckWalkDetourOffsets[i];
                     detour.y = _localStation.y;
                     Vector3 detourPath = WalkHomeDeckPath(ship, _localStation, detour);
                     if (FlatDistance(detourPath, detour) > DeckWalkMinimumSurfaceSpan)
@@ -2132,10 +2131,10 @@ namespace AtlasPirateShips
                 system.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
                 system.Play(true);
                 // vfx_Smoked gets more particles than the fallback prefabs.
-                int embers = loadedPrefabName == "vfx_Smoked"
+                int burstCount = loadedPrefabName == "vfx_Smoked"
                     ? (landing ? 18 : 30)
                     : (landing ? 7 : 12);
-                system.Emit(embers);
+                system.Emit(burstCount);
                 // The emitted particles inherit the hull's velocity.
                 int count = system.particleCount;
                 if (count > 0 && inheritedVelocity.sqrMagnitude > 0.0001f) {
