@@ -1303,8 +1303,8 @@ namespace AtlasPirateShips
             // expected attack, so melee or other weapons are not affected.
             if (string.IsNullOrEmpty(weaponName))
             {
-                // A third-party character may not expose equipment in this timing window. Retain the
-                // previous behaviour rather than silently disabling configured pirate projectile tuning.
+                // A third-party character may not expose equipment in this timing window, so the
+                // configured pirate projectile tuning is kept rather than silently disabled.
                 return true;
             }
 
@@ -1460,7 +1460,7 @@ namespace AtlasPirateShips
                 return false;
             }
 
-            // At 10 concurrent pirate voices, the new sound plays only if a voice at least 8 m
+            // At 10 concurrent pirate voices, the new sound plays only if a voice more than 8 m
             // farther from the listener, and at least 0.35 s old, can be stopped. Otherwise the
             // new sound is dropped.
             if (PirateAudioVoices.Count >= PirateAudioMaxConcurrentVoices
@@ -1733,18 +1733,18 @@ namespace AtlasPirateShips
 
         private static void PirateIsEnemyStaticPostfix(Character __0, Character __1, ref bool __result)
         {
-            bool first = PirateCrewAnchor.IsActivePirateCharacter(__0);
-            bool second = PirateCrewAnchor.IsActivePirateCharacter(__1);
-            if (!first && !second)
+            bool firstIsPirate = PirateCrewAnchor.IsActivePirateCharacter(__0);
+            bool secondIsPirate = PirateCrewAnchor.IsActivePirateCharacter(__1);
+            if (!firstIsPirate && !secondIsPirate)
             {
                 return;
             }
-            if (first && second)
+            if (firstIsPirate && secondIsPirate)
             {
                 __result = !AtlasPirateShipsPlugin.ArePiratesAllied(__0, __1);
                 return;
             }
-            if ((first && __1 is Player) || (second && __0 is Player))
+            if ((firstIsPirate && __1 is Player) || (secondIsPirate && __0 is Player))
             {
                 __result = true;
             }
@@ -2500,7 +2500,6 @@ namespace AtlasPirateShips
                 return true;
             }
 
-            // Prefers m_healthMax and falls back to m_health, whichever exists.
             Component component = __instance as Component;
             Ship ship = component == null ? null : component.GetComponentInParent<Ship>();
             if (ship == null || !AtlasPirateShipsPlugin.IsPirateShip(ship))
