@@ -77,38 +77,38 @@ internal sealed partial class PirateShipController : MonoBehaviour
 
     private void Update()
     {
-        ZDO refreshedEncounterState = GetCachedZdo();
+        ZDO zdo = GetCachedZdo();
         // Setup waits until the ship ZDO carries the pirate marker, so it runs once on any peer
         // after the encounter data has arrived.
         if (!_initialized &&
-            refreshedEncounterState != null &&
-            refreshedEncounterState.GetBool("AtlasPirateShip", false))
+            zdo != null &&
+            zdo.GetBool("AtlasPirateShip", false))
         {
             _initialized = true;
             _plugin = AtlasPirateShipsPlugin.Instance;
             // Stored values are clamped so a corrupt or out-of-range tier or mode cannot index
             // past the defined ranges.
             _tier = Mathf.Clamp(
-                refreshedEncounterState.GetInt("AtlasPirateTier", 1),
+                zdo.GetInt("AtlasPirateTier", 1),
                 1,
                 7);
-            _hullPrefabName = refreshedEncounterState.GetString(
+            _hullPrefabName = zdo.GetString(
                 "AtlasPirateHull",
                 _hullPrefabName);
-            _fleetId = refreshedEncounterState.GetInt(
+            _fleetId = zdo.GetInt(
                 "AtlasPirateFleetId",
                 _fleetId);
             RefreshFleetRegistryMembership();
-            _shipId = refreshedEncounterState.GetInt(
+            _shipId = zdo.GetInt(
                 "AtlasPirateShipId",
                 _shipId);
             _pirateFaction = AtlasPirateShipsPlugin.NormalizePirateFaction(
-                refreshedEncounterState.GetString(
+                zdo.GetString(
                     "AtlasPirateFaction",
                     _pirateFaction));
-            LoadEncounterNetworkState(refreshedEncounterState);
+            LoadEncounterNetworkState(zdo);
             _movementMode = (PirateMovementMode)Mathf.Clamp(
-                refreshedEncounterState.GetInt("AtlasPirateMovementMode", 0),
+                zdo.GetInt("AtlasPirateMovementMode", 0),
                 0,
                 4);
             _retreating = _movementMode == PirateMovementMode.Retreat;
@@ -153,8 +153,8 @@ internal sealed partial class PirateShipController : MonoBehaviour
                 GetLoadScaledShipCadence(0.10f);
         }
 
-        if (refreshedEncounterState != null &&
-            refreshedEncounterState.GetBool("AtlasPirateBroken", false))
+        if (zdo != null &&
+            zdo.GetBool("AtlasPirateBroken", false))
         {
             // Break and sink flags from the network only apply once, and with false/true arguments
             // that mark them as received rather than locally caused.
@@ -164,8 +164,8 @@ internal sealed partial class PirateShipController : MonoBehaviour
             }
         }
 
-        if (refreshedEncounterState != null &&
-            refreshedEncounterState.GetBool("AtlasPirateSinking", false))
+        if (zdo != null &&
+            zdo.GetBool("AtlasPirateSinking", false))
         {
             if (!_sinking)
             {
@@ -173,10 +173,10 @@ internal sealed partial class PirateShipController : MonoBehaviour
             }
         }
 
-        if (refreshedEncounterState != null)
+        if (zdo != null)
         {
             _desiredSailMode = NormalizeSailMode(
-                refreshedEncounterState.GetInt(
+                zdo.GetInt(
                     "AtlasPirateSailMode",
                     _desiredSailMode));
         }
@@ -273,16 +273,16 @@ internal sealed partial class PirateShipController : MonoBehaviour
                 _allCrewDeadSince = Time.time;
                 _plugin?.LogVerbose(
                     "Pirate ship has no crew left aboard; it breaks apart " +
-                    "and sinks in " + 5f.ToString("0") + " s.");
+                    "and sinks in " + FinalCrewDefeatDelaySeconds.ToString("0") + " s.");
             }
 
             float allCrewDeadElapsed = Time.time - _allCrewDeadSince;
-            if (!_defeatBroken && allCrewDeadElapsed >= 2f)
+            if (!_defeatBroken && allCrewDeadElapsed >= FinalCrewBreakDelaySeconds)
             {
                 ApplyDefeatedHullBreakVisuals(true);
             }
 
-            if (allCrewDeadElapsed >= 5f)
+            if (allCrewDeadElapsed >= FinalCrewDefeatDelaySeconds)
             {
                 BeginSinking(false);
                 return;
@@ -362,15 +362,15 @@ internal sealed partial class PirateShipController : MonoBehaviour
         Vector3 sideways = Vector3.Cross(Vector3.up, forward);
         float maximumForward = Mathf.Max(
             3f,
-            _contactRequestedForwardSpeed + 1.5f);
+            _contactRequestedForwardSpeed + ContactForwardMargin);
         float forwardSpeed = Mathf.Clamp(
             Vector3.Dot(horizontal, forward),
             -maximumForward,
             maximumForward);
         float sidewaysSpeed = Mathf.Clamp(
             Vector3.Dot(horizontal, sideways),
-            -2.5f,
-            2.5f);
+            -ContactMaxLateralSpeed,
+            ContactMaxLateralSpeed);
         return forward * forwardSpeed + sideways * sidewaysSpeed;
     }
 

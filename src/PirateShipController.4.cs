@@ -47,13 +47,13 @@ namespace AtlasPirateShips
             int transfersSent = GetBoardingTransfersSentToTarget(_targetShip);
 
             // A ship sends at most three boarders, and never more than the target can take.
-            bool boardingMissionComplete = capacity <= 0 || _boardingTransfersSent >= 3 || transfersSent >= capacity || activeBoarders >= capacity ||
+            bool boardingMissionComplete = capacity <= 0 || _boardingTransfersSent >= BoardingSourceMaxTransfers || transfersSent >= capacity || activeBoarders >= capacity ||
                 GetAvailableBoardingPartySize(_targetShip) <= 0;
             if (boardingMissionComplete)
             {
                 _boardingReadySince = -1f;
                 // Give the last boarder a moment to land before returning to normal combat.
-                if (Time.time >= _lastBoardingTransferAt + 3f)
+                if (Time.time >= _lastBoardingTransferAt + BoardingExitAfterLastTransferSeconds)
                 {
                     ExitBoardingToNormalCombat();
                 }
@@ -79,7 +79,7 @@ namespace AtlasPirateShips
                 return;
             }
             // Throttle attempts to one per second whether or not this one succeeds.
-            _nextBoardingTransferAttempt = Time.time + 1.0f;
+            _nextBoardingTransferAttempt = Time.time + BoardingTransferRetrySeconds;
             // If another pirate ship already boards or holds this target, yield and sail parallel
             // instead of piling on.
             if (PirateCrewAnchor.HasBoardingPartyFromOtherSource(_targetShip, this) ||
@@ -149,11 +149,11 @@ namespace AtlasPirateShips
                     _plugin?.LogVerbose("Boarding transfer postponed: no safe spot on the target deck yet; still searching.");
                 }
                 // After repeated failures, fight normally for a while before trying to board again.
-                if (_boardingStationFailures >= 8)
+                if (_boardingStationFailures >= BoardingStationMaxFailures)
                 {
-                    _plugin?.LogVerbose("Boarding ship found no landing spot after " + _boardingStationFailures + " tries; fighting normally for " + 30f.ToString("0") + " s before boarding again.");
+                    _plugin?.LogVerbose("Boarding ship found no landing spot after " + _boardingStationFailures + " tries; fighting normally for " + BoardingGiveUpSeconds.ToString("0") + " s before boarding again.");
                     _boardingStationFailures = 0;
-                    _boardingGiveUpUntil = Time.time + 30f;
+                    _boardingGiveUpUntil = Time.time + BoardingGiveUpSeconds;
                     ReleaseBoardingTargetReservation();
                     ExitBoardingToNormalCombat();
                 }
@@ -174,13 +174,13 @@ namespace AtlasPirateShips
             RecordBoardingTransfer(_targetShip);
             int transferred = GetBoardingTransfersSentToTarget(_targetShip);
             _boardingReadySince = -1f;
-            _nextBoardingTransferAttempt = Time.time + 1.0f;
+            _nextBoardingTransferAttempt = Time.time + BoardingTransferRetrySeconds;
             _lastBoardingTransferAt = Time.time;
             NotifyAttackStarted();
             _plugin?.LogVerbose("Pirate boarding transfer: " + Utils.GetPrefabName(boarder.gameObject) +
                 " launched toward " + Utils.GetPrefabName(_targetShip.gameObject) +
                 " (target party " + transferred + "/" + capacity +
-                ", source total " + _boardingTransfersSent + "/" + 3 + "); captain remains aboard the pirate ship.");
+                ", source total " + _boardingTransfersSent + "/" + BoardingSourceMaxTransfers + "); captain remains aboard the pirate ship.");
         }
 
         private Vector3 BuildBoardingLaunchStation(Ship targetShip, Character boarder)
@@ -190,19 +190,19 @@ namespace AtlasPirateShips
             // center.
             float targetSideSign = targetShip == null ? 1f : transform.InverseTransformPoint(GetTargetHullCenterWorld(targetShip)).x >= 0f ? 1f : -1f;
             // Launch from this ship's beam on the side facing the target, sized from the float collider.
-            float clearance = 1.0f;
-            float hullClearance = 2.0f;
+            float halfBeam = 1.0f;
+            float halfLength = 2.0f;
             Vector3 clearCenter = CalculateShipHullCenterLocal(_ship);
             Collider launchReference = PirateReflection.GetShipFloatCollider(_ship);
             if (launchReference != null && launchReference.enabled && !launchReference.isTrigger)
             {
-                Bounds weaponBounds = launchReference.bounds;
-                Vector3 weaponMin = weaponBounds.min;
-                Vector3 weaponMax = weaponBounds.max;
-                float weaponMinZ = float.MaxValue;
-                float weaponMaxZ = float.MinValue;
-                float weaponMinX = float.MaxValue;
-                float weaponMaxX = float.MinValue;
+                Bounds hullBounds = launchReference.bounds;
+                Vector3 hullMin = hullBounds.min;
+                Vector3 hullMax = hullBounds.max;
+                float hullMinZ = float.MaxValue;
+                float hullMaxZ = float.MinValue;
+                float hullMinX = float.MaxValue;
+                float hullMaxX = float.MinValue;
                 // All eight bounds corners are moved into this ship's local space because
                 // world-aligned bounds of a rotated ship do not match its own axes.
                 for (int xi = 0; xi < 2; xi++)
@@ -211,31 +211,31 @@ namespace AtlasPirateShips
                     {
                         for (int zi = 0; zi < 2; zi++)
                         {
-                            Vector3 worldPoint = new Vector3(xi == 0 ? weaponMin.x : weaponMax.x, yi == 0 ? weaponMin.y : weaponMax.y, zi == 0 ? weaponMin.z : weaponMax.z);
+                            Vector3 worldPoint = new Vector3(xi == 0 ? hullMin.x : hullMax.x, yi == 0 ? hullMin.y : hullMax.y, zi == 0 ? hullMin.z : hullMax.z);
                             Vector3 local = transform.InverseTransformPoint(worldPoint);
-                            weaponMinX = Mathf.Min(weaponMinX, local.x);
-                            weaponMaxX = Mathf.Max(weaponMaxX, local.x);
-                            weaponMinZ = Mathf.Min(weaponMinZ, local.z);
-                            weaponMaxZ = Mathf.Max(weaponMaxZ, local.z);
+                            hullMinX = Mathf.Min(hullMinX, local.x);
+                            hullMaxX = Mathf.Max(hullMaxX, local.x);
+                            hullMinZ = Mathf.Min(hullMinZ, local.z);
+                            hullMaxZ = Mathf.Max(hullMaxZ, local.z);
                         }
                     }
                 }
-                if (weaponMaxX > weaponMinX)
+                if (hullMaxX > hullMinX)
                 {
-                    clearance = Mathf.Max(WindNoGoSpeedFactor, (weaponMaxX - weaponMinX) * 0.5f);
+                    halfBeam = Mathf.Max(WindNoGoSpeedFactor, (hullMaxX - hullMinX) * 0.5f);
                 }
-                if (weaponMaxZ > weaponMinZ)
+                if (hullMaxZ > hullMinZ)
                 {
-                    hullClearance = Mathf.Max(0.8f, (weaponMaxZ - weaponMinZ) * 0.5f);
+                    halfLength = Mathf.Max(0.8f, (hullMaxZ - hullMinZ) * 0.5f);
                 }
             }
             // Keep a small, rank-dependent gap inside the hull edge.
             int boarderHullRank = Mathf.Max(1, PirateDefinitions.GetHullRank(_hullPrefabName));
             float intentionalContactGap = boarderHullRank <= 1 ? BoardingApproachCollisionGap :
                 boarderHullRank == 2 ? 0.20f : 0.28f;
-            float surfaceClamp = clearance - intentionalContactGap;
+            float surfaceClamp = halfBeam - intentionalContactGap;
             float targetClear = clearCenter.x + targetSideSign * Mathf.Max(ShipContactReleaseGraceSeconds, surfaceClamp);
-            float targetHullClear = Mathf.Max(SuspiciousSpeedFraction, hullClearance * 0.68f);
+            float targetHullClear = Mathf.Max(SuspiciousSpeedFraction, halfLength * 0.68f);
             // The boarder's fore-aft position is kept but clamped to 68% of the hull half-length
             // around the hull center.
             float targetLocalZ = Mathf.Clamp(boarderLocal.z - clearCenter.z, -targetHullClear, targetHullClear) + clearCenter.z;
@@ -292,8 +292,7 @@ namespace AtlasPirateShips
             // Only horizontal relative motion matters; bobbing on waves does not block a transfer.
             Vector3 relativeVelocity = ownVelocity - targetVelocity;
             relativeVelocity.y = 0f;
-            const float maximumRelativeBoardingSpeed = 4f;
-            if (relativeVelocity.magnitude > maximumRelativeBoardingSpeed)
+            if (relativeVelocity.magnitude > BoardingTransferMaxRelativeSpeed)
             {
                 return false;
             }
@@ -404,9 +403,9 @@ namespace AtlasPirateShips
             float now = Time.time;
             // Pruning runs at most every 30 s and drops destroyed ships and entries not refreshed
             // in the last 30 s.
-            if (now >= _nextShipColliderCachePrune)
+            if (now >= s_nextShipColliderCachePrune)
             {
-                _nextShipColliderCachePrune = now + 30f;
+                s_nextShipColliderCachePrune = now + 30f;
                 // Keys are collected first because the dictionary cannot be modified while it is
                 // being enumerated.
                 ShipColliderCachePruneBuffer.Clear();
@@ -576,8 +575,8 @@ namespace AtlasPirateShips
                         {
                             continue;
                         }
-                        Rigidbody firstColliderBody = collider.attachedRigidbody;
-                        if (firstColliderBody != null && knownTargetBody != null && firstColliderBody != knownTargetBody)
+                        Rigidbody colliderBody = collider.attachedRigidbody;
+                        if (colliderBody != null && knownTargetBody != null && colliderBody != knownTargetBody)
                         {
                             continue;
                         }
@@ -648,43 +647,43 @@ namespace AtlasPirateShips
             // a limited number per attempt, continuing from where the last attempt stopped.
             // The second half of the grid repeats the search while ignoring ship fittings.
             float deckHeight = hullRank <= 1 ? 1.15f : hullRank == 2 ? 1.35f : hullRank == 3 ? 1.7f : 2.0f;
-            float alongShip = hullRank <= 1 ? 0.78f : hullRank == 2 ? 0.9f : hullRank == 3 ? 1.22f : 2.3f;
-            float portSpan = hullRank <= 1 ? 1.2f : hullRank == 2 ? 2.2f : hullRank == 3 ? 3.4f : 4.8f;
+            float sideOffset = hullRank <= 1 ? 0.78f : hullRank == 2 ? 0.9f : hullRank == 3 ? 1.22f : 2.3f;
+            float lengthSpan = hullRank <= 1 ? 1.2f : hullRank == 2 ? 2.2f : hullRank == 3 ? 3.4f : 4.8f;
             float[] portDistances =
             {
-                sideSign * alongShip,
-                sideSign * alongShip * SuspiciousSpeedFraction,
+                sideSign * sideOffset,
+                sideSign * sideOffset * SuspiciousSpeedFraction,
                 0f,
-                -sideSign * alongShip * SuspiciousSpeedFraction,
-                -sideSign * alongShip,
+                -sideSign * sideOffset * SuspiciousSpeedFraction,
+                -sideSign * sideOffset,
             };
-            float portStep = 1.0f;
+            float stepLength = 1.0f;
             // Steps cover both directions plus the center; for rank 3 the span is 3.4, giving
             // floor(3.4) = 3, so 3 * 2 + 1 = 7 steps.
-            int longitudinalSteps = Mathf.Max(1, Mathf.FloorToInt(portSpan / portStep)) * 2 + 1;
+            int longitudinalSteps = Mathf.Max(1, Mathf.FloorToInt(lengthSpan / stepLength)) * 2 + 1;
             int lateralCandidateCount = portDistances.Length * longitudinalSteps;
             // The grid is doubled; indices past the first half re-probe the same points with
-            // velocityPrediction set, which is passed as ignoreShipFittings.
+            // ship fittings ignored.
             int totalStationCandidates = lateralCandidateCount * 2;
             for (int probeIndex = 0; probeIndex < BoardingFallbackProbesPerAttempt && probeIndex < totalStationCandidates; probeIndex++)
             {
                 // The cursor wraps over both halves of the grid, so successive attempts walk the
                 // whole grid before repeating any probe.
                 int stationIndex = (_boardingFallbackCursor + probeIndex) % totalStationCandidates;
-                bool velocityPrediction = stationIndex >= lateralCandidateCount;
+                bool ignoreFittings = stationIndex >= lateralCandidateCount;
                 int lateralIndex = stationIndex % lateralCandidateCount;
-                int lateralStepIndex = lateralIndex / portDistances.Length;
+                int longitudinalIndex = lateralIndex / portDistances.Length;
                 float port = portDistances[lateralIndex % portDistances.Length];
                 // Longitudinal steps alternate outward from the middle: index 0 is 0, then +1, -1,
                 // +2, -2 and so on, scaled by the 1 m step.
-                float longitudinalStep = lateralStepIndex == 0 ? 0f : (lateralStepIndex + 1) / 2 * ((lateralStepIndex & 1) == 1 ? 1f : -1f);
-                float longitudinal = longitudinalStep * portStep;
-                if (Mathf.Abs(longitudinal) > portSpan)
+                float longitudinalStep = longitudinalIndex == 0 ? 0f : (longitudinalIndex + 1) / 2 * ((longitudinalIndex & 1) == 1 ? 1f : -1f);
+                float longitudinal = longitudinalStep * stepLength;
+                if (Mathf.Abs(longitudinal) > lengthSpan)
                 {
                     continue;
                 }
                 Vector3 probe = new Vector3(port, deckHeight, longitudinal);
-                if (TryProbeBoardedDeckPoint(targetShip, probe, 2.25f, 1f, transferringBoarder, out Vector3 station, velocityPrediction ? ShipContactReleaseGraceSeconds : RetreatSpeedFactor, velocityPrediction, 1.2f))
+                if (TryProbeBoardedDeckPoint(targetShip, probe, 2.25f, 1f, transferringBoarder, out Vector3 station, ignoreFittings ? ShipContactReleaseGraceSeconds : RetreatSpeedFactor, ignoreFittings, 1.2f))
                 {
                     // A success resets the cursor so the next boarder starts again from the
                     // preferred outer points.
@@ -735,8 +734,8 @@ namespace AtlasPirateShips
                 {
                     continue;
                 }
-                Rigidbody firstColliderBody = collider.attachedRigidbody;
-                if (firstColliderBody != null && knownTargetBody != null && firstColliderBody != knownTargetBody)
+                Rigidbody colliderBody = collider.attachedRigidbody;
+                if (colliderBody != null && knownTargetBody != null && colliderBody != knownTargetBody)
                 {
                     continue;
                 }

@@ -484,7 +484,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
     {
         // Each confirmed contact extends the grace to 25 s, letting the ship keep chasing a boat
         // whose player briefly fails the occupancy check.
-        _playerShipEncounterGraceUntil = Time.time + 25f;
+        _playerShipEncounterGraceUntil = Time.time + PlayerShipEncounterGraceSeconds;
     }
 
     private bool IsCommittedPlayerShipInEncounterGrace(Ship ship)
@@ -590,7 +590,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
         if (!_abandonedHuntActive)
         {
             _abandonedHuntActive = true;
-            _abandonedHuntUntil = now + 60f;
+            _abandonedHuntUntil = now + AbandonedShipHuntSeconds;
             _abandonedHuntStartHealth = GetBoatHealthPercent(boat);
             ReleaseBoardingTargetReservation();
             if (_movementMode == PirateMovementMode.Boarding)
@@ -600,7 +600,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
 
             _plugin?.LogVerbose(
                 "Player left their boat; pirate ship attacks the empty " + Utils.GetPrefabName(boat.gameObject) +
-                " for up to " + 60f.ToString("0") +
+                " for up to " + AbandonedShipHuntSeconds.ToString("0") +
                 " s (hull " + _abandonedHuntStartHealth.ToString("0") + "%).");
         }
 
@@ -903,8 +903,8 @@ internal sealed partial class PirateShipController : MonoBehaviour
             }
 
             Rigidbody candidateBody = PirateReflection.GetShipBody(candidate);
-            Rigidbody floatBody = collider.attachedRigidbody;
-            if (floatBody != null && candidateBody != null && floatBody != candidateBody)
+            Rigidbody colliderBody = collider.attachedRigidbody;
+            if (colliderBody != null && candidateBody != null && colliderBody != candidateBody)
             {
                 continue;
             }

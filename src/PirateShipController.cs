@@ -314,7 +314,7 @@ namespace AtlasPirateShips
         private float _contactRequestedForwardSpeed;
         private const float ContactMaxLateralSpeed = 2.5f;
         private const float ContactForwardMargin = 1.5f;
-        private static float _nextShipColliderCachePrune;
+        private static float s_nextShipColliderCachePrune;
         /// <summary>Land within this far above the player's deck when the pirate closes.</summary>
         private const float BoardingLandingMaxAboveDeck = 1f;
         private const float FleetHalfLostMoralePenalty = 25f;
@@ -858,9 +858,8 @@ namespace AtlasPirateShips
                     // freshly restored ship's crew is routinely hydrated a frame or two
                     // late, so adoption is retried for a short grace period.
                     _restoredCrewAdoptionPending = true;
-                    // Matches RestoredCrewAdoptionGraceSeconds; zeroing the next check makes the
-                    // first retry run right away.
-                    _restoredCrewAdoptionUntil = Time.time + 2f;
+                    // Zeroing the next check makes the first retry run right away.
+                    _restoredCrewAdoptionUntil = Time.time + RestoredCrewAdoptionGraceSeconds;
                     _nextRestoredCrewAdoptionCheck = 0f;
                 }
             }
