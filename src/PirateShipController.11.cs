@@ -13,7 +13,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
         // combat target within 60 units (distance above zero) cancels wind routing so the ship
         // heads straight in.
         bool emergency = _ramContactMode || _boardingContactMode ||
-            HasCombatTarget() && targetDistance > 0f && targetDistance <= 60f;
+            HasCombatTarget() && targetDistance > 0f && targetDistance <= WindTackCloseQuartersDistance;
         // Read by GetPirateWindCruiseFactor, which adds the no-go slowdown only while wind routing
         // is active.
         _windRoutingActive = !emergency;
@@ -35,11 +35,10 @@ internal sealed partial class PirateShipController : MonoBehaviour
 
         // The signed angle tells which side of the wind the goal lies on.
         float offWind = Vector3.SignedAngle(trueWind, driveDirection, Vector3.up);
-        const float commitAngle = 40f;
         // Hysteresis: a new tack starts only when the goal is within 40 degrees of the wind, but
         // an existing tack holds until the goal is WindTackAngle off it. This stops the ship
         // toggling at a single boundary.
-        if (Mathf.Abs(offWind) >= (_tackSide == 0 ? commitAngle : WindTackAngle))
+        if (Mathf.Abs(offWind) >= (_tackSide == 0 ? WindTackEnterAngle : WindTackAngle))
         {
             _tackSide = 0;
             return driveDirection;
@@ -63,12 +62,10 @@ internal sealed partial class PirateShipController : MonoBehaviour
         {
             // Already tacking: come about only on a genuine flip (a persistent
             // opposite-side urge past a deadband), never on a passing point.
-            const float holdSeconds = 8f;
-            const float flipAngle = 15f;
             // A flip needs both 8 seconds on the current tack and the goal at least 15 degrees on
             // the other side. Example: with _tackSide 1 and offWind -20, the product -20 is below
             // -15, so the ship comes about; at -10 it does not.
-            if (now - _tackStartedAt >= holdSeconds && _tackSide * offWind < -flipAngle)
+            if (now - _tackStartedAt >= WindTackMinLegSeconds && _tackSide * offWind < -WindTackOvershootAngle)
             {
                 _tackSide = -_tackSide;
                 _tackStartedAt = now;
@@ -129,7 +126,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
         _lastWindCruiseFactorUpdateAt = now;
         // The step size scales with elapsed time, so the rate of change does not depend on how
         // often this runs.
-        float maxStep = (ShipContactReleaseGraceSeconds / 3f) * elapsed;
+        float maxStep = (ShipContactReleaseGraceSeconds / PirateWindFullRangeResponseSeconds) * elapsed;
         _smoothedWindCruiseFactor = Mathf.MoveTowards(
             _smoothedWindCruiseFactor,
             targetFactor,
@@ -829,7 +826,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
                     _obstacleDetourSign = _landRecoveryTurnSign;
                 }
                 _obstacleDetourPoint = retreatProbeOrigin;
-                _obstacleDetourUntil = Time.time + BoardingTransferMaxHullGap + 15f;
+                _obstacleDetourUntil = Time.time + BoardingTransferMaxHullGap + ObstacleDetourSeconds;
                 _lastLandRecoveryAt = Time.time;
                 // Clearing the cached course and the check time forces a new heading search after
                 // recovery.
@@ -926,7 +923,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
             Vector3.up * Mathf.Clamp(yawError * 2.8f, -1.35f, 1.35f),
             ForceMode.Acceleration);
 
-        SetSailMode(0);
+        SetSailMode((int)Ship.Speed.Stop);
         // Records at least the reverse speed for later logic, and clears the desired velocity so
         // forward steering does not fight the reversal.
         _lastDesiredHorizontalSpeed = Mathf.Max(maxReverseSpeed, horizontalVelocity.magnitude);

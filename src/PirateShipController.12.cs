@@ -20,24 +20,24 @@ internal sealed partial class PirateShipController : MonoBehaviour
         Vector3 direction = distance > 0.5f ? toTarget / distance : transform.forward;
         // Stand-off radius grows 2 m per rank: rank 1 gives 12 m, and the fastest sails start
         // beyond 37 m. Inside the radius the desired speed is zero.
-        float windwardPosition = 10f + 2f * hullRank;
+        float standOffRadius = 10f + 2f * hullRank;
 
         float desiredSpeed;
         int sailMode;
-        if (distance > windwardPosition + 25f)
+        if (distance > standOffRadius + 25f)
         {
             desiredSpeed = hullMaxSpeed * RetreatSpeedFactor;
-            sailMode = 4;
+            sailMode = (int)Ship.Speed.Full;
         }
-        else if (distance > windwardPosition)
+        else if (distance > standOffRadius)
         {
             desiredSpeed = hullMaxSpeed * ShipContactReleaseGraceSeconds;
-            sailMode = 2;
+            sailMode = (int)Ship.Speed.Slow;
         }
         else
         {
             desiredSpeed = 0f;
-            sailMode = 0;
+            sailMode = (int)Ship.Speed.Stop;
         }
 
         SetSailMode(sailMode);
@@ -203,8 +203,8 @@ internal sealed partial class PirateShipController : MonoBehaviour
             }
         }
 
-        // Always enforced last (after every boost/cap branch) with the decayed
-        // ceiling from StartPursuitSpeedBoost — mirrors the ally twin.
+        // Always enforced last (after every boost/cap branch): the pursuit ceiling set from the
+        // cruise speed.
         effectiveDesiredSpeed = Mathf.Min(effectiveDesiredSpeed, _pursuitSpeedCeiling);
         float forwardVelocity = Vector3.Dot(horizontalVelocity, forward);
         float lateralVelocity = Vector3.Dot(horizontalVelocity, sideways);
@@ -295,10 +295,10 @@ internal sealed partial class PirateShipController : MonoBehaviour
             // speed-up and slow-down branches (1.0 neutral), clamped to 0.1x..3x.
             float powerMultiplier = Mathf.Clamp(_plugin.ShipSpeedMultiplier.Value, 0.1f, 3f);
             // Slowing down is allowed to be quicker in ram or boarding contact than otherwise.
-            float speedGain = (_ramContactMode || _boardingContactMode ? 4f : 2.5f) * powerMultiplier;
+            float speedLoss = (_ramContactMode || _boardingContactMode ? MaxForwardSpeedLossCloseQuarters : MaxForwardSpeedLoss) * powerMultiplier;
             float speedAcceleration = effectiveDesiredSpeed > forwardVelocity
-                ? Mathf.Min(acceleration, 2f * powerMultiplier)
-                : Mathf.Min(acceleration, speedGain);
+                ? Mathf.Min(acceleration, MaxForwardSpeedGain * powerMultiplier)
+                : Mathf.Min(acceleration, speedLoss);
             forwardVelocity = Mathf.MoveTowards(forwardVelocity, effectiveDesiredSpeed, speedAcceleration * Time.fixedDeltaTime);
             float sidewaysAcceleration = Mathf.Max(1.2f, acceleration * 0.4f);
             lateralVelocity = Mathf.MoveTowards(lateralVelocity, 0f, sidewaysAcceleration * Time.fixedDeltaTime);
@@ -401,7 +401,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
         if (sailMode != (int)Ship.Speed.Stop &&
             _desiredSailMode != (int)Ship.Speed.Stop &&
             sailMode != _desiredSailMode &&
-            Time.time - _lastSailModeChangeAt < 1.5f)
+            Time.time - _lastSailModeChangeAt < SailModeMinHoldSeconds)
         {
             return;
         }
@@ -828,7 +828,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
         // send, reservation or mode moved on, hull lost). The cooldown only starts when boarding
         // this target has truly ended.
         if (!(boardingCapacity <= 0 ||
-            _boardingTransfersSent >= 3 ||
+            _boardingTransfersSent >= BoardingSourceMaxTransfers ||
             sentToTarget >= boardingCapacity ||
             GetAvailableBoardingPartySize(boardedTarget) <= 0 ||
             _reservedBoardingTargetShip != boardedTarget ||
@@ -861,7 +861,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
         _plugin?.LogVerbose("Boarding party eliminated; target " +
             Utils.GetPrefabName(boardedTarget.gameObject) +
             " is protected from new boarding parties for " +
-            5f.ToString("0") + "s.");
+            BoardingTargetPostPartyCooldownSeconds.ToString("0") + "s.");
     }
 
     // Routes a crew death to its loaded source ship. When the source ship is gone,
@@ -923,7 +923,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
         }
         plugin.LogVerbose("Detached boarding party eliminated after source hull loss; target " +
             Utils.GetPrefabName(detachedTarget.gameObject) + " is protected from new boarding parties for " +
-            5f.ToString("0") + "s.");
+            BoardingTargetPostPartyCooldownSeconds.ToString("0") + "s.");
     }
 
     private static ZDOID GetCharacterZdoId(Character character)

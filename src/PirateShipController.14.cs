@@ -47,7 +47,7 @@ namespace AtlasPirateShips
         private static readonly HashSet<int> FleetStrongestShipLost = new HashSet<int>();
         private static readonly Dictionary<Ship, float> BoardingTargetCooldownUntil = new Dictionary<Ship, float>();
         private string _hullPrefabName = string.Empty;
-        private int _desiredSailMode = 3; private float _parallelSide = 1f; private float _parallelStuckSince = -1f; private float _pirateParallelAvoidUntil = -1f; private float _pirateParallelHardSeparateUntil = -1f; private float _parallelContactFloorUntil = -1f;
+        private int _desiredSailMode = (int)Ship.Speed.Half; private float _parallelSide = 1f; private float _parallelStuckSince = -1f; private float _pirateParallelAvoidUntil = -1f; private float _pirateParallelHardSeparateUntil = -1f; private float _parallelContactFloorUntil = -1f;
         /// <summary>
         /// Starting at -100 means the first sail mode change is never held back by a change
         /// interval.
@@ -339,13 +339,13 @@ namespace AtlasPirateShips
                 return;
             }
 
-            GameObject obj = Instantiate(prefab, position, Quaternion.identity);
-            ItemDrop itemDrop = obj.GetComponent<ItemDrop>();
+            GameObject dropObject = Instantiate(prefab, position, Quaternion.identity);
+            ItemDrop itemDrop = dropObject.GetComponent<ItemDrop>();
             // A prefab without an ItemDrop cannot be picked up as loot, so the spawned object is
             // removed rather than left in the world.
             if (itemDrop == null)
             {
-                Destroy(obj);
+                Destroy(dropObject);
                 return;
             }
 
@@ -353,7 +353,7 @@ namespace AtlasPirateShips
             // amount slips through.
             itemDrop.SetStack(Mathf.Max(1, amount));
             // The float marker is attached after the stack size is set, on every successful drop.
-            PirateLootFloatMarker.Ensure(obj);
+            PirateLootFloatMarker.Ensure(dropObject);
         }
 
         internal int GetEncounterShipId()
@@ -361,7 +361,7 @@ namespace AtlasPirateShips
             // The id is read from the ZDO lazily and cached only once it is positive. A value of 0
             // means it has not been stored yet, so later calls retry the read until a real id
             // shows up.
-            if (_shipId <= 0 && (UnityEngine.Object)_view != (UnityEngine.Object)null && (object)_view.GetZDO() != null)
+            if (_shipId <= 0 && _view != null && _view.GetZDO() != null)
             {
                 _shipId = _view.GetZDO().GetInt("AtlasPirateShipId", 0);
             }
@@ -372,31 +372,31 @@ namespace AtlasPirateShips
         {
             // This uses the same lazy caching as the ship id. A generation of 0 or below is
             // treated as unread and is fetched again next time.
-            if (_crewGeneration <= 0 && (UnityEngine.Object)_view != (UnityEngine.Object)null && (object)_view.GetZDO() != null)
+            if (_crewGeneration <= 0 && _view != null && _view.GetZDO() != null)
             {
                 _crewGeneration = _view.GetZDO().GetInt("AtlasPirateCrewGeneration", 0);
             }
             return _crewGeneration;
         }
 
-        internal static void AddKeepAlivePirates(System.Collections.Generic.List<ZDO> keep)
+        internal static void AddKeepAlivePirates(List<ZDO> keep)
         {
             Player localPlayer = Player.m_localPlayer;
             // Without a local player, for example on a headless host, nothing is added and the
             // caller's list is left unchanged.
-            if (keep == null || (UnityEngine.Object)localPlayer == (UnityEngine.Object)null) return;
+            if (keep == null || localPlayer == null) return;
             Vector3 localPos = localPlayer.transform.position;
-            const float maximumDistanceSqr = 300f * 300f;
+            const float maximumDistanceSqr = PirateKeepAliveRadius * PirateKeepAliveRadius;
             foreach (PirateShipController ship in ActivePirateShips)
             {
-                if ((UnityEngine.Object)ship == (UnityEngine.Object)null) continue;
+                if (ship == null) continue;
                 Vector3 offset = ship.transform.position - localPos;
                 offset.y = 0f;
                 // Distance is measured horizontally only, because y is zeroed. A ship 300 m away
                 // across the water is kept even if it bobs high or sinks low. The squared limit is
                 // 300 * 300 = 90000.
                 ZDO zdo = offset.sqrMagnitude <= maximumDistanceSqr ? ship.GetCachedZdo() : null;
-                if ((object)zdo != null) keep.Add(zdo);
+                if (zdo != null) keep.Add(zdo);
             }
             // Crew are kept loaded using the same centre and radius as the ships, so a loaded hull
             // never keeps its crew outside the loaded set.
@@ -408,11 +408,11 @@ namespace AtlasPirateShips
             if (encounterId == 0) return false;
             foreach (PirateShipController ship in ActivePirateShips)
             {
-                ZDO zdo = (UnityEngine.Object)ship == (UnityEngine.Object)null ? null : ship.GetCachedZdo();
+                ZDO zdo = ship == null ? null : ship.GetCachedZdo();
                 // An encounter counts as fought once an attack window has ever been stamped (ticks
                 // above 0) or the reward chest has spawned. Sinking ships are not skipped here, so
                 // a ship that is already going down still reports the fight.
-                if ((object)zdo != null && zdo.GetInt("AtlasPirateEncounterId", 0) == encounterId && (zdo.GetLong("AtlasPirateAttackUntilTicks", 0L) > 0L || zdo.GetBool("AtlasPirateRewardChestSpawned", false))) return true;
+                if (zdo != null && zdo.GetInt("AtlasPirateEncounterId", 0) == encounterId && (zdo.GetLong("AtlasPirateAttackUntilTicks", 0L) > 0L || zdo.GetBool("AtlasPirateRewardChestSpawned", false))) return true;
             }
             return false;
         }
@@ -422,10 +422,10 @@ namespace AtlasPirateShips
             if (encounterId == 0) return false;
             foreach (PirateShipController ship in ActivePirateShips)
             {
-                ZDO zdo = (UnityEngine.Object)ship == (UnityEngine.Object)null ? null : ship.GetCachedZdo();
+                ZDO zdo = ship == null ? null : ship.GetCachedZdo();
                 // "Sunk by players" is judged only by the reward chest flag. Sinking ships are
                 // deliberately still scanned so this can answer true while they go down.
-                if ((object)zdo != null && zdo.GetInt("AtlasPirateEncounterId", 0) == encounterId && zdo.GetBool("AtlasPirateRewardChestSpawned", false)) return true;
+                if (zdo != null && zdo.GetInt("AtlasPirateEncounterId", 0) == encounterId && zdo.GetBool("AtlasPirateRewardChestSpawned", false)) return true;
             }
             return false;
         }
@@ -436,12 +436,12 @@ namespace AtlasPirateShips
             foreach (PirateShipController ship in ActivePirateShips)
             {
                 // Sinking ships never count as active, even if crew are still alive aboard.
-                if ((UnityEngine.Object)ship == (UnityEngine.Object)null || ship._sinking) continue;
+                if (ship == null || ship._sinking) continue;
                 ZDO zdo = ship.GetCachedZdo();
                 // The crew-spawned flag defaults to true. A ZDO without the key therefore counts
                 // as already crewed and needs living crew to stay active, while an explicit false
                 // keeps a fresh encounter active before its crew appears.
-                if ((object)zdo != null && zdo.GetInt("AtlasPirateEncounterId", 0) == encounterId && (ship.HasLivingCrew() || !zdo.GetBool("AtlasPirateCrewSpawned", true))) return true;
+                if (zdo != null && zdo.GetInt("AtlasPirateEncounterId", 0) == encounterId && (ship.HasLivingCrew() || !zdo.GetBool("AtlasPirateCrewSpawned", true))) return true;
             }
             return false;
         }
@@ -453,7 +453,7 @@ namespace AtlasPirateShips
             if (shipId <= 0) return null;
             foreach (PirateShipController ship in ActivePirateShips)
             {
-                if ((UnityEngine.Object)ship == (UnityEngine.Object)null || ship._sinking) continue;
+                if (ship == null || ship._sinking) continue;
                 if (ship.GetEncounterShipId() == shipId) return ship;
             }
             return null;
@@ -468,7 +468,7 @@ namespace AtlasPirateShips
             PirateShipController closest = null;
             foreach (PirateShipController ship in ActivePirateShips)
             {
-                if ((UnityEngine.Object)ship == (UnityEngine.Object)null || ship._sinking) continue;
+                if (ship == null || ship._sinking) continue;
                 float distanceSqr = (ship.transform.position - position).sqrMagnitude;
                 if (distanceSqr < closestSqr) { closestSqr = distanceSqr; closest = ship; }
             }
