@@ -19,7 +19,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
         if (_body == null || _pilotLost)
         {
             _hasDesiredHorizontalVelocity = false;
-            SetSailMode(0);
+            SetSailMode((int)Ship.Speed.Stop);
             ApplyDrift();
             return;
         }
@@ -90,8 +90,8 @@ internal sealed partial class PirateShipController : MonoBehaviour
                 // never acts on a near-zero vector.
                 if (returnDirection.sqrMagnitude < 0.1f) returnDirection = transform.forward;
                 returnDirection.Normalize();
-                SetSailMode(4);
-                ApplyMovement(returnDirection, cruiseSpeed * 0.72f, 5f * speedScale, 0.72f, 0.5f, 4, homeOffset.magnitude, 0f, Vector3.zero, "BattleReturn");
+                SetSailMode((int)Ship.Speed.Full);
+                ApplyMovement(returnDirection, cruiseSpeed * 0.72f, 5f * speedScale, 0.72f, 0.5f, (int)Ship.Speed.Full, homeOffset.magnitude, 0f, Vector3.zero, "BattleReturn");
                 return;
             }
         }
@@ -240,7 +240,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
         {
             bool suspiciousWaypoint = _suspicious && !HasCombatTarget();
             float waypointSpeed = cruiseSpeed * (suspiciousWaypoint ? SuspiciousSpeedFraction : 0.42f);
-            int waypointSail = 3;
+            int waypointSail = (int)Ship.Speed.Half;
             SetSailMode(waypointSail);
             ApplyMovement(toDestination, waypointSpeed, 4.5f * speedScale, BoardingStableSeconds, WindNoGoSpeedFactor, waypointSail, 0f, targetSpeed,
                 Vector3.zero, suspiciousWaypoint ? "Search-Suspicious" : "Search");
@@ -516,7 +516,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
                     float separationSpeedCap = GetPursuitSpeedCap(cruiseSpeed, targetSpeed, pursuitBoostFactor);
                     float separationSpeedFloor = pirateTarget && !boardingPass ? cruiseSpeed * SuspiciousSpeedFraction : cruiseSpeed * WindNoGoSpeedFactor;
                     float separationSpeed = Mathf.Clamp(Mathf.Max(targetSpeed, separationSpeedFloor), cruiseSpeed * BoardingApproachDesiredHullGap, separationSpeedCap);
-                    int avoidanceSail = pirateTarget && !boardingPass ? 3 : targetSpeed > cruiseSpeed * SuspiciousSpeedFraction ? 4 : 3;
+                    int avoidanceSail = pirateTarget && !boardingPass ? (int)Ship.Speed.Half : targetSpeed > cruiseSpeed * SuspiciousSpeedFraction ? (int)Ship.Speed.Full : (int)Ship.Speed.Half;
                     _parallelLeadSeconds = 0f;
                     _parallelAheadDistance = 0f;
                     _parallelInterceptPoint = desiredGunSlot;
@@ -568,7 +568,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
                             followSpeedCap = Mathf.Min(_pursuitSpeedCeiling, Mathf.Max(followSpeedCap, targetSpeed + minimumFollowBonus));
                         float followSpeed = Mathf.Clamp(Mathf.Max(targetSpeed + followBonus, cruiseSpeed * BattleLeadSpeedFactor),
                             cruiseSpeed * SuspiciousSpeedFraction, followSpeedCap);
-                        int ownSail = 4;
+                        int ownSail = (int)Ship.Speed.Full;
                         SetSailMode(ownSail);
                         ApplyMovement(toFollowSlot, followSpeed, 7.5f * speedScale, 0.9f, BoardingStableSeconds, ownSail, ownerTargetDistance, targetSpeed, combatTargetMotionDirection,
                             boardingPass ? _parallelLaneEstablished ? "Boarding-Reacquire" : "Boarding-Acquire" :
@@ -624,7 +624,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
                         if (pirateTarget && !boardingPass)
                         {
                             speed = Mathf.Clamp(Mathf.Max(speed, cruiseSpeed * 0.48f), cruiseSpeed * WindNoGoSpeedFactor, pursuitSpeedCap);
-                            escortSail = 3;
+                            escortSail = (int)Ship.Speed.Half;
                         }
                         else if (tooFar)
                         {
@@ -636,11 +636,11 @@ internal sealed partial class PirateShipController : MonoBehaviour
                                 pursuitSpeedCap = Mathf.Min(_pursuitSpeedCeiling, Mathf.Max(pursuitSpeedCap, targetSpeed + minimumFollowBonus));
                             }
                             speed = Mathf.Clamp(Mathf.Max(speed, targetSpeed + followBonus), cruiseSpeed * 0.5f, pursuitSpeedCap);
-                            escortSail = 4;
+                            escortSail = (int)Ship.Speed.Full;
                         }
                         else
                         {
-                            escortSail = 3;
+                            escortSail = (int)Ship.Speed.Half;
                         }
                         SetSailMode(escortSail);
                         ApplyMovement(escortDirection, speed, 7.5f * speedScale, 0.68f, 0.52f, escortSail, ownerTargetDistance, targetSpeed, combatTargetMotionDirection, boardingPass ? "Boarding-Close" : "Parallel-Close");
@@ -654,10 +654,10 @@ internal sealed partial class PirateShipController : MonoBehaviour
         bool hasCombatStation = effectiveTarget != null && !_ramAttackCommitted && targetSpeed >= RetreatSpeedFactor;
         float destinationAngle = Mathf.Abs(Vector3.SignedAngle(transform.forward, toDestination, Vector3.up));
         int sail;
-        if (_boardingContactMode) sail = 2;
-        else if (!hasCombatStation && effectiveTarget != null && ownerTargetDistance <= 14f) sail = 2;
-        else if (!hasCombatStation && effectiveTarget != null && ownerTargetDistance <= 24f) sail = 3;
-        else sail = destinationAngle > 135f ? 3 : 4;
+        if (_boardingContactMode) sail = (int)Ship.Speed.Slow;
+        else if (!hasCombatStation && effectiveTarget != null && ownerTargetDistance <= 14f) sail = (int)Ship.Speed.Slow;
+        else if (!hasCombatStation && effectiveTarget != null && ownerTargetDistance <= 24f) sail = (int)Ship.Speed.Half;
+        else sail = destinationAngle > 135f ? (int)Ship.Speed.Half : (int)Ship.Speed.Full;
         SetSailMode(sail);
         float desiredSpeed = cruiseSpeed;
         if (!_boardingContactMode && effectiveTarget != null && ownerTargetDistance > 30f)

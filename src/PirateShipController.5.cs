@@ -217,7 +217,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
         // Kinematic bodies ignore assigned velocity, so only the sail mode is set for them.
         if (_body.isKinematic)
         {
-            _desiredSailMode = 3;
+            _desiredSailMode = (int)Ship.Speed.Half;
             return;
         }
 
@@ -242,7 +242,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
         // Only the horizontal velocity is replaced. The vertical component is kept so buoyancy
         // motion is not cancelled.
         _body.linearVelocity = new Vector3(movement.x, previousVelocity.y, movement.z);
-        _desiredSailMode = 3;
+        _desiredSailMode = (int)Ship.Speed.Half;
     }
 
     /// <summary>

@@ -298,14 +298,14 @@ namespace AtlasPirateShips
             }
             direction.Normalize();
 
-            SetSailMode(4);
+            SetSailMode((int)Ship.Speed.Full);
             ApplyMovement(
                 direction,
                 hullMaxSpeed * RetreatSpeedFactor,
                 RetreatAcceleration * speedMultiplier,
                 0.9f,
                 BoardingStableSeconds,
-                4,
+                (int)Ship.Speed.Full,
                 Vector3.Distance(transform.position, threatPosition),
                 0f,
                 Vector3.zero,
@@ -357,14 +357,14 @@ namespace AtlasPirateShips
                 bool pulledToFringe = flatHome.magnitude >= battleRadius * 0.9f;
                 if (!broke && !pulledToFringe)
                 {
-                    SetSailMode(4);
+                    SetSailMode((int)Ship.Speed.Full);
                     ApplyMovement(
                         awayFromThreat,
                         hullMaxSpeed * RetreatSpeedFactor,
                         RetreatAcceleration * speedMultiplier,
                         0.9f,
                         BoardingStableSeconds,
-                        4,
+                        (int)Ship.Speed.Full,
                         fromOrigin.magnitude,
                         0f,
                         Vector3.zero,
@@ -408,14 +408,14 @@ namespace AtlasPirateShips
             }
 
             returnDirection.Normalize();
-            SetSailMode(4);
+            SetSailMode((int)Ship.Speed.Full);
             ApplyMovement(
                 returnDirection,
                 hullMaxSpeed * 0.85f,
                 6f * speedMultiplier,
                 0.82f,
                 0.58f,
-                4,
+                (int)Ship.Speed.Full,
                 Vector3.Distance(transform.position, _battleRetreatRejoinPoint),
                 0f,
                 Vector3.zero,

@@ -264,14 +264,14 @@ internal sealed partial class PirateShipController : MonoBehaviour
         // 1.5.
         float chaserMax = GetHullBaseSpeed(Mathf.Max(1, PirateDefinitions.GetHullRank(chaser._hullPrefabName))) * speedMultiplier * BattleLeadChaserSpeedFactor;
         float leadSpeed = Mathf.Max(1.5f, Mathf.Min(hullMaxSpeed * BattleLeadSpeedFactor, chaserMax));
-        SetSailMode(3);
+        SetSailMode((int)Ship.Speed.Half);
         ApplyMovement(
             _battleLeadHeading,
             leadSpeed,
             5.0f * speedMultiplier,
             0.72f,
             0.50f,
-            3,
+            (int)Ship.Speed.Half,
             0.0f,
             0.0f,
             Vector3.zero,
@@ -318,14 +318,14 @@ internal sealed partial class PirateShipController : MonoBehaviour
                 Vector3 bearing = Quaternion.AngleAxis(BreakOffAngle * _breakOffSide, Vector3.up) * targetForward;
                 bearing.y = 0.0f;
                 bearing = bearing.sqrMagnitude < 0.01f ? transform.forward : bearing.normalized;
-                SetSailMode(4);
+                SetSailMode((int)Ship.Speed.Full);
                 ApplyMovement(
                     bearing,
                     hullMaxSpeed * BreakOffSpeedFactor,
                     6.0f * speedMultiplier,
                     0.80f,
                     0.55f,
-                    4,
+                    (int)Ship.Speed.Full,
                     0.0f,
                     0.0f,
                     Vector3.zero,
