@@ -51,7 +51,7 @@ namespace AtlasPirateShips
             }
 
             PersistCrewLifecycleState();
-            if ((UnityEngine.Object)boardedTargetAtDeath != (UnityEngine.Object)(null))
+            if (boardedTargetAtDeath != null)
             {
                 TryStartBoardingTargetCooldownAfterBoarderDeath(crewId, boardedTargetAtDeath);
             }
@@ -64,7 +64,7 @@ namespace AtlasPirateShips
                 // Before the hull itself is defeated, credit depends on the crew: every home
                 // defender is down and the last counted death was by a player. After hull defeat,
                 // only the hull-defeat flag counts.
-                return this.AllHomeDefendersDefeated() && this._lastCrewDeathKilledByPlayer;
+                return AllHomeDefendersDefeated() && _lastCrewDeathKilledByPlayer;
             }
 
             return _hullDefeatKilledByPlayer;
@@ -74,7 +74,7 @@ namespace AtlasPirateShips
         {
             foreach (Character character in _crew)
             {
-                if (character == (UnityEngine.Object)(null))
+                if (character == null)
                 {
                     continue;
                 }
@@ -84,7 +84,7 @@ namespace AtlasPirateShips
                 }
 
                 PirateCrewAnchor anchor = character.GetComponent<PirateCrewAnchor>();
-                if (anchor != (UnityEngine.Object)(null))
+                if (anchor != null)
                 {
                     anchor.ReleaseFromHomeShip();
                 }
@@ -96,7 +96,7 @@ namespace AtlasPirateShips
             // A replicated call runs only once per hull. A non-replicated call still goes through,
             // so a peer applying the networked broken state hides its own copy even if a
             // replicated call ran earlier.
-            if ((bool)(this._defeatBroken && replicate))
+            if (_defeatBroken && replicate)
             {
                 return;
             }
@@ -107,17 +107,17 @@ namespace AtlasPirateShips
             // Loot spawns only on the authority, only for the replicating call, and only with
             // player credit. SpawnLoot also guards itself through the saved chest flag, so this
             // and BeginSinking cannot pay out twice.
-            if ((bool)(replicate && _authority && ShipDefeatCreditedToPlayer()))
+            if (replicate && _authority && ShipDefeatCreditedToPlayer())
             {
                 SpawnLoot();
             }
 
-            if (this._authority && this._ship != (UnityEngine.Object)(null))
+            if (_authority && _ship != null)
             {
                 // Boarders are released from the target before the wreck and sink handoff. Without
                 // this they stay tied to a hull that is about to be disabled and destroyed.
-                int releasedBoarders = PirateCrewAnchor.ReleaseActiveBoardersFromTarget(this._ship);
-                if ((bool)(releasedBoarders > 0))
+                int releasedBoarders = PirateCrewAnchor.ReleaseActiveBoardersFromTarget(_ship);
+                if (releasedBoarders > 0)
                 {
                     _plugin?.LogVerbose("Released " + releasedBoarders + " boarded pirate(s) from defeated target hull before wreck/sink handoff.");
                 }
@@ -127,25 +127,25 @@ namespace AtlasPirateShips
             PlayVanillaHullBreakEffect();
             foreach (Renderer renderer in GetComponentsInChildren<Renderer>(true))
             {
-                if ((bool)(renderer != (UnityEngine.Object)(null)))
+                if (renderer != null)
                 {
                     renderer.enabled = false;
                 }
             }
 
-            bool bodyValid = _body != (UnityEngine.Object)(null);
+            bool bodyValid = _body != null;
             Vector3 originalInertia = bodyValid ? _body.inertiaTensor : (Vector3.one);
             Quaternion originalInertiaRotation = bodyValid ? _body.inertiaTensorRotation : (Quaternion.identity);
             Vector3 originalCenterOfMass = bodyValid ? _body.centerOfMass : (Vector3.zero);
             foreach (Collider collider in GetComponentsInChildren<Collider>(true))
             {
-                if ((bool)(collider != (UnityEngine.Object)(null)))
+                if (collider != null)
                 {
                     collider.enabled = false;
                 }
             }
 
-            if ((bool)(bodyValid))
+            if (bodyValid)
             {
                 _body.centerOfMass = originalCenterOfMass;
                 // Disabling colliders makes Unity recompute the body's centre of mass and inertia
@@ -155,7 +155,7 @@ namespace AtlasPirateShips
                 _body.inertiaTensorRotation = originalInertiaRotation;
             }
 
-            if ((bool)(replicate && _authority))
+            if (replicate && _authority)
             {
                 var hullGuardZdo = GetCachedZdo();
                 if (hullGuardZdo != null)
@@ -170,7 +170,7 @@ namespace AtlasPirateShips
         private void PlayVanillaHullBreakEffect()
         {
             CacheHullWearNTear();
-            if (_hullWearNTear == (UnityEngine.Object)(null))
+            if (_hullWearNTear == null)
             {
                 return;
             }
@@ -178,7 +178,7 @@ namespace AtlasPirateShips
             try
             {
                 FieldInfo effectField = _hullWearNTear.GetType().GetField("m_destroyedEffect", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                object effectValue = effectField == (FieldInfo)(null) ? (null) : effectField.GetValue(_hullWearNTear);
+                object effectValue = effectField == null ? null : effectField.GetValue(_hullWearNTear);
                 if (effectValue == null)
                 {
                     return;
@@ -196,7 +196,7 @@ namespace AtlasPirateShips
                         ParameterInfo[] parameters = method.GetParameters();
                         return ((parameters.Length >= 2) && (parameters[0].ParameterType == (typeof(Vector3))) && (parameters[1].ParameterType == (typeof(Quaternion))));
                     });
-                if (createMethod == (MethodInfo)(null))
+                if (createMethod == null)
                 {
                     return;
                 }
@@ -261,7 +261,7 @@ namespace AtlasPirateShips
         {
             // Sinking starts at most once. ReportFleetShipLost and the boarding-reservation
             // release below rely on this and run a single time per ship.
-            if ((bool)(_sinking))
+            if (_sinking)
             {
                 return;
             }
@@ -272,14 +272,14 @@ namespace AtlasPirateShips
             DisablePirateSideLantern();
             ReleaseLivingCrewFromShip();
 
-            if ((UnityEngine.Object)(_ship) != (UnityEngine.Object)(null))
+            if (_ship != null)
             {
                 // The Ship component is disabled so its own control no longer competes with the
                 // sink forces.
                 _ship.enabled = false;
             }
 
-            var sinkingShipZdo = ((UnityEngine.Object)(_view) != (UnityEngine.Object)(null) ? _view.GetZDO() : null);
+            var sinkingShipZdo = _view != null ? _view.GetZDO() : null;
             if (sinkingShipZdo != null && _authority)
             {
                 sinkingShipZdo.Set("AtlasPirateSinking", true);
@@ -292,7 +292,7 @@ namespace AtlasPirateShips
                 SpawnLoot();
             }
 
-            if (_sinkRoutine == (Coroutine)(null))
+            if (_sinkRoutine == null)
             {
                 _sinkRoutine = StartCoroutine(SinkRoutine());
             }
@@ -322,7 +322,7 @@ namespace AtlasPirateShips
         {
             // Forces apply only on the authority and only to a non-kinematic body, since velocity
             // changes on a kinematic body have no effect.
-            if (!(_authority) || (UnityEngine.Object)(_body) == (UnityEngine.Object)(null) || (bool)(_body.isKinematic))
+            if (!_authority || _body == null || _body.isKinematic)
             {
                 return;
             }
@@ -334,11 +334,11 @@ namespace AtlasPirateShips
             // speed is kept, so the wreck drops roughly in place.
             horizontalVel = (Vector3.MoveTowards(new Vector3(horizontalVel.x, 0f, horizontalVel.z), Vector3.zero, 1.5f * Time.fixedDeltaTime));
             _body.linearVelocity = new Vector3(horizontalVel.x, _body.linearVelocity.y, horizontalVel.z);
-            // The spin rate is capped at 0.25 rad/s, since 0.0625 is 0.25 squared. The torque
-            // above can tilt the wreck but never spin it fast.
-            if (_body.angularVelocity.sqrMagnitude > 0.0625f)
+            // The spin rate is capped at SinkingMaxTurnRate, checked on the squared magnitude. The
+            // torque above can tilt the wreck but never spin it fast.
+            if (_body.angularVelocity.sqrMagnitude > SinkingMaxTurnRate * SinkingMaxTurnRate)
             {
-                _body.angularVelocity = _body.angularVelocity.normalized * 0.25f;
+                _body.angularVelocity = _body.angularVelocity.normalized * SinkingMaxTurnRate;
             }
         }
 
@@ -364,7 +364,7 @@ namespace AtlasPirateShips
 
             hullRank = Mathf.Clamp(hullRank, 1, 4);
             var pendingRewards = RollPirateReward(lootTier, hullRank, Mathf.Clamp(_captainRewardStars, 0, 2));
-            if ((bool)(pendingRewards.Count == 0))
+            if (pendingRewards.Count == 0)
             {
                 _plugin?.LogWarning("Pirate reward roll produced no valid item prefabs; no chest was spawned.");
                 // Nothing is marked as spawned when the roll is empty, so a later call can roll
@@ -390,16 +390,16 @@ namespace AtlasPirateShips
                     crateOffset = 2.6f;
                     break;
             }
-            Vector3 crewside = transform.right;
-            crewside.y = 0f;
+            Vector3 sideDirection = transform.right;
+            sideDirection.y = 0f;
             // A hull lying on its side has almost no horizontal right or forward vector, so world
             // axes are used instead and placement stays defined.
-            if (crewside.sqrMagnitude < 0.01f)
+            if (sideDirection.sqrMagnitude < 0.01f)
             {
-                crewside = Vector3.right;
+                sideDirection = Vector3.right;
             }
 
-            crewside.Normalize();
+            sideDirection.Normalize();
             Vector3 bowDirection = transform.forward;
             bowDirection.y = 0f;
             if (bowDirection.sqrMagnitude < 0.01f)
@@ -408,14 +408,14 @@ namespace AtlasPirateShips
             }
             bowDirection.Normalize();
 
-            Vector3 basePosition = new Vector3(transform.position.x, waterLevel + BoardingStableSeconds, transform.position.z) + crewside * crateOffset + bowDirection * BoardingApproachDesiredHullGap;
+            Vector3 basePosition = new Vector3(transform.position.x, waterLevel + BoardingStableSeconds, transform.position.z) + sideDirection * crateOffset + bowDirection * BoardingApproachDesiredHullGap;
             Quaternion platformRotation = Quaternion.Euler(0f, transform.eulerAngles.y, 0f);
-            GameObject crewcratePrefab = AtlasPirateShipsPlugin.FindPrefab("CargoCrate");
+            GameObject cratePrefab = AtlasPirateShipsPlugin.FindPrefab("CargoCrate");
             int createdChests = 0;
             int preparedStacks = 0;
             List<PirateRewardStack> fallbackRewards = new List<PirateRewardStack>();
             List<PirateRewardStack> rewardStacks = pendingRewards.Where(reward => reward != null).ToList();
-            if (crewcratePrefab != null)
+            if (cratePrefab != null)
             {
                 // Each crate holds up to 4 stacks, and crates are spread along the bow 1.85 apart
                 // around the base point. For example, 9 stacks make 3 crates at offsets -1.85, 0
@@ -437,17 +437,17 @@ namespace AtlasPirateShips
                     {
                         try
                         {
-                            Vector3 chestPosition = chestBasePosition + crewside * (attempt == 0 ? 0f : BoardingStableSeconds);
-                            chest = UnityEngine.Object.Instantiate(crewcratePrefab, chestPosition, platformRotation);
-                            ZNetView view = chest == (UnityEngine.Object)(null) ? (null) : chest.GetComponent<ZNetView>();
-                            var chestZdo = view == (UnityEngine.Object)(null) ? (null) : view.GetZDO();
-                            if (chest != (UnityEngine.Object)(null) && chestZdo != null && PirateRewardChest.TryPrepareInventory(chest, out inventory, out targetChest))
+                            Vector3 chestPosition = chestBasePosition + sideDirection * (attempt == 0 ? 0f : BoardingStableSeconds);
+                            chest = UnityEngine.Object.Instantiate(cratePrefab, chestPosition, platformRotation);
+                            ZNetView view = chest == null ? null : chest.GetComponent<ZNetView>();
+                            var chestZdo = view == null ? null : view.GetZDO();
+                            if (chest != null && chestZdo != null && PirateRewardChest.TryPrepareInventory(chest, out inventory, out targetChest))
                             {
                                 chestZdo.Set("AtlasPirateRewardChest", true);
                                 PirateRewardChest.Configure(chest);
                                 chestPrepared = true;
                             }
-                            else if ((bool)(chest != (UnityEngine.Object)(null)))
+                            else if (chest != null)
                             {
                                 AtlasPirateShipsPlugin.DestroyNetworkObject(chest);
                                 chest = null;
@@ -455,7 +455,7 @@ namespace AtlasPirateShips
                         }
                         catch (Exception ex)
                         {
-                            if (chest != (UnityEngine.Object)(null))
+                            if (chest != null)
                             {
                                 AtlasPirateShipsPlugin.DestroyNetworkObject(chest);
                                 chest = null;
@@ -498,7 +498,7 @@ namespace AtlasPirateShips
                         PirateRewardChest.Save(targetChest);
                         createdChests++;
                     }
-                    else if (chest != (UnityEngine.Object)(null))
+                    else if (chest != null)
                     {
                         // A crate that received nothing is destroyed instead of left empty.
                         AtlasPirateShipsPlugin.DestroyNetworkObject(chest);
@@ -523,22 +523,22 @@ namespace AtlasPirateShips
                 SpawnItemDrop(reward.ItemName, reward.Amount, basePosition + new Vector3(scatter.x, 0.25f, scatter.y));
             }
 
-            if ((bool)(createdChests == 0 && fallbackRewards.Count > 0))
+            if (createdChests == 0 && fallbackRewards.Count > 0)
             {
                 _plugin?.LogWarning("Pirate reward CargoCrate could not be created; spawned the rolled reward as floating loot instead.");
             }
 
             _lootSpawned = true;
-            if ((bool)(lootZdo != null))
+            if (lootZdo != null)
             {
                 lootZdo.Set("AtlasPirateRewardChestSpawned", true);
                 // The clamped captain stars are stored alongside the spawned flag.
-                lootZdo.Set("AtlasPirateRewardCaptainStars", Mathf.Clamp(this._captainRewardStars, 0, 2));
+                lootZdo.Set("AtlasPirateRewardCaptainStars", Mathf.Clamp(_captainRewardStars, 0, 2));
             }
 
-            if (_plugin != (UnityEngine.Object)(null) && (bool)(_plugin.IsVerboseLoggingEnabled))
+            if (_plugin != null && _plugin.IsVerboseLoggingEnabled)
             {
-                _plugin.LogVerbose("Pirate reward spawned for lootTier=" + lootTier + " hullRank=" + hullRank + " captainStars=" + Mathf.Clamp(this._captainRewardStars, 0, 2) + " crates=" + createdChests + " crateStacks=" + preparedStacks + " fallbackStacks=" + fallbackRewards.Count + " totalStacks=" + pendingRewards.Count + ".");
+                _plugin.LogVerbose("Pirate reward spawned for lootTier=" + lootTier + " hullRank=" + hullRank + " captainStars=" + Mathf.Clamp(_captainRewardStars, 0, 2) + " crates=" + createdChests + " crateStacks=" + preparedStacks + " fallbackStacks=" + fallbackRewards.Count + " totalStacks=" + pendingRewards.Count + ".");
             }
         }
 
@@ -592,7 +592,7 @@ namespace AtlasPirateShips
             // An exclusive item takes the first roll slot. Every pool entry sharing one of its
             // item names, compared case-insensitively, is then removed so it cannot be rolled
             // twice.
-            if ((bool)(exclusivePool.Count > 0 && rollCount > 0))
+            if (exclusivePool.Count > 0 && rollCount > 0)
             {
                 var exclusive = exclusivePool[UnityEngine.Random.Range(0, exclusivePool.Count)];
                 string exclusiveItem = exclusive.ResolveItemName();
@@ -600,7 +600,7 @@ namespace AtlasPirateShips
                 {
                     int amount = RollHullScaledRewardAmount(exclusive, hullRank);
                     AddRewardStack(rewardStacks, exclusiveItem, amount);
-                    metalAwarded = (bool)(exclusive.MetalLimited);
+                    metalAwarded = exclusive.MetalLimited;
                     itemsAwarded++;
                     availableRewards.RemoveAll(entry => entry != null && entry.ItemNames.Any(name => exclusive.ItemNames.Any(exclusiveName => string.Equals(name, exclusiveName, StringComparison.OrdinalIgnoreCase))));
                 }
@@ -609,7 +609,7 @@ namespace AtlasPirateShips
             // At most one metal-limited entry is awarded per roll. Once metal is given, the
             // remaining metal entries become ineligible, and if only those are left the loop ends
             // early.
-            while ((bool)(itemsAwarded < rollCount && availableRewards.Count > 0))
+            while (itemsAwarded < rollCount && availableRewards.Count > 0)
             {
                 var eligibleRewards = availableRewards
                     .Where(entry => !entry.MetalLimited || !metalAwarded)
@@ -661,7 +661,7 @@ namespace AtlasPirateShips
                 var captainReward = captainOnlyPool[UnityEngine.Random.Range(0, captainOnlyPool.Count)];
                 captainOnlyPool.Remove(captainReward);
                 string captainItemName = captainReward.ResolveItemName();
-                if ((bool)string.IsNullOrEmpty(captainItemName))
+                if (string.IsNullOrEmpty(captainItemName))
                 {
                     continue;
                 }
@@ -698,20 +698,20 @@ namespace AtlasPirateShips
                         .OrderBy(_ => UnityEngine.Random.value));
                     if (!(string.IsNullOrEmpty(candidate)))
                     {
-                        int max;
+                        int amount;
                         if (candidate.Equals("Ruby", StringComparison.OrdinalIgnoreCase))
                         {
                             // A Ruby gives 1, or 2 with a 25% chance on rank 4 only.
-                            max = (hullRank >= 4 && UnityEngine.Random.value < 0.25f) ? 2 : 1;
+                            amount = (hullRank >= 4 && UnityEngine.Random.value < 0.25f) ? 2 : 1;
                         }
                         else
                         {
                             int candidateMax = hullRank >= 4 ? 4 : hullRank >= 3 ? 3 : 2;
                             // The integer upper bound is exclusive. Rank 1 or 2 always gives 1,
                             // rank 3 gives 1 or 2, and rank 4 gives 1 to 3.
-                            max = UnityEngine.Random.Range(1, candidateMax);
+                            amount = UnityEngine.Random.Range(1, candidateMax);
                         }
-                        AddRewardStack(rewardStacks, candidate, max);
+                        AddRewardStack(rewardStacks, candidate, amount);
                     }
                 }
             }

@@ -22,68 +22,68 @@ namespace AtlasPirateShips
       {
          // A ship that already has crew never seats a second set, so calling this again does
          // nothing.
-         if (this._crew.Count > 0)
+         if (_crew.Count > 0)
             return;
          // Adopting characters that are already in the scene comes before spawning, so a reloaded
          // ship does not end up with two crews.
-         if (allowFullSceneAdoptionFallback && this.TryAdoptExistingCrew(true))
+         if (allowFullSceneAdoptionFallback && TryAdoptExistingCrew(true))
             return;
          // The hull name read from the ZDO is cached in _hullPrefabName, so GetDeckSlots works
          // from the same hull that was used for the fit checks.
-         string hullPrefabName = !string.IsNullOrEmpty(this._hullPrefabName) ? this._hullPrefabName : (this._view != (UnityEngine.Object) null && this._view.GetZDO() != null ? this._view.GetZDO().GetString("AtlasPirateHull") : string.Empty);
-         this._hullPrefabName = hullPrefabName;
-         string storedCrewPrefab = this._view != (UnityEngine.Object) null && this._view.GetZDO() != null ? this._view.GetZDO().GetString("AtlasPirateCrewPrefab") : string.Empty;
+         string hullPrefabName = !string.IsNullOrEmpty(_hullPrefabName) ? _hullPrefabName : (_view != null && _view.GetZDO() != null ? _view.GetZDO().GetString("AtlasPirateHull") : string.Empty);
+         _hullPrefabName = hullPrefabName;
+         string storedCrewPrefab = _view != null && _view.GetZDO() != null ? _view.GetZDO().GetString("AtlasPirateCrewPrefab") : string.Empty;
          string crewPrefabName;
          string elitePrefabName;
          // The stored crew type is used for both the crew and the captain, which keeps a reloaded
          // ship's crew type the same as before.
-         if (!string.IsNullOrEmpty(storedCrewPrefab) && PirateDefinitions.CanCrewFitHull(storedCrewPrefab, hullPrefabName) && AtlasPirateShipsPlugin.FindPrefab(storedCrewPrefab) != (UnityEngine.Object) null)
+         if (!string.IsNullOrEmpty(storedCrewPrefab) && PirateDefinitions.CanCrewFitHull(storedCrewPrefab, hullPrefabName) && AtlasPirateShipsPlugin.FindPrefab(storedCrewPrefab) != null)
          {
             crewPrefabName = storedCrewPrefab;
             elitePrefabName = storedCrewPrefab;
          }
          else
          {
-            crewPrefabName = PirateDefinitions.FindFittingPrefabName(PirateDefinitions.GetCrewCandidates(this._tier), hullPrefabName);
-            elitePrefabName = PirateDefinitions.FindFittingPrefabName(PirateDefinitions.GetEliteCandidates(this._tier), hullPrefabName);
+            crewPrefabName = PirateDefinitions.FindFittingPrefabName(PirateDefinitions.GetCrewCandidates(_tier), hullPrefabName);
+            elitePrefabName = PirateDefinitions.FindFittingPrefabName(PirateDefinitions.GetEliteCandidates(_tier), hullPrefabName);
          }
          // Both names are needed, because seat 0 always takes the elite type and every other seat
          // takes the crew type.
          if (string.IsNullOrEmpty(crewPrefabName) || string.IsNullOrEmpty(elitePrefabName))
          {
-            this._plugin.LogWarning("Could not find pirate crew prefabs for tier " + this._tier.ToString() + "; encounter removed.");
-            AtlasPirateShipsPlugin.DestroyNetworkObject(this.gameObject);
+            _plugin.LogWarning("Could not find pirate crew prefabs for tier " + _tier.ToString() + "; encounter removed.");
+            AtlasPirateShipsPlugin.DestroyNetworkObject(gameObject);
          }
          else
          {
-            Vector3[] deckSlots = this.GetDeckSlots();
+            Vector3[] deckSlots = GetDeckSlots();
             // The crew is capped at the number of deck seats for the hull. For example, a tier
             // asking for 6 on a rank-2 hull (3 seats) gets 3.
-            int crewCount = Mathf.Min(PirateDefinitions.GetCrewCount(this._tier), deckSlots.Length);
-            if (this._crewGeneration <= 0)
-               this._crewGeneration = 1;
-            this._expectedCrewCount = crewCount;
-            if (this._historicalCrewDeaths < 0)
-               this._historicalCrewDeaths = 0;
+            int crewCount = Mathf.Min(PirateDefinitions.GetCrewCount(_tier), deckSlots.Length);
+            if (_crewGeneration <= 0)
+               _crewGeneration = 1;
+            _expectedCrewCount = crewCount;
+            if (_historicalCrewDeaths < 0)
+               _historicalCrewDeaths = 0;
             // The lifecycle state is saved before any character is created, so the expected count
             // and generation are on record even if spawning stops partway.
-            this.PersistCrewLifecycleState();
+            PersistCrewLifecycleState();
             int meleeSlotCount = 0;
             string[] meleeSlotPrefabs = new string[crewCount];
             int meleeCount = 0;
-            if (this.HasBoardingRole())
+            if (HasBoardingRole())
             {
                meleeSlotCount = PirateDefinitions.GetMeleeBoarderCount(crewCount);
-               float meleeChance = (UnityEngine.Object) this._plugin == (UnityEngine.Object) null || this._plugin.MeleeBoarderChance == null ? 0.5f : Mathf.Clamp01(this._plugin.MeleeBoarderChance.Value);
+               float meleeChance = _plugin == null || _plugin.MeleeBoarderChance == null ? 0.5f : Mathf.Clamp01(_plugin.MeleeBoarderChance.Value);
                List<string> meleePicks = new List<string>();
                // Seat 0 is always the captain, so melee picks start at index 1 and must stay below
                // crewCount. For example, with 3 crew and 4 melee slots, only seats 1 and 2 are
                // rolled.
                for (int index = 1; index <= meleeSlotCount && index < crewCount; ++index)
                {
-                  if ((double) UnityEngine.Random.value < (double) meleeChance)
+                  if (UnityEngine.Random.value < meleeChance)
                   {
-                     string meleePrefab = PirateDefinitions.PickMeleeBoarder(this._tier, hullPrefabName);
+                     string meleePrefab = PirateDefinitions.PickMeleeBoarder(_tier, hullPrefabName);
                      if (!string.IsNullOrEmpty(meleePrefab))
                      {
                         meleeSlotPrefabs[index] = meleePrefab;
@@ -92,15 +92,15 @@ namespace AtlasPirateShips
                      }
                   }
                }
-               this._plugin?.LogVerbose("Boarding ship crew: " + meleeCount.ToString() + " melee and " + (meleeSlotCount - meleeCount).ToString() + " ranged boarder slot(s)" + (meleePicks.Count > 0 ? " (" + string.Join(", ", (IEnumerable<string>) meleePicks) + ")" : string.Empty) + ".");
+               _plugin?.LogVerbose("Boarding ship crew: " + meleeCount.ToString() + " melee and " + (meleeSlotCount - meleeCount).ToString() + " ranged boarder slot(s)" + (meleePicks.Count > 0 ? " (" + string.Join(", ", meleePicks) + ")" : string.Empty) + ".");
             }
             // A cultist is only tried on tier 3 or 4 ships with no melee boarders, with a 30%
             // chance. Random.Range(1, crewCount) with int arguments excludes the upper bound, so
             // the cultist is never placed in the captain's seat 0.
-            int cultistSlot = meleeCount == 0 && (this._tier == 3 || this._tier == 4) && (crewCount > 1 && PirateDefinitions.CanCrewFitHull("Fenring_Cultist", hullPrefabName) && AtlasPirateShipsPlugin.FindPrefab("Fenring_Cultist") != (UnityEngine.Object) null) && (double) UnityEngine.Random.value < 0.30000001192092896 ? UnityEngine.Random.Range(1, crewCount) : -1;
-            Dictionary<string, int> factionCounts = new Dictionary<string, int>((IEqualityComparer<string>) StringComparer.OrdinalIgnoreCase);
+            int cultistSlot = meleeCount == 0 && (_tier == 3 || _tier == 4) && crewCount > 1 && PirateDefinitions.CanCrewFitHull("Fenring_Cultist", hullPrefabName) && AtlasPirateShipsPlugin.FindPrefab("Fenring_Cultist") != null && UnityEngine.Random.value < 0.3f ? UnityEngine.Random.Range(1, crewCount) : -1;
+            Dictionary<string, int> factionCounts = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             int witchCount = 0;
-            string witchReplacement = (string) null;
+            string witchReplacement = null;
             for (int index = 0; index < crewCount; ++index)
             {
                bool isCaptainSlot = index == 0;
@@ -111,12 +111,12 @@ namespace AtlasPirateShips
                // no candidate fits, the seat is left empty.
                if (string.Equals(prefabName, "JotunWitch", StringComparison.OrdinalIgnoreCase))
                {
-                  if (witchCount >= 2)
+                  if (witchCount >= MaxJotunWitchesPerShip)
                   {
                      if (witchReplacement == null)
                      {
-                        witchReplacement = PirateDefinitions.FindFittingPrefabName(PirateDefinitions.GetCrewCandidates(this._tier).Where<string>((Func<string, bool>) (candidate => !string.Equals(candidate, "JotunWitch", StringComparison.OrdinalIgnoreCase))), hullPrefabName) ?? string.Empty;
-                        this._plugin?.LogVerbose("Jotun Witch limit reached; remaining seats use " + (witchReplacement.Length > 0 ? witchReplacement : "nothing (no fitting creature)") + ".");
+                        witchReplacement = PirateDefinitions.FindFittingPrefabName(PirateDefinitions.GetCrewCandidates(_tier).Where(candidate => !string.Equals(candidate, "JotunWitch", StringComparison.OrdinalIgnoreCase)), hullPrefabName) ?? string.Empty;
+                        _plugin?.LogVerbose("Jotun Witch limit reached; remaining seats use " + (witchReplacement.Length > 0 ? witchReplacement : "nothing (no fitting creature)") + ".");
                      }
                      if (witchReplacement.Length == 0)
                         continue;
@@ -129,15 +129,15 @@ namespace AtlasPirateShips
                // A missing prefab, or one without a Character, leaves that seat empty but does not
                // stop the loop. The later check on the captain and crew count decides whether the
                // encounter survives.
-               if (!((UnityEngine.Object) prefab == (UnityEngine.Object) null))
+               if (prefab != null)
                {
-                  Vector3 position = this.transform.TransformPoint(deckSlots[index]);
-                  Quaternion rotation = this.transform.rotation;
-                  GameObject gameObject = UnityEngine.Object.Instantiate<GameObject>(prefab, position, rotation);
-                  Character character = gameObject.GetComponent<Character>();
-                  if ((UnityEngine.Object) character == (UnityEngine.Object) null)
+                  Vector3 position = transform.TransformPoint(deckSlots[index]);
+                  Quaternion rotation = transform.rotation;
+                  GameObject crewObject = UnityEngine.Object.Instantiate(prefab, position, rotation);
+                  Character character = crewObject.GetComponent<Character>();
+                  if (character == null)
                   {
-                     UnityEngine.Object.Destroy((UnityEngine.Object) gameObject);
+                     UnityEngine.Object.Destroy(crewObject);
                   }
                   else
                   {
@@ -148,85 +148,81 @@ namespace AtlasPirateShips
                      PirateReflection.ConfigurePirateFaction(character);
                      // Melee boarders are left out of the faction tally, so the ship's faction
                      // comes only from the ranged seats.
-                     string key = isMeleeSlot ? (string) null : AtlasPirateShipsPlugin.NormalizePirateFaction(prefabName);
+                     string key = isMeleeSlot ? null : AtlasPirateShipsPlugin.NormalizePirateFaction(prefabName);
                      if (!string.IsNullOrEmpty(key))
                      {
                         int factionCount;
                         factionCounts.TryGetValue(key, out factionCount);
                         factionCounts[key] = factionCount + 1;
                      }
-                     ZNetView netView = gameObject.GetComponent<ZNetView>();
-                     if ((UnityEngine.Object) netView != (UnityEngine.Object) null && netView.GetZDO() != null)
+                     ZNetView netView = crewObject.GetComponent<ZNetView>();
+                     if (netView != null && netView.GetZDO() != null)
                      {
                         netView.GetZDO().Set("AtlasPirateCrew", true);
                         netView.GetZDO().Set("AtlasPirateCaptain", isCaptainSlot);
                         netView.GetZDO().Set("AtlasPirateMeleeBoarder", isMeleeSlot);
                         netView.GetZDO().Set("AtlasPirateCrewSlot", index);
-                        netView.GetZDO().Set("AtlasPirateFleetId", this._fleetId);
-                        netView.GetZDO().Set("AtlasPirateShipId", this._shipId);
-                        netView.GetZDO().Set("AtlasPirateCrewGeneration", this._crewGeneration);
+                        netView.GetZDO().Set("AtlasPirateFleetId", _fleetId);
+                        netView.GetZDO().Set("AtlasPirateShipId", _shipId);
+                        netView.GetZDO().Set("AtlasPirateCrewGeneration", _crewGeneration);
                         netView.GetZDO().Set("AtlasPirateCrewRecoveryState", 0);
                         // Fade durations of 0.05 s or less count as no fade. When a fade is used,
                         // its length is clamped to the range 0.75–8 s.
-                        bool useSpawnFade = this._plugin.EnableSpawnFade.Value && (double) this._plugin.SpawnFadeDurationSeconds.Value > 0.05000000074505806;
+                        bool useSpawnFade = _plugin.EnableSpawnFade.Value && _plugin.SpawnFadeDurationSeconds.Value > 0.05f;
                         netView.GetZDO().Set("AtlasPirateSpawnFade", useSpawnFade);
                         long fadeStartTicks = 0;
                         if (useSpawnFade)
                         {
-                           ZDO zdo = (UnityEngine.Object) this._view == (UnityEngine.Object) null ? (ZDO) null : this._view.GetZDO();
+                           ZDO zdo = _view == null ? null : _view.GetZDO();
                            // All crew share the fade start time stored on the ship, so they fade
                            // in together. The current network time is used only when the ship has
                            // no start time yet.
                            fadeStartTicks = zdo == null ? 0L : zdo.GetLong("AtlasPirateSpawnFadeStartTicks");
-                           if (fadeStartTicks <= 0L && (UnityEngine.Object) ZNet.instance != (UnityEngine.Object) null)
-                           {
-                              DateTime time = ZNet.instance.GetTime();
-                              fadeStartTicks = time.Ticks;
-                           }
+                           if (fadeStartTicks <= 0L && ZNet.instance != null)
+                              fadeStartTicks = ZNet.instance.GetTime().Ticks;
                         }
                         netView.GetZDO().Set("AtlasPirateSpawnFadeStartTicks", fadeStartTicks);
                         // A fading crew member is not marked combat-ready at first.
                         netView.GetZDO().Set("AtlasPirateCombatReady", !useSpawnFade);
                         AtlasPirateShipsPlugin.EnsureTransientPirateZdo(netView.GetZDO());
                         if (useSpawnFade)
-                           PirateSpawnFade.BeginCrew(gameObject, Mathf.Clamp(this._plugin.SpawnFadeDurationSeconds.Value, 0.75f, 8f));
+                           PirateSpawnFade.BeginCrew(crewObject, Mathf.Clamp(_plugin.SpawnFadeDurationSeconds.Value, 0.75f, 8f));
                      }
                      if (isCaptainSlot)
                      {
-                        int captainStars = this._plugin.GetCaptainStars(this._tier);
+                        int captainStars = _plugin.GetCaptainStars(_tier);
                         // The level is stars plus one: a 2-star captain is level 3. If the level
                         // cannot be set, only the captain's object is destroyed and the loop
                         // stops. With no captain assigned, the check after the loop then removes
                         // the whole encounter.
                         if (!PirateReflection.SetCharacterLevel(character, captainStars + 1))
                         {
-                           this._plugin.LogWarning("Could not set captain stars in this Valheim version; encounter removed.");
-                           AtlasPirateShipsPlugin.DestroyNetworkObject(gameObject);
+                           _plugin.LogWarning("Could not set captain stars in this Valheim version; encounter removed.");
+                           AtlasPirateShipsPlugin.DestroyNetworkObject(crewObject);
                            break;
                         }
-                        if ((UnityEngine.Object) netView != (UnityEngine.Object) null && netView.GetZDO() != null)
+                        if (netView != null && netView.GetZDO() != null)
                            netView.GetZDO().Set("AtlasPirateCaptainStars", captainStars);
-                        this._captainRewardStars = captainStars;
-                        ZDO cachedZdo = this.GetCachedZdo();
-                        cachedZdo?.Set("AtlasPirateRewardCaptainStars", captainStars);
-                        this._captain = character;
+                        _captainRewardStars = captainStars;
+                        GetCachedZdo()?.Set("AtlasPirateRewardCaptainStars", captainStars);
+                        _captain = character;
                      }
-                     PirateCrewAnchor pirateCrewAnchor = gameObject.GetComponent<PirateCrewAnchor>();
-                     if ((UnityEngine.Object) pirateCrewAnchor == (UnityEngine.Object) null)
-                        pirateCrewAnchor = gameObject.AddComponent<PirateCrewAnchor>();
+                     PirateCrewAnchor pirateCrewAnchor = crewObject.GetComponent<PirateCrewAnchor>();
+                     if (pirateCrewAnchor == null)
+                        pirateCrewAnchor = crewObject.AddComponent<PirateCrewAnchor>();
                      pirateCrewAnchor.Initialize(this, index, isCaptainSlot);
-                     this._crew.Add(character);
+                     _crew.Add(character);
                      if (prefabName.Equals("Fenring_Cultist", StringComparison.OrdinalIgnoreCase))
-                        this._cultistSpecialist = character;
+                        _cultistSpecialist = character;
                   }
                }
             }
             // Without a captain the ship cannot be steered, so a crew with no captain counts as a
             // failed spawn.
-            if ((UnityEngine.Object) this._captain == (UnityEngine.Object) null || this._crew.Count == 0)
+            if (_captain == null || _crew.Count == 0)
             {
-               this._plugin.LogWarning("Pirate crew could not be created; encounter removed.");
-               AtlasPirateShipsPlugin.DestroyNetworkObject(this.gameObject);
+               _plugin.LogWarning("Pirate crew could not be created; encounter removed.");
+               AtlasPirateShipsPlugin.DestroyNetworkObject(gameObject);
             }
             else
             {
@@ -244,28 +240,28 @@ namespace AtlasPirateShips
                      bestCount = keyValuePair.Value;
                   }
                }
-               this._pirateFaction = chosenFaction ?? string.Empty;
-               if ((UnityEngine.Object) this._view != (UnityEngine.Object) null && this._view.GetZDO() != null)
+               _pirateFaction = chosenFaction ?? string.Empty;
+               if (_view != null && _view.GetZDO() != null)
                {
-                  this._view.GetZDO().Set("AtlasPirateFaction", this._pirateFaction);
-                  this._view.GetZDO().Set("AtlasPirateCrewSpawned", true);
+                  _view.GetZDO().Set("AtlasPirateFaction", _pirateFaction);
+                  _view.GetZDO().Set("AtlasPirateCrewSpawned", true);
                }
                // The final faction is written to every crew member after the vote, because it is
                // only known once all seats have been counted.
-               foreach (Character character in this._crew)
+               foreach (Character character in _crew)
                {
-                  if (!((UnityEngine.Object) character == (UnityEngine.Object) null))
+                  if (character != null)
                   {
                      ZNetView crewView = character.GetComponent<ZNetView>();
-                     if ((UnityEngine.Object) crewView != (UnityEngine.Object) null && crewView.GetZDO() != null)
+                     if (crewView != null && crewView.GetZDO() != null)
                      {
-                        crewView.GetZDO().Set("AtlasPirateFaction", this._pirateFaction);
-                        crewView.GetZDO().Set("AtlasPirateFleetId", this._fleetId);
+                        crewView.GetZDO().Set("AtlasPirateFaction", _pirateFaction);
+                        crewView.GetZDO().Set("AtlasPirateFleetId", _fleetId);
                      }
-                     PirateReflection.ConfigurePirateTeam(character, this._pirateFaction);
+                     PirateReflection.ConfigurePirateTeam(character, _pirateFaction);
                   }
                }
-               this._plugin.LogVerbose("Created " + this._crew.Count.ToString() + " pirates for tier " + this._tier.ToString() + " faction=" + this._pirateFaction + " fleet=" + this._fleetId.ToString() + ".");
+               _plugin.LogVerbose("Created " + _crew.Count.ToString() + " pirates for tier " + _tier.ToString() + " faction=" + _pirateFaction + " fleet=" + _fleetId.ToString() + ".");
             }
          }
       }
@@ -277,7 +273,7 @@ namespace AtlasPirateShips
       /// </summary>
       private Vector3[] GetDeckSlots()
       {
-         int hullRank = PirateDefinitions.GetHullRank(this._hullPrefabName);
+         int hullRank = PirateDefinitions.GetHullRank(_hullPrefabName);
          if (hullRank <= 1)
             return new Vector3[2]
             {
@@ -313,20 +309,20 @@ namespace AtlasPirateShips
       /// </summary>
       private void RefreshCaptainState()
       {
-         if (this._pilotLost)
+         if (_pilotLost)
          {
-            this.TryPromoteNewCaptain();
+            TryPromoteNewCaptain();
          }
          else
          {
-            if (!((UnityEngine.Object) this._captain == (UnityEngine.Object) null) && !this._captain.IsDead())
+            if (_captain != null && !_captain.IsDead())
             {
-               PirateCrewAnchor component = this._captain.GetComponent<PirateCrewAnchor>();
-               if ((UnityEngine.Object) component != (UnityEngine.Object) null && !component.IsDefendingHomeShip(this))
-                  this.MarkPilotLost();
+               PirateCrewAnchor component = _captain.GetComponent<PirateCrewAnchor>();
+               if (component != null && !component.IsDefendingHomeShip(this))
+                  MarkPilotLost();
             }
             else
-               this.MarkPilotLost();
+               MarkPilotLost();
          }
       }
 
@@ -337,20 +333,20 @@ namespace AtlasPirateShips
       /// </summary>
       private void MarkPilotLost()
       {
-         if (this._pilotLost)
+         if (_pilotLost)
             return;
-         this._pilotLost = true;
-         this._pilotLostAt = Time.time;
-         this._successionBlockedLogged = false;
-         if ((UnityEngine.Object) this._view != (UnityEngine.Object) null && this._view.GetZDO() != null)
+         _pilotLost = true;
+         _pilotLostAt = Time.time;
+         _successionBlockedLogged = false;
+         if (_view != null && _view.GetZDO() != null)
          {
-            this._view.GetZDO().Set("AtlasPiratePilotLost", true);
-            if (!this._captainKilled)
-               this._view.GetZDO().Set("AtlasPirateCaptainKilled", true);
+            _view.GetZDO().Set("AtlasPiratePilotLost", true);
+            if (!_captainKilled)
+               _view.GetZDO().Set("AtlasPirateCaptainKilled", true);
          }
-         this._captainKilled = true;
-         this.ReleaseBoardingTargetReservation();
-         this._plugin?.LogVerbose("Pirate captain lost; the ship slows down until a new captain takes the helm.");
+         _captainKilled = true;
+         ReleaseBoardingTargetReservation();
+         _plugin?.LogVerbose("Pirate captain lost; the ship slows down until a new captain takes the helm.");
       }
 
       /// <summary>
@@ -360,39 +356,39 @@ namespace AtlasPirateShips
       /// </summary>
       private void TryPromoteNewCaptain()
       {
-         if (!this._authority || this._hullDefeated || (this._sinking || this._defeatBroken))
+         if (!_authority || _hullDefeated || _sinking || _defeatBroken)
             return;
-         if ((double) this._pilotLostAt < 0.0)
-            this._pilotLostAt = Time.time;
-         if ((double) Time.time - (double) this._pilotLostAt < 5.0)
+         if (_pilotLostAt < 0f)
+            _pilotLostAt = Time.time;
+         if ((double) Time.time - (double) _pilotLostAt < CaptainSuccessionSeconds)
             return;
-         foreach (Character character in this._crew)
+         foreach (Character character in _crew)
          {
-            PirateCrewAnchor pirateCrewAnchor = (UnityEngine.Object) character == (UnityEngine.Object) null || character.IsDead() ? (PirateCrewAnchor) null : character.GetComponent<PirateCrewAnchor>();
-            if ((UnityEngine.Object) pirateCrewAnchor != (UnityEngine.Object) null && pirateCrewAnchor.IsCaptain && (UnityEngine.Object) character != (UnityEngine.Object) this._captain && pirateCrewAnchor.IsDefendingHomeShip(this))
+            PirateCrewAnchor pirateCrewAnchor = character == null || character.IsDead() ? null : character.GetComponent<PirateCrewAnchor>();
+            if (pirateCrewAnchor != null && pirateCrewAnchor.IsCaptain && character != _captain && pirateCrewAnchor.IsDefendingHomeShip(this))
             {
-               this._captain = character;
-               this._pilotLost = false;
-               this._pilotLostAt = -1f;
-               if ((UnityEngine.Object) this._view != (UnityEngine.Object) null && this._view.GetZDO() != null)
-                  this._view.GetZDO().Set("AtlasPiratePilotLost", false);
-               this._plugin?.LogVerbose("Pirate ship adopted its already promoted captain (" + Utils.GetPrefabName(character.gameObject) + ").");
+               _captain = character;
+               _pilotLost = false;
+               _pilotLostAt = -1f;
+               if (_view != null && _view.GetZDO() != null)
+                  _view.GetZDO().Set("AtlasPiratePilotLost", false);
+               _plugin?.LogVerbose("Pirate ship adopted its already promoted captain (" + Utils.GetPrefabName(character.gameObject) + ").");
                return;
             }
          }
-         Character successor = (Character) null;
-         PirateCrewAnchor successorAnchor = (PirateCrewAnchor) null;
+         Character successor = null;
+         PirateCrewAnchor successorAnchor = null;
          // The first pass skips melee boarders, so ranged crew are preferred for the helm. The
          // second pass allows melee boarders. Crew who are boarding another ship, or who are not
          // owned here, are never chosen.
-         for (int pass = 0; pass < 2 && (UnityEngine.Object) successor == (UnityEngine.Object) null; ++pass)
+         for (int pass = 0; pass < 2 && successor == null; ++pass)
          {
-            foreach (Character crewMember in this._crew)
+            foreach (Character crewMember in _crew)
             {
-               if (!((UnityEngine.Object) crewMember == (UnityEngine.Object) null) && !crewMember.IsDead() && !((UnityEngine.Object) crewMember == (UnityEngine.Object) this._captain))
+               if (crewMember != null && !crewMember.IsDead() && crewMember != _captain)
                {
                   PirateCrewAnchor component = crewMember.GetComponent<PirateCrewAnchor>();
-                  if (!((UnityEngine.Object) component == (UnityEngine.Object) null) && !component.IsCaptain && !component.IsActivelyBoarded && (pass != 0 || !component.IsMeleeBoarder) && (component.IsDefendingHomeShip(this) && PirateOwnership.IsOwner(crewMember.GetComponent<ZNetView>())))
+                  if (component != null && !component.IsCaptain && !component.IsActivelyBoarded && (pass != 0 || !component.IsMeleeBoarder) && component.IsDefendingHomeShip(this) && PirateOwnership.IsOwner(crewMember.GetComponent<ZNetView>()))
                   {
                      successor = crewMember;
                      successorAnchor = component;
@@ -401,51 +397,51 @@ namespace AtlasPirateShips
                }
             }
          }
-         if ((UnityEngine.Object) successor == (UnityEngine.Object) null)
+         if (successor == null)
          {
             // The reason succession is blocked is logged only once per loss. MarkPilotLost resets
             // this flag.
-            if (!this._successionBlockedLogged && (UnityEngine.Object) this._plugin != (UnityEngine.Object) null && this._plugin.IsVerboseLoggingEnabled)
+            if (!_successionBlockedLogged && _plugin != null && _plugin.IsVerboseLoggingEnabled)
             {
-               this._successionBlockedLogged = true;
+               _successionBlockedLogged = true;
                int aliveCount = 0;
                int boardedCount = 0;
                int offDeckCount = 0;
-               foreach (Character crewMember in this._crew)
+               foreach (Character crewMember in _crew)
                {
-                  if (!((UnityEngine.Object) crewMember == (UnityEngine.Object) null) && !crewMember.IsDead() && !((UnityEngine.Object) crewMember == (UnityEngine.Object) this._captain))
+                  if (crewMember != null && !crewMember.IsDead() && crewMember != _captain)
                   {
                      ++aliveCount;
                      PirateCrewAnchor component = crewMember.GetComponent<PirateCrewAnchor>();
-                     if ((UnityEngine.Object) component != (UnityEngine.Object) null && component.IsActivelyBoarded)
+                     if (component != null && component.IsActivelyBoarded)
                         ++boardedCount;
-                     else if ((UnityEngine.Object) component == (UnityEngine.Object) null || !component.IsDefendingHomeShip(this))
+                     else if (component == null || !component.IsDefendingHomeShip(this))
                         ++offDeckCount;
                   }
                }
-               this._plugin.LogVerbose("No new pirate captain: " + aliveCount.ToString() + " other crew alive (" + boardedCount.ToString() + " boarded another ship, " + offDeckCount.ToString() + " off the deck).");
+               _plugin.LogVerbose("No new pirate captain: " + aliveCount.ToString() + " other crew alive (" + boardedCount.ToString() + " boarded another ship, " + offDeckCount.ToString() + " off the deck).");
             }
          }
          else
          {
-            PirateCrewAnchor component = (UnityEngine.Object) this._captain == (UnityEngine.Object) null ? (PirateCrewAnchor) null : this._captain.GetComponent<PirateCrewAnchor>();
+            PirateCrewAnchor component = _captain == null ? null : _captain.GetComponent<PirateCrewAnchor>();
             // A previous captain that is still alive loses its captain role first, so only one
             // crew member holds it.
-            if ((UnityEngine.Object) component != (UnityEngine.Object) null && (UnityEngine.Object) this._captain != (UnityEngine.Object) null && !this._captain.IsDead())
+            if (component != null && _captain != null && !_captain.IsDead())
                component.DemoteCaptain();
-            this._captain = successor;
-            successorAnchor.PromoteToCaptain(this.GetDeckSlot(0));
-            this._pilotLost = false;
-            this._pilotLostAt = -1f;
-            if ((UnityEngine.Object) this._view != (UnityEngine.Object) null && this._view.GetZDO() != null)
-               this._view.GetZDO().Set("AtlasPiratePilotLost", false);
-            this._plugin?.LogVerbose("A new pirate captain (" + Utils.GetPrefabName(successor.gameObject) + ") took the helm.");
+            _captain = successor;
+            successorAnchor.PromoteToCaptain(GetDeckSlot(0));
+            _pilotLost = false;
+            _pilotLostAt = -1f;
+            if (_view != null && _view.GetZDO() != null)
+               _view.GetZDO().Set("AtlasPiratePilotLost", false);
+            _plugin?.LogVerbose("A new pirate captain (" + Utils.GetPrefabName(successor.gameObject) + ") took the helm.");
          }
       }
 
       private bool HasBoardingRole()
       {
-         ZDO cachedZdo = this.GetCachedZdo();
+         ZDO cachedZdo = GetCachedZdo();
          return cachedZdo != null && cachedZdo.GetBool("AtlasPirateBoardingRole");
       }
 
@@ -455,7 +451,7 @@ namespace AtlasPirateShips
       /// </summary>
       private static int GetBoardingTargetCapacity(Ship targetShip)
       {
-         if ((UnityEngine.Object) targetShip == (UnityEngine.Object) null)
+         if (targetShip == null)
             return 0;
          int hullRank = PirateDefinitions.GetHullRank(Utils.GetPrefabName(targetShip.gameObject));
          if (hullRank <= 0)
@@ -472,21 +468,21 @@ namespace AtlasPirateShips
       /// </summary>
       private int GetAvailableBoardingPartySize(Ship targetShip)
       {
-         int boardingTargetCapacity = PirateShipController.GetBoardingTargetCapacity(targetShip);
+         int boardingTargetCapacity = GetBoardingTargetCapacity(targetShip);
          if (boardingTargetCapacity <= 0)
             return 0;
          int activeBoardersOnShip = PirateCrewAnchor.CountActiveBoardersOnShip(targetShip);
-         int transfersSentToTarget = this.GetBoardingTransfersSentToTarget(targetShip);
-         int remainingTransfers = Mathf.Max(0, 3 - this._boardingTransfersSent);
+         int transfersSentToTarget = GetBoardingTransfersSentToTarget(targetShip);
+         int remainingTransfers = Mathf.Max(0, BoardingSourceMaxTransfers - _boardingTransfersSent);
          int remainingForTarget = Mathf.Max(0, boardingTargetCapacity - transfersSentToTarget);
          int freeCapacity = Mathf.Max(0, boardingTargetCapacity - activeBoardersOnShip);
          int availableCrew = 0;
-         foreach (Character character in this._crew)
+         foreach (Character character in _crew)
          {
-            if (!((UnityEngine.Object) character == (UnityEngine.Object) null) && !character.IsDead() && !((UnityEngine.Object) character == (UnityEngine.Object) this._captain))
+            if (character != null && !character.IsDead() && character != _captain)
             {
                PirateCrewAnchor component = character.GetComponent<PirateCrewAnchor>();
-               if ((UnityEngine.Object) component != (UnityEngine.Object) null && !component.IsCaptain && !component.IsActivelyBoarded && component.IsDefendingHomeShip(this))
+               if (component != null && !component.IsCaptain && !component.IsActivelyBoarded && component.IsDefendingHomeShip(this))
                   ++availableCrew;
             }
          }
@@ -500,28 +496,28 @@ namespace AtlasPirateShips
       /// </summary>
       private int GetBoardingTransfersSentToTarget(Ship targetShip)
       {
-         if ((UnityEngine.Object) targetShip == (UnityEngine.Object) null)
+         if (targetShip == null)
             return 0;
-         ZDOID targetZdoId = PirateShipController.GetBoardingTargetZdoId(targetShip);
+         ZDOID targetZdoId = GetBoardingTargetZdoId(targetShip);
          if (targetZdoId == ZDOID.None)
             return PirateCrewAnchor.CountActiveBoardersForSource(this, targetShip);
          int sentCount = 0;
-         int slotCount = Mathf.Min(this._boardingTransfersSent, 3);
+         int slotCount = Mathf.Min(_boardingTransfersSent, BoardingSourceMaxTransfers);
          for (int index = 0; index < slotCount; ++index)
          {
-            if (this._boardingTransferTargetIds[index] == targetZdoId)
+            if (_boardingTransferTargetIds[index] == targetZdoId)
                ++sentCount;
          }
          int activeBoardersForSource = PirateCrewAnchor.CountActiveBoardersForSource(this, targetShip);
-         if (this._authority && activeBoardersForSource > sentCount)
+         if (_authority && activeBoardersForSource > sentCount)
          {
             int missing = activeBoardersForSource - sentCount;
             for (int index = 0; index < slotCount && missing > 0; ++index)
             {
-               if (this._boardingTransferTargetIds[index] == ZDOID.None)
+               if (_boardingTransferTargetIds[index] == ZDOID.None)
                {
-                  this._boardingTransferTargetIds[index] = targetZdoId;
-                  this.PersistBoardingTransferTargetSlot(index, targetZdoId);
+                  _boardingTransferTargetIds[index] = targetZdoId;
+                  PersistBoardingTransferTargetSlot(index, targetZdoId);
                   ++sentCount;
                   --missing;
                }
@@ -532,19 +528,19 @@ namespace AtlasPirateShips
 
       private static ZDOID GetBoardingTargetZdoId(Ship targetShip)
       {
-         if ((UnityEngine.Object) targetShip == (UnityEngine.Object) null)
+         if (targetShip == null)
             return ZDOID.None;
          ZNetView component = targetShip.GetComponent<ZNetView>();
-         ZDO zdo = (UnityEngine.Object) component == (UnityEngine.Object) null ? (ZDO) null : component.GetZDO();
+         ZDO zdo = component == null ? null : component.GetZDO();
          return zdo != null ? zdo.m_uid : ZDOID.None;
       }
 
       private void PersistBoardingTransferTargetSlot(int slotIndex, ZDOID targetId)
       {
-         if (!this._authority || slotIndex < 0 || slotIndex >= 3 || ((UnityEngine.Object) this._view == (UnityEngine.Object) null || this._view.GetZDO() == null))
+         if (!_authority || slotIndex < 0 || slotIndex >= BoardingSourceMaxTransfers || _view == null || _view.GetZDO() == null)
             return;
          string key = slotIndex != 1 ? (slotIndex != 0 ? "AtlasPirateBoardingTransferTarget2Zdo" : "AtlasPirateBoardingTransferTarget0Zdo") : "AtlasPirateBoardingTransferTarget1Zdo";
-         this._view.GetZDO().Set(key, targetId);
+         _view.GetZDO().Set(key, targetId);
       }
 
       /// <summary>
@@ -553,16 +549,16 @@ namespace AtlasPirateShips
       /// </summary>
       private void RecordBoardingTransfer(Ship targetShip)
       {
-         if (this._boardingTransfersSent >= 3)
+         if (_boardingTransfersSent >= BoardingSourceMaxTransfers)
             return;
-         int boardingTransfersSent = this._boardingTransfersSent;
-         ZDOID boardingTargetZdoId = PirateShipController.GetBoardingTargetZdoId(targetShip);
-         this._boardingTransferTargetIds[boardingTransfersSent] = boardingTargetZdoId;
-         ++this._boardingTransfersSent;
-         if (!((UnityEngine.Object) this._view != (UnityEngine.Object) null) || this._view.GetZDO() == null)
+         int slotIndex = _boardingTransfersSent;
+         ZDOID boardingTargetZdoId = GetBoardingTargetZdoId(targetShip);
+         _boardingTransferTargetIds[slotIndex] = boardingTargetZdoId;
+         ++_boardingTransfersSent;
+         if (_view == null || _view.GetZDO() == null)
             return;
-         this._view.GetZDO().Set("AtlasPirateBoardingTransfersSent", this._boardingTransfersSent);
-         this.PersistBoardingTransferTargetSlot(boardingTransfersSent, boardingTargetZdoId);
+         _view.GetZDO().Set("AtlasPirateBoardingTransfersSent", _boardingTransfersSent);
+         PersistBoardingTransferTargetSlot(slotIndex, boardingTargetZdoId);
       }
 
       /// <summary>
@@ -574,41 +570,41 @@ namespace AtlasPirateShips
       private static bool IsBoardingTargetOnCooldown(Ship targetShip, out float remainingSeconds)
       {
          remainingSeconds = 0.0f;
-         if ((UnityEngine.Object) targetShip == (UnityEngine.Object) null)
+         if (targetShip == null)
             return false;
-         ZDOID boardingTargetZdoId = PirateShipController.GetBoardingTargetZdoId(targetShip);
-         if (boardingTargetZdoId != ZDOID.None && (UnityEngine.Object) ZNet.instance != (UnityEngine.Object) null)
+         ZDOID boardingTargetZdoId = GetBoardingTargetZdoId(targetShip);
+         if (boardingTargetZdoId != ZDOID.None && ZNet.instance != null)
          {
             long ticks = ZNet.instance.GetTime().Ticks;
             long cooldownUntilTicks = 0;
-            foreach (PirateShipController pirateShipController in PirateShipController.ActivePirateShips)
+            foreach (PirateShipController pirateShipController in ActivePirateShips)
             {
-               ZDO zdo = (UnityEngine.Object) pirateShipController == (UnityEngine.Object) null ? (ZDO) null : pirateShipController.GetCachedZdo();
-               if (zdo != null && !(zdo.GetZDOID("AtlasPirateBoardingCooldownTargetZdo") != boardingTargetZdoId))
+               ZDO zdo = pirateShipController == null ? null : pirateShipController.GetCachedZdo();
+               if (zdo != null && zdo.GetZDOID("AtlasPirateBoardingCooldownTargetZdo") == boardingTargetZdoId)
                   cooldownUntilTicks = Math.Max(cooldownUntilTicks, zdo.GetLong("AtlasPirateBoardingCooldownUntilTicks"));
             }
             long detachedUntilTicks;
-            if (PirateShipController.DetachedBoardingCooldownUntilTicks.TryGetValue(boardingTargetZdoId, out detachedUntilTicks))
+            if (DetachedBoardingCooldownUntilTicks.TryGetValue(boardingTargetZdoId, out detachedUntilTicks))
             {
                if (detachedUntilTicks > ticks)
                   cooldownUntilTicks = Math.Max(cooldownUntilTicks, detachedUntilTicks);
                else
-                  PirateShipController.DetachedBoardingCooldownUntilTicks.Remove(boardingTargetZdoId);
+                  DetachedBoardingCooldownUntilTicks.Remove(boardingTargetZdoId);
             }
             if (cooldownUntilTicks > ticks)
             {
                // ZNet time uses .NET ticks, 10,000,000 per second.
-               remainingSeconds = Mathf.Max(0.0f, (float) ((double) (cooldownUntilTicks - ticks) / 10000000.0));
+               remainingSeconds = Mathf.Max(0.0f, (float) ((double) (cooldownUntilTicks - ticks) / TimeSpan.TicksPerSecond));
                return true;
             }
             return false;
          }
-         else if (PirateShipController.BoardingTargetCooldownUntil.Count > 0)
+         else if (BoardingTargetCooldownUntil.Count > 0)
          {
-            List<Ship> shipList = (List<Ship>) null;
-            foreach (KeyValuePair<Ship, float> keyValuePair in PirateShipController.BoardingTargetCooldownUntil)
+            List<Ship> shipList = null;
+            foreach (KeyValuePair<Ship, float> keyValuePair in BoardingTargetCooldownUntil)
             {
-               if ((UnityEngine.Object) keyValuePair.Key == (UnityEngine.Object) null || (double) Time.time >= (double) keyValuePair.Value)
+               if (keyValuePair.Key == null || Time.time >= keyValuePair.Value)
                {
                   if (shipList == null)
                      shipList = new List<Ship>();
@@ -618,11 +614,11 @@ namespace AtlasPirateShips
             if (shipList != null)
             {
                foreach (Ship key in shipList)
-                  PirateShipController.BoardingTargetCooldownUntil.Remove(key);
+                  BoardingTargetCooldownUntil.Remove(key);
             }
          }
          float localUntil;
-         if (!PirateShipController.BoardingTargetCooldownUntil.TryGetValue(targetShip, out localUntil))
+         if (!BoardingTargetCooldownUntil.TryGetValue(targetShip, out localUntil))
             return false;
          remainingSeconds = Mathf.Max(0.0f, localUntil - Time.time);
          return true;
@@ -630,11 +626,11 @@ namespace AtlasPirateShips
 
       private void StartBoardingTargetPostPartyCooldown(Ship targetShip)
       {
-         if ((UnityEngine.Object) targetShip == (UnityEngine.Object) null)
+         if (targetShip == null)
             return;
-         ZDOID boardingTargetZdoId = PirateShipController.GetBoardingTargetZdoId(targetShip);
-         ZDO cachedZdo = this.GetCachedZdo();
-         if (this._authority && boardingTargetZdoId != ZDOID.None && (cachedZdo != null && (UnityEngine.Object) ZNet.instance != (UnityEngine.Object) null))
+         ZDOID boardingTargetZdoId = GetBoardingTargetZdoId(targetShip);
+         ZDO cachedZdo = GetCachedZdo();
+         if (_authority && boardingTargetZdoId != ZDOID.None && cachedZdo != null && ZNet.instance != null)
          {
             // The cooldown is 50,000,000 ticks, which is 5 s of network time. It is stored on this
             // ship's ZDO so other ships can see it. Without authority or an id, a detached local
@@ -644,29 +640,29 @@ namespace AtlasPirateShips
             cachedZdo.Set("AtlasPirateBoardingCooldownUntilTicks", ticks);
          }
          else
-            PirateShipController.StartDetachedBoardingTargetCooldown(targetShip);
+            StartDetachedBoardingTargetCooldown(targetShip);
       }
 
       private static void StartDetachedBoardingTargetCooldown(Ship targetShip)
       {
-         if ((UnityEngine.Object) targetShip == (UnityEngine.Object) null)
+         if (targetShip == null)
             return;
-         ZDOID boardingTargetZdoId = PirateShipController.GetBoardingTargetZdoId(targetShip);
-         if (boardingTargetZdoId != ZDOID.None && (UnityEngine.Object) ZNet.instance != (UnityEngine.Object) null)
+         ZDOID boardingTargetZdoId = GetBoardingTargetZdoId(targetShip);
+         if (boardingTargetZdoId != ZDOID.None && ZNet.instance != null)
          {
             long ticks = ZNet.instance.GetTime().Ticks + 50000000L;
             long existingTicks;
-            if (PirateShipController.DetachedBoardingCooldownUntilTicks.TryGetValue(boardingTargetZdoId, out existingTicks))
+            if (DetachedBoardingCooldownUntilTicks.TryGetValue(boardingTargetZdoId, out existingTicks))
                ticks = Math.Max(ticks, existingTicks);
-            PirateShipController.DetachedBoardingCooldownUntilTicks[boardingTargetZdoId] = ticks;
+            DetachedBoardingCooldownUntilTicks[boardingTargetZdoId] = ticks;
          }
          else
          {
-            float until = Time.time + 5f;
+            float until = Time.time + BoardingTargetPostPartyCooldownSeconds;
             float existingUntil;
-            if (PirateShipController.BoardingTargetCooldownUntil.TryGetValue(targetShip, out existingUntil))
+            if (BoardingTargetCooldownUntil.TryGetValue(targetShip, out existingUntil))
                until = Mathf.Max(until, existingUntil);
-            PirateShipController.BoardingTargetCooldownUntil[targetShip] = until;
+            BoardingTargetCooldownUntil[targetShip] = until;
          }
       }
 
@@ -680,12 +676,12 @@ namespace AtlasPirateShips
         Ship targetShip,
         bool yieldOnlyToLowerShipId)
       {
-         if ((UnityEngine.Object) targetShip == (UnityEngine.Object) null)
+         if (targetShip == null)
             return false;
-         ZDOID boardingTargetZdoId = PirateShipController.GetBoardingTargetZdoId(targetShip);
-         foreach (PirateShipController pirateShipController in PirateShipController.ActivePirateShips)
+         ZDOID boardingTargetZdoId = GetBoardingTargetZdoId(targetShip);
+         foreach (PirateShipController pirateShipController in ActivePirateShips)
          {
-            if (!((UnityEngine.Object) pirateShipController == (UnityEngine.Object) null) && !((UnityEngine.Object) pirateShipController == (UnityEngine.Object) this))
+            if (pirateShipController != null && pirateShipController != this)
             {
                ZDO zdo = pirateShipController.GetCachedZdo();
                bool reserved;
@@ -696,8 +692,8 @@ namespace AtlasPirateShips
                   reserved = zdo.GetZDOID("AtlasPirateBoardingReservedTargetZdo") == boardingTargetZdoId;
                }
                else
-                  reserved = !pirateShipController._sinking && !pirateShipController._hullDefeated && (UnityEngine.Object) pirateShipController._reservedBoardingTargetShip == (UnityEngine.Object) targetShip;
-               if (reserved && (!yieldOnlyToLowerShipId || this._shipId <= 0 || pirateShipController._shipId <= this._shipId))
+                  reserved = !pirateShipController._sinking && !pirateShipController._hullDefeated && pirateShipController._reservedBoardingTargetShip == targetShip;
+               if (reserved && (!yieldOnlyToLowerShipId || _shipId <= 0 || pirateShipController._shipId <= _shipId))
                   return true;
             }
          }
@@ -706,10 +702,10 @@ namespace AtlasPirateShips
 
       private void PersistReservedBoardingTarget(ZDOID targetZdoId)
       {
-         this._reservedBoardingTargetZdoId = targetZdoId;
-         if (!this._authority)
+         _reservedBoardingTargetZdoId = targetZdoId;
+         if (!_authority)
             return;
-         ZDO cachedZdo = this.GetCachedZdo();
+         ZDO cachedZdo = GetCachedZdo();
          // Writes to the ZDO only when the value changes, which avoids sending unneeded updates.
          if (cachedZdo == null || cachedZdo.GetZDOID("AtlasPirateBoardingReservedTargetZdo") == targetZdoId)
             return;
@@ -721,31 +717,31 @@ namespace AtlasPirateShips
          // Any earlier reservation is released first, so one ship reserves at most one target.
          // Cooldown, an existing foreign boarding party, and another ship's reservation each block
          // the reservation.
-         this.ReleaseBoardingTargetReservation();
-         if (this._pilotLost || this._hullDefeated || (this._sinking || (UnityEngine.Object) targetShip == (UnityEngine.Object) null || (UnityEngine.Object) targetShip == (UnityEngine.Object) this._ship))
+         ReleaseBoardingTargetReservation();
+         if (_pilotLost || _hullDefeated || _sinking || targetShip == null || targetShip == _ship)
             return false;
-         if (!AtlasPirateShipsPlugin.IsPirateShip(targetShip) && !this.IsPlayerShipEligibleForActiveEncounter(targetShip))
+         if (!AtlasPirateShipsPlugin.IsPirateShip(targetShip) && !IsPlayerShipEligibleForActiveEncounter(targetShip))
             return false;
          float remainingSeconds;
-         if (PirateShipController.IsBoardingTargetOnCooldown(targetShip, out remainingSeconds))
+         if (IsBoardingTargetOnCooldown(targetShip, out remainingSeconds))
          {
-            this._plugin?.LogVerbose("Boarding target is in its post-party safety cooldown for another " + remainingSeconds.ToString("0.0") + "s.");
+            _plugin?.LogVerbose("Boarding target is in its post-party safety cooldown for another " + remainingSeconds.ToString("0.0") + "s.");
             return false;
          }
          if (PirateCrewAnchor.HasBoardingPartyFromOtherSource(targetShip, this))
             return false;
-         if (this.IsBoardingTargetReservedByAnotherSource(targetShip, false))
+         if (IsBoardingTargetReservedByAnotherSource(targetShip, false))
             return false;
-         this._reservedBoardingTargetShip = targetShip;
-         this.PersistReservedBoardingTarget(PirateShipController.GetBoardingTargetZdoId(targetShip));
+         _reservedBoardingTargetShip = targetShip;
+         PersistReservedBoardingTarget(GetBoardingTargetZdoId(targetShip));
          return true;
       }
 
       private void ReleaseBoardingTargetReservation()
       {
-         this.PersistReservedBoardingTarget(ZDOID.None);
-         this._reservedBoardingTargetShip = (Ship) null;
-         this._boardingReadySince = -1f;
+         PersistReservedBoardingTarget(ZDOID.None);
+         _reservedBoardingTargetShip = null;
+         _boardingReadySince = -1f;
       }
 
       /// <summary>
@@ -754,8 +750,8 @@ namespace AtlasPirateShips
       /// </summary>
       private void DropLocalBoardingReservationReference()
       {
-         this._reservedBoardingTargetShip = (Ship) null;
-         this._boardingReadySince = -1f;
+         _reservedBoardingTargetShip = null;
+         _boardingReadySince = -1f;
       }
     }
 }
