@@ -222,7 +222,7 @@ namespace AtlasPirateShips
                 }
                 if (hullMaxX > hullMinX)
                 {
-                    halfBeam = Mathf.Max(WindNoGoSpeedFactor, (hullMaxX - hullMinX) * 0.5f);
+                    halfBeam = Mathf.Max(0.45f, (hullMaxX - hullMinX) * 0.5f);
                 }
                 if (hullMaxZ > hullMinZ)
                 {
@@ -234,8 +234,8 @@ namespace AtlasPirateShips
             float intentionalContactGap = boarderHullRank <= 1 ? BoardingApproachCollisionGap :
                 boarderHullRank == 2 ? 0.20f : 0.28f;
             float surfaceClamp = halfBeam - intentionalContactGap;
-            float targetClear = clearCenter.x + targetSideSign * Mathf.Max(ShipContactReleaseGraceSeconds, surfaceClamp);
-            float targetHullClear = Mathf.Max(SuspiciousSpeedFraction, halfLength * 0.68f);
+            float targetClear = clearCenter.x + targetSideSign * Mathf.Max(0.3f, surfaceClamp);
+            float targetHullClear = Mathf.Max(0.55f, halfLength * 0.68f);
             // The boarder's fore-aft position is kept but clamped to 68% of the hull half-length
             // around the hull center.
             float targetLocalZ = Mathf.Clamp(boarderLocal.z - clearCenter.z, -targetHullClear, targetHullClear) + clearCenter.z;
@@ -246,7 +246,7 @@ namespace AtlasPirateShips
             float launchReferenceY = boarderLocal.y;
             // If deck resolution lands well below the boarder, keep the boarder's own height
             // instead.
-            if (probe.y < launchReferenceY - ShipContactReleaseGraceSeconds)
+            if (probe.y < launchReferenceY - 0.3f)
             {
                 probe.y = launchReferenceY;
             }
@@ -652,9 +652,9 @@ namespace AtlasPirateShips
             float[] portDistances =
             {
                 sideSign * sideOffset,
-                sideSign * sideOffset * SuspiciousSpeedFraction,
+                sideSign * sideOffset * 0.55f,
                 0f,
-                -sideSign * sideOffset * SuspiciousSpeedFraction,
+                -sideSign * sideOffset * 0.55f,
                 -sideSign * sideOffset,
             };
             float stepLength = 1.0f;
@@ -683,7 +683,7 @@ namespace AtlasPirateShips
                     continue;
                 }
                 Vector3 probe = new Vector3(port, deckHeight, longitudinal);
-                if (TryProbeBoardedDeckPoint(targetShip, probe, 2.25f, 1f, transferringBoarder, out Vector3 station, ignoreFittings ? ShipContactReleaseGraceSeconds : RetreatSpeedFactor, ignoreFittings, 1.2f))
+                if (TryProbeBoardedDeckPoint(targetShip, probe, 2.25f, 1f, transferringBoarder, out Vector3 station, ignoreFittings ? 0.3f : 0.75f, ignoreFittings, 1.2f))
                 {
                     // A success resets the cursor so the next boarder starts again from the
                     // preferred outer points.
@@ -782,9 +782,9 @@ namespace AtlasPirateShips
                 // Small hulls use fixed spots independent of the approach side.
                 return new[]
                 {
-                    new Vector3(-0.78f, ParallelContactReleaseHullGap, 0.95f),
-                    new Vector3(-0.78f, ParallelContactReleaseHullGap, -0.20f),
-                    new Vector3(-0.62f, ParallelContactReleaseHullGap, 1.20f),
+                    new Vector3(-0.78f, 1.15f, 0.95f),
+                    new Vector3(-0.78f, 1.15f, -0.20f),
+                    new Vector3(-0.62f, 1.15f, 1.20f),
                 };
             }
 
@@ -830,8 +830,8 @@ namespace AtlasPirateShips
                 };
             }
 
-            Vector3 front = new Vector3(ParallelSweptHullMaxGap * sideSign, 2.0f, -3.6f);
-            Vector3 mid = new Vector3(ParallelSweptHullMaxGap * sideSign, 2.0f, 3.38f);
+            Vector3 front = new Vector3(2.35f * sideSign, 2.0f, -3.6f);
+            Vector3 mid = new Vector3(2.35f * sideSign, 2.0f, 3.38f);
             Vector3 far = new Vector3(2.28f * sideSign, 2.0f, 4.82f);
             Vector3 frontNarrow = new Vector3(-2.15f * sideSign, 2.0f, -3.55f);
             Vector3 midNarrow = new Vector3(-2.15f * sideSign, 2.0f, 3.32f);

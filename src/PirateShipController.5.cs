@@ -75,7 +75,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
         int overheadHits = Physics.OverlapCapsuleNonAlloc(
             overheadStart,
             overheadEnd,
-            ParallelCollisionHullGap,
+            0.32f,
             DeckClearanceHits,
             Physics.DefaultRaycastLayers,
             QueryTriggerInteraction.Ignore);
@@ -168,7 +168,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
         {
             _lastParallelTargetForward = Vector3.zero;
             _nextParallelHeadingSample = 0f;
-            _parallelReacquireUntil = Time.time + BoardingTransferExtraDistance;
+            _parallelReacquireUntil = Time.time + 1.25f;
             _parallelStuckSince = -1f;
             _pirateParallelAvoidUntil = -1f;
             _parallelSideInitialized = false;
@@ -238,7 +238,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
         direction.Normalize();
 
         Vector3 previousVelocity = _body.linearVelocity;
-        Vector3 movement = direction * (speed * BoardingApproachDesiredHullGap);
+        Vector3 movement = direction * (speed * 0.35f);
         // Only the horizontal velocity is replaced. The vertical component is kept so buoyancy
         // motion is not cancelled.
         _body.linearVelocity = new Vector3(movement.x, previousVelocity.y, movement.z);
@@ -649,7 +649,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
     private static float GetBoatHealthPercent(Ship boat)
     {
         WearNTear wearNTear = boat == null ? null : boat.GetComponent<WearNTear>();
-        return wearNTear == null ? -1f : wearNTear.GetHealthPercentage() * BattleRetreatRejoinRadius;
+        return wearNTear == null ? -1f : wearNTear.GetHealthPercentage() * 100f;
     }
 
     private StaticTarget GetHuntHullTarget()
@@ -768,7 +768,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
     {
         return _plugin == null
             ? 400f
-            : Mathf.Max(BattleRetreatRejoinRadius, _plugin.PirateBattleLeashRadius.Value);
+            : Mathf.Max(100f, _plugin.PirateBattleLeashRadius.Value);
     }
 
     /// <summary>
@@ -837,7 +837,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
         CommitPlayerTarget(player, playerShip, flatTarget.sqrMagnitude);
         _nextAggroUpdate = 0f;
         // Delays the next target scan so a rescan cannot replace the provoking player right away.
-        _nextTargetScan = Mathf.Max(_nextTargetScan, Time.time + RetreatSpeedFactor);
+        _nextTargetScan = Mathf.Max(_nextTargetScan, Time.time + 0.75f);
         if (targetChanged)
         {
             _plugin.LogVerbose(
@@ -868,7 +868,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
         // With no attached ship, a short downward ray from the player finds the hull they stand
         // on. Small or trigger colliders, and colliders on another rigidbody, are ignored.
         int hitCount = Physics.RaycastNonAlloc(
-            player.transform.position + Vector3.up * RetreatSpeedFactor,
+            player.transform.position + Vector3.up * 0.75f,
             Vector3.down,
             OccupancyProbeHits,
             3.25f,
@@ -918,7 +918,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
             }
             candidateUp.Normalize();
             if (hit.normal.sqrMagnitude < 0.0001f ||
-                Vector3.Dot(hit.normal.normalized, candidateUp) < BoardingApproachDesiredHullGap)
+                Vector3.Dot(hit.normal.normalized, candidateUp) < 0.35f)
             {
                 continue;
             }
@@ -926,7 +926,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
             // The hit must lie at or just under the player's feet, from 0.2 below upward, and the
             // closest valid hit wins.
             float height = Vector3.Dot(player.transform.position - hit.point, candidateUp);
-            if (height < -0.2f || height > ParallelSweptHullMaxGap ||
+            if (height < -0.2f || height > 2.35f ||
                 hit.distance >= nearestDistance)
             {
                 continue;

@@ -43,17 +43,16 @@ internal sealed partial class PirateShipController : MonoBehaviour {
         // horizontally, so Normalize never runs on a near-zero vector.
         Vector3 toPirate = transform.position - ship.transform.position;
         toPirate.y = 0f;
-        // A ram counts only when the player hull moves toward this ship faster than
-        // RetreatSpeedFactor along the horizontal line between them, and the relative impact speed
-        // is at least BoardingTransferExtraDistance; these constants are reused here as
-        // thresholds.
+        // A ram counts only when the player hull moves toward this ship at 0.75 m/s or more
+        // along the horizontal line between them, and the relative impact speed is at least
+        // 1.25 m/s.
         if (!(toPirate.sqrMagnitude < 0.01f)) {
             toPirate.Normalize();
             Vector3 shipVelocity = shipBody.linearVelocity;
             shipVelocity.y = 0f;
             Vector3 relativeVelocity = collision.relativeVelocity;
             relativeVelocity.y = 0f;
-            if (!(Vector3.Dot(shipVelocity, toPirate) < RetreatSpeedFactor) && !(relativeVelocity.magnitude < BoardingTransferExtraDistance)) {
+            if (!(Vector3.Dot(shipVelocity, toPirate) < 0.75f) && !(relativeVelocity.magnitude < 1.25f)) {
                 _recentPlayerRamPlayer = player;
                 _recentPlayerRamShip = ship;
                 // The ram stays creditable for one second, so hull damage that lands just after
@@ -201,9 +200,9 @@ internal sealed partial class PirateShipController : MonoBehaviour {
                 bool pirateOnlyTarget = _pirateTarget != null && _target == null;
                 float ramChance = pirateOnlyTarget ? Mathf.Clamp01(_plugin.PirateBattleRamBehaviorChance.Value) : Mathf.Clamp01(_plugin.RamBehaviorChance.Value);
                 if (!pirateOnlyTarget && HasCultistSpecialist()) {
-                    // A cultist specialist raises the ram chance to at least RetreatSpeedFactor
-                    // against player targets.
-                    ramChance = Mathf.Max(ramChance, RetreatSpeedFactor);
+                    // A cultist specialist raises the ram chance to at least 0.75 against player
+                    // targets.
+                    ramChance = Mathf.Max(ramChance, 0.75f);
                 }
                 pirateMovementMode = !(UnityEngine.Random.value < ramChance) ? PirateMovementMode.Parallel : PirateMovementMode.Ram;
             }
@@ -382,7 +381,7 @@ internal sealed partial class PirateShipController : MonoBehaviour {
         if (Time.time >= _nextPatrolTurn) {
             // The random turn is taken off the current heading, and a nearby player can then
             // override it.
-            float turnAngle = UnityEngine.Random.Range(-70f, BattleLeadEngageDistance);
+            float turnAngle = UnityEngine.Random.Range(-70f, 70f);
             _patrolDirection = Quaternion.AngleAxis(turnAngle, Vector3.up) * transform.forward;
             _patrolDirection.y = 0f;
             _patrolDirection.Normalize();
@@ -492,11 +491,11 @@ internal sealed partial class PirateShipController : MonoBehaviour {
             speedFactor = 1f;
             break;
         case Ship.Speed.Half:
-            speedFactor = BattleLeadSpeedFactor;
+            speedFactor = 0.7f;
             break;
         case Ship.Speed.Back:
         case Ship.Speed.Slow:
-            speedFactor = BoardingApproachDesiredHullGap;
+            speedFactor = 0.35f;
             break;
         // Any other speed setting, such as stopped, cannot be heard.
         default:
@@ -738,14 +737,14 @@ internal sealed partial class PirateShipController : MonoBehaviour {
     }
 
     /// <summary>
-    /// Morale starts at BattleRetreatRejoinRadius and loses points for low hull, a lost captain,
+    /// Morale starts at 100 and loses points for low hull, a lost captain,
     /// crew deaths, fleet losses and a lost flagship; the result is clamped between 0 and that
     /// start value.
     /// </summary>
     private float CalculateMorale() {
-        float morale = BattleRetreatRejoinRadius;
+        float morale = 100f;
         float hullFraction = Mathf.Clamp01(_cachedHullHealthFraction);
-        if (hullFraction <= RetreatSpeedFactor) {
+        if (hullFraction <= 0.75f) {
             morale -= 10f;
         }
         if (hullFraction <= 0.5f) {
@@ -776,6 +775,6 @@ internal sealed partial class PirateShipController : MonoBehaviour {
             }
         }
 
-        return Mathf.Clamp(morale, 0f, BattleRetreatRejoinRadius);
+        return Mathf.Clamp(morale, 0f, 100f);
     }
 }
