@@ -97,7 +97,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
                 // Pirates keep their own movement model and do not have player sail
                 // force surfaces. They still slow through the upwind side and the
                 // no-go zone.
-                targetFactor = Mathf.Lerp(BattleLeadSpeedFactor, 1f, (dot + 1f) * 0.5f);
+                targetFactor = Mathf.Lerp(0.7f, 1f, (dot + 1f) * 0.5f);
                 if (_windRoutingActive)
                 {
                     // -dot measures how far the bow points into the wind, so the extra cut grows
@@ -126,7 +126,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
         _lastWindCruiseFactorUpdateAt = now;
         // The step size scales with elapsed time, so the rate of change does not depend on how
         // often this runs.
-        float maxStep = (ShipContactReleaseGraceSeconds / PirateWindFullRangeResponseSeconds) * elapsed;
+        float maxStep = (0.3f / PirateWindFullRangeResponseSeconds) * elapsed;
         _smoothedWindCruiseFactor = Mathf.MoveTowards(
             _smoothedWindCruiseFactor,
             targetFactor,
@@ -140,10 +140,10 @@ internal sealed partial class PirateShipController : MonoBehaviour
         // toward the source should reacquire speed, without granting pirates
         // speed above their original cruise profile.
         float recovery = Mathf.InverseLerp(
-            BattleLeadSpeedFactor,
+            0.7f,
             1f,
-            Mathf.Clamp(windCruiseFactor, BattleLeadSpeedFactor, 1f));
-        // Example: a cruise factor at BattleLeadSpeedFactor returns 0.85, and a factor of 1
+            Mathf.Clamp(windCruiseFactor, 0.7f, 1f));
+        // Example: a cruise factor of 0.7 returns 0.85, and a factor of 1
         // returns 1. Values outside that range are clamped first, so the result stays within
         // 0.85..1.
         return Mathf.Lerp(0.85f, 1f, recovery);
@@ -237,8 +237,8 @@ internal sealed partial class PirateShipController : MonoBehaviour
         bool hasCultistSpecialist)
     {
         float standoff = hasCultistSpecialist
-            ? WindNoGoSpeedFactor
-            : RetreatSpeedFactor;
+            ? 0.45f
+            : 0.75f;
         return GetParallelMinimumDistance(pirateHullRank, targetHullRank) + standoff;
     }
 
@@ -341,7 +341,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
         // The side push grows with the single closest neighbour, not with the number of
         // neighbours.
         Vector3 separated = driveDirection + repulsion.normalized * Mathf.Lerp(
-            WindNoGoSpeedFactor,
+            0.45f,
             1.45f,
             strongestNearness);
         separated.y = 0f;
@@ -355,10 +355,10 @@ internal sealed partial class PirateShipController : MonoBehaviour
     {
         return hullRank switch
         {
-            <= 1 => ParallelContactReleaseHullGap,
+            <= 1 => 1.15f,
             2 => 1.65f,
             3 => 2.25f,
-            _ => BoardingTransferMaxHullGap
+            _ => 2.75f
         };
     }
 
@@ -441,7 +441,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
 
         _hasLeviathanProbePosition = true;
         _lastLeviathanProbePosition = transform.position;
-        _nextLeviathanProbe = Time.time + ShipContactReleaseGraceSeconds;
+        _nextLeviathanProbe = Time.time + 0.3f;
         _nearbyLeviathanBounds.Clear();
 
         Vector3 forward = transform.forward;
@@ -570,7 +570,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
         float cushionDistance = hullRank switch
         {
             <= 1 => 9f,
-            2 => BreakOffMaxSeconds,
+            2 => 12f,
             3 => 15f,
             _ => 17f
         };
@@ -636,7 +636,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
         if (_plugin.IsOcean(transform.position + direction * 45f))
             samples++;
         if (_plugin.IsOcean(transform.position +
-                direction * BattleLeadEngageDistance))
+                direction * 70f))
             samples++;
 
         return samples;
@@ -685,7 +685,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
                 _plugin == null || _plugin.IsOcean(position);
             _hasPrimaryWaterSafetySample = true;
             _nextPrimaryWaterSafetySample =
-                Time.time + BoardingApproachCollisionGap;
+                Time.time + 0.12f;
         }
 
         desiredCourseSafe = _primaryWaterCourseSafe;
@@ -737,7 +737,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
         // The side probes sit behind the ship's position, where the hull will be while it
         // reverses.
         Vector3 probeCentre = transform.position -
-            forward * (hullRank <= 2 ? 2f : RetreatAcceleration);
+            forward * (hullRank <= 2 ? 2f : 3.5f);
         float rightDepth = _plugin.GetWaterDepth(probeCentre + right * probeLead);
         float leftDepth = _plugin.GetWaterDepth(probeCentre - right * probeLead);
 
@@ -774,7 +774,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
         if (!alreadyActive && _landRecoveryStartedAt >= 0f)
         {
             _landRecoveryStartedAt = -1f;
-            _landRecoveryCooldownUntil = Time.time + WindNoGoSpeedFactor;
+            _landRecoveryCooldownUntil = Time.time + 0.45f;
         }
 
         if (!alreadyActive && (obstacleRecovery || shallowBowRecovery) &&
@@ -793,7 +793,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
             if (obstacleRecovery || forwardSpeed < 1.65f)
             {
                 _landRecoveryStartedAt = Time.time;
-                _landRecoveryUntil = Time.time + BoardingTransferMaxHullGap;
+                _landRecoveryUntil = Time.time + 2.75f;
 
                 // Remember where the contact happened, so a repeated hit nearby
                 // alternates the detour side.
@@ -826,7 +826,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
                     _obstacleDetourSign = _landRecoveryTurnSign;
                 }
                 _obstacleDetourPoint = retreatProbeOrigin;
-                _obstacleDetourUntil = Time.time + BoardingTransferMaxHullGap + ObstacleDetourSeconds;
+                _obstacleDetourUntil = Time.time + 2.75f + ObstacleDetourSeconds;
                 _lastLandRecoveryAt = Time.time;
                 // Clearing the cached course and the check time forces a new heading search after
                 // recovery.
@@ -850,20 +850,20 @@ internal sealed partial class PirateShipController : MonoBehaviour
 
         // Keep recovering while the contact or the shallow bow persists.
         if ((obstacleRecovery || shallowBowRecovery) &&
-            _landRecoveryUntil - Time.time < SuspiciousSpeedFraction)
+            _landRecoveryUntil - Time.time < 0.55f)
         {
             _landRecoveryUntil = Time.time + 0.8f;
         }
 
         // Start with a gentle yaw and turn harder once the hull has backed off.
         float active = Time.time - _landRecoveryStartedAt;
-        // Yaw stays at 0.1 early on and switches to 0.42 once BoardingApproachDesiredHullGap
+        // Yaw stays at 0.1 early on and switches to 0.42 once 0.35
         // seconds have passed.
         ApplyReversePropulsion(
             hullRank,
             normalAcceleration,
             _landRecoveryTurnSign,
-            active < BoardingApproachDesiredHullGap ? 0.1f : 0.42f,
+            active < 0.35f ? 0.1f : 0.42f,
             obstacleRecovery);
         return true;
     }
@@ -888,10 +888,10 @@ internal sealed partial class PirateShipController : MonoBehaviour
 
         float maxReverseSpeed = hullRank switch
         {
-            <= 1 => BoardingTransferExtraDistance,
+            <= 1 => 1.25f,
             2 => 1.65f,
             3 => 2.1f,
-            _ => ParallelSweptHullMaxGap
+            _ => 2.35f
         };
 
         // Obstacle contacts get a stronger reverse than a plain shallow bow.
@@ -1024,7 +1024,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
         }
 
         _nextNavigationCourseCheck = Time.time +
-            ParallelSweptHullBasePadding;
+            0.38f;
 
         Vector3 chosen = desiredDirection;
         float bestScore = float.MinValue;

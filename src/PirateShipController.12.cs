@@ -26,12 +26,12 @@ internal sealed partial class PirateShipController : MonoBehaviour
         int sailMode;
         if (distance > standOffRadius + 25f)
         {
-            desiredSpeed = hullMaxSpeed * RetreatSpeedFactor;
+            desiredSpeed = hullMaxSpeed * 0.75f;
             sailMode = (int)Ship.Speed.Full;
         }
         else if (distance > standOffRadius)
         {
-            desiredSpeed = hullMaxSpeed * ShipContactReleaseGraceSeconds;
+            desiredSpeed = hullMaxSpeed * 0.3f;
             sailMode = (int)Ship.Speed.Slow;
         }
         else
@@ -41,7 +41,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
         }
 
         SetSailMode(sailMode);
-        ApplyMovement(direction, desiredSpeed, 4.5f * speedMultiplier, BattleLeadSpeedFactor, 0.5f, sailMode, distance, 0f, Vector3.zero, "SwimmerHunt");
+        ApplyMovement(direction, desiredSpeed, 4.5f * speedMultiplier, 0.7f, 0.5f, sailMode, distance, 0f, Vector3.zero, "SwimmerHunt");
     }
 
     /// <summary>
@@ -55,8 +55,8 @@ internal sealed partial class PirateShipController : MonoBehaviour
         {
             3 => 0.4f,
             2 => 0.5f,
-            > 1 => BoardingApproachDesiredHullGap,
-            _ => PilotlessDeceleration
+            > 1 => 0.35f,
+            _ => 0.6f
         };
     }
 
@@ -196,7 +196,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
                 if (crosswise > 0.15f)
                 {
                     float releasedBoost = catchUpBoost * Mathf.Lerp(
-                        BoardingApproachDesiredHullGap, 1f, crosswise);
+                        0.35f, 1f, crosswise);
                     effectiveDesiredSpeed = Mathf.Max(
                         effectiveDesiredSpeed, targetShipSpeed + releasedBoost);
                 }
@@ -545,7 +545,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
             Vector3 localToTarget = transform.InverseTransformPoint(GetTargetHullCenterWorld(_targetShip));
             // Inside the centre band the side is ambiguous. The established parallel side is
             // preferred, then starboard (1) as a fixed default.
-            if (Mathf.Abs(localToTarget.x) > BoardingApproachDesiredHullGap)
+            if (Mathf.Abs(localToTarget.x) > 0.35f)
             {
                 resolved = localToTarget.x >= 0f ? 1 : -1;
             }
@@ -619,7 +619,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
 
         // The rail is kept within 3.35..4.6 m from the centre line whatever the colliders report.
         float railDistance = Mathf.Clamp(
-            detectedHalfBeam + SuspiciousSpeedFraction,
+            detectedHalfBeam + 0.55f,
             3.35f,
             4.6f);
         _plugin.LogVerbose("Drakkar combat rail: detectedHalfBeam=" +
@@ -632,7 +632,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
             -2.35f,
             -0.65f,
             1.05f,
-            ParallelSweptHullMaxGap
+            2.35f
         };
         // There are at least as many slots as rail entries. Extra deck slots reuse the last rail
         // position because the index is clamped.
@@ -647,12 +647,12 @@ internal sealed partial class PirateShipController : MonoBehaviour
             Vector3 starboardSlot = ResolveDeckHeight(new Vector3(railDistance, deckShape.y, lateral));
             // If the ray found only a surface well below the deck height of the matching deck
             // slot, the deck height is kept so crew are not placed down the hull side.
-            if (portSlot.y < deckShape.y - BoardingApproachDesiredHullGap)
+            if (portSlot.y < deckShape.y - 0.35f)
             {
                 portSlot.y = deckShape.y;
             }
 
-            if (starboardSlot.y < deckShape.y - BoardingApproachDesiredHullGap)
+            if (starboardSlot.y < deckShape.y - 0.35f)
             {
                 starboardSlot.y = deckShape.y;
             }

@@ -328,7 +328,7 @@ namespace AtlasPirateShips
             }
 
             _body.AddForce((Vector3.down) * Mathf.Max(0.05f, _plugin.SinkForce.Value), ForceMode.Acceleration);
-            _body.AddTorque((transform.forward + transform.right * BoardingApproachDesiredHullGap) * BoardingApproachCollisionGap, ForceMode.Acceleration);
+            _body.AddTorque((transform.forward + transform.right * 0.35f) * 0.12f, ForceMode.Acceleration);
             Vector3 horizontalVel = _body.linearVelocity;
             // Horizontal drift is pulled toward zero by 1.5 units/s each second while vertical
             // speed is kept, so the wreck drops roughly in place.
@@ -408,7 +408,7 @@ namespace AtlasPirateShips
             }
             bowDirection.Normalize();
 
-            Vector3 basePosition = new Vector3(transform.position.x, waterLevel + BoardingStableSeconds, transform.position.z) + sideDirection * crateOffset + bowDirection * BoardingApproachDesiredHullGap;
+            Vector3 basePosition = new Vector3(transform.position.x, waterLevel + 0.65f, transform.position.z) + sideDirection * crateOffset + bowDirection * 0.35f;
             Quaternion platformRotation = Quaternion.Euler(0f, transform.eulerAngles.y, 0f);
             GameObject cratePrefab = AtlasPirateShipsPlugin.FindPrefab("CargoCrate");
             int createdChests = 0;
@@ -437,7 +437,7 @@ namespace AtlasPirateShips
                     {
                         try
                         {
-                            Vector3 chestPosition = chestBasePosition + sideDirection * (attempt == 0 ? 0f : BoardingStableSeconds);
+                            Vector3 chestPosition = chestBasePosition + sideDirection * (attempt == 0 ? 0f : 0.65f);
                             chest = UnityEngine.Object.Instantiate(cratePrefab, chestPosition, platformRotation);
                             ZNetView view = chest == null ? null : chest.GetComponent<ZNetView>();
                             var chestZdo = view == null ? null : view.GetZDO();

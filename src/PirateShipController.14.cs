@@ -176,7 +176,7 @@ namespace AtlasPirateShips
                         new PirateRewardEntry(7, 13, false, "Flint"),
                         new PirateRewardEntry(5, 10, false, "FineWood"),
                         new PirateRewardEntry(8, 15, false, "Feathers"),
-                        new PirateRewardEntry(BoardingFallbackProbesPerAttempt, 40, false, "ArrowWood", "ArrowFlint")
+                        new PirateRewardEntry(24, 40, false, "ArrowWood", "ArrowFlint")
                     };
 
                 case 2:
@@ -236,7 +236,7 @@ namespace AtlasPirateShips
                         new PirateRewardEntry(3, 6, false, "Carapace"),
                         new PirateRewardEntry(2, 4, false, "Eitr"),
                         new PirateRewardEntry(3, 6, false, "Mandible"),
-                        new PirateRewardEntry(BoardingFallbackProbesPerAttempt, 40, false, "ArrowCarapace", "BoltCarapace", "BoltBlackmetal"),
+                        new PirateRewardEntry(24, 40, false, "ArrowCarapace", "BoltCarapace", "BoltBlackmetal"),
                         new PirateRewardEntry(6, 12, false, "MushroomJotunPuffs", "MushroomMagecap")
                     };
 
@@ -251,7 +251,7 @@ namespace AtlasPirateShips
                         new PirateRewardEntry(3, 6, false, "ProustitePowder"),
                         new PirateRewardEntry(3, 6, false, "CeramicPlate"),
                         new PirateRewardEntry(5, 9, false, "SulfurStone"),
-                        new PirateRewardEntry(BoardingFallbackProbesPerAttempt, 40, false, "ArrowCharred", "BoltCharred", "BoltBlackmetal"),
+                        new PirateRewardEntry(24, 40, false, "ArrowCharred", "BoltCharred", "BoltBlackmetal"),
                         new PirateRewardEntry(5, 9, false, "Sap"),
                         new PirateRewardEntry(3, 6, false, "Carapace")
                     };
