@@ -307,8 +307,8 @@ namespace AtlasPirateShips
                 _homeDeckDepartureSince = Time.time;
                 return true;
             }
-            // The grace period reuses MinPirateSeparation, 0.75 s.
-            return Time.time - _homeDeckDepartureSince < MinPirateSeparation;
+            // The grace period is 0.75 s.
+            return Time.time - _homeDeckDepartureSince < 0.75f;
         }
 
         internal static bool HasActivePirateWithin(Vector3 position, float radius)
@@ -518,7 +518,7 @@ namespace AtlasPirateShips
             _nextOwnershipCheck = Time.time + phaseFraction;
             _nextTeamRefresh = Time.time + (phaseFraction * checkSpreadSeconds);
             _nextBoardingStateRefresh = Time.time + (phaseFraction * 0.2f);
-            _nextExternalCollisionPrune = Time.time + phaseFraction * MinPirateSeparation;
+            _nextExternalCollisionPrune = Time.time + phaseFraction * 0.75f;
             _nextMovementIntentClear = Time.time + phaseFraction * 0.06f;
 
             if (_view != null && _view.GetZDO() != null) {
@@ -1296,14 +1296,14 @@ namespace AtlasPirateShips
             // If the direct path stops more than 0.3 m short, lateral detours are tried. A detour
             // only wins if it must reach its own probe and ends at least 0.2 m closer to the goal,
             // after a 0.25 m penalty.
-            if (pathedDistance > DeckWalkMinimumSurfaceSpan) {
+            if (pathedDistance > 0.3f) {
                 float reach = Mathf.Min(2f, distanceOnDeck);
                 for (int i = 0; i < DeckWalkDetourOffsets.Length; i++) {
                     Vector3 detour = _localStation + direction * reach
                         + perpendicular * DeckWalkDetourOffsets[i];
                     detour.y = _localStation.y;
                     Vector3 detourPath = WalkHomeDeckPath(ship, _localStation, detour);
-                    if (FlatDistance(detourPath, detour) > DeckWalkMinimumSurfaceSpan)
+                    if (FlatDistance(detourPath, detour) > 0.3f)
                         continue;
                     float detourDistance = FlatDistance(detourPath, candidateLocal) + 0.25f;
                     if (detourDistance < pathedDistance - 0.2f) {
@@ -1534,8 +1534,8 @@ namespace AtlasPirateShips
 
         private static float GetHomeRailX(int hullRank)
         {
-            // Rail half-width by rank: 0.9 m at rank 2, 1.2 m at rank 3, 2.2 m above that. Rank 1
-            // and below reuse the 0.75 m separation value.
+            // Rail half-width by rank: 0.9 m at rank 2, 1.2 m at rank 3, 2.2 m above that, 0.75 m
+            // at rank 1 and below.
             if (hullRank > 1) {
                 switch (hullRank) {
                     case 3:
@@ -1545,7 +1545,7 @@ namespace AtlasPirateShips
                 }
                 return 2.2f;
             }
-            return MinPirateSeparation;
+            return 0.75f;
         }
 
         // Walks toward the goal in partial steps, snapping each onto the deck surface;
@@ -1886,9 +1886,8 @@ namespace AtlasPirateShips
             }
 
             // The takeoff effect is skipped once the leap is more than 32% through, so late
-            // joiners see no stale puff. The threshold reuses the staging-move constant as a
-            // fraction.
-            if (GetBoardingTransferLeapProgress() > BoardingTransferStagingMoveSeconds) {
+            // joiners see no stale puff.
+            if (GetBoardingTransferLeapProgress() > 0.32f) {
                 _boardingTakeoffFxPlayed = true;
                 return;
             }
@@ -1980,7 +1979,7 @@ namespace AtlasPirateShips
                 float raw = (((noiseState >> 8) & 0xFFFF) / 32767.5f) - 1f;
                 // The smoothing factor rises from 0.14 to 0.42, so the noise brightens toward the
                 // end.
-                float smoothing = Mathf.Lerp(BoardingTransferStagingHoldSeconds, 0.42f, progress);
+                float smoothing = Mathf.Lerp(0.14f, 0.42f, progress);
                 noise = Mathf.Lerp(noise, raw, smoothing);
                 float envelope = Mathf.Sin(progress * Mathf.PI);
                 float riseFrequency = Mathf.Lerp(180f, 95f, progress);
@@ -3037,14 +3036,14 @@ namespace AtlasPirateShips
                     Vector3 pathed = WalkDeckPath(deck, _boardedLocalStation, candidateLocal);
                     float pathedDistance = FlatDistance(pathed, candidateLocal);
                     goal = pathed;
-                    if (pathedDistance > DeckWalkMinimumSurfaceSpan) {
+                    if (pathedDistance > 0.3f) {
                         float reach = Mathf.Min(2f, distanceOnDeck);
                         for (int i = 0; i < DeckWalkDetourOffsets.Length; i++) {
                             Vector3 detour = _boardedLocalStation + direction * reach +
                                 perpendicular * DeckWalkDetourOffsets[i];
                             detour.y = _boardedLocalStation.y;
                             Vector3 detourPath = WalkDeckPath(deck, _boardedLocalStation, detour);
-                            if (FlatDistance(detourPath, detour) > DeckWalkMinimumSurfaceSpan)
+                            if (FlatDistance(detourPath, detour) > 0.3f)
                                 continue;
                             float detourDistance = FlatDistance(detourPath, candidateLocal) + 0.25f;
                             if (detourDistance < pathedDistance - 0.2f) {
@@ -3159,7 +3158,7 @@ namespace AtlasPirateShips
             }
             // The attack is held only while walking the home deck outside defence, and only until
             // within 0.3 m of the goal.
-            return FlatDistance(anchor._localStation, anchor._homeWalkGoal) > DeckWalkMinimumSurfaceSpan;
+            return FlatDistance(anchor._localStation, anchor._homeWalkGoal) > 0.3f;
         }
 
         internal void PromoteToCaptain(Vector3 helmStation)
