@@ -183,7 +183,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
                     {
                         // Commitment happens when we are ahead of the target, the target is slow,
                         // or we are within 6.5 m.
-                        if (_ramAlongTarget >= 4f || targetSpeed < RetreatSpeedFactor || ownerTargetDistance < 6.5f)
+                        if (_ramAlongTarget >= 4f || targetSpeed < 0.75f || ownerTargetDistance < 6.5f)
                         {
                             _ramAttackCommitted = true;
                         }
@@ -195,15 +195,15 @@ internal sealed partial class PirateShipController : MonoBehaviour
                         // gives 2.5 + 2 = 4.5 s, clamped to 2.5 to 7 s.
                         _ramLeadSeconds = Mathf.Clamp(2.5f + behindDistance / 14f, 2.5f, 7f);
                         float requiredLead = Vector3.Dot(effectiveVelocity * _ramLeadSeconds, attackDirection);
-                        float minimumAhead = Mathf.Clamp(BreakOffMaxSeconds + behindDistance * BoardingApproachDesiredHullGap,
-                            BreakOffMaxSeconds, 34f);
+                        float minimumAhead = Mathf.Clamp(12f + behindDistance * 0.35f,
+                            12f, 34f);
                         _ramAheadDistance = Mathf.Max(minimumAhead, requiredLead);
                         // The intercept side is chosen once and then kept. It follows our current
                         // side, or the parity of the instance id when we are near the centreline,
                         // so ships do not jitter between sides.
                         if (Mathf.Abs(_ramInterceptSide) < 0.5f)
                         {
-                            _ramInterceptSide = Mathf.Abs(_ramLateralTarget) > RetreatSpeedFactor ? Mathf.Sign(_ramLateralTarget) : (GetInstanceID() & 1) == 0 ? 1f : -1f;
+                            _ramInterceptSide = Mathf.Abs(_ramLateralTarget) > 0.75f ? Mathf.Sign(_ramLateralTarget) : (GetInstanceID() & 1) == 0 ? 1f : -1f;
                         }
                         // The sideways offset of the acquire point grows with distance behind. For
                         // example, 50 m behind gives 4.5 + 3 = 7.5 m, clamped to 4.5 to 8.5 m.
@@ -217,8 +217,8 @@ internal sealed partial class PirateShipController : MonoBehaviour
                     {
                         // Once the ram is committed, the aim moves from ahead of the target to the
                         // target's predicted position, with a shorter lead at close range.
-                        _ramLeadSeconds = ownerTargetDistance > 24f ? RetreatSpeedFactor :
-                            ownerTargetDistance > BreakOffMaxSeconds ? BoardingApproachDesiredHullGap : 0.08f;
+                        _ramLeadSeconds = ownerTargetDistance > 24f ? 0.75f :
+                            ownerTargetDistance > 12f ? 0.35f : 0.08f;
                         _ramAheadDistance = targetSpeed * _ramLeadSeconds;
                         _ramInterceptPoint = effectiveTarget.transform.position + effectiveVelocity * _ramLeadSeconds;
                         destination = _ramInterceptPoint;
@@ -242,7 +242,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
             float waypointSpeed = cruiseSpeed * (suspiciousWaypoint ? SuspiciousSpeedFraction : 0.42f);
             int waypointSail = (int)Ship.Speed.Half;
             SetSailMode(waypointSail);
-            ApplyMovement(toDestination, waypointSpeed, 4.5f * speedScale, BoardingStableSeconds, WindNoGoSpeedFactor, waypointSail, 0f, targetSpeed,
+            ApplyMovement(toDestination, waypointSpeed, 4.5f * speedScale, 0.65f, 0.45f, waypointSail, 0f, targetSpeed,
                 Vector3.zero, suspiciousWaypoint ? "Search-Suspicious" : "Search");
             return;
         }
@@ -302,14 +302,14 @@ internal sealed partial class PirateShipController : MonoBehaviour
                     float boardingStandoff = boardingSurfaceGap - BoardingApproachDesiredHullGap;
                     closestSeparation = Mathf.Clamp(observedLaneOffset - boardingStandoff,
                         BoardingTransferExtraDistance, GetParallelPreferredDistance(ownHullRank, targetRank, false));
-                    minimumDistance = Mathf.Max(RetreatSpeedFactor, closestSeparation - ShipContactReleaseGraceSeconds);
+                    minimumDistance = Mathf.Max(0.75f, closestSeparation - 0.3f);
                 }
                 else if (!boardingPass && parallelSurfaceGap >= 0f && observedLaneOffset > 0.5f && parallelSurfaceGap < ParallelDesiredHullGap)
                 {
                     float separationDeficit = ParallelDesiredHullGap - parallelSurfaceGap;
-                    float hardSeparationPad = parallelContactCooldown ? BoardingStableSeconds : 0f;
+                    float hardSeparationPad = parallelContactCooldown ? 0.65f : 0f;
                     closestSeparation = Mathf.Max(closestSeparation, observedLaneOffset + separationDeficit + hardSeparationPad);
-                    minimumDistance = Mathf.Max(minimumDistance, closestSeparation - SuspiciousSpeedFraction);
+                    minimumDistance = Mathf.Max(minimumDistance, closestSeparation - 0.55f);
                 }
 
                 if (!boardingPass)
@@ -336,11 +336,11 @@ internal sealed partial class PirateShipController : MonoBehaviour
                     if (Time.time < _parallelContactFloorUntil && _parallelContactFloor > closestSeparation)
                     {
                         closestSeparation = _parallelContactFloor;
-                        minimumDistance = Mathf.Max(minimumDistance, _parallelContactFloor - SuspiciousSpeedFraction);
+                        minimumDistance = Mathf.Max(minimumDistance, _parallelContactFloor - 0.55f);
                     }
                 }
 
-                float retreatDistance = closestSeparation + (boardingPass ? WindNoGoSpeedFactor :
+                float retreatDistance = closestSeparation + (boardingPass ? 0.45f :
                     cultistCrew ? 0.85f : 1.35f);
                 float passingDistance = boardingPass ? closestSeparation + 5f :
                     GetParallelMaximumFireDistance(ownHullRank, targetRank, cultistCrew);
@@ -351,21 +351,21 @@ internal sealed partial class PirateShipController : MonoBehaviour
                 _parallelAlongTarget = Vector3.Dot(ownBow - targetBow, combatTargetForward);
                 _parallelLateralTarget = Vector3.Dot(hullCenterGap, broadsideDirection);
 
-                float lanePassGrace = boardingPass ? ShipContactReleaseGraceSeconds : 0.5f;
+                float lanePassGrace = boardingPass ? 0.3f : 0.5f;
                 float laneReopenMargin = boardingPass ? 1.5f : 2f;
                 // A moving target that has slipped more than the reopen margin ahead of our bow
                 // means the lane is lost, so reacquisition starts.
-                if (_parallelLaneEstablished && targetSpeed >= RetreatSpeedFactor && _parallelAlongTarget < -laneReopenMargin)
+                if (_parallelLaneEstablished && targetSpeed >= 0.75f && _parallelAlongTarget < -laneReopenMargin)
                 {
                     _parallelLaneEstablished = false;
                     _parallelReacquireUntil = Mathf.Max(_parallelReacquireUntil, Time.time + 1f);
                 }
                 if (!_parallelLaneEstablished)
                 {
-                    if (targetSpeed < RetreatSpeedFactor || _parallelAlongTarget >= -lanePassGrace)
+                    if (targetSpeed < 0.75f || _parallelAlongTarget >= -lanePassGrace)
                     {
                         _parallelLaneEstablished = true;
-                        _parallelReacquireUntil = Mathf.Max(_parallelReacquireUntil, Time.time + SuspiciousSpeedFraction);
+                        _parallelReacquireUntil = Mathf.Max(_parallelReacquireUntil, Time.time + 0.55f);
                     }
                 }
                 // The target's heading is sampled periodically. A turn of 8° or more forces a
@@ -383,7 +383,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
                         }
                     }
                     _lastParallelTargetForward = combatTargetForward;
-                    _nextParallelHeadingSample = Time.time + BoardingApproachDesiredHullGap;
+                    _nextParallelHeadingSample = Time.time + 0.35f;
                 }
                 Vector3 lateralDirection = broadsideDirection;
                 // The slot is recomputed after any side change above so the later checks use the
@@ -397,7 +397,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
                 // A lane counts as bad when the slot is more than 18 m away, the centres are
                 // beyond passing distance, or our heading diverges too far from the target's.
                 bool badLane = slotDistance > 18f || centerGap > passingDistance ||
-                               Vector3.Angle(transform.forward, combatTargetForward) > BattleLeadEngageDistance;
+                               Vector3.Angle(transform.forward, combatTargetForward) > 70f;
                 if (badLane)
                 {
                     _parallelReacquireUntil = Mathf.Max(_parallelReacquireUntil, Time.time + 1.35f);
@@ -421,7 +421,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
                 }
                 // When we are barely moving while the target moves and the slot is over 7 m away,
                 // a stuck state held past 0.9 s forces a 1.8 s reacquire. The timer then restarts.
-                if (ownVelocity.magnitude < BoardingApproachDesiredHullGap && targetSpeed > 1f && slotDistance > 7f)
+                if (ownVelocity.magnitude < 0.35f && targetSpeed > 1f && slotDistance > 7f)
                 {
                     if (_parallelStuckSince < 0f) _parallelStuckSince = Time.time;
                     else if (Time.time - _parallelStuckSince > 0.9f)
@@ -454,9 +454,9 @@ internal sealed partial class PirateShipController : MonoBehaviour
                     // closing speed of 0.
                     float closingSpeed = Mathf.Max(0f, -Vector3.Dot(relativeVelocity, lateralDirection));
                     bool touchingGap = parallelSurfaceGap <= ParallelCollisionHullGap;
-                    bool sweptPath = parallelSurfaceGap <= 0.85f && closingSpeed > SuspiciousSpeedFraction;
+                    bool sweptPath = parallelSurfaceGap <= 0.85f && closingSpeed > 0.55f;
                     if (touchingGap || sweptPath || parallelContactCooldown)
-                        _pirateParallelAvoidUntil = Mathf.Max(_pirateParallelAvoidUntil, Time.time + (parallelContactCooldown ? ParallelContactSeparationHoldSeconds : RetreatSpeedFactor));
+                        _pirateParallelAvoidUntil = Mathf.Max(_pirateParallelAvoidUntil, Time.time + (parallelContactCooldown ? ParallelContactSeparationHoldSeconds : 0.75f));
                     plannedPathCollision = parallelContactCooldown || touchingGap || sweptPath ||
                                            Time.time < _pirateParallelAvoidUntil;
                 }
@@ -469,15 +469,15 @@ internal sealed partial class PirateShipController : MonoBehaviour
                         Vector3 relativeVelocity = ownVelocity - effectiveVelocity;
                         Vector3 closureDirection = hullCenterGap.normalized;
                         float closingSpeed = Mathf.Max(0f, -Vector3.Dot(relativeVelocity, closureDirection));
-                        float maximumCollisionGap = Mathf.Clamp(BattleLeadSpeedFactor + closingSpeed * lead,
+                        float maximumCollisionGap = Mathf.Clamp(0.7f + closingSpeed * lead,
                             ParallelCollisionHullGap, ParallelSweptHullMaxGap);
-                        predictedSurfaceGapTooSmall = closingSpeed > BoardingApproachCollisionGap && parallelSurfaceGap <= maximumCollisionGap;
+                        predictedSurfaceGapTooSmall = closingSpeed > 0.12f && parallelSurfaceGap <= maximumCollisionGap;
                     }
                     // For non-pirate targets, a collision is flagged on a small measured gap, a
                     // small predicted swept gap, centres inside the minimum distance, or a
                     // predicted close pass within the along-track window.
                     plannedPathCollision = observedSurfaceGapTooSmall || predictedSurfaceGapTooSmall || centerGap < minimumDistance + 0.25f ||
-                        predictedOffset < minimumDistance + SuspiciousSpeedFraction && predictedAlongWindow < collisionAlongWindow;
+                        predictedOffset < minimumDistance + 0.55f && predictedAlongWindow < collisionAlongWindow;
                 }
                 bool needsLaneReacquisition = !_parallelLaneEstablished || Time.time < _parallelReacquireUntil;
 
@@ -487,9 +487,9 @@ internal sealed partial class PirateShipController : MonoBehaviour
                     // Urgency rises from 0 to 1 as the gap shrinks below the threshold, and it
                     // scales the sideways push below.
                     if (boardingPass && boardingSurfaceGap >= 0f) collisionUrgency = Mathf.Clamp01((0.47f - boardingSurfaceGap) / BoardingApproachDesiredHullGap);
-                    else if (!boardingPass && parallelSurfaceGap >= 0f && parallelSurfaceGap <= ParallelCollisionHullGap) collisionUrgency = Mathf.Clamp01((0.77f - parallelSurfaceGap) / WindNoGoSpeedFactor);
-                    else collisionUrgency = Mathf.Clamp01((minimumDistance + RetreatSpeedFactor - Mathf.Min(centerGap, predictedOffset)) /
-                                                    Mathf.Max(RetreatSpeedFactor, minimumDistance * ShipContactReleaseGraceSeconds));
+                    else if (!boardingPass && parallelSurfaceGap >= 0f && parallelSurfaceGap <= ParallelCollisionHullGap) collisionUrgency = Mathf.Clamp01((0.77f - parallelSurfaceGap) / 0.45f);
+                    else collisionUrgency = Mathf.Clamp01((minimumDistance + 0.75f - Mathf.Min(centerGap, predictedOffset)) /
+                                                    Mathf.Max(0.75f, minimumDistance * 0.3f));
                     Vector3 separationTarget;
                     if (pirateTarget && !boardingPass)
                     {
@@ -497,33 +497,33 @@ internal sealed partial class PirateShipController : MonoBehaviour
                         {
                             // Separate the hull tangentially while keeping the gun lane's separation.
                             separationTarget = combatTargetForward * 0.48f +
-                                lateralDirection * (1.45f + collisionUrgency * BoardingApproachDesiredHullGap);
+                                lateralDirection * (1.45f + collisionUrgency * 0.35f);
                         }
                         else
                         {
-                            separationTarget = combatTargetForward * BattleLeadSpeedFactor +
-                                lateralDirection * (0.78f + collisionUrgency * ParallelSweptHullBasePadding);
+                            separationTarget = combatTargetForward * 0.7f +
+                                lateralDirection * (0.78f + collisionUrgency * 0.38f);
                         }
                     }
                     else
                     {
                         separationTarget = combatTargetForward * 0.25f +
-                                       lateralDirection * (1f + collisionUrgency * BoardingStableSeconds);
+                                       lateralDirection * (1f + collisionUrgency * 0.65f);
                     }
                     separationTarget.y = 0f;
                     // Falls back to a pure sideways heading if the blend cancels out.
                     separationTarget = separationTarget.sqrMagnitude < 0.01f ? lateralDirection : separationTarget.normalized;
                     float separationSpeedCap = GetPursuitSpeedCap(cruiseSpeed, targetSpeed, pursuitBoostFactor);
-                    float separationSpeedFloor = pirateTarget && !boardingPass ? cruiseSpeed * SuspiciousSpeedFraction : cruiseSpeed * WindNoGoSpeedFactor;
-                    float separationSpeed = Mathf.Clamp(Mathf.Max(targetSpeed, separationSpeedFloor), cruiseSpeed * BoardingApproachDesiredHullGap, separationSpeedCap);
-                    int avoidanceSail = pirateTarget && !boardingPass ? (int)Ship.Speed.Half : targetSpeed > cruiseSpeed * SuspiciousSpeedFraction ? (int)Ship.Speed.Full : (int)Ship.Speed.Half;
+                    float separationSpeedFloor = pirateTarget && !boardingPass ? cruiseSpeed * 0.55f : cruiseSpeed * 0.45f;
+                    float separationSpeed = Mathf.Clamp(Mathf.Max(targetSpeed, separationSpeedFloor), cruiseSpeed * 0.35f, separationSpeedCap);
+                    int avoidanceSail = pirateTarget && !boardingPass ? (int)Ship.Speed.Half : targetSpeed > cruiseSpeed * 0.55f ? (int)Ship.Speed.Full : (int)Ship.Speed.Half;
                     _parallelLeadSeconds = 0f;
                     _parallelAheadDistance = 0f;
                     _parallelInterceptPoint = desiredGunSlot;
                     _parallelInterceptPhase = _parallelLaneEstablished ? "Avoid" : "Acquire-Avoid";
                     SetSailMode(avoidanceSail);
                     ApplyMovement(separationTarget, separationSpeed, 7.5f * speedScale,
-                        0.78f, SuspiciousSpeedFraction, avoidanceSail, ownerTargetDistance, targetSpeed, combatTargetMotionDirection, boardingPass ? "Boarding-Avoid" : parallelContactCooldown ? "Parallel-Separate" : "Parallel-Avoid");
+                        0.78f, 0.55f, avoidanceSail, ownerTargetDistance, targetSpeed, combatTargetMotionDirection, boardingPass ? "Boarding-Avoid" : parallelContactCooldown ? "Parallel-Separate" : "Parallel-Avoid");
                 }
                 else
                 {
@@ -544,7 +544,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
                         }
                         else
                         {
-                            _parallelLeadSeconds = Mathf.Clamp(BoardingTransferExtraDistance + slotDistance / 16f, BoardingTransferExtraDistance, 3f);
+                            _parallelLeadSeconds = Mathf.Clamp(1.25f + slotDistance / 16f, 1.25f, 3f);
                             _parallelAheadDistance = Mathf.Max(3f, Vector3.Dot(effectiveVelocity * _parallelLeadSeconds, combatTargetForward));
                             _parallelInterceptPhase = "Reacquire";
                         }
@@ -557,7 +557,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
                         toFollowSlot.Normalize();
                         float followError = Mathf.Max(slotDistance, passedDistance);
                         float followBonus = GetPursuitCatchupBonus(Mathf.Max(0f, followError - 1f), 14f, pursuitBoostFactor);
-                        float minimumFollowBonus = (boardingPass ? 0.85f : PilotlessDeceleration) * windCatchupFactor;
+                        float minimumFollowBonus = (boardingPass ? 0.85f : 0.6f) * windCatchupFactor;
                         // A non-pirate target that has pulled ahead past the grace distance gets
                         // at least a minimum catch-up bonus, and the cap is lifted up to the
                         // pursuit ceiling.
@@ -566,11 +566,11 @@ internal sealed partial class PirateShipController : MonoBehaviour
                         float followSpeedCap = GetPursuitSpeedCap(cruiseSpeed, targetSpeed, pursuitBoostFactor);
                         if (!pirateTarget && passedDistance > lanePassGrace)
                             followSpeedCap = Mathf.Min(_pursuitSpeedCeiling, Mathf.Max(followSpeedCap, targetSpeed + minimumFollowBonus));
-                        float followSpeed = Mathf.Clamp(Mathf.Max(targetSpeed + followBonus, cruiseSpeed * BattleLeadSpeedFactor),
-                            cruiseSpeed * SuspiciousSpeedFraction, followSpeedCap);
+                        float followSpeed = Mathf.Clamp(Mathf.Max(targetSpeed + followBonus, cruiseSpeed * 0.7f),
+                            cruiseSpeed * 0.55f, followSpeedCap);
                         int ownSail = (int)Ship.Speed.Full;
                         SetSailMode(ownSail);
-                        ApplyMovement(toFollowSlot, followSpeed, 7.5f * speedScale, 0.9f, BoardingStableSeconds, ownSail, ownerTargetDistance, targetSpeed, combatTargetMotionDirection,
+                        ApplyMovement(toFollowSlot, followSpeed, 7.5f * speedScale, 0.9f, 0.65f, ownSail, ownerTargetDistance, targetSpeed, combatTargetMotionDirection,
                             boardingPass ? _parallelLaneEstablished ? "Boarding-Reacquire" : "Boarding-Acquire" :
                             _parallelLaneEstablished ? "Parallel-Reacquire" : "Parallel-Acquire");
                     }
@@ -596,20 +596,20 @@ internal sealed partial class PirateShipController : MonoBehaviour
                         // minimum distance plus a margin it always steers outward.
                         if (ownLateralOffset > retreatDistance)
                             lateralOffset = Mathf.Min(lateralOffset, -1.15f);
-                        else if (ownLateralOffset < minimumDistance + WindNoGoSpeedFactor)
-                            lateralOffset = Mathf.Max(lateralOffset, ParallelContactReleaseHullGap);
+                        else if (ownLateralOffset < minimumDistance + 0.45f)
+                            lateralOffset = Mathf.Max(lateralOffset, 1.15f);
                         float alongOffset = Mathf.Clamp(ownSternward * 0.2f, -2.25f, 2.25f);
                         Vector3 desiredOffset = effectiveVelocity + lateralDirection * lateralOffset + combatTargetForward * alongOffset;
 
                         // Keep a minimum forward component along the target's course.
                         if (pirateTarget)
                         {
-                            float sweptWindowPadding = cruiseSpeed * ParallelSweptHullBasePadding;
+                            float sweptWindowPadding = cruiseSpeed * 0.38f;
                             float desiredAlongWindow = Vector3.Dot(desiredOffset, combatTargetForward);
                             if (desiredAlongWindow < sweptWindowPadding) desiredOffset += combatTargetForward * (sweptWindowPadding - desiredAlongWindow);
                         }
-                        float minimumSpeed = pirateTarget ? Mathf.Max(0.9f, cruiseSpeed * WindNoGoSpeedFactor) :
-                            Mathf.Max(WindNoGoSpeedFactor, cruiseSpeed * BoardingApproachCollisionGap);
+                        float minimumSpeed = pirateTarget ? Mathf.Max(0.9f, cruiseSpeed * 0.45f) :
+                            Mathf.Max(0.45f, cruiseSpeed * 0.12f);
                         // A near-zero desired offset falls back to the minimum speed along the
                         // target's course, so the heading is never undefined.
                         if (desiredOffset.sqrMagnitude < 0.04f) desiredOffset = combatTargetForward * minimumSpeed;
@@ -617,19 +617,19 @@ internal sealed partial class PirateShipController : MonoBehaviour
                         float pursuitSpeedCap = GetPursuitSpeedCap(cruiseSpeed, targetSpeed, pursuitBoostFactor);
                         float speed = Mathf.Clamp(desiredOffset.magnitude, minimumSpeed, pursuitSpeedCap);
                         bool hasPassedTarget = ownBowAhead < -lanePassGrace;
-                        bool tooFar = slotDistance > RetreatAcceleration || hasPassedTarget || ownLateralOffset > retreatDistance;
+                        bool tooFar = slotDistance > 3.5f || hasPassedTarget || ownLateralOffset > retreatDistance;
                         int escortSail;
                         // Against pirates, speed is floored at 48% of cruise so the ship stays
                         // with the other hull.
                         if (pirateTarget && !boardingPass)
                         {
-                            speed = Mathf.Clamp(Mathf.Max(speed, cruiseSpeed * 0.48f), cruiseSpeed * WindNoGoSpeedFactor, pursuitSpeedCap);
+                            speed = Mathf.Clamp(Mathf.Max(speed, cruiseSpeed * 0.48f), cruiseSpeed * 0.45f, pursuitSpeedCap);
                             escortSail = (int)Ship.Speed.Half;
                         }
                         else if (tooFar)
                         {
                             float followBonus = GetPursuitCatchupBonus(Mathf.Max(0f, slotDistance - 1f), 14f, pursuitBoostFactor);
-                            float minimumFollowBonus = (boardingPass ? 0.85f : PilotlessDeceleration) * windCatchupFactor;
+                            float minimumFollowBonus = (boardingPass ? 0.85f : 0.6f) * windCatchupFactor;
                             if (!pirateTarget && hasPassedTarget)
                             {
                                 followBonus = Mathf.Max(followBonus, minimumFollowBonus);
@@ -651,7 +651,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
         }
         // A combat station exists only while not committed to a ram and the target is moving.
         // Otherwise the sail drops as the range closes: 2 inside 14 m and 3 inside 24 m.
-        bool hasCombatStation = effectiveTarget != null && !_ramAttackCommitted && targetSpeed >= RetreatSpeedFactor;
+        bool hasCombatStation = effectiveTarget != null && !_ramAttackCommitted && targetSpeed >= 0.75f;
         float destinationAngle = Mathf.Abs(Vector3.SignedAngle(transform.forward, toDestination, Vector3.up));
         int sail;
         if (_boardingContactMode) sail = (int)Ship.Speed.Slow;
@@ -669,29 +669,29 @@ internal sealed partial class PirateShipController : MonoBehaviour
         float ramSlow = 1f;
         if (_boardingContactMode)
         {
-            ramSlow = ShipContactReleaseGraceSeconds;
+            ramSlow = 0.3f;
             _ramContactMode = true;
         }
         else if (!hasCombatStation && effectiveTarget != null && ownerTargetDistance < 30f)
         {
-            // Inside 30 m a ram slows in stages. The factor goes from the grace value at 8 m to
+            // Inside 30 m a ram slows in stages. The factor goes from 0.3 at 8 m to
             // 0.5 at 14 m, 0.78 at 22 m, and 1 at 30 m.
             _ramContactMode = true;
-            if (ownerTargetDistance <= 8f) ramSlow = ShipContactReleaseGraceSeconds;
-            else if (ownerTargetDistance <= 14f) ramSlow = Mathf.Lerp(ShipContactReleaseGraceSeconds, 0.5f, (ownerTargetDistance - 8f) / 6f);
+            if (ownerTargetDistance <= 8f) ramSlow = 0.3f;
+            else if (ownerTargetDistance <= 14f) ramSlow = Mathf.Lerp(0.3f, 0.5f, (ownerTargetDistance - 8f) / 6f);
             else if (ownerTargetDistance <= 22f) ramSlow = Mathf.Lerp(0.5f, 0.78f, (ownerTargetDistance - 14f) / 8f);
             else ramSlow = Mathf.Lerp(0.78f, 1f, (ownerTargetDistance - 22f) / 8f);
         }
         float terminalAttackSpeedFactor = sail == 3 ? 0.88f :
-            sail == 2 ? BattleLeadSpeedFactor : 1f;
+            sail == 2 ? 0.7f : 1f;
         float ramSpeed = _ramContactMode ? desiredSpeed * ramSlow : desiredSpeed * terminalAttackSpeedFactor;
         if (!_boardingContactMode && effectiveTarget != null)
         {
             float attackSpeedBonus;
             if (ownerTargetDistance > 30f) attackSpeedBonus = GetPursuitCatchupBonus(Mathf.Max(0f, ownerTargetDistance - 20f), 45f, pursuitBoostFactor);
-            else if (ownerTargetDistance > 22f) attackSpeedBonus = Mathf.Lerp(0.22f, WindNoGoSpeedFactor, (ownerTargetDistance - 22f) / 8f);
-            else if (ownerTargetDistance > 14f) attackSpeedBonus = Mathf.Lerp(BoardingApproachCollisionGap, 0.22f, (ownerTargetDistance - 14f) / 8f);
-            else if (ownerTargetDistance > 8f) attackSpeedBonus = Mathf.Lerp(0.06f, BoardingApproachCollisionGap, (ownerTargetDistance - 8f) / 6f);
+            else if (ownerTargetDistance > 22f) attackSpeedBonus = Mathf.Lerp(0.22f, 0.45f, (ownerTargetDistance - 22f) / 8f);
+            else if (ownerTargetDistance > 14f) attackSpeedBonus = Mathf.Lerp(0.12f, 0.22f, (ownerTargetDistance - 14f) / 8f);
+            else if (ownerTargetDistance > 8f) attackSpeedBonus = Mathf.Lerp(0.06f, 0.12f, (ownerTargetDistance - 8f) / 6f);
             else attackSpeedBonus = 0.05f;
             // Close-range bonuses scale with the pursuit boost, so they are 0 against pirate
             // ships.
@@ -708,7 +708,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
         float pathBlend = _boardingContactMode ? 0f : Mathf.Clamp01((ownerTargetDistance - 8f) / 32f);
         Vector3 currentDirection = new Vector3(transform.forward.x, 0f, transform.forward.z).normalized;
         Vector3 steeringDirection = _boardingContactMode ? currentDirection : Vector3.Slerp(currentDirection, toDestination, pathBlend).normalized;
-        ApplyMovement(steeringDirection, ramSpeed, turnSpeed, _ramContactMode ? SuspiciousSpeedFraction : 1f,
-            _ramContactMode ? WindNoGoSpeedFactor : RetreatSpeedFactor, sail, ownerTargetDistance, targetSpeed, combatTargetMotionDirection, "Ram");
+        ApplyMovement(steeringDirection, ramSpeed, turnSpeed, _ramContactMode ? 0.55f : 1f,
+            _ramContactMode ? 0.45f : 0.75f, sail, ownerTargetDistance, targetSpeed, combatTargetMotionDirection, "Ram");
     }
 }

@@ -57,7 +57,7 @@ namespace AtlasPirateShips
 
                 if (_plugin != null && _plugin.IsVerboseLoggingEnabled && Mathf.Abs(previousMorale - _currentMorale) >= 0.5f)
                 {
-                    _plugin.LogVerbose("Pirate morale=" + _currentMorale.ToString("0") + " hull=" + (_cachedHullHealthFraction * BattleRetreatRejoinRadius).ToString("0") + "%");
+                    _plugin.LogVerbose("Pirate morale=" + _currentMorale.ToString("0") + " hull=" + (_cachedHullHealthFraction * 100f).ToString("0") + "%");
                 }
             }
 
@@ -123,14 +123,14 @@ namespace AtlasPirateShips
             float currentEscapeDistance = distance.magnitude;
             // A weaker crew accepts a shorter escape distance and a different hold time before it
             // concedes the chase.
-            float requiredEscapeDistance = _currentMorale <= BreakOffAngle ? 225f : 300f;
-            float requiredEscapeSeconds = _currentMorale <= BreakOffAngle ? BreakOffMaxSeconds : 25f;
+            float requiredEscapeDistance = _currentMorale <= 35f ? 225f : 300f;
+            float requiredEscapeSeconds = _currentMorale <= 35f ? 12f : 25f;
 
             if (currentEscapeDistance >= requiredEscapeDistance)
             {
                 // The gap counts as still opening if it shrank by no more than a small tolerance
                 // since the last sample. The first sample always counts as opening.
-                bool opening = _lastEscapeDistance < 0f || currentEscapeDistance >= _lastEscapeDistance - RetreatSpeedFactor;
+                bool opening = _lastEscapeDistance < 0f || currentEscapeDistance >= _lastEscapeDistance - 0.75f;
                 if (opening)
                 {
                     if (_escapeIncreasingSince < 0f)
@@ -141,7 +141,7 @@ namespace AtlasPirateShips
                     {
                         if (!_pirateBattle || Time.time >= _battleRetreatCooldownUntil)
                         {
-                            BeginRetreat(_currentMorale <= BreakOffAngle ? "player escaped weakened pursuit" : "player escaped pursuit");
+                            BeginRetreat(_currentMorale <= 35f ? "player escaped weakened pursuit" : "player escaped pursuit");
                             return;
                         }
                     }
@@ -194,7 +194,7 @@ namespace AtlasPirateShips
             float healthFraction = Mathf.Clamp01(_cachedHullHealthFraction);
             // Speed scales from 0.8 at a quarter hull up toward 1. Health is clamped first, so
             // out-of-range cached values cannot push the result outside that range.
-            return Mathf.Lerp(0.8f, 1f, Mathf.InverseLerp(0.25f, RetreatSpeedFactor, healthFraction));
+            return Mathf.Lerp(0.8f, 1f, Mathf.InverseLerp(0.25f, 0.75f, healthFraction));
         }
 
         private float GetHullDamageCatchupFactor()
@@ -204,7 +204,7 @@ namespace AtlasPirateShips
             // back in above it.
             if (_movementMode == PirateMovementMode.Ram || _movementMode == PirateMovementMode.Boarding)
             {
-                if (healthFraction >= RetreatSpeedFactor)
+                if (healthFraction >= 0.75f)
                 {
                     return 1f;
                 }
@@ -214,12 +214,12 @@ namespace AtlasPirateShips
                     return 0f;
                 }
 
-                return Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.25f, RetreatSpeedFactor, healthFraction));
+                return Mathf.SmoothStep(0f, 1f, Mathf.InverseLerp(0.25f, 0.75f, healthFraction));
             }
 
             // In other modes, catch-up falls off linearly with health. Below 40% health it is
             // scaled down further, reaching zero at 10%.
-            float catchup = 0.25f + healthFraction * RetreatSpeedFactor;
+            float catchup = 0.25f + healthFraction * 0.75f;
             if (healthFraction < 0.4f)
             {
                 catchup *= Mathf.InverseLerp(0.1f, 0.4f, healthFraction);
@@ -236,9 +236,9 @@ namespace AtlasPirateShips
                 return 0f;
             }
 
-            float moraleFactor = _currentMorale >= BreakOffAngle
+            float moraleFactor = _currentMorale >= 35f
                 ? 1f
-                : Mathf.Lerp(WindNoGoSpeedFactor, 1f, Mathf.InverseLerp(15f, BreakOffAngle, _currentMorale));
+                : Mathf.Lerp(0.45f, 1f, Mathf.InverseLerp(15f, 35f, _currentMorale));
 
             // The three factors multiply together, so any one of them at zero cancels the boost.
             return Mathf.Clamp01(GetPursuitTimeFactor() * GetHullDamageCatchupFactor() * moraleFactor);
@@ -275,7 +275,7 @@ namespace AtlasPirateShips
             // Crew targets are refreshed right away because the Retreat mode turns off the initial
             // ranged attack in UpdateCrewTargets.
             UpdateCrewTargets();
-            _plugin?.LogVerbose("Pirate ship is retreating: " + _retreatReason + " (morale " + _currentMorale.ToString("0") + ", hull " + (_cachedHullHealthFraction * BattleRetreatRejoinRadius).ToString("0") + "%)." + (_pirateBattle ? " Pirate Battle retreat will break away and circle back." : string.Empty));
+            _plugin?.LogVerbose("Pirate ship is retreating: " + _retreatReason + " (morale " + _currentMorale.ToString("0") + ", hull " + (_cachedHullHealthFraction * 100f).ToString("0") + "%)." + (_pirateBattle ? " Pirate Battle retreat will break away and circle back." : string.Empty));
         }
 
         private void DriveRetreatBoat(float hullMaxSpeed, float speedMultiplier)
@@ -304,7 +304,7 @@ namespace AtlasPirateShips
                 hullMaxSpeed * RetreatSpeedFactor,
                 RetreatAcceleration * speedMultiplier,
                 0.9f,
-                BoardingStableSeconds,
+                0.65f,
                 (int)Ship.Speed.Full,
                 Vector3.Distance(transform.position, threatPosition),
                 0f,
@@ -363,7 +363,7 @@ namespace AtlasPirateShips
                         hullMaxSpeed * RetreatSpeedFactor,
                         RetreatAcceleration * speedMultiplier,
                         0.9f,
-                        BoardingStableSeconds,
+                        0.65f,
                         (int)Ship.Speed.Full,
                         fromOrigin.magnitude,
                         0f,
@@ -376,7 +376,7 @@ namespace AtlasPirateShips
                 // The rejoin point is offset 65 degrees to the side chosen in BeginRetreat, so the
                 // ship sails an arc back instead of returning straight along its retreat path.
                 Vector3 rejoinDirection = Quaternion.AngleAxis(65f * _battleRetreatTurnSign, Vector3.up) * homeDirection;
-                float rejoinRange = Mathf.Min(BattleRetreatRejoinRadius, battleRadius * ShipContactReleaseGraceSeconds);
+                float rejoinRange = Mathf.Min(BattleRetreatRejoinRadius, battleRadius * 0.3f);
                 _battleRetreatRejoinPoint = _battleHomePosition + rejoinDirection.normalized * rejoinRange;
                 // The point uses the ship's own height, so only horizontal distance matters when
                 // the ship arrives.
@@ -895,7 +895,7 @@ namespace AtlasPirateShips
             Collider floatCollider = PirateReflection.GetShipFloatCollider(ship);
             if (floatCollider != null && floatCollider.enabled && !floatCollider.isTrigger)
             {
-                Vector3 bowPoint = floatCollider.bounds.center + flatForward * BattleRetreatRejoinRadius;
+                Vector3 bowPoint = floatCollider.bounds.center + flatForward * 100f;
                 Vector3 closestBowPoint = SafeClosestPoint(floatCollider, bowPoint);
                 closestBowPoint.y = floatCollider.bounds.center.y;
                 return closestBowPoint;

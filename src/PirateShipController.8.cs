@@ -89,10 +89,10 @@ internal sealed partial class PirateShipController : MonoBehaviour
 
         _worldObstacleAwayDirection = normalSum.normalized;
         // Mathf.Max only extends the avoidance window and never shortens one set by an earlier,
-        // longer contact. The WindNoGoSpeedFactor value is added here as seconds.
+        // longer contact. The window is 0.45 s.
         _worldObstacleContactUntil = Mathf.Max(
             _worldObstacleContactUntil,
-            Time.time + WindNoGoSpeedFactor);
+            Time.time + 0.45f);
         _worldObstacleContactName = collision.collider.name;
     }
 
@@ -238,7 +238,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
         Light[] copiedLights = _sideLanternRoot.GetComponentsInChildren<Light>(true);
         // Spot and directional lights are aimed along the hull's forward axis, tilted about its
         // right axis. Point lights keep their copied orientation.
-        Vector3 pirateForward = Quaternion.AngleAxis(BreakOffMaxSeconds, transform.right)
+        Vector3 pirateForward = Quaternion.AngleAxis(12f, transform.right)
                                 * transform.forward;
         Quaternion lightRotation = Quaternion.LookRotation(
             pirateForward.normalized,
@@ -565,7 +565,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
         {
             case 1:
                 return new Vector3(
-                    BoardingApproachCollisionGap,
+                    0.12f,
                     0.95f,
                     1.08f);
             case 2:
@@ -701,11 +701,11 @@ internal sealed partial class PirateShipController : MonoBehaviour
             ? Quaternion.LookRotation(rescuedForward.normalized, Vector3.up)
             : Quaternion.identity;
 
-        // The hull is placed ShipContactReleaseGraceSeconds above the water level. Rigidbody and
+        // The hull is placed 0.3 m above the water level. Rigidbody and
         // transform are both set, so the move takes effect in the same frame.
         Vector3 rescuedPosition = new Vector3(
             transform.position.x,
-            effectiveWaterLevel + ShipContactReleaseGraceSeconds,
+            effectiveWaterLevel + 0.3f,
             transform.position.z);
         _body.position = rescuedPosition;
         _body.rotation = rescuedRotation;
@@ -861,10 +861,10 @@ internal sealed partial class PirateShipController : MonoBehaviour
 
         tiltAxis.Normalize();
         float tiltAngle = Mathf.Acos(Mathf.Clamp(cosTilt, -1f, 1f));
-        // The torque is proportional to the tilt, 6 per radian capped at BreakOffMaxSeconds, minus
+        // The torque is proportional to the tilt, 6 per radian capped at 12, minus
         // 3 times the tilt rate for damping. The y part is zeroed so yaw is never affected.
         Vector3 correctionTorque =
-            tiltAxis * Mathf.Min(tiltAngle * 6f, BreakOffMaxSeconds)
+            tiltAxis * Mathf.Min(tiltAngle * 6f, 12f)
             - tiltAngular * 3f;
         correctionTorque.y = 0f;
         _body.AddTorque(correctionTorque, ForceMode.Acceleration);

@@ -238,7 +238,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
                 homeError.y = 0.0f;
                 // Beyond this fraction of the leash radius, the wandering turn is replaced by a
                 // heading toward home with up to ±30° of jitter.
-                if (homeError.magnitude > GetBattleLeashRadius() * SuspiciousSpeedFraction)
+                if (homeError.magnitude > GetBattleLeashRadius() * 0.55f)
                 {
                     next = Quaternion.AngleAxis(UnityEngine.Random.Range(-30.0f, 30.0f), Vector3.up) * homeError.normalized;
                 }
