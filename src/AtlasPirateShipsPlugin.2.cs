@@ -527,16 +527,16 @@ namespace AtlasPirateShips
         {
             try
             {
-                System.Collections.Generic.Dictionary<ConfigDefinition, string> orphaned = HarmonyLib.AccessTools
+                Dictionary<ConfigDefinition, string> orphaned = AccessTools
                     .Property(typeof(ConfigFile), "OrphanedEntries")?.GetValue(Config)
-                    as System.Collections.Generic.Dictionary<ConfigDefinition, string>;
+                    as Dictionary<ConfigDefinition, string>;
                 if (orphaned is null || orphaned.Count == 0)
                 {
                     return;
                 }
 
-                System.Collections.Generic.Dictionary<string, ConfigEntryBase> current =
-                    new System.Collections.Generic.Dictionary<string, ConfigEntryBase>();
+                Dictionary<string, ConfigEntryBase> current =
+                    new Dictionary<string, ConfigEntryBase>();
                 foreach (ConfigDefinition definition in Config.Keys)
                 {
                     current[definition.Key] = Config[definition];
@@ -544,7 +544,7 @@ namespace AtlasPirateShips
 
                 int moved = 0;
                 int retired = 0;
-                foreach (System.Collections.Generic.KeyValuePair<ConfigDefinition, string> old in orphaned.ToList())
+                foreach (KeyValuePair<ConfigDefinition, string> old in orphaned.ToList())
                 {
                     if (OldConfigSections.Contains(old.Key.Section))
                     {

@@ -77,10 +77,10 @@ namespace AtlasPirateShips
         }
         private static float GetTierMinimumCutSeconds(int tier)
         {
-            float loweredThresholdCutSeconds = 120f;
+            float tier1CutSeconds = 120f;
             // The minimum cut starts at 120 seconds for tier 1 and shrinks by AheadSpawnHalfAngle
             // for each tier above 1, up to tier 7. It never goes below 0.
-            return Mathf.Max(0f, loweredThresholdCutSeconds - AheadSpawnHalfAngle * (Mathf.Clamp(tier, 1, 7) - 1));
+            return Mathf.Max(0f, tier1CutSeconds - AheadSpawnHalfAngle * (Mathf.Clamp(tier, 1, 7) - 1));
         }
         internal PirateDifficulty Difficulty { get { return DifficultyPreset == null ? PirateDifficulty.Normal : DifficultyPreset.Value; } }
         internal float DifficultyTimerMultiplier { get { return Difficulty == PirateDifficulty.Easy ? 1.3f : Difficulty == PirateDifficulty.Hard ? 0.8f : 1f; } }
@@ -193,7 +193,7 @@ namespace AtlasPirateShips
             _visitedSpawnShips.Add(seed);
             // Ships join the group transitively within 250 m on the horizontal plane, so a chain
             // of ships can reach well beyond 250 m from the seed.
-            float radiusSqr = 250f * 250f;
+            float radiusSqr = AutoSpawnGroupRadius * AutoSpawnGroupRadius;
             int queueIndex = 0;
             while (queueIndex < _spawnGroupQueue.Count)
             {

@@ -107,16 +107,15 @@ namespace AtlasPirateShips
             float dt = now - sample.SampleTime;
             // Samples taken less than a second apart are ignored. That keeps frame-rate jitter
             // from counting as movement.
-            if (dt >= 1f)
+            if (dt >= UnderwaySampleSeconds)
             {
                 Vector3 current = ship.transform.position;
                 Vector3 delta = current - sample.Position;
                 // Only horizontal travel counts, so bobbing on waves does not register as sailing.
                 delta.y = 0f;
-                const float ThresholdPerSecond = 1f;
                 // The threshold scales with the gap. With dt = 2 s the ship must move 2 m,
                 // compared squared as 4.
-                float threshold = ThresholdPerSecond * dt;
+                float threshold = UnderwaySpeedThreshold * dt;
                 // A gap longer than 3 s means the ship wasn't sampled for a while, for example
                 // after a teleport or a hitch, so it re-baselines without starting the hold.
                 if (dt <= 3f && delta.sqrMagnitude >= threshold * threshold)
@@ -180,7 +179,7 @@ namespace AtlasPirateShips
             // 250 m horizontal linking distance, compared squared. Grouping is transitive, so a
             // chain of ships each within 250 m of the next forms one group even when its ends lie
             // farther apart.
-            float maxSpawnClusterDistanceSqr = 250f * 250f;
+            float maxSpawnClusterDistanceSqr = AutoSpawnGroupRadius * AutoSpawnGroupRadius;
             for (int i = 0; i < _eligibleSpawnShips.Count; i++)
             {
                 Ship candidate = _eligibleSpawnShips[i];
@@ -796,7 +795,7 @@ namespace AtlasPirateShips
             if (encounter.CreatedAtTicks > 0L && ZNet.instance != null)
             {
                 long elapsedTicks = ZNet.instance.GetTime().Ticks - encounter.CreatedAtTicks;
-                if (elapsedTicks < 5L * TimeSpan.TicksPerSecond)
+                if (elapsedTicks < (long)(EncounterInitializationSeconds * TimeSpan.TicksPerSecond))
                     return true;
             }
 

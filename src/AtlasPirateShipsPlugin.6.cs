@@ -262,7 +262,7 @@ namespace AtlasPirateShips
             pending.Enqueue(target);
             // Squared radius, compared against sqrMagnitude to avoid square roots; height is
             // ignored by zeroing y.
-            float groupRadius = 250f * 250f;
+            float groupRadius = AutoSpawnGroupRadius * AutoSpawnGroupRadius;
             while (pending.Count > 0)
             {
                 Ship current = pending.Dequeue();
@@ -295,7 +295,7 @@ namespace AtlasPirateShips
         {
             HashSet<Ship> visited = new HashSet<Ship>();
             Queue<Ship> pending = new Queue<Ship>();
-            float groupRadius = 250f * 250f;
+            float groupRadius = AutoSpawnGroupRadius * AutoSpawnGroupRadius;
             int groups = 0;
             for (int i = 0; i < _eligibleSpawnShips.Count; i++)
             {
@@ -503,23 +503,23 @@ namespace AtlasPirateShips
                 aheadAngle = Mathf.Atan2(aheadDirection.z, aheadDirection.x);
             }
             // A small chance to come from astern at a closer range, or from a flank.
-            float encounterChallenge = Random.value;
+            float directionRoll = Random.value;
             // One roll decides both cases: below 0.05 is astern (5%), 0.05 to 0.10 is a flank
             // (5%), everything else is ahead; with no known heading neither applies.
-            bool aftEncounter = shipKnownAhead && encounterChallenge < 0.05f;
-            bool flankEncounter = shipKnownAhead && !aftEncounter && encounterChallenge < 0.10f;
+            bool aftEncounter = shipKnownAhead && directionRoll < BehindSpawnChance;
+            bool flankEncounter = shipKnownAhead && !aftEncounter && directionRoll < BehindSpawnChance + SideSpawnChance;
             // Astern encounters use a closer band, at least 70 m and at most 100 m for the lower
             // bound, so a chase from behind starts within reach of the target ship.
-            float salliedMinimum = Mathf.Max(70f,
+            float aftMinimum = Mathf.Max(70f,
                 Mathf.Min(100f, minimumDistance - MinimumTimerSeconds));
             // The astern upper bound is kept at least UnderwayHoldSeconds above the lower bound so
             // Random.Range always has a non-empty interval.
-            float salliedMaximum = Mathf.Max(salliedMinimum + UnderwayHoldSeconds,
+            float aftMaximum = Mathf.Max(aftMinimum + UnderwayHoldSeconds,
                 Mathf.Min(120f, minimumDistance - UnderwayHoldSeconds));
             float flankSign = Random.value < 0.5f ? -1f : 1f;
             // One scene scan is shared by all 36 attempts instead of searching for ships per
             // candidate.
-            Ship[] playerShips = UnityEngine.Object.FindObjectsByType<Ship>(FindObjectsSortMode.None);
+            Ship[] sceneShips = UnityEngine.Object.FindObjectsByType<Ship>(FindObjectsSortMode.None);
             for (int attempt = 0; attempt < 36; attempt++)
             {
                 // Only the first 20 attempts try astern; later attempts fall back to the ahead and
@@ -527,14 +527,14 @@ namespace AtlasPirateShips
                 bool aftAttempt = aftEncounter && attempt < 20;
                 float allowedAngle = aftAttempt ? 180f + Random.Range(-25f, 25f) :
                     flankEncounter ? flankSign * Random.Range(LaneMaxSideOffset, 80f) :
-                    attempt < 20 ? Random.Range(-20f, AheadSpawnHalfAngle) :
-                    Random.Range(-45f, AheadSpawnFallbackHalfAngle);
+                    attempt < 20 ? Random.Range(-AheadSpawnHalfAngle, AheadSpawnHalfAngle) :
+                    Random.Range(-AheadSpawnFallbackHalfAngle, AheadSpawnFallbackHalfAngle);
                 // Attempts 30 to 35 ignore the heading and pick any direction, the last resort
                 // before giving up.
                 float angle = shipKnownAhead && attempt < 30 ?
                     aheadAngle + allowedAngle * Mathf.Deg2Rad :
                     Random.Range(0f, Mathf.PI * 2f);
-                float distance = aftAttempt ? Random.Range(salliedMinimum, salliedMaximum) :
+                float distance = aftAttempt ? Random.Range(aftMinimum, aftMaximum) :
                     Random.Range(minimumDistance, maximumDistance);
                 Vector3 candidate = origin + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * distance;
                 // Candidates sit half a metre above the sea surface from GetWaterLevel, not at the
@@ -544,8 +544,8 @@ namespace AtlasPirateShips
                 // With requireOceanSpawn the point must be Ocean; otherwise Ocean is needed only
                 // when StrictOceanOnly is on.
                 if ((requireOceanSpawn ? IsOcean(candidate) : !StrictOceanOnly.Value || IsOcean(candidate)) &&
-                    IsSpawnClearOfPlayerShips(candidate, 70f, playerShips) &&
-                    (!avoidExistingPirates || IsSpawnClearOfPirateShips(candidate, 100f, playerShips)))
+                    IsSpawnClearOfPlayerShips(candidate, 70f, sceneShips) &&
+                    (!avoidExistingPirates || IsSpawnClearOfPirateShips(candidate, 100f, sceneShips)))
                 {
                     spawnPoint = candidate;
                     // Recorded only on success so callers can tell whether the returned point came
@@ -805,12 +805,12 @@ namespace AtlasPirateShips
             List<GameObject> hulls = null;
             string crew = null;
             // Jotun crews need hulls of at least rank 3.
-            bool useJotuneGaze = !string.IsNullOrEmpty(forcedCrewPrefab) &&
-                                 string.Equals(NormalizePirateFaction(forcedCrewPrefab), "jotun", StringComparison.OrdinalIgnoreCase);
-            int minimumHullRank = useJotuneGaze ? 3 : 1;
+            bool jotunCrew = !string.IsNullOrEmpty(forcedCrewPrefab) &&
+                             string.Equals(NormalizePirateFaction(forcedCrewPrefab), "jotun", StringComparison.OrdinalIgnoreCase);
+            int minimumHullRank = jotunCrew ? 3 : 1;
             // The player's rank is raised to at least 3 for Jotun fleets, so the hull pool has
             // ranks that can carry that crew.
-            int effectivePlayerRank = useJotuneGaze ? Mathf.Max(3, playerRank) : playerRank;
+            int effectivePlayerRank = jotunCrew ? Mathf.Max(3, playerRank) : playerRank;
             // Up to six fresh hull draws are tried; a draw is rejected when fewer than two hulls
             // come back or no crew fits every hull.
             for (int attempt = 0; attempt < maximumCompositionAttempts; attempt++)

@@ -138,7 +138,7 @@ namespace AtlasPirateShips
                 minDistance,
                 maxDistance);
             float waterLevel = GetWaterLevel(playerPosition.y);
-            Ship[] playerShips = Object.FindObjectsByType<Ship>(FindObjectsSortMode.None);
+            Ship[] sceneShips = Object.FindObjectsByType<Ship>(FindObjectsSortMode.None);
             float[] spacingAttempts = count == 2
                 // Angular spacings between the groups, tried in turn;
                 // the second pass shifts the whole line sideways.
@@ -152,12 +152,12 @@ namespace AtlasPirateShips
                 bool ok = true;
                 for (int i = 0; i < count; i++)
                 {
-                    float offset = ((float)i - ((float)count - 1f) * 0.5f) * spacing + sideShift;
+                    float offset = (i - (count - 1f) * 0.5f) * spacing + sideShift;
                     Quaternion rotation = Quaternion.AngleAxis(offset, Vector3.up);
                     Vector3 direction = rotation * toEncounter;
                     Vector3 center = playerPosition + direction.normalized * playerRadius;
                     center.y = waterLevel + 0.5f;
-                    if (!IsOcean(center) || !IsSpawnClearOfPlayerShips(center, 70f, playerShips))
+                    if (!IsOcean(center) || !IsSpawnClearOfPlayerShips(center, 70f, sceneShips))
                     {
                         ok = false;
                         break;
@@ -282,17 +282,17 @@ namespace AtlasPirateShips
 
         internal float GetHullHearingReduction(int hullRank)
         {
-            ConfigEntry<float> value = hullRank == 1
+            ConfigEntry<float> entry = hullRank == 1
                 ? RaftHearingReduction
                 : hullRank == 2 ? KarveHearingReduction : null;
-            return value == null ? 0f : Mathf.Max(0f, value.Value);
+            return entry == null ? 0f : Mathf.Max(0f, entry.Value);
         }
 
         private bool TryBuildFleetPositions(Vector3 center, Player target, int count, out List<Vector3> positions,
             bool avoidExistingPirates = false)
         {
             positions = new List<Vector3>();
-            Ship[] playerShips = Object.FindObjectsByType<Ship>(FindObjectsSortMode.None);
+            Ship[] sceneShips = Object.FindObjectsByType<Ship>(FindObjectsSortMode.None);
             Vector3 away = target.transform.position - center;
             away.y = 0f;
             if (away.sqrMagnitude < 0.01f)
@@ -326,22 +326,22 @@ namespace AtlasPirateShips
                 Quaternion fleetRotation = Quaternion.AngleAxis((attempt % 12) * MinimumTimerSeconds, Vector3.up);
                 Vector3 sideStep = fleetRotation * sideAxis;
                 Vector3 toward = fleetRotation * away;
-                bool closeToExisting = false;
+                bool blocked = false;
                 foreach (Vector2 offset in offsets)
                 {
                     Vector3 position = center + sideStep * (offset.x * spacingScale) + toward * (offset.y * spacingScale);
                     position.y = waterLevel + 0.5f;
                     // All hulls of the formation rotate and scale together.
-                    if (!IsOcean(position) || !IsSpawnClearOfPlayerShips(position, 65f, playerShips) ||
-                        (avoidExistingPirates && !IsSpawnClearOfPirateShips(position, LaneMaxSideOffset, playerShips)))
+                    if (!IsOcean(position) || !IsSpawnClearOfPlayerShips(position, 65f, sceneShips) ||
+                        (avoidExistingPirates && !IsSpawnClearOfPirateShips(position, LaneMaxSideOffset, sceneShips)))
                     {
-                        closeToExisting = true;
+                        blocked = true;
                         break;
                     }
                     positions.Add(position);
                 }
 
-                if (!closeToExisting && positions.Count == count)
+                if (!blocked && positions.Count == count)
                 {
                     if (spacingScale < 1f)
                     {
@@ -408,16 +408,16 @@ namespace AtlasPirateShips
 
             // Second choice: about one spawn in five, when the player is
             // moving, sails along the player's own course.
-            Vector3 coursePlayer;
+            Vector3 playerCourse;
             float speedMatchRoll = UnityEngine.Random.value;
             if (speedMatchRoll >= 0.8f &&
-                TryGetPlayerCourse(target, 5f, out coursePlayer))
+                TryGetPlayerCourse(target, 5f, out playerCourse))
             {
                 for (int i = 0; i < 8; i++)
                 {
                     float speedMatchOffset = UnityEngine.Random.Range(-30f, MinimumTimerSeconds);
                     Vector3 courseHeading;
-                    if (TryOceanHeading(origin, coursePlayer, speedMatchOffset, out courseHeading))
+                    if (TryOceanHeading(origin, playerCourse, speedMatchOffset, out courseHeading))
                     {
                         LogVerbose("Pirate spawn heading: along the player's course at " + speedMatchOffset.ToString("F0") + " deg (the player will catch up).");
                         return courseHeading;
@@ -427,18 +427,18 @@ namespace AtlasPirateShips
 
             // Third choice: some spawns sail toward the player, the rest
             // cross the player's bearing.
-            bool towardToo = speedMatchRoll < 0.4f;
-            float crossDeg = towardToo ? 12f : LanePatrolSeconds;
+            bool towardPlayer = speedMatchRoll < 0.4f;
+            float crossDeg = towardPlayer ? 12f : LanePatrolSeconds;
             // The first toward-player attempt stays close to the player bearing.
             for (int i = 0; i < 12; i++)
             {
-                float offset = i == 0 && towardToo
+                float offset = i == 0 && towardPlayer
                     ? UnityEngine.Random.Range(-crossDeg * 0.35f, crossDeg * 0.35f)
                     : UnityEngine.Random.Range(-crossDeg, crossDeg);
                 Vector3 fallbackHeading;
                 if (TryOceanHeading(origin, toPlayer, offset, out fallbackHeading))
                 {
-                    LogVerbose("Pirate spawn heading: " + (towardToo ? "toward-player" : "crossing") + " at " + offset.ToString("F0") + " deg from the player bearing.");
+                    LogVerbose("Pirate spawn heading: " + (towardPlayer ? "toward-player" : "crossing") + " at " + offset.ToString("F0") + " deg from the player bearing.");
                     return fallbackHeading;
                 }
             }
@@ -504,7 +504,7 @@ namespace AtlasPirateShips
             // closing speed.
             float interceptedAhead = ahead * playerSpeed / (playerSpeed + 3.5f);
             Vector3 laneLateral = Vector3.Cross(Vector3.up, direction).normalized;
-            meetPoint = playerPosition + direction * interceptedAhead + laneLateral * UnityEngine.Random.Range(-35f, LaneMaxSideOffset);
+            meetPoint = playerPosition + direction * interceptedAhead + laneLateral * UnityEngine.Random.Range(-LaneMaxSideOffset, LaneMaxSideOffset);
             meetPoint.y = origin.y;
             laneBack = -direction;
             return true;
@@ -619,7 +619,7 @@ namespace AtlasPirateShips
                 zdo.Set(PirateLaneDirXKey, _pendingLaneBack.x);
                 zdo.Set(PirateLaneDirZKey, _pendingLaneBack.z);
                 // The lane stays valid for 90 seconds.
-                zdo.Set(PirateLaneUntilTicksKey, ZNet.instance.GetTime().Ticks + 900000000L);
+                zdo.Set(PirateLaneUntilTicksKey, ZNet.instance.GetTime().Ticks + (long)(LanePatrolSeconds * TimeSpan.TicksPerSecond));
             }
             zdo.Set(PirateExpectedCrewKey, 0);
             zdo.Set(PirateCrewDeathsKey, 0);

@@ -432,9 +432,9 @@ namespace AtlasPirateShips
         /// AcceptableValueRange makes BepInEx clamp out-of-range values from the config file to the
         /// minimum and maximum given here.
         /// </summary>
-        private BepInEx.Configuration.ConfigEntry<float> BindFloat(string section, string key, float defaultValue, float minimum, float maximum, string description)
+        private ConfigEntry<float> BindFloat(string section, string key, float defaultValue, float minimum, float maximum, string description)
         {
-            return base.Config.Bind(section, key, defaultValue, new BepInEx.Configuration.ConfigDescription(description, new BepInEx.Configuration.AcceptableValueRange<float>(minimum, maximum)));
+            return Config.Bind(section, key, defaultValue, new ConfigDescription(description, new AcceptableValueRange<float>(minimum, maximum)));
         }
     }
 }
