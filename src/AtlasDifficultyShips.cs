@@ -555,10 +555,10 @@ namespace AtlasPirateShips
             // The slab centre sits 30 % of its height above the bottom of the bounds, so most of
             // the box lies low around the hull. Example: size.y 10 gives slab 3 and a centre at
             // min.y + 0.9.
-            float slabMax = visualBounds.min.y + slabHeight * 0.3f;
+            float slabCenterY = visualBounds.min.y + slabHeight * 0.3f;
 
             _lowerParticleObject = new GameObject("AtlasPirateMaterializationLowerHullMist");
-            _lowerParticleObject.transform.position = new Vector3(visualBounds.center.x, slabMax, visualBounds.center.z);
+            _lowerParticleObject.transform.position = new Vector3(visualBounds.center.x, slabCenterY, visualBounds.center.z);
             _lowerParticleObject.transform.rotation = Quaternion.identity;
             _lowerParticleObject.transform.SetParent(transform, true);
 

@@ -59,7 +59,7 @@ namespace AtlasPirateShips
                 // Replicated state can change on any client; re-read it a few times a second instead of per frame.
                 if (icon == null || now >= icon.NextStateRead)
                 {
-                    var state = ship.AlertIconHidden ? 0 : ship.GetReplicatedAlertState();
+                    var state = ship.AlertIconHidden ? (int)PirateAlertState.None : ship.GetReplicatedAlertState();
                     if (icon == null) { icon = new Icon(); Icons[ship] = icon; }
                     icon.NextStateRead = now + StateReadInterval;
                     ApplyState(icon, state, now);
@@ -85,7 +85,7 @@ namespace AtlasPirateShips
         private static void ApplyState(Icon icon, int state, float now)
         {
             if (state == icon.State) return;
-            if (state == 3)
+            if (state == (int)PirateAlertState.Attack)
             {
                 // State 3 can only fade out if an earlier state had been read; a ship first seen
                 // in state 3 stays hidden.
@@ -101,9 +101,9 @@ namespace AtlasPirateShips
             bool attacking;
             switch (icon.State)
             {
-                case 1: alpha = 1f; attacking = false; break;
-                case 2: alpha = 1f; attacking = true; break;
-                case 3:
+                case (int)PirateAlertState.Suspicious: alpha = 1f; attacking = false; break;
+                case (int)PirateAlertState.Threat: alpha = 1f; attacking = true; break;
+                case (int)PirateAlertState.Attack:
                     attacking = true;
                     // Fully visible for 5 seconds after state 3 is seen, then fades linearly to
                     // zero over 1 second.

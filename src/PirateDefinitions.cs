@@ -119,7 +119,7 @@ namespace AtlasPirateShips
           /// Chance of keeping the top rank for the pool; the rest goes to lower ranks. A rank 1
           /// player always gets same-rank hulls because no lower rank exists.
           /// </summary>
-          internal static float GetSameTierHullChance(int playerHullRank)
+          internal static float GetSameRankHullChance(int playerHullRank)
          {
              switch (Mathf.Clamp(playerHullRank, 1, 4))
              {
@@ -247,7 +247,7 @@ namespace AtlasPirateShips
              maxHullRank = Mathf.Clamp(maxHullRank, 1, 4);
              var maxRankHulls = available.Where(hull => Mathf.Max(1, GetHullRank(Utils.GetPrefabName(hull))) == maxHullRank).ToList();
              var lowerRankHulls = available.Where(hull => Mathf.Max(1, GetHullRank(Utils.GetPrefabName(hull))) < maxHullRank).ToList();
-             var lowerHullChance = 1f - GetSameTierHullChance(maxHullRank);
+             var lowerHullChance = 1f - GetSameRankHullChance(maxHullRank);
              // Rafts are scaled by tier only when they are the only lower option. Example: top
              // rank 2 at tier 4 gives a lower chance of 0.6 × 0.25 = 0.15.
              if (lowerRankHulls.Count > 0 && lowerRankHulls.All(hull => Mathf.Max(1, GetHullRank(Utils.GetPrefabName(hull))) == 1))
@@ -266,8 +266,8 @@ namespace AtlasPirateShips
              {
                  var prefab = Utils.GetPrefabName(hull);
                  var rank = Mathf.Max(1, GetHullRank(prefab));
-                 var tierDistance = Mathf.Max(0, maxHullRank - rank);
-                 var weight = tierDistance switch
+                 var rankDistance = Mathf.Max(0, maxHullRank - rank);
+                 var weight = rankDistance switch
                  {
                      2 => 0.55f,
                      1 => 1f,

@@ -1128,7 +1128,7 @@ namespace AtlasPirateShips
 
                 var weapons = inventory.GetAllItems();
                 ItemDrop.ItemData melee = null;
-                float shortestMeleeRange = -1f;
+                float longestMeleeRange = -1f;
                 for (int index = 0; index < weapons.Count; index++)
                 {
                     ItemDrop.ItemData weapon = weapons[index];
@@ -1146,9 +1146,9 @@ namespace AtlasPirateShips
                     }
 
                     // Among the melee candidates, the one with the largest AI range is chosen.
-                    if (weaponRange > shortestMeleeRange)
+                    if (weaponRange > longestMeleeRange)
                     {
-                        shortestMeleeRange = weaponRange;
+                        longestMeleeRange = weaponRange;
                         melee = weapon;
                     }
                 }

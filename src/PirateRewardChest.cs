@@ -229,8 +229,8 @@ namespace AtlasPirateShips
 
         private static GameObject FindMatchingItemPrefab(object itemData)
         {
-            string shortName = GetSharedItemName(itemData);
-            if (string.IsNullOrEmpty(shortName) || ObjectDB.instance == null)
+            string sharedName = GetSharedItemName(itemData);
+            if (string.IsNullOrEmpty(sharedName) || ObjectDB.instance == null)
                 return null;
             try
             {
@@ -246,7 +246,7 @@ namespace AtlasPirateShips
                     if (drop == null)
                         continue;
                     object dropItemData = drop.GetType().GetField("m_itemData", AllFlags)?.GetValue(drop);
-                    if (string.Equals(GetSharedItemName(dropItemData), shortName, StringComparison.Ordinal))
+                    if (string.Equals(GetSharedItemName(dropItemData), sharedName, StringComparison.Ordinal))
                         return prefab;
                 }
             }

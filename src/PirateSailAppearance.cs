@@ -660,8 +660,8 @@ namespace AtlasPirateShips
                 // The emblem square is sampled into the 128x128 mask at pixel centres. Mask rows
                 // are flipped because texture rows start at the bottom, so mask row 0 is drawn at
                 // the top of the sail.
-                int my = UnityEngine.Mathf.Clamp(UnityEngine.Mathf.FloorToInt((y + 0.5f) / emblemSize * 128f), 0, 127);
-                int maskRow = 127 - my;
+                int my = UnityEngine.Mathf.Clamp(UnityEngine.Mathf.FloorToInt((y + 0.5f) / emblemSize * PirateFactionEmblems.Size), 0, PirateFactionEmblems.Size - 1);
+                int maskRow = PirateFactionEmblems.Size - 1 - my;
                 for (int x = 0; x < emblemSize; x++)
                 {
                     int px = left + x;
@@ -670,7 +670,7 @@ namespace AtlasPirateShips
                         continue;
                     }
 
-                    int mx = UnityEngine.Mathf.Clamp(UnityEngine.Mathf.FloorToInt((x + 0.5f) / emblemSize * 128f), 0, 127);
+                    int mx = UnityEngine.Mathf.Clamp(UnityEngine.Mathf.FloorToInt((x + 0.5f) / emblemSize * PirateFactionEmblems.Size), 0, PirateFactionEmblems.Size - 1);
                     // State 1 paints the dark backing and 2 the light sigil. Any other state
                     // leaves the tinted cloth showing through.
                     int state = PirateFactionEmblems.GetPixelState(mask, mx, maskRow);
@@ -701,20 +701,20 @@ namespace AtlasPirateShips
             DrawCrossedAxes(pixels, width, height, cx, cy, emblemSize, thickness, dark, bone);
         }
 
-        private static void DrawCrossedAxes(Color32[] p, int w, int h, int cx, int cy, int s, int t, Color32 o, Color32 m)
+        private static void DrawCrossedAxes(Color32[] p, int w, int h, int cx, int cy, int size, int thickness, Color32 outline, Color32 fill)
         {
-            DrawLineLayered(p, w, h, cx - s / 3, cy - s / 2, cx + s / 3, cy + s / 2, t, o, m);
-            DrawLineLayered(p, w, h, cx + s / 3, cy - s / 2, cx - s / 3, cy + s / 2, t, o, m);
-            DrawLineLayered(p, w, h, cx - s / 2, cy + s / 3, cx - s / 4, cy + s / 2, t, o, m);
-            DrawLineLayered(p, w, h, cx + s / 2, cy + s / 3, cx + s / 4, cy + s / 2, t, o, m);
+            DrawLineLayered(p, w, h, cx - size / 3, cy - size / 2, cx + size / 3, cy + size / 2, thickness, outline, fill);
+            DrawLineLayered(p, w, h, cx + size / 3, cy - size / 2, cx - size / 3, cy + size / 2, thickness, outline, fill);
+            DrawLineLayered(p, w, h, cx - size / 2, cy + size / 3, cx - size / 4, cy + size / 2, thickness, outline, fill);
+            DrawLineLayered(p, w, h, cx + size / 2, cy + size / 3, cx + size / 4, cy + size / 2, thickness, outline, fill);
         }
 
-        private static void DrawLineLayered(Color32[] p, int w, int h, int x0, int y0, int x1, int y1, int t, Color32 o, Color32 m)
+        private static void DrawLineLayered(Color32[] p, int w, int h, int x0, int y0, int x1, int y1, int thickness, Color32 outline, Color32 fill)
         {
             // A dark stroke three times as wide is drawn first, then the light stroke inside it,
             // which gives an outline.
-            DrawLine(p, w, h, x0, y0, x1, y1, t * 3, o);
-            DrawLine(p, w, h, x0, y0, x1, y1, t, m);
+            DrawLine(p, w, h, x0, y0, x1, y1, thickness * 3, outline);
+            DrawLine(p, w, h, x0, y0, x1, y1, thickness, fill);
         }
 
         /// <summary>
