@@ -157,12 +157,12 @@ namespace AtlasPirateShips
 
             if (replicate && _authority)
             {
-                var hullGuardZdo = GetCachedZdo();
-                if (hullGuardZdo != null)
+                var zdo = GetCachedZdo();
+                if (zdo != null)
                 {
                     // Persisting the broken flag lets other peers and later loads reapply the
                     // visuals without replicating again.
-                    hullGuardZdo.Set("AtlasPirateBroken", true);
+                    zdo.Set("AtlasPirateBroken", true);
                 }
             }
         }
@@ -409,7 +409,7 @@ namespace AtlasPirateShips
             bowDirection.Normalize();
 
             Vector3 basePosition = new Vector3(transform.position.x, waterLevel + 0.65f, transform.position.z) + sideDirection * crateOffset + bowDirection * 0.35f;
-            Quaternion platformRotation = Quaternion.Euler(0f, transform.eulerAngles.y, 0f);
+            Quaternion crateRotation = Quaternion.Euler(0f, transform.eulerAngles.y, 0f);
             GameObject cratePrefab = AtlasPirateShipsPlugin.FindPrefab("CargoCrate");
             int createdChests = 0;
             int preparedStacks = 0;
@@ -420,13 +420,13 @@ namespace AtlasPirateShips
                 // Each crate holds up to 4 stacks, and crates are spread along the bow 1.85 apart
                 // around the base point. For example, 9 stacks make 3 crates at offsets -1.85, 0
                 // and 1.85.
-                int chestColumns = Mathf.Max(1, Mathf.CeilToInt(rewardStacks.Count / 4f));
+                int crateCount = Mathf.Max(1, Mathf.CeilToInt(rewardStacks.Count / 4f));
                 for (int start = 0; start < rewardStacks.Count; start += 4)
                 {
                     int chestIndex = start / 4;
                     int end = Mathf.Min(start + 4, rewardStacks.Count);
-                    float lateralOffset = (chestIndex - (chestColumns - 1) * 0.5f) * 1.85f;
-                    Vector3 chestBasePosition = basePosition + bowDirection * lateralOffset;
+                    float bowOffset = (chestIndex - (crateCount - 1) * 0.5f) * 1.85f;
+                    Vector3 chestBasePosition = basePosition + bowDirection * bowOffset;
                     GameObject chest = null;
                     bool chestPrepared = false;
                     Inventory inventory = null;
@@ -438,7 +438,7 @@ namespace AtlasPirateShips
                         try
                         {
                             Vector3 chestPosition = chestBasePosition + sideDirection * (attempt == 0 ? 0f : 0.65f);
-                            chest = UnityEngine.Object.Instantiate(cratePrefab, chestPosition, platformRotation);
+                            chest = UnityEngine.Object.Instantiate(cratePrefab, chestPosition, crateRotation);
                             ZNetView view = chest == null ? null : chest.GetComponent<ZNetView>();
                             var chestZdo = view == null ? null : view.GetZDO();
                             if (chest != null && chestZdo != null && PirateRewardChest.TryPrepareInventory(chest, out inventory, out targetChest))
@@ -675,24 +675,24 @@ namespace AtlasPirateShips
             // 0.7 on rank 3 and always on rank 4.
             if (lootTier >= 4)
             {
-                float oddReagentChance;
+                float reagentChance;
                 switch (hullRank)
                 {
                     case 3:
-                        oddReagentChance = 0.7f;
+                        reagentChance = 0.7f;
                         break;
                     case 2:
-                        oddReagentChance = 0.4f;
+                        reagentChance = 0.4f;
                         break;
                     case 1:
-                        oddReagentChance = 0f;
+                        reagentChance = 0f;
                         break;
                     default:
-                        oddReagentChance = 1f;
+                        reagentChance = 1f;
                         break;
                 }
 
-                if (UnityEngine.Random.value < oddReagentChance)
+                if (UnityEngine.Random.value < reagentChance)
                 {
                     string candidate = PirateDefinitions.FindItemPrefabName(new[] { "Amber", "AmberPearl", "Ruby" }
                         .OrderBy(_ => UnityEngine.Random.value));
@@ -730,31 +730,31 @@ namespace AtlasPirateShips
 
             int baseAmount = UnityEngine.Random.Range(entry.MinimumAmount, entry.MaximumAmount + 1);
 
-            float displayQuantityFactor;
+            float rankFactor;
             int normalRankCap;
             switch (hullRank)
             {
                 case 1:
-                    displayQuantityFactor = 0.55f;
+                    rankFactor = 0.55f;
                     normalRankCap = 8;
                     break;
                 case 2:
-                    displayQuantityFactor = 0.85f;
+                    rankFactor = 0.85f;
                     normalRankCap = 14;
                     break;
                 case 3:
-                    displayQuantityFactor = 1.1f;
+                    rankFactor = 1.1f;
                     normalRankCap = 20;
                     break;
                 default:
-                    displayQuantityFactor = 1.4f;
+                    rankFactor = 1.4f;
                     normalRankCap = 28;
                     break;
             }
 
             // The base amount is scaled by hull rank and rounded up, with a floor of 1. At rank 4,
             // a base of 30 becomes 42.
-            int scaled = Mathf.Max(1, Mathf.CeilToInt(baseAmount * displayQuantityFactor));
+            int scaled = Mathf.Max(1, Mathf.CeilToInt(baseAmount * rankFactor));
 
             // Metal is deliberately low-quantity.
             if (entry.MetalLimited)
