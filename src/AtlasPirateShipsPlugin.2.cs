@@ -103,37 +103,37 @@ namespace AtlasPirateShips
             HeavyEncounterMinutesPerTier = BindFloat(
                 SectionTimer,
                 "HeavyEncounterMinutesPerTier",
-                0.5f, 0f, MinimumTimerSeconds,
+                0.5f, 0f, 30f,
                 "Extra wait before the next encounter after a real fight, per encounter tier above 3 (Tier 4 +0.5 min, Tier 7 +2 min at the default). Encounters you avoided add nothing.");
 
             FleetExtraMinutesPerShip = BindFloat(
                 SectionTimer,
                 "FleetExtraMinutesPerShip",
-                0.5f, 0f, MinimumTimerSeconds,
+                0.5f, 0f, 30f,
                 "After a real fight with a fleet, extra minutes per ship on top of HeavyEncounterMinutesPerTier (a 3-ship fleet adds 1.5).");
 
             BattleCooldownMultiplier = BindFloat(
                 SectionTimer,
                 "BattleCooldownMultiplier",
-                2f, 0f, UnderwayHoldSeconds,
+                2f, 0f, 10f,
                 "After a real fight in a Pirate Battle, the extra wait for its largest fleet is multiplied by this (2 = doubled).");
 
             VictoryBonusMinutes = BindFloat(
                 SectionTimer,
                 "VictoryBonusMinutes",
-                1f, 0f, MinimumTimerSeconds,
+                1f, 0f, 30f,
                 "Extra minutes before the next encounter when players sank at least one of the encounter's pirate ships, at any tier. A reward for winning, on top of any heavy-encounter wait. 0 = off.");
 
             DeathRecoveryPauseMinutes = BindFloat(
                 SectionTimer,
                 "DeathRecoveryPauseMinutes",
-                UnderwayHoldSeconds, 0f, 120f,
+                10f, 0f, 120f,
                 "After you die, the timer pauses for up to this many minutes while you go back for your gear. It ends early once your gear is recovered. 0 = off.");
 
             OceanEntryGraceSeconds = BindFloat(
                 SectionTimer,
                 "OceanEntryGraceSeconds",
-                AheadSpawnHalfAngle, 0f, 3600f,
+                20f, 0f, 3600f,
                 "A ship that has just started sailing (or just entered the Ocean) can't be picked for an encounter for this many seconds. The timer keeps counting meanwhile.");
 
             SeaSerpentSuppressionRadius = BindFloat(
@@ -211,7 +211,7 @@ namespace AtlasPirateShips
             SpawnDistanceMin = BindFloat(
                 SectionSpawning,
                 "SpawnDistanceMin",
-                170f, 70f, AutoSpawnGroupRadius,
+                170f, 70f, 250f,
                 "Closest distance from you, in meters, at which new pirates appear. The default is just beyond the range at which they hear a ship under full sail (110-150 m). Pirates more than 300 m away are removed, so keep this well below that.");
 
             SpawnDistanceMax = BindFloat(
@@ -229,13 +229,13 @@ namespace AtlasPirateShips
             SpawnRoamSeconds = BindFloat(
                 SectionSpawning,
                 "SpawnRoamSeconds",
-                UnderwayHoldSeconds, 0f, 120f,
+                10f, 0f, 120f,
                 "New pirates roam for this many seconds before they can target you, and can't hear you meanwhile. Attacking them, or getting within SpawnRoamWakeDistance, ends it early. 0 = off.");
 
             SpawnRoamWakeDistance = BindFloat(
                 SectionSpawning,
                 "SpawnRoamWakeDistance",
-                50f, 0f, TierMaximumCutSeconds,
+                50f, 0f, 150f,
                 "Distance, in meters, at which a roaming new pirate notices a Raft and ends its roaming early. Each bigger boat adds 10 m (Karve 60, Longship 70, Drakkar 80). 0 = only an attack ends it.");
 
             EnableSpawnFade = Config.Bind(
@@ -265,25 +265,25 @@ namespace AtlasPirateShips
             RaftHearingReduction = BindFloat(
                 SectionDetection,
                 "RaftHearingReduction",
-                UnderwayHoldSeconds, 0f, 200f,
+                10f, 0f, 200f,
                 "Meters taken off the hearing distance for a Raft, so small boats are easier to sneak past. 0 = off.");
 
             KarveHearingReduction = BindFloat(
                 SectionDetection,
                 "KarveHearingReduction",
-                UnderwayHoldSeconds, 0f, 200f,
+                10f, 0f, 200f,
                 "Meters taken off the hearing distance for a Karve. 0 = off.");
 
             SuspicionGiveUpSeconds = BindFloat(
                 SectionDetection,
                 "SuspicionGiveUpSeconds",
-                50f, UnderwayHoldSeconds, 300f,
+                50f, 10f, 300f,
                 "How long, in seconds, pirates who heard you keep searching after they last heard you. They then go back to roaming and can't turn suspicious again for 30 s.");
 
             GiveUpWithoutHitSeconds = BindFloat(
                 SectionDetection,
                 "GiveUpWithoutHitSeconds",
-                MinimumTier1TimerSeconds, 0f, 600f,
+                60f, 0f, 600f,
                 "A pirate ship chasing you gives up and sails off after this many seconds without landing a hit (on you, your ship, or a ram) or getting closer. The clock restarts on every hit and every time it gets 20 m closer than before, so a pirate still gaining on you keeps coming. Scaled by DifficultyPreset (Easy 45 s, Hard 90 s at the default). 0 = never gives up.");
 
             ShipSpeedMultiplier = BindFloat(
@@ -331,7 +331,7 @@ namespace AtlasPirateShips
             PirateCultistAIAttackRange = BindFloat(
                 SectionCombat,
                 "PirateCultistAIAttackRange",
-                UnderwayHoldSeconds, 4f, AheadSpawnHalfAngle,
+                10f, 4f, 20f,
                 "Farthest distance, in meters, from which pirate Cultists use their flame breath.");
 
             SurtlingProjectileSpeedMultiplier = BindFloat(
@@ -367,7 +367,7 @@ namespace AtlasPirateShips
             SinkForce = BindFloat(
                 SectionCombat,
                 "SinkForce",
-                0.85f, 0.05f, AheadSpawnHalfAngle,
+                0.85f, 0.05f, 20f,
                 "How fast a defeated pirate ship goes under while sinking.");
 
             EnableFactionSails = Config.Bind(
@@ -456,7 +456,7 @@ namespace AtlasPirateShips
                 MigrateDefault(SpawnIntervalMinSeconds, 300f, 210f);
                 MigrateDefault(SpawnIntervalSeconds, 720f, 480f);
                 MigrateDefault(AggroVisionRadius, 120f, 70f);
-                MigrateDefault(SpawnRoamWakeDistance, MinimumTier1TimerSeconds, 50f);
+                MigrateDefault(SpawnRoamWakeDistance, 60f, 50f);
                 settingsRevision.Value = 3;
             }
 
@@ -490,20 +490,20 @@ namespace AtlasPirateShips
 
             if (settingsRevision.Value < 8)
             {
-                MigrateDefault(SpawnRoamSeconds, 15f, UnderwayHoldSeconds);
+                MigrateDefault(SpawnRoamSeconds, 15f, 10f);
                 settingsRevision.Value = 8;
             }
 
             if (settingsRevision.Value < 9)
             {
-                MigrateDefault(GiveUpWithoutHitSeconds, MinimumTimerSeconds, 40f);
+                MigrateDefault(GiveUpWithoutHitSeconds, 30f, 40f);
                 settingsRevision.Value = 9;
             }
 
-            if (settingsRevision.Value < PirateDataVersion)
+            if (settingsRevision.Value < 10)
             {
-                MigrateDefault(GiveUpWithoutHitSeconds, 40f, MinimumTier1TimerSeconds);
-                settingsRevision.Value = PirateDataVersion;
+                MigrateDefault(GiveUpWithoutHitSeconds, 40f, 60f);
+                settingsRevision.Value = 10;
             }
 
             if (settingsRevision.Value < 11)
@@ -584,7 +584,7 @@ namespace AtlasPirateShips
                 Logger.LogWarning("SpawnIntervalSeconds was below SpawnIntervalMinSeconds and has been raised to match it.");
             }
 
-            float requiredMaximumDistance = Mathf.Min(260f, SpawnDistanceMin.Value + UnderwayHoldSeconds);
+            float requiredMaximumDistance = Mathf.Min(260f, SpawnDistanceMin.Value + 10f);
             if (SpawnDistanceMax.Value < requiredMaximumDistance)
             {
                 SpawnDistanceMax.Value = requiredMaximumDistance;
@@ -658,7 +658,7 @@ namespace AtlasPirateShips
             }
 
             _serpentRegistryPrimed = true;
-            _nextSerpentRegistryFallbackScan = Time.time + MinimumTier1TimerSeconds;
+            _nextSerpentRegistryFallbackScan = Time.time + 60f;
         }
 
         private bool IsWorldReady()
@@ -683,7 +683,7 @@ namespace AtlasPirateShips
                     _shipMotionSamples.Clear();
                 }
 
-                if (!_loggedNoWorld && Time.time > UnderwayHoldSeconds)
+                if (!_loggedNoWorld && Time.time > 10f)
                 {
                     _loggedNoWorld = true;
                     Logger.LogDebug("Waiting for a loaded Valheim world.");
@@ -747,7 +747,7 @@ namespace AtlasPirateShips
         internal void StartDeathRecoveryPause()
         {
             float configuredMinutes = DeathRecoveryPauseMinutes == null
-                ? UnderwayHoldSeconds
+                ? 10f
                 : Mathf.Clamp(DeathRecoveryPauseMinutes.Value, 0f, 120f);
             if (configuredMinutes <= 0f || ZNet.instance == null)
             {
@@ -755,7 +755,7 @@ namespace AtlasPirateShips
             }
 
             _recoveryPauseUntilTicks = ZNet.instance.GetTime().Ticks +
-                                       (long)(configuredMinutes * MinimumTier1TimerSeconds * 10000000f);
+                                       (long)(configuredMinutes * 60f * 10000000f);
             _nextRecoveryPublish = 0f;
             LogVerbose("Local player died; pirate timer paused for up to " +
                        configuredMinutes.ToString("0.#") + " minutes or until their gear is recovered.");

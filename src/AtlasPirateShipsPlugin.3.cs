@@ -78,9 +78,9 @@ namespace AtlasPirateShips
         private static float GetTierMinimumCutSeconds(int tier)
         {
             float tier1CutSeconds = 120f;
-            // The minimum cut starts at 120 seconds for tier 1 and shrinks by AheadSpawnHalfAngle
+            // The minimum cut starts at 120 seconds for tier 1 and shrinks by 20 seconds
             // for each tier above 1, up to tier 7. It never goes below 0.
-            return Mathf.Max(0f, tier1CutSeconds - AheadSpawnHalfAngle * (Mathf.Clamp(tier, 1, 7) - 1));
+            return Mathf.Max(0f, tier1CutSeconds - 20f * (Mathf.Clamp(tier, 1, 7) - 1));
         }
         internal PirateDifficulty Difficulty { get { return DifficultyPreset == null ? PirateDifficulty.Normal : DifficultyPreset.Value; } }
         internal float DifficultyTimerMultiplier { get { return Difficulty == PirateDifficulty.Easy ? 1.3f : Difficulty == PirateDifficulty.Hard ? 0.8f : 1f; } }
@@ -119,12 +119,12 @@ namespace AtlasPirateShips
             {
                 int largestFleet = 0;
                 foreach (int fleetCount in fleetShipCounts.Values) largestFleet = Mathf.Max(largestFleet, fleetCount);
-                return (tierExtraMinutes + largestFleet * fleetMinutes) * (BattleCooldownMultiplier == null ? 2f : Mathf.Max(0f, BattleCooldownMultiplier.Value)) * MinimumTier1TimerSeconds;
+                return (tierExtraMinutes + largestFleet * fleetMinutes) * (BattleCooldownMultiplier == null ? 2f : Mathf.Max(0f, BattleCooldownMultiplier.Value)) * 60f;
             }
             // Outside battle, ship count only adds time once two or more ships with a ZDO took
             // part.
-            if (encounterShipCount >= 2) return (tierExtraMinutes + encounterShipCount * fleetMinutes) * MinimumTier1TimerSeconds;
-            return tierExtraMinutes * MinimumTier1TimerSeconds;
+            if (encounterShipCount >= 2) return (tierExtraMinutes + encounterShipCount * fleetMinutes) * 60f;
+            return tierExtraMinutes * 60f;
         }
         private float GetSpawnTimerTierMultiplier(int tier)
         {
@@ -233,8 +233,8 @@ namespace AtlasPirateShips
 
         private void ExpireGroupTimer(List<Ship> group)
         {
-            // If the grace config entry is null, AheadSpawnHalfAngle is used as the grace value.
-            float grace = Mathf.Max(0f, OceanEntryGraceSeconds == null ? AheadSpawnHalfAngle : OceanEntryGraceSeconds.Value);
+            // If the grace config entry is null, a grace of 20 seconds is used.
+            float grace = Mathf.Max(0f, OceanEntryGraceSeconds == null ? 20f : OceanEntryGraceSeconds.Value);
             for (int i = 0; i < group.Count; i++)
             {
                 Ship ship = group[i];

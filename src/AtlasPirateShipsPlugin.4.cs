@@ -130,21 +130,21 @@ namespace AtlasPirateShips
         }
 
         /// <summary>
-        /// Runs at most once per UnderwayHoldSeconds and drops samples of destroyed ships or ships
-        /// not seen for more than MinimumTimerSeconds.
+        /// Runs at most once every 10 seconds and drops samples of destroyed ships or ships
+        /// not seen for more than 30 seconds.
         /// </summary>
         private void PruneShipMotionSamples()
         {
             if (Time.time < _nextShipMotionPrune)
                 return;
 
-            _nextShipMotionPrune = Time.time + UnderwayHoldSeconds;
+            _nextShipMotionPrune = Time.time + 10f;
             _shipMotionPruneBuffer.Clear();
             // Keys are gathered into a buffer first, because removing from a Dictionary while
             // enumerating it throws.
             foreach (KeyValuePair<Ship, ShipMotionSample> kvp in _shipMotionSamples)
             {
-                if (kvp.Key == null || Time.time - kvp.Value.LastSeen > MinimumTimerSeconds)
+                if (kvp.Key == null || Time.time - kvp.Value.LastSeen > 30f)
                     _shipMotionPruneBuffer.Add(kvp.Key);
             }
             for (int i = 0; i < _shipMotionPruneBuffer.Count; i++)
@@ -255,7 +255,7 @@ namespace AtlasPirateShips
             }
 
             // A negative configured grace is clamped to 0.
-            float spawnGrace = Mathf.Max(0f, (OceanEntryGraceSeconds != null ? OceanEntryGraceSeconds.Value : AheadSpawnHalfAngle));
+            float spawnGrace = Mathf.Max(0f, (OceanEntryGraceSeconds != null ? OceanEntryGraceSeconds.Value : 20f));
             // float.MaxValue stays only as a sentinel here. The no-previous-state path below
             // always replaces it.
             float remaining = float.MaxValue;
@@ -302,7 +302,7 @@ namespace AtlasPirateShips
                 {
                     remaining = restoredRemaining;
                     LogVerbose("Local pirate encounter group resumed another player's timer at " +
-                        (remaining / MinimumTier1TimerSeconds).ToString("0.0") + " minutes.");
+                        (remaining / 60f).ToString("0.0") + " minutes.");
                 }
                 else
                 {
@@ -310,7 +310,7 @@ namespace AtlasPirateShips
                     if (VerboseLogging != null && VerboseLogging.Value)
                     {
                         Logger.LogInfo("New local pirate encounter group started with " +
-                            (remaining / MinimumTier1TimerSeconds).ToString("0.0") +
+                            (remaining / 60f).ToString("0.0") +
                             " minutes on its timer (" + group.Count + " ship" +
                             (group.Count == 1 ? "" : "s") + ").");
                     }
@@ -394,7 +394,7 @@ namespace AtlasPirateShips
                     {
                         remaining += inactiveEncounter.PendingBonusSeconds;
                         LogVerbose("Encounter was a real fight: +" +
-                            (inactiveEncounter.PendingBonusSeconds / MinimumTier1TimerSeconds).ToString("0.#") +
+                            (inactiveEncounter.PendingBonusSeconds / 60f).ToString("0.#") +
                             " minutes heavy-encounter wait added to the pirate timer.");
                     }
                     else
@@ -403,17 +403,17 @@ namespace AtlasPirateShips
                     }
                 }
 
-                // With no victory config entry the bonus defaults to one MinimumTier1TimerSeconds
-                // unit. A configured value is in minutes and negatives count as 0.
+                // With no victory config entry the bonus defaults to one minute
+                // (60 s). A configured value is in minutes and negatives count as 0.
                 float victoryBonus = VictoryBonusMinutes == null
-                    ? MinimumTier1TimerSeconds
-                    : Mathf.Max(0f, VictoryBonusMinutes.Value) * MinimumTier1TimerSeconds;
+                    ? 60f
+                    : Mathf.Max(0f, VictoryBonusMinutes.Value) * 60f;
                 if (inactiveEncounter.PlayersWon && victoryBonus > 0f)
                 {
                     // Beating every pirate adds the victory wait on top of any normal fight bonus already added above.
                     remaining += victoryBonus;
                     LogVerbose("Players won the encounter: +" +
-                        (victoryBonus / MinimumTier1TimerSeconds).ToString("0.#") +
+                        (victoryBonus / 60f).ToString("0.#") +
                         " minutes victory wait added to the pirate timer.");
                 }
             }
@@ -440,7 +440,7 @@ namespace AtlasPirateShips
             if (anyEncounterPausedLastFrame && VerboseLogging != null && VerboseLogging.Value)
             {
                 Logger.LogInfo("Natural pirate encounter ended or unloaded for a local sailing group; that group's next encounter timer resumed at " +
-                    (remaining / MinimumTier1TimerSeconds).ToString("0.0") + " minutes.");
+                    (remaining / 60f).ToString("0.0") + " minutes.");
             }
 
             for (int i = 0; i < group.Count; i++)
@@ -484,7 +484,7 @@ namespace AtlasPirateShips
             {
                 remaining = RollAutoSpawnDelaySeconds();
                 if (VerboseLogging != null && VerboseLogging.Value)
-                    Logger.LogInfo($"Sea Serpent suppression ended for a local sailing group; pirate timer restarted at {remaining / MinimumTier1TimerSeconds:0.0} minutes.");
+                    Logger.LogInfo($"Sea Serpent suppression ended for a local sailing group; pirate timer restarted at {remaining / 60f:0.0} minutes.");
             }
 
             // Pause (rather than reset) the pirate timer while someone in this group is recovering dropped gear, so
@@ -524,7 +524,7 @@ namespace AtlasPirateShips
             if (recoveringLastFrame)
             {
                 LogVerbose("Gear recovery pause ended for a local sailing group; its pirate timer resumed at " +
-                    (remaining / MinimumTier1TimerSeconds).ToString("0.0") + " minutes.");
+                    (remaining / 60f).ToString("0.0") + " minutes.");
             }
 
             // Before the first tier the timer is held but not rolled, so it resumes at the same
@@ -678,7 +678,7 @@ namespace AtlasPirateShips
                     if (spawnedEncounter.PendingBonusSeconds > 0f)
                     {
                         LogVerbose("Heavy encounter: +" +
-                            (spawnedEncounter.PendingBonusSeconds / MinimumTier1TimerSeconds).ToString("0.#") +
+                            (spawnedEncounter.PendingBonusSeconds / 60f).ToString("0.#") +
                             " minutes pending, added if the encounter becomes a fight.");
                     }
                 }
@@ -686,7 +686,7 @@ namespace AtlasPirateShips
                 if (VerboseLogging != null && VerboseLogging.Value)
                 {
                     Logger.LogInfo("Local pirate encounter group timer reset to " +
-                        (newRemaining / MinimumTier1TimerSeconds).ToString("0.0") +
+                        (newRemaining / 60f).ToString("0.0") +
                         " minutes after an encounter attempt affecting " + group.Count + " ship" +
                         (group.Count == 1 ? "" : "s") +
                         (spawnVictim != null ? " (successful target selected from " + group.Count + " eligible ship" +
@@ -695,9 +695,9 @@ namespace AtlasPirateShips
             }
             else
             {
-                // A failed placement retries after one MinimumTier1TimerSeconds unit and keeps no
+                // A failed placement retries after 60 seconds and keeps no
                 // encounter to pause on.
-                newRemaining = MinimumTier1TimerSeconds;
+                newRemaining = 60f;
                 if (VerboseLogging != null && VerboseLogging.Value)
                 {
                     Logger.LogInfo($"Automatic pirate encounter could not be placed after {NaturalPlacementAttempts} attempts for the local sailing group; retrying in 60 seconds.");
@@ -926,7 +926,7 @@ namespace AtlasPirateShips
             _lastPersistedGroupEncounterId = encounterId;
             _lastPersistedGroupEncounterFought = encounterFought;
             _nextGroupTimerPersist = Time.time + 2f;
-            _nextGroupTimerHeartbeat = Time.time + UnderwayHoldSeconds;
+            _nextGroupTimerHeartbeat = Time.time + 10f;
         }
 
         /// <summary>

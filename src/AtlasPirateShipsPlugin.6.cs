@@ -484,11 +484,11 @@ namespace AtlasPirateShips
         private bool TryFindSpawnPoint(Player target, bool requireOceanSpawn, out Vector3 spawnPoint, bool avoidExistingPirates = false)
         {
             Vector3 origin = target.transform.position;
-            float minimumDistance = Mathf.Clamp(SpawnDistanceMin.Value, 70f, AutoSpawnGroupRadius);
-            // The upper clamp is at least minimumDistance plus UnderwayHoldSeconds, so the maximum
+            float minimumDistance = Mathf.Clamp(SpawnDistanceMin.Value, 70f, 250f);
+            // The upper clamp is at least minimumDistance plus 10 m, so the maximum
             // never falls below the minimum; 260 m caps it unless that floor is higher, in which
             // case Mathf.Clamp returns the floor.
-            float maximumDistance = Mathf.Clamp(SpawnDistanceMax.Value, minimumDistance + UnderwayHoldSeconds, 260f);
+            float maximumDistance = Mathf.Clamp(SpawnDistanceMax.Value, minimumDistance + 10f, 260f);
             float waterHeight = GetWaterLevel(origin.y);
             _lastSpawnPointBehind = false;
             // Ahead of the target's ship, falling back to all around.
@@ -511,11 +511,11 @@ namespace AtlasPirateShips
             // Astern encounters use a closer band, at least 70 m and at most 100 m for the lower
             // bound, so a chase from behind starts within reach of the target ship.
             float aftMinimum = Mathf.Max(70f,
-                Mathf.Min(100f, minimumDistance - MinimumTimerSeconds));
-            // The astern upper bound is kept at least UnderwayHoldSeconds above the lower bound so
+                Mathf.Min(100f, minimumDistance - 30f));
+            // The astern upper bound is kept at least 10 m above the lower bound so
             // Random.Range always has a non-empty interval.
-            float aftMaximum = Mathf.Max(aftMinimum + UnderwayHoldSeconds,
-                Mathf.Min(120f, minimumDistance - UnderwayHoldSeconds));
+            float aftMaximum = Mathf.Max(aftMinimum + 10f,
+                Mathf.Min(120f, minimumDistance - 10f));
             float flankSign = Random.value < 0.5f ? -1f : 1f;
             // One scene scan is shared by all 36 attempts instead of searching for ships per
             // candidate.
@@ -526,7 +526,7 @@ namespace AtlasPirateShips
                 // then all-around patterns so a blocked stern does not fail the whole search.
                 bool aftAttempt = aftEncounter && attempt < 20;
                 float allowedAngle = aftAttempt ? 180f + Random.Range(-25f, 25f) :
-                    flankEncounter ? flankSign * Random.Range(LaneMaxSideOffset, 80f) :
+                    flankEncounter ? flankSign * Random.Range(35f, 80f) :
                     attempt < 20 ? Random.Range(-AheadSpawnHalfAngle, AheadSpawnHalfAngle) :
                     Random.Range(-AheadSpawnFallbackHalfAngle, AheadSpawnFallbackHalfAngle);
                 // Attempts 30 to 35 ignore the heading and pick any direction, the last resort

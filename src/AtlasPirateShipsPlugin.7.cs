@@ -131,8 +131,8 @@ namespace AtlasPirateShips
             }
             toEncounter.Normalize();
 
-            float minDistance = Mathf.Clamp(SpawnDistanceMin.Value, 70f, AutoSpawnGroupRadius);
-            float maxDistance = Mathf.Clamp(SpawnDistanceMax.Value, minDistance + UnderwayHoldSeconds, 260f);
+            float minDistance = Mathf.Clamp(SpawnDistanceMin.Value, 70f, 250f);
+            float maxDistance = Mathf.Clamp(SpawnDistanceMax.Value, minDistance + 10f, 260f);
             float playerRadius = Mathf.Clamp(
                 Mathf.Max(HorizontalDistance(playerPosition, encounterCenter), Mathf.Lerp(minDistance, maxDistance, 0.62f)),
                 minDistance,
@@ -143,12 +143,12 @@ namespace AtlasPirateShips
                 // Angular spacings between the groups, tried in turn;
                 // the second pass shifts the whole line sideways.
                 ? new[] { 70f, 64f, 76f, 58f }
-                : new[] { 38f, 34f, 42f, MinimumTimerSeconds };
+                : new[] { 38f, 34f, 42f, 30f };
             for (int testedLine = 0; testedLine < spacingAttempts.Length * 2; testedLine++)
             {
                 centers.Clear();
                 float spacing = spacingAttempts[testedLine % spacingAttempts.Length];
-                float sideShift = testedLine >= spacingAttempts.Length ? UnderwayHoldSeconds : 0f;
+                float sideShift = testedLine >= spacingAttempts.Length ? 10f : 0f;
                 bool ok = true;
                 for (int i = 0; i < count; i++)
                 {
@@ -170,7 +170,7 @@ namespace AtlasPirateShips
                     continue;
                 }
 
-                float maxSeparation = Mathf.Max(100f, Mathf.Max(120f, PirateBattleAggroRadius.Value) - UnderwayHoldSeconds);
+                float maxSeparation = Mathf.Max(100f, Mathf.Max(120f, PirateBattleAggroRadius.Value) - 10f);
                 bool close = true;
                 for (int i = 0; i < centers.Count && close; i++)
                 {
@@ -277,7 +277,7 @@ namespace AtlasPirateShips
                 hullRank = 1;
             }
 
-            return (baseRadius + Mathf.Max(0, hullRank - 1) * UnderwayHoldSeconds) * DifficultyDetectionMultiplier;
+            return (baseRadius + Mathf.Max(0, hullRank - 1) * 10f) * DifficultyDetectionMultiplier;
         }
 
         internal float GetHullHearingReduction(int hullRank)
@@ -323,7 +323,7 @@ namespace AtlasPirateShips
             {
                 positions.Clear();
                 float spacingScale = spacingAttempts[attempt / 12];
-                Quaternion fleetRotation = Quaternion.AngleAxis((attempt % 12) * MinimumTimerSeconds, Vector3.up);
+                Quaternion fleetRotation = Quaternion.AngleAxis((attempt % 12) * 30f, Vector3.up);
                 Vector3 sideStep = fleetRotation * sideAxis;
                 Vector3 toward = fleetRotation * away;
                 bool blocked = false;
@@ -333,7 +333,7 @@ namespace AtlasPirateShips
                     position.y = waterLevel + 0.5f;
                     // All hulls of the formation rotate and scale together.
                     if (!IsOcean(position) || !IsSpawnClearOfPlayerShips(position, 65f, sceneShips) ||
-                        (avoidExistingPirates && !IsSpawnClearOfPirateShips(position, LaneMaxSideOffset, sceneShips)))
+                        (avoidExistingPirates && !IsSpawnClearOfPirateShips(position, 35f, sceneShips)))
                     {
                         blocked = true;
                         break;
@@ -387,7 +387,7 @@ namespace AtlasPirateShips
                 {
                     toMeet.Normalize();
                     float primaryOffset = UnityEngine.Random.Range(-8f, 8f);
-                    float[] offsetFallbacks = { primaryOffset, UnderwayHoldSeconds, -10f, AheadSpawnHalfAngle, -20f, MinimumTimerSeconds, -30f };
+                    float[] offsetFallbacks = { primaryOffset, 10f, -10f, 20f, -20f, 30f, -30f };
                     for (int i = 0; i < offsetFallbacks.Length; i++)
                     {
                         Vector3 laneHeading;
@@ -415,7 +415,7 @@ namespace AtlasPirateShips
             {
                 for (int i = 0; i < 8; i++)
                 {
-                    float speedMatchOffset = UnityEngine.Random.Range(-30f, MinimumTimerSeconds);
+                    float speedMatchOffset = UnityEngine.Random.Range(-30f, 30f);
                     Vector3 courseHeading;
                     if (TryOceanHeading(origin, playerCourse, speedMatchOffset, out courseHeading))
                     {
@@ -428,7 +428,7 @@ namespace AtlasPirateShips
             // Third choice: some spawns sail toward the player, the rest
             // cross the player's bearing.
             bool towardPlayer = speedMatchRoll < 0.4f;
-            float crossDeg = towardPlayer ? 12f : LanePatrolSeconds;
+            float crossDeg = towardPlayer ? 12f : 90f;
             // The first toward-player attempt stays close to the player bearing.
             for (int i = 0; i < 12; i++)
             {
@@ -495,7 +495,7 @@ namespace AtlasPirateShips
             float ahead = Vector3.Dot(relative, direction);
             // Origin beside or behind the player: the caller falls back
             // to another heading choice.
-            if (ahead < AheadSpawnHalfAngle)
+            if (ahead < 20f)
             {
                 return false;
             }
@@ -540,7 +540,7 @@ namespace AtlasPirateShips
             }
 
             direction.Normalize();
-            return !StrictOceanOnly.Value || (IsOcean(origin + direction * LaneMaxSideOffset) && IsOcean(origin + direction * 75f));
+            return !StrictOceanOnly.Value || (IsOcean(origin + direction * 35f) && IsOcean(origin + direction * 75f));
         }
 
         private Vector3 FindInitialSearchHeading(Vector3 origin)
@@ -550,7 +550,7 @@ namespace AtlasPirateShips
                 Vector3 heading = Quaternion.AngleAxis(UnityEngine.Random.Range(0f, 360f), Vector3.up) * Vector3.forward;
                 heading.y = 0f;
                 heading.Normalize();
-                if (!StrictOceanOnly.Value || (IsOcean(origin + heading * LaneMaxSideOffset) && IsOcean(origin + heading * 75f)))
+                if (!StrictOceanOnly.Value || (IsOcean(origin + heading * 35f) && IsOcean(origin + heading * 75f)))
                 {
                     return heading;
                 }
