@@ -275,7 +275,7 @@ namespace AtlasPirateShips
                      _ => 0.25f
                  };
                  // Rafts under a larger top rank get a further cut. Example: tier 3, top rank 3
-                 // gives 1 × 0.45 × 0.35 ≈ 0.16.
+                 // gives 0.55 × 0.45 × 0.35 ≈ 0.087.
                  if (rank == 1 && maxHullRank > 1)
                  {
                      var raftFactor = GetRaftTierFactor(tier);

@@ -101,7 +101,7 @@ namespace AtlasPirateShips
             // A connected owner with the mod keeps the object. An owner who is a player without
             // the mod is treated as orphaned, so a modded player may take over.
             if (owner != 0L && IsPeerConnected(owner) && !IsPlayerPeerWithoutMod(owner))
-                return false; // Original owner merely idled out; recovery, not cleanup.
+                return false;
             float localDistance = HorizontalDistance(localPlayer.transform.position, position);
             List<Player> players = Player.GetAllPlayers();
             if (players != null)

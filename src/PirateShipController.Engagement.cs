@@ -523,7 +523,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
 
     /// <summary>
     /// Returns true while the current target should still be pursued as an empty boat or as a
-    /// swimmer. The nearby check uses 90000 squared, which is 300 m flat.
+    /// swimmer. The nearby check compares the squared flat distance with 90000, which is 300 m.
     /// </summary>
     private bool UpdateAbandonedShipHunt(Player closestPlayerOnShip)
     {

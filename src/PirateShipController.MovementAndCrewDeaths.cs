@@ -149,7 +149,7 @@ internal sealed partial class PirateShipController : MonoBehaviour
         // hulls together and out the other side (each round adding solver yaw). Match
         // the target's travel speed instead, and only once the closure is demonstrated
         // — the target is actually moving away and our nose reaches ahead of it — so a
-        // freshly acquired ram keeps the full speed sonar acquisition demands.
+        // freshly acquired ram keeps its full speed.
         bool matchTargetTravel = pursuitBoost > 0.01f
             && targetShipSpeed > 0.2f
             && desiredSpeed > targetShipSpeed + 0.04f

@@ -289,7 +289,7 @@ internal sealed partial class PirateShipController : MonoBehaviour {
                     }
 
                     // The first player inside the wake distance ends roaming. Players checked
-                    // earlier in this loop were skipped by the continue above, so only later
+                    // earlier in this loop were skipped by the continue above, so only this and later
                     // players can be selected this pass.
                     EndSpawnRoaming("a player came within " + spawnRoamWakeDistance.ToString("0") + " m");
                     spawnRoaming = false;
