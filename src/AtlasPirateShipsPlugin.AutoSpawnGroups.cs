@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
 using UnityEngine;
 
 namespace AtlasPirateShips

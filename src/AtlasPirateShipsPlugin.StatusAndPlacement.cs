@@ -4,11 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using BepInEx;
-using BepInEx.Bootstrap;
-using BepInEx.Configuration;
 using UnityEngine;
-using UnityEngine.Networking;
-using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;
 
 namespace AtlasPirateShips

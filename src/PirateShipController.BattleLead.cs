@@ -1,7 +1,4 @@
-using System;
 using System.Collections.Generic;
-using BepInEx.Logging;
-using HarmonyLib;
 using UnityEngine;
 
 namespace AtlasPirateShips;

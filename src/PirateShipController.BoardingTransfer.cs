@@ -1,7 +1,4 @@
-using System;
 using System.Collections.Generic;
-using BepInEx;
-using HarmonyLib;
 using UnityEngine;
 
 namespace AtlasPirateShips

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using BepInEx;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace AtlasPirateShips;
 

@@ -1,8 +1,4 @@
 using System;
-using System.Linq;
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
 using UnityEngine;
 
 namespace AtlasPirateShips;

@@ -1,11 +1,5 @@
-using System;
 using System.Collections.Generic;
-using System.Reflection.Emit;
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
 using UnityEngine;
-using UnityEngine.Audio;
 
 namespace AtlasPirateShips
 {

@@ -1,6 +1,3 @@
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
 using System;
 using System.Collections.Generic;
 using System.Linq;
