@@ -6,7 +6,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 
 public struct ZDOID : IEquatable<ZDOID>
 {
