@@ -355,7 +355,7 @@ namespace AtlasPirateShips
             return;
          if (_pilotLostAt < 0f)
             _pilotLostAt = Time.time;
-         if ((double) Time.time - (double) _pilotLostAt < CaptainSuccessionSeconds)
+         if ((double) Time.time - _pilotLostAt < CaptainSuccessionSeconds)
             return;
          foreach (Character character in _crew)
          {
