@@ -39,7 +39,7 @@ namespace AtlasPirateShips
                 _historicalCrewDeaths = Mathf.Min(_historicalCrewDeaths, _expectedCrewCount);
             }
 
-            if (!(forcedNoLootCleanup))
+            if (!forcedNoLootCleanup)
             {
                 // A forced no-loot cleanup does not overwrite who landed the last kill, so a later
                 // cleanup cannot take player credit away.
@@ -55,7 +55,7 @@ namespace AtlasPirateShips
 
         private bool ShipDefeatCreditedToPlayer()
         {
-            if (!(_hullDefeated))
+            if (!_hullDefeated)
             {
                 // Before the hull itself is defeated, credit depends on the crew: every home
                 // defender is down and the last counted death was by a player. After hull defeat,
@@ -130,9 +130,9 @@ namespace AtlasPirateShips
             }
 
             bool bodyValid = _body != null;
-            Vector3 originalInertia = bodyValid ? _body.inertiaTensor : (Vector3.one);
+            Vector3 originalInertia = bodyValid ? _body.inertiaTensor : Vector3.one;
             Quaternion originalInertiaRotation = bodyValid ? _body.inertiaTensorRotation : (Quaternion.identity);
-            Vector3 originalCenterOfMass = bodyValid ? _body.centerOfMass : (Vector3.zero);
+            Vector3 originalCenterOfMass = bodyValid ? _body.centerOfMass : Vector3.zero;
             foreach (Collider collider in GetComponentsInChildren<Collider>(true))
             {
                 if (collider != null)
@@ -190,7 +190,7 @@ namespace AtlasPirateShips
                     .FirstOrDefault(method =>
                     {
                         ParameterInfo[] parameters = method.GetParameters();
-                        return ((parameters.Length >= 2) && (parameters[0].ParameterType == (typeof(Vector3))) && (parameters[1].ParameterType == (typeof(Quaternion))));
+                        return parameters.Length >= 2 && parameters[0].ParameterType == typeof(Vector3) && parameters[1].ParameterType == typeof(Quaternion);
                     });
                 if (createMethod == null)
                 {
@@ -205,31 +205,31 @@ namespace AtlasPirateShips
                 for (int i = 0; i < args.Length; i++)
                 {
                     Type pt = args[i].ParameterType;
-                    if ((i == 0) && (pt == (typeof(Vector3))))
+                    if (i == 0 && pt == typeof(Vector3))
                     {
-                        invokeArgs[i] = base.transform.position;
+                        invokeArgs[i] = transform.position;
                     }
-                    else if ((i == 1) && (pt == (typeof(Quaternion))))
+                    else if (i == 1 && pt == typeof(Quaternion))
                     {
-                        invokeArgs[i] = base.transform.rotation;
+                        invokeArgs[i] = transform.rotation;
                     }
-                    else if (pt == (typeof(Transform)))
+                    else if (pt == typeof(Transform))
                     {
-                        invokeArgs[i] = (null);
+                        invokeArgs[i] = null;
                     }
-                    else if (pt == (typeof(float)))
+                    else if (pt == typeof(float))
                     {
                         invokeArgs[i] = 1f;
                     }
-                    else if (pt == (typeof(int)))
+                    else if (pt == typeof(int))
                     {
                         invokeArgs[i] = -1;
                     }
-                    else if (pt == (typeof(bool)))
+                    else if (pt == typeof(bool))
                     {
                         invokeArgs[i] = false;
                     }
-                    else if (pt == (typeof(long)))
+                    else if (pt == typeof(long))
                     {
                         invokeArgs[i] = 0L;
                     }
@@ -239,7 +239,7 @@ namespace AtlasPirateShips
                     }
                     else
                     {
-                        invokeArgs[i] = pt.IsValueType ? (Activator.CreateInstance(pt)) : (null);
+                        invokeArgs[i] = pt.IsValueType ? Activator.CreateInstance(pt) : null;
                     }
                 }
 
@@ -283,7 +283,7 @@ namespace AtlasPirateShips
 
             // A sink received from the network never spawns loot. Only the authority's own sink
             // does, and only with player credit.
-            if (_authority && !(fromNetwork) && ShipDefeatCreditedToPlayer())
+            if (_authority && !fromNetwork && ShipDefeatCreditedToPlayer())
             {
                 SpawnLoot();
             }
@@ -323,7 +323,7 @@ namespace AtlasPirateShips
                 return;
             }
 
-            _body.AddForce((Vector3.down) * Mathf.Max(0.05f, _plugin.SinkForce.Value), ForceMode.Acceleration);
+            _body.AddForce(Vector3.down * Mathf.Max(0.05f, _plugin.SinkForce.Value), ForceMode.Acceleration);
             _body.AddTorque((transform.forward + transform.right * 0.35f) * 0.12f, ForceMode.Acceleration);
             Vector3 horizontalVel = _body.linearVelocity;
             // Horizontal drift is pulled toward zero by 1.5 units/s each second while vertical
@@ -461,7 +461,7 @@ namespace AtlasPirateShips
                         }
                     }
 
-                    if (!(chestPrepared) || inventory == null)
+                    if (!chestPrepared || inventory == null)
                     {
                         // Stacks meant for a crate that could not be prepared become loose drops,
                         // so nothing rolled is lost.
@@ -692,7 +692,7 @@ namespace AtlasPirateShips
                 {
                     string candidate = PirateDefinitions.FindItemPrefabName(new[] { "Amber", "AmberPearl", "Ruby" }
                         .OrderBy(_ => UnityEngine.Random.value));
-                    if (!(string.IsNullOrEmpty(candidate)))
+                    if (!string.IsNullOrEmpty(candidate))
                     {
                         int amount;
                         if (candidate.Equals("Ruby", StringComparison.OrdinalIgnoreCase))
